@@ -11,10 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-[BepInPlugin("Guest-Role", "Guest-Role", "2.13.410")]
-[BepInIncompatibility("local.bei.guesthealthpackgrant")]
-[BepInDependency("REPOLib", "4.2.0")]
-[BepInDependency("ZALDEDEX.RoleShuffle", flags: BepInDependency.DependencyFlags.SoftDependency)]
 public sealed partial class Plugin : BaseUnityPlugin
 {
     #region ZALDEDEX DemonLord

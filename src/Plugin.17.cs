@@ -10,10 +10,6 @@ using Object = UnityEngine.Object;
 
 namespace GuestMedic;
 
-[BepInPlugin("Guest-Role", "Guest-Role", "2.13.410")]
-[BepInDependency("REPOLib", "4.2.0")]
-[BepInIncompatibility("local.bei.guesthealthpackgrant")]
-[BepInDependency("ZALDEDEX.RoleShuffle",BepInDependency.DependencyFlags.SoftDependency)]
 public sealed partial class Plugin:BaseUnityPlugin {
 void DestroyGunKataItem(ref KataItem item,string roleName="Assassin"){
 // The caller's reference is cleared before any cleanup step, so it ends up null even if a later

@@ -12,10 +12,6 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 
 namespace GuestMedic {
-    [BepInPlugin("Guest-Role", "Guest-Role", "2.13.410")]
-    [BepInIncompatibility("local.bei.guesthealthpackgrant")]
-    [BepInDependency("REPOLib", "4.2.0")]
-    [BepInDependency("ZALDEDEX.RoleShuffle", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin {
         void TickMageSafely() {
             try {

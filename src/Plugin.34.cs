@@ -20,10 +20,6 @@ using Object = UnityEngine.Object;
 
 namespace GuestMedic
 {
-    [BepInPlugin("Guest-Role", "Guest-Role", "2.13.410")]
-    [BepInIncompatibility("local.bei.guesthealthpackgrant")]
-    [BepInDependency("REPOLib", "4.2.0")]
-    [BepInDependency("REPOJP.RoleShuffle", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         private static void MuscleTickLinkPostfix(PhysGrabObject __instance, int __0, int __5, PhotonMessageInfo __6)

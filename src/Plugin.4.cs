@@ -15,11 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace GuestMedic
 {
-    [BepInPlugin("Guest-Role", "Guest-Role", "2.13.410")]
-    [BepInIncompatibility("local.bei.guesthealthpackgrant")]
-    [BepInDependency("REPOLib", "4.2.0")]
-    [BepInDependency("REPOJP.RoleShuffle", BepInDependency.DependencyFlags.SoftDependency)]
-    public sealed class Plugin : BaseUnityPlugin
+    public sealed partial class Plugin : BaseUnityPlugin
     {
         /// <summary>
         /// Throws the held knife. The aim from AssassinBladeViewDirection only decides whether a

@@ -14,11 +14,6 @@ using REPOLib.Modules;
 
 namespace GuestMedic
 {
-    [BepInPlugin("Guest-Role", "Guest-Role", "2.13.410")]
-    [BepInIncompatibility("local.bei.guesthealthpackgrant")]
-    [BepInDependency("REPOLib", "4.2.0")]
-    [BepInDependency("REPOJP.RoleShuffle",
-        BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         /// <summary>

@@ -15,10 +15,6 @@ using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 
 namespace GuestMedic {
-    [BepInPlugin("Guest-Role", "Guest-Role", "2.13.410")]
-    [BepInIncompatibility("local.dramerex.guesthealthpackgrant")]
-    [BepInDependency("REPOLib", "4.2.0")]
-    [BepInDependency("ZALDEDEX.RoleShuffle", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin {
         void InitializeRoleUpgradePersistence() {
             if (birdStats==null) throw new MissingMemberException("Temporary upgrade save API changed.");

@@ -16,7 +16,7 @@ using UnityEngine.SceneManagement;
 namespace GuestMedic
 {
     [BepInPlugin(PluginId, PluginId, "2.13.410")]
-    [BepInIncompatibility("local.dramerex.guesthealthpackgrant")]
+    [BepInIncompatibility("local.bei.guesthealthpackgrant")]
     [BepInDependency("REPOLib", "4.2.0")]
     [BepInDependency("REPOJP.RoleShuffle", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin
