@@ -15,15 +15,15 @@ public sealed partial class Plugin : BaseUnityPlugin
 /// <summary>
 /// A null prefix or postfix name means that part is not patched.
 /// </summary>
-private void it(Type type,string method,string prefix=null,string postfix=null){eaterPatches.Patch(EM(type,method),prefix==null?null:new HarmonyMethod(typeof(EaterHooks),prefix),postfix==null?null:new HarmonyMethod(typeof(EaterHooks),postfix));}
+private void Hook(Type type,string method,string prefix=null,string postfix=null){eaterPatches.Patch(EM(type,method),prefix==null?null:new HarmonyMethod(typeof(EaterHooks),prefix),postfix==null?null:new HarmonyMethod(typeof(EaterHooks),postfix));}
 
-private void jo(Type type,string method,string prefix){mimicPatches.Patch(AccessTools.Method(type,method),prefix:new HarmonyMethod(typeof(Plugin),prefix));}
+private void Transpile(Type type,string method,string prefix){mimicPatches.Patch(AccessTools.Method(type,method),prefix:new HarmonyMethod(typeof(Plugin),prefix));}
 
 /// <summary>
 /// A no-op when the id is unchanged. Otherwise both the old and the new id are reset before the
 /// field takes the new value.
 /// </summary>
-private void jw(ref string old,string current)
+private void Track(ref string old,string current)
 {
 if(old==current)return;
 roleVulnerability.Reset(old);
@@ -38,7 +38,7 @@ private void ka(Type type,string method,string prefix=null,string postfix=null)
 /// Unlike the other helpers, this one finds the method with AccessTools.Method and can also attach
 /// a finalizer.
 /// </summary>
-private void kf(Type type,string method,string prefix=null,string postfix=null,string finalizer=null)
+private void PatchTank(Type type,string method,string prefix=null,string postfix=null,string finalizer=null)
 {tankPatches.Patch(AccessTools.Method(type,method),kg(prefix),kg(postfix),null,kg(finalizer));}
 
 internal static HarmonyMethod kg(string name){return name==null?null:new HarmonyMethod(typeof(Plugin),name);}
@@ -546,7 +546,7 @@ DrawbackAttackKind kind=Plugin.DrawbackHitKind(__instance);
 PlayerAvatar source=p.DrawbackHitOwner(__instance);
 // Kills, death pits and non-kata sources give Kind None. The frame is still pushed so stack order
 // stays paired with the finalizer.
-GunKataRules.Kind rule=__instance.enemyKill||__instance.deathPit||!p.IsGunKata(source)?GunKataRules.Kind.None:kind==DrawbackAttackKind.Firearm?GunKataRules.Kind.Firearm:kind==DrawbackAttackKind.Melee?GunKataRules.Kind.Melee:GunKataRules.Kind.None;
+GunKataRules.Kind rule=__instance.enemyKill||__instance.deathPit||!p.IsGunKata(source)?GunKataRules.Kind.None:kind==DrawbackAttackKind.Firearm?GunKataRules.Kind.Gun:kind==DrawbackAttackKind.Melee?GunKataRules.Kind.Melee:GunKataRules.Kind.None;
 __state=new KataHitFrame{Plugin=p,Target=__0,Hit=__instance,Kind=rule,Dedicated=p.IsGunKataDedicatedHit(__instance),DedicatedSource=p.IsGunKataDedicatedSource(__instance)};
 p.gunKataHits.Push(__state);
 }

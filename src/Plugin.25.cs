@@ -10,11 +10,6 @@ using Photon.Pun;
 using Photon.Realtime;
 using REPOLib.Modules;
 using UnityEngine;
-using static GuestMedic.GuestBombRoles;
-using static GuestMedic.GuestSecondWindRoles;
-using static GuestMedic.GuestImportedEnemyRoles;
-using static GuestMedic.GuestLocalEnemyRoles;
-using static GuestMedic.GuestKataRoles;
 
 namespace GuestMedic
 {

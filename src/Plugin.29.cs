@@ -13,9 +13,6 @@ namespace GuestMedic
 {
     public sealed partial class Plugin : BaseUnityPlugin
     {
-        private string medicEquipmentTransportOwner;
-        private bool medicEquipmentLeaving;
-        private string medicRecallLogOwner;
 
         void CleanupMedicEquipment()
         {

@@ -683,5 +683,273 @@ namespace GuestMedic
                 return;
             depletion.Stats.PlayerInventoryUpdate(playerId, "", slot, true);
         }
+
+        /// <summary>
+        /// A mine counts as trapper-placed when tracked, pending, named as placed, or a mine whose
+        /// instance name marks a copy.
+        /// </summary>
+        private bool TrapperPlaced(GameObject? obj)
+        {
+            if (trapperMines.Contains(obj) || (pendingTrap is not null && pendingTrap.Object == obj)) return true;
+            var attributes = obj ? obj.GetComponent<ItemAttributes>() : null;
+            string? instanceName = attributes
+                ? trapperInstanceName.GetValue(attributes) as string : null;
+            return instanceName is not null &&
+                (trapperPlacedNames.Contains(instanceName) ||
+                 ((bool)obj.GetComponent<ItemMine>() &&
+                  TrapperIdentityRules.IsCopy(instanceName)));
+        }
+
+        /// <summary>
+        /// All reflected members are checked before patching. On failure the patches are removed and
+        /// other roles keep working.
+        /// </summary>
+        private void InitializeTrapper()
+        {
+            try
+            {
+                var playerFields = new[] { trapperCrouch, trapperCrawl, trapperTumble,
+                    trapperGrounded, trapperSliding };
+                if (playerFields.Any(f => f is null))
+                    throw new MissingFieldException("Trapper player state API changed.");
+                if (trapperSetState is null || trapperSetActivator is null ||
+                    trapperInstanceName is null || trapperMineState is null ||
+                    trapperPhysSpawned is null || bladerInventorySlot is null)
+                    throw new MissingMethodException("Trapper mine API changed.");
+                trapperPatches = new Harmony("Guest-Role.Trapper");
+                InitializeTrapperDetectionPatches();
+                InitializeTrapperInventoryPatch();
+                InitializeTrapperIdentity();
+                InitializeTrapperChargePersistence();
+            }
+            catch (Exception error)
+            {
+                trapperError = error.GetBaseException().Message;
+                Logger.LogError("Trapper unavailable; other roles retained: " + error);
+                try { trapperPatches?.UnpatchSelf(); }
+                catch (Exception unpatchError) { Logger.LogError(unpatchError); }
+            }
+        }
+
+        /// <summary>
+        /// Changing the trapper clears the pending trap and carry state first, so a mine never stays
+        /// bound to the previous player.
+        /// </summary>
+        private void SelectTrapper(string? id)
+        {
+            CancelPendingTrap();
+            RestoreTrapperMineCollisions();
+            ResetTrapperMineCarry();
+            trapperSelected = id;
+            trapperAvatar = null;
+            trapperRules.Reset();
+        }
+
+        private void InitializeTrapperInventoryPatch() =>
+            trapperPatches.Patch(
+                AccessTools.Method(typeof(ItemEquippable), "RPC_RequestEquip"),
+                prefix: new HarmonyMethod(typeof(Plugin),
+                    nameof(TrapperInventoryPrefix)));
+
+        /// <summary>
+        /// On the host, equipping placed mines or sources awaiting depletion is blocked by returning
+        /// false.
+        /// </summary>
+        private static bool TrapperInventoryPrefix(ItemEquippable __instance)
+        {
+            var plugin = Current;
+            if (!plugin || !__instance || !GameManager.instance ||
+                !SemiFunc.IsMasterClientOrSingleplayer())
+                return true;
+            var item = __instance.gameObject;
+            return !plugin.TrapperPlaced(item) &&
+                !plugin.TrapperSourceDepletionPending(item);
+        }
+
+        private bool TrapperAllowed(PlayerAvatar? p)
+        {
+            return enabled && hostReady && mapReady && modEnabled.Value && trapperError is null &&
+                   trapperSelected is not null && Time.timeScale > 0f &&
+                   SemiFunc.IsMasterClientOrSingleplayer() && session == native.Room &&
+                   p && native.Id(p) == trapperSelected && native.CanUse(p);
+        }
+
+        private void TickTrapperSafely()
+        {
+            try
+            {
+                // A new session drops all mine tracking. A new stage keeps the tracked names and
+                // clears only placement state.
+                if (trapperRoom != session)
+                {
+                    SelectTrapper(null);
+                    ResetTrapperSourceDepletions();
+                    trapperPlacedNames.Clear();
+                    trapperMines.Clear();
+                    ResetTrapperSupply();
+                    trapperItem = null;
+                    trapperRoom = session;
+                }
+                if (trapperStage != (object?)LevelGenerator.Instance)
+                {
+                    CancelPendingTrap();
+                    ResetTrapperMineCarry();
+                    trapperRules.Reset();
+                    ResetTrapperSupply();
+                    trapperItem = null;
+                    trapperStage = LevelGenerator.Instance;
+                }
+                TickTrapperSourceDepletions();
+                // After a failure, placement is paused for 2 s.
+                if (Time.timeAsDouble < trapperRetryAt) return;
+                TickTrapperSupply();
+                PlayerAvatar? p = trapperSelected is null || !hostReady ? null
+                    : SemiFunc.PlayerGetList().FirstOrDefault(
+                        player => player && native.Id(player) == trapperSelected);
+                if (!TrapperAllowed(p))
+                {
+                    CancelPendingTrap();
+                    trapperRules.Reset();
+                    trapperAvatar = null;
+                    return;
+                }
+                // The step rules are reset when the avatar changes, so a half-finished gesture never
+                // carries over.
+                if (trapperAvatar != p)
+                {
+                    trapperRules.Reset();
+                    trapperAvatar = p;
+                }
+                CompletePendingTrap();
+                Vector3 position = p!.transform.position;
+                Vector3 forward = p.localCamera
+                    ? p.localCamera.transform.forward : Vector3.zero;
+                // Placement needs a grounded player who is not tumbling, crawling, or sliding, with
+                // finite vectors and no local menu open.
+                bool allowed = !(bool)trapperTumble.GetValue(p) &&
+                    !(bool)trapperCrawl.GetValue(p) &&
+                    !(bool)trapperSliding.GetValue(p) &&
+                    (bool)trapperGrounded.GetValue(p) &&
+                    Finite(position) && Finite(forward) &&
+                    (!menuOpen || p != PlayerAvatar.instance);
+                // Only one pending trap is allowed at a time.
+                if (trapperRules.Step(allowed && pendingTrap is null,
+                    (bool)trapperCrouch.GetValue(p),
+                    TrapperRules.LookingDown(forward.y), Time.timeAsDouble))
+                    SpawnTrapperMine(p);
+            }
+            catch (Exception error)
+            {
+                trapperRules.Reset();
+                trapperRetryAt = Time.timeAsDouble + 2.0;
+                try { CancelPendingTrap(); }
+                catch (Exception cleanupError) { Logger.LogError(cleanupError); }
+                Logger.LogWarning("Trapper placement failed; stock retained, retry allowed: " + error);
+            }
+        }
+
+        private bool TrapperGround(PlayerAvatar player, out Vector3 ground, out Quaternion rotation)
+        {
+            ground = default(Vector3);
+            rotation = Quaternion.identity;
+            if (!player.PlayerVisionTarget || !player.PlayerVisionTarget.VisionTransform) return false;
+            Vector3 forward = player.localCamera
+                ? player.localCamera.transform.forward
+                : player.transform.forward;
+            forward.y = 0f;
+            // A camera looking almost straight up or down has no usable horizontal forward, so the
+            // direction is taken from the camera's right axis crossed with up.
+            if (forward.sqrMagnitude < .0001f && player.localCamera)
+            {
+                forward = Vector3.Cross(player.localCamera.transform.right, Vector3.up);
+                forward.y = 0f;
+            }
+            if (forward.sqrMagnitude < .0001f)
+            {
+                forward = player.transform.forward;
+                forward.y = 0f;
+            }
+            if (!Finite(forward) || forward.sqrMagnitude < .0001f) return false;
+            forward.Normalize();
+            rotation = Quaternion.LookRotation(forward, Vector3.up);
+            Vector3 feet = player.transform.position;
+            RaycastHit[] front = Physics.RaycastAll(feet + Vector3.up * .15f, forward, .3f,
+                SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+            // Any wall or object within 0.3 in front of the feet, other than a player, blocks
+            // placement, so a mine cannot be dropped through geometry.
+            foreach (RaycastHit h in front)
+            {
+                var avatar = h.collider.GetComponentInParent<PlayerAvatar>();
+                var controller = h.collider.GetComponentInParent<PlayerController>();
+                if (!avatar && !controller) return false;
+            }
+            // The downward ray starts 0.3 ahead at about head height plus 0.2 and reaches 3 down,
+            // so ledges and steps below the player are found as well.
+            Vector3 view = player.PlayerVisionTarget.VisionTransform.position + Vector3.up * .2f;
+            view.x = feet.x + forward.x * .3f;
+            view.z = feet.z + forward.z * .3f;
+            foreach (RaycastHit h in Physics.RaycastAll(view, Vector3.down, 3f,
+                SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore)
+                .OrderBy(x => x.distance))
+            {
+                var avatar = h.collider.GetComponentInParent<PlayerAvatar>();
+                var controller = h.collider.GetComponentInParent<PlayerController>();
+                var enemy = h.collider.GetComponentInParent<Enemy>();
+                // Players and enemies are skipped so that the first hit that counts is the floor
+                // under them.
+                if (avatar || controller || enemy) continue;
+                // A normal.y below 0.65 is a slope steeper than about 49 degrees and is rejected
+                // instead of being passed over.
+                if (h.normal.y < .65f) return false;
+                ground = h.point;
+                return Finite(ground);
+            }
+            return false;
+        }
+        private ItemEquippable TrapperInventoryMine(PlayerAvatar player)
+        {
+            if (!player || !StatsManager.instance) return null;
+            Dictionary<string, int>[] slots = BomberInventorySlots(StatsManager.instance);
+            string owner = native.Id(player);
+            List<KeyValuePair<int, ItemEquippable>> copies =
+                new List<KeyValuePair<int, ItemEquippable>>();
+            foreach (ItemEquippable candidate in UnityEngine.Object.FindObjectsOfType<ItemEquippable>(true))
+            {
+                // Mines already placed, or waiting to be removed, are never offered as a source,
+                // so one inventory mine cannot feed two placements.
+                if (!candidate || !candidate.IsEquipped() ||
+                    candidate.GetOwnerPlayerAvatar() != player ||
+                    TrapperPlaced(candidate.gameObject)) continue;
+                int slot = (int)bladerInventorySlot.GetValue(candidate);
+                if (slot < 0 || slot >= 3 || !candidate.GetComponent<ItemMine>()) continue;
+                ItemAttributes attributes = candidate.GetComponent<ItemAttributes>();
+                string instance = attributes
+                    ? trapperInstanceName.GetValue(attributes) as string
+                    : null;
+                // The saved slot entry must match both the owner and the hash of the instance
+                // name, which ties the source to the host's record of this player's slot.
+                if (string.IsNullOrEmpty(instance) || TrapperSourceDepletionPending(candidate.gameObject) ||
+                    !BomberSupplyRules.Matches(slots[slot], owner, instance.GetHashCode()) ||
+                    !TrapperSpawnableMine(attributes.item) ||
+                    !TrapperSourceRegistered(candidate, instance)) continue;
+                copies.Add(new KeyValuePair<int, ItemEquippable>(slot, candidate));
+            }
+            // When several mines qualify, the one in the lowest slot index is chosen.
+            return TrapperStockRules.Leftmost(copies);
+        }
+        private bool TrapperSourceRegistered(ItemEquippable source, string name)
+        {
+            if (!source || !StatsManager.instance ||
+                string.IsNullOrEmpty(name) || TrapperIdentityRules.IsCopy(name)) return false;
+            ItemAttributes attributes = source.GetComponent<ItemAttributes>();
+            int index;
+            // The saved instance must point at the same item index as the source's item type; a
+            // stale or renamed entry is rejected.
+            return attributes && attributes.item &&
+                (trapperInstanceName.GetValue(attributes) as string) == name &&
+                StatsManager.instance.item.TryGetValue(name, out index) &&
+                index == StatsManager.instance.GetIndexThatHoldsThisItemFromItemDictionary(
+                    attributes.item.name);
+        }
     }
 }

@@ -1,4 +1,3 @@
-extern alias REPOLib26;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -8,7 +7,6 @@ using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using Strobotnik.Klattersynth;
-using REPOLib26::REPOLib.Modules;
 using UnityEngine;
 
 namespace GuestMedic

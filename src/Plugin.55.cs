@@ -227,28 +227,6 @@ namespace GuestMedic
                 };
             }
         }
-        private sealed class GunslingerGripLease
-        {
-            public PhysGrabber Grabber;
-            public PhysGrabObject Object;
-            public Transform Transform;
-            public int Revision;
-            public Vector3 Original;
-            public Vector3 Shifted;
-        }
-        private sealed class GunslingerRapidShot
-        {
-            internal Plugin Plugin;
-            internal GunslingerRapidShot Previous;
-            internal ItemGun Gun;
-            internal ItemBattery Battery;
-            internal GunslingerRapidRules Ledger;
-            internal float Before;
-            internal double At;
-            internal string Owner;
-            internal bool Fired;
-            internal bool Rapid;
-        }
         private sealed class InfluencerController
         {
             internal Type Type;
@@ -622,13 +600,6 @@ namespace GuestMedic
             internal double NextRewardLog;
             internal double NextDiagnostic;
             internal string Diagnostic;
-        }
-        private sealed class NegotiatorPumpkinPlan
-        {
-            internal PrefabRef Prefab;
-            internal int Value;
-            internal Vector3 Position;
-            internal Quaternion Rotation;
         }
         private sealed class RemoteSupplyState
         {

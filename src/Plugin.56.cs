@@ -267,19 +267,7 @@ namespace GuestMedic
             internal readonly TrapperPlacementRules Placement = new TrapperPlacementRules();
         }
 
-        private sealed class TrapperChargeLoadState
-        {
-            internal Dictionary<string, int> Charges;
-            internal Dictionary<string, int> Before;
-        }
 
-        private sealed class TrapperChargeIdentityChange
-        {
-            internal StatsManager Stats;
-            internal Dictionary<string, int> Items;
-            internal string Name;
-            internal int ItemIndex;
-        }
 
         private sealed class TrapperSourceDepletion
         {

@@ -314,68 +314,6 @@ namespace GuestMedic
             }
         }
 
-        internal RoleShuffleBridge RepairBridge => roleBridge;
-
-        private void InitializeRepair()
-        {
-            try { repair = new NativeRepair(); roleBridge = new RoleShuffleBridge(); }
-            catch (Exception e)
-            {
-                repairError = e.GetBaseException().Message;
-                Logger.LogError("Mechanic grant disabled; Medic remains available: " + e);
-            }
-        }
-
-        private void TickMechanicSafely()
-        {
-            try { TickMechanic(); }
-            catch (Exception e)
-            {
-                repairError = e.GetBaseException().Message;
-                // Clearing the hold ensures a half-counted hold is not resumed after the error.
-                repairRules.ResetHold();
-                SetNotice("Mechanic stopped after an error; Medic is still available. See LogOutput.log.");
-                Logger.LogError("Mechanic stopped without retrying an uncertain repair: " + e);
-            }
-        }
-
-        private void TickMechanic()
-        {
-            if (repairError != null || !mapReady || !modEnabled.Value || Time.timeScale <= 0f || repairRules.Selected == null) { repairRules.ResetHold(); return; }
-            PlayerAvatar player = SemiFunc.PlayerGetList().FirstOrDefault(p => p && native.Id(p) == repairRules.Selected);
-            if (!native.CanUse(player)) { repairRules.ResetHold(); return; }
-            mechanicName = PlayerLabel(player);
-            // When the role-shuffle mod grants its own mechanic repair, its usage is counted
-            // against this budget and local repair is skipped.
-            if (roleBridge.NativeMechanic(player, out double bridgeRaise)) { repairRules.ObserveExternalUsage(bridgeRaise); repairRules.ResetHold(); return; }
-            PhysGrabObject active = repair.DirectHeld(player);
-            ValuableObject value = repair.Valuable(active, out PhysGrabObjectImpactDetector detector);
-            if (!value || !repair.NetworkReady(detector) || !Finite(active.centerPoint)) { repairRules.ResetHold(); return; }
-
-            float original = repair.Original(value), current = repair.Current(value);
-            double now = Time.timeAsDouble;
-            float power = repairRules.Tick(native.Id(player), player, value, original, current, now, native.ExpressionActive(player, (int)NativeExpressions.Laugh));
-            // Repair is applied only once accumulated power reaches 1.
-            if (power < 1f) return;
-            try { repair.Apply(detector, power, active.centerPoint); }
-            finally { repairRules.Complete(original, current, repair.Current(value)); }
-            if (repairRules.Remaining <= 0.000001) SetNotice("Mechanic repair exhausted: 50% used; replenishes in 10 minutes.");
-        }
-
-        internal bool AllowNativeMechanicRepair(PlayerAvatar player)
-        {
-            // Players who are not the chosen mechanic, or when the mod is off, are never blocked.
-            if (!enabled || !hostReady || !modEnabled.Value || !player || repairRules.Selected == null || native.Id(player) != repairRules.Selected) return true;
-            // The chosen mechanic may repair natively only while laughing, unpaused and outside
-            // the menu.
-            return repairError == null && mapReady && !menuOpen && Time.timeScale > 0f && native.CanUse(player) && native.ExpressionActive(player, (int)NativeExpressions.Laugh);
-        }
-
-        private string GrantedRoles(PlayerAvatar player)
-        {
-            string id = native.Id(player);
-            return (id == rules.Selected ? " [Medic]" : "") + (id == repairRules.Selected ? " [Mechanic]" : "") + (id == tankRules.Selected ? " [Tank]" : "") + (id == birdSelected ? " [Bird]" : "") + (id == meleeSpecialistSelected ? " [Brawler]" : "") + (id == burgerSelected ? " [Burger]" : "") + (id == assassinSelected ? " [Agent]" : "") + (id == trapperSelected ? " [Trapper]" : "") + (id == bomberSelected ? " [Bomber]" : "") + (id == bladerSelected ? " [Blader]" : "") + (id == eaterSelected ? " [Eater]" : "") + (id == zombieSelected ? " [Zombie]" : "") + (id == muscleSelected ? " [Muscle]" : "") + (id == negotiatorSelected ? " [Negotiator]" : "");
-        }
 
         private void InitializeMedicRevival()
         {

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+883f35a424f1a618f31f53fc2b298a3e5c10ba22")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+de9ebc4de793e72c4e786442947b2807b9c1b5de")]
 [assembly: System.Reflection.AssemblyProductAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyTitleAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
