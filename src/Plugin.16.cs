@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using GuestMedic;
-using GuestRoleShared;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
@@ -30,7 +29,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             foreach (var method in NativeEngineer.EffectMethods())
                 engineerPatches.Patch(method, prefix: suppress);
             foreach (var state in EngineerCatalog.HarmfulStates) {
-                var method = AccessTools.Method(typeof(Trap).Assembly.GetType(state.Type), state.Name);
+                var method = AccessTools.Method(typeof(Trap).Assembly.GetType(state.Type), state.Method);
                 if (method != null) engineerPatches.Patch(method, prefix: new(typeof(Plugin), nameof(EngineerStatePrefix)));
             }
             engineerPatches.Patch(AccessTools.Method(typeof(HurtCollider), nameof(HurtCollider.PlayerHurt)), prefix: new(typeof(Plugin), nameof(EngineerHurtPlayerPrefix)));

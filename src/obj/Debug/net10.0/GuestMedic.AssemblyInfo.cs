@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+de9ebc4de793e72c4e786442947b2807b9c1b5de")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+7f489479fdf0b5b070c263047e80a0f9ddbb8fe9")]
 [assembly: System.Reflection.AssemblyProductAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyTitleAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -1,0 +1,6 @@
+namespace GuestMedic;
+
+internal enum AbilityNotice
+{
+    Revived, Repairing, RepairLimit, Full
+}

@@ -1,0 +1,6 @@
+namespace GuestMedic;
+
+internal enum DrawbackAttackKind
+{
+    None, Direct, Explosive, Firearm, Melee, SpecialPhysical, Staff, Strike
+}

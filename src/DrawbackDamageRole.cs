@@ -1,0 +1,6 @@
+namespace GuestMedic;
+
+internal enum DrawbackDamageRole
+{
+    None, Medic, Brawler, Trapper, Blader, Muscle, Magnet
+}

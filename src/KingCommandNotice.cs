@@ -1,0 +1,6 @@
+namespace GuestMedic;
+
+internal enum KingCommandNotice
+{
+    None, Bow, Insolent
+}

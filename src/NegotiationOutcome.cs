@@ -1,0 +1,6 @@
+namespace GuestMedic;
+
+internal enum NegotiationOutcome
+{
+    Unchanged, Success, Failure
+}

@@ -1,0 +1,6 @@
+namespace GuestMedic;
+
+internal enum RoleChatCommand
+{
+    None, Roles, Self, Quit, AbilityStatus
+}

@@ -1,0 +1,6 @@
+namespace GuestMedic;
+
+internal enum RoleMenuAction
+{
+    None, Tap, Randomize
+}

@@ -1,0 +1,5 @@
+namespace GuestMedic;
+
+internal sealed class ShamanOrbContact
+{
+}

@@ -1,0 +1,6 @@
+namespace GuestMedic;
+
+internal enum VulnerableRole
+{
+    None, Mechanic, Bird, Bomber, Sonic
+}

@@ -1,0 +1,11 @@
+// Stand-in for REPOLib: the registries of items and valuables and the network-prefab spawner
+// that the plugin calls.
+namespace REPOLib { public static class BepInExPlugin { public const string Guid = "REPOLib"; } }
+namespace REPOLib.Modules
+{
+    public static class NetworkPrefabs { }
+    public static class Items { }
+    public static class Valuables { }
+}
+namespace REPOLib.Objects.Sdk { public class ItemContent { } }
+namespace REPOLib.Extensions { public static class ItemExtensions { } }
