@@ -10,7 +10,7 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
+    public sealed partial class BepInPlugin(string GUID, string Name, string Version) : Attribute
     {
         public string GUID { get; } = GUID;
         public string Name { get; } = Name;
@@ -18,10 +18,10 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInIncompatibility(string IncompatibilityGUID) : Attribute { public string IncompatibilityGUID { get; } = IncompatibilityGUID; }
+    public sealed partial class BepInIncompatibility(string IncompatibilityGUID) : Attribute { public string IncompatibilityGUID { get; } = IncompatibilityGUID; }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency : Attribute
+    public sealed partial class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public string DependencyGUID { get; }
@@ -31,21 +31,21 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) => MinimumVersion = MinimumDependencyVersion;
     }
 
-    public class PluginInfo
+    public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public object Instance { get; internal set; }
         public string Location { get; internal set; }
     }
 
-    public static class Paths
+    public static partial class Paths
     {
         public static string BepInExRootPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
@@ -64,7 +64,7 @@ namespace BepInEx
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         /// <summary>The plugins the host loaded, by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
@@ -75,7 +75,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
 
-    public class ManualLogSource(string sourceName)
+    public partial class ManualLogSource(string sourceName)
     {
         public string SourceName { get; } = sourceName;
         public static event Action<LogLevel, string, string> Logged;
@@ -92,7 +92,7 @@ namespace BepInEx.Logging
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
-    public static class Logger
+    public static partial class Logger
     {
         public static ManualLogSource CreateLogSource(string name) => new(name);
     }
@@ -100,7 +100,7 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDefinition(string section, string key)
+    public sealed partial class ConfigDefinition(string section, string key)
     {
         public string Section { get; } = section;
         public string Key { get; } = key;
@@ -109,13 +109,13 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    public abstract class AcceptableValueBase
+    public abstract partial class AcceptableValueBase
     {
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
-    public sealed class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
+    public sealed partial class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
     {
         public T MinValue { get; } = minValue;
         public T MaxValue { get; } = maxValue;
@@ -123,21 +123,21 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
     }
 
-    public sealed class AcceptableValueList<T>(params T[] acceptableValues) : AcceptableValueBase where T : IEquatable<T>
+    public sealed partial class AcceptableValueList<T>(params T[] acceptableValues) : AcceptableValueBase where T : IEquatable<T>
     {
         public T[] AcceptableValues { get; } = acceptableValues;
         public override object Clamp(object value) => AcceptableValues.Contains((T)value) ? value : AcceptableValues[0];
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
-    public sealed class ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+    public sealed partial class ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
     {
         public string Description { get; } = description;
         public AcceptableValueBase AcceptableValues { get; } = acceptableValues;
         public object[] Tags { get; } = tags;
     }
 
-    public abstract class ConfigEntryBase
+    public abstract partial class ConfigEntryBase
     {
         internal ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
         { ConfigFile = file; Definition = definition; SettingType = type; DefaultValue = defaultValue; Description = description; }
@@ -151,7 +151,7 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string text) { try { BoxedValue = TomlTypeConverter.FromText(text, SettingType); } catch (FormatException) { } }
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         T value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
@@ -173,7 +173,7 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>A .cfg file: [Section] headers and "Key = value" lines, with "#" comments.</summary>
-    public class ConfigFile
+    public partial class ConfigFile
     {
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new();
         readonly Dictionary<ConfigDefinition, string> orphaned = new();
@@ -259,7 +259,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public struct KeyboardShortcut
+    public partial struct KeyboardShortcut
     {
         public static readonly KeyboardShortcut Empty = new();
         readonly KeyCode[] keys;
@@ -282,7 +282,7 @@ namespace BepInEx.Configuration
 namespace HarmonyLib
 {
     /// <summary>The member that only BepInEx's Harmony fork has.</summary>
-    public static class HarmonyForkExtensions
+    public static partial class HarmonyForkExtensions
     {
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
     }

@@ -1,50 +1,50 @@
 // Stand-in for the game's physics objects and hazards: grab objects, grabbers, impact detection, hurt colliders, carts, room volumes, explosions.
 using UnityEngine;
 
-public class PhysGrabObject : MonoBehaviour
+public partial class PhysGrabObject : MonoBehaviour
 {
 }
 
-public class PhysGrabber : MonoBehaviour
+public partial class PhysGrabber : MonoBehaviour
 {
 }
 
-public class PhysGrabObjectImpactDetector : MonoBehaviour
+public partial class PhysGrabObjectImpactDetector : MonoBehaviour
 {
 }
 
-public class HurtCollider : MonoBehaviour
+public partial class HurtCollider : MonoBehaviour
 {
 }
 
-public class StaticGrabObject : MonoBehaviour
+public partial class StaticGrabObject : MonoBehaviour
 {
 }
 
-public class PhysGrabCart : MonoBehaviour
+public partial class PhysGrabCart : MonoBehaviour
 {
 }
 
-public class RoomVolumeCheck : MonoBehaviour
+public partial class RoomVolumeCheck : MonoBehaviour
 {
 }
 
-public class PropaneTankTrap : MonoBehaviour
+public partial class PropaneTankTrap : MonoBehaviour
 {
 }
 
-public class ParticlePrefabExplosion : MonoBehaviour
+public partial class ParticlePrefabExplosion : MonoBehaviour
 {
 }
 
-public class ParticleScriptExplosion : MonoBehaviour
+public partial class ParticleScriptExplosion : MonoBehaviour
 {
 }
 
-public class SemiAffectZeroGravity : MonoBehaviour
+public partial class SemiAffectZeroGravity : MonoBehaviour
 {
 }
 
-public class ValuableObject : MonoBehaviour
+public partial class ValuableObject : MonoBehaviour
 {
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace ExitGames.Client.Photon
 {
-    public class Hashtable : Dictionary<object, object>
+    public partial class Hashtable : Dictionary<object, object>
     {
         public new object this[object key] { get => TryGetValue(key, out var v) ? v : null; set => base[key] = value; }
     }
@@ -14,7 +14,7 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Realtime
 {
-    public class Player
+    public partial class Player
     {
         public int ActorNumber { get; set; }
         public string NickName { get; set; }
@@ -25,7 +25,7 @@ namespace Photon.Realtime
         public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 
-    public class Room
+    public partial class Room
     {
         public string Name { get; set; } = "Room";
         public int PlayerCount => Players.Count;
@@ -41,7 +41,7 @@ namespace Photon.Pun
 
     [AttributeUsage(AttributeTargets.Method)] public sealed class PunRPC : Attribute { }
 
-    public struct PhotonMessageInfo
+    public partial struct PhotonMessageInfo
     {
         public Photon.Realtime.Player Sender { get; set; }
         public PhotonView photonView { get; set; }
@@ -49,7 +49,7 @@ namespace Photon.Pun
         public double SentServerTime => SentServerTimestamp / 1000.0;
     }
 
-    public class PhotonStream
+    public partial class PhotonStream
     {
         readonly Queue<object> data = new();
         public bool IsWriting { get; set; }
@@ -58,13 +58,13 @@ namespace Photon.Pun
         public object ReceiveNext() => data.Dequeue();
     }
 
-    public class PhotonView : MonoBehaviour
+    public partial class PhotonView : MonoBehaviour
     {
     }
 
-    public class PhotonTransformView : MonoBehaviour { }
+    public partial class PhotonTransformView : MonoBehaviour { }
 
-    public static class PhotonNetwork
+    public static partial class PhotonNetwork
     {
     }
 }

@@ -3,9 +3,9 @@
 namespace REPOLib { public static class BepInExPlugin { public const string Guid = "REPOLib"; } }
 namespace REPOLib.Modules
 {
-    public static class NetworkPrefabs { }
-    public static class Items { }
-    public static class Valuables { }
+    public static partial class NetworkPrefabs { }
+    public static partial class Items { }
+    public static partial class Valuables { }
 }
 namespace REPOLib.Objects.Sdk { public class ItemContent { } }
 namespace REPOLib.Extensions { public static class ItemExtensions { } }

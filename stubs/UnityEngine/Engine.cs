@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-public static class Engine
+public static partial class Engine
 {
     internal static readonly List<Object> objects = new();
     static readonly List<MonoBehaviour> behaviours = new();
@@ -171,7 +171,7 @@ public static class Engine
     }
 }
 
-public static class Time
+public static partial class Time
 {
     static int frames;
     public static float fixedStep = 0.02f;
@@ -195,23 +195,23 @@ public static class Time
     internal static void Reset() { frames = 0; timeAsDouble = 0; unscaledTimeAsDouble = 0; timeScale = 1f; }
 }
 
-public class YieldInstruction { }
-public sealed class Coroutine : YieldInstruction { internal readonly IEnumerator routine; internal Coroutine(IEnumerator r) => routine = r; }
-public sealed class WaitForSeconds(float seconds) : YieldInstruction { internal readonly float seconds = seconds; internal float until; }
-public sealed class WaitForSecondsRealtime(float time) { internal readonly float seconds = time; internal float until; }
-public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
-public abstract class CustomYieldInstruction : IEnumerator
+public partial class YieldInstruction { }
+public sealed partial class Coroutine : YieldInstruction { internal readonly IEnumerator routine; internal Coroutine(IEnumerator r) => routine = r; }
+public sealed partial class WaitForSeconds(float seconds) : YieldInstruction { internal readonly float seconds = seconds; internal float until; }
+public sealed partial class WaitForSecondsRealtime(float time) { internal readonly float seconds = time; internal float until; }
+public sealed partial class WaitForEndOfFrame : YieldInstruction { }
+public sealed partial class WaitForFixedUpdate : YieldInstruction { }
+public abstract partial class CustomYieldInstruction : IEnumerator
 {
     public abstract bool keepWaiting { get; }
     public object Current => null;
     public bool MoveNext() => keepWaiting;
     public void Reset() { }
 }
-public sealed class WaitUntil(Func<bool> predicate) : CustomYieldInstruction { public override bool keepWaiting => !predicate(); }
-public sealed class WaitWhile(Func<bool> predicate) : CustomYieldInstruction { public override bool keepWaiting => predicate(); }
+public sealed partial class WaitUntil(Func<bool> predicate) : CustomYieldInstruction { public override bool keepWaiting => !predicate(); }
+public sealed partial class WaitWhile(Func<bool> predicate) : CustomYieldInstruction { public override bool keepWaiting => predicate(); }
 
-public static class Debug
+public static partial class Debug
 {
     public static void Log(object message) => Console.WriteLine(message);
     public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);

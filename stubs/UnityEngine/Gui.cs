@@ -15,7 +15,7 @@ public enum KeyCode
     Mouse0 = 323, Mouse1, Mouse2,
 }
 
-public static class Input
+public static partial class Input
 {
     static readonly HashSet<KeyCode> held = new(), down = new(), up = new();
     /// <summary>Host: the keys that are held now; a key newly held counts as pressed this frame.</summary>
@@ -43,7 +43,7 @@ public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleC
 public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
-public class Event
+public partial class Event
 {
     public static Event current { get; set; } = new();
     public EventType type { get; set; } = EventType.Repaint;
@@ -55,7 +55,7 @@ public class Event
     public void Use() => type = EventType.Used;
 }
 
-public struct Matrix4x4
+public partial struct Matrix4x4
 {
     public Vector3 translation, scale;
     public static Matrix4x4 identity => new() { scale = Vector3.one };
@@ -66,7 +66,7 @@ public struct Matrix4x4
     public Vector3 MultiplyPoint(Vector3 p) => translation + Vector3.Scale(scale, p);
 }
 
-public class GUIContent
+public partial class GUIContent
 {
     public static GUIContent none => new();
     public string text { get; set; } = "";
@@ -77,8 +77,8 @@ public class GUIContent
     public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
 }
 
-public class GUIStyleState { public Color textColor { get; set; } = Color.white; public Texture2D background { get; set; } }
-public class RectOffset
+public partial class GUIStyleState { public Color textColor { get; set; } = Color.white; public Texture2D background { get; set; } }
+public partial class RectOffset
 {
     public int left, right, top, bottom;
     public RectOffset() { }
@@ -86,9 +86,9 @@ public class RectOffset
     public int horizontal => left + right;
     public int vertical => top + bottom;
 }
-public class Font : Object { }
+public partial class Font : Object { }
 
-public class GUIStyle
+public partial class GUIStyle
 {
     public static GUIStyle none => new();
     public GUIStyle() { }
@@ -122,7 +122,7 @@ public class GUIStyle
     }
 }
 
-public class GUISkin : Object
+public partial class GUISkin : Object
 {
     public GUIStyle label { get; set; } = new();
     public GUIStyle button { get; set; } = new() { alignment = TextAnchor.MiddleCenter };
@@ -137,7 +137,7 @@ public class GUISkin : Object
     public GUIStyle scrollView { get; set; } = new();
 }
 
-public static class GUI
+public static partial class GUI
 {
     static readonly List<string> drawn = new();
     static readonly Stack<Vector2> scroll = new();
@@ -211,7 +211,7 @@ public static class GUI
     public static void FocusControl(string name) { }
 }
 
-public static class GUILayout
+public static partial class GUILayout
 {
     public static void Label(string text, params GUILayoutOption[] o) => GUI.Label(default, text);
     public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => GUI.Label(default, text);
@@ -226,9 +226,9 @@ public static class GUILayout
     public static GUILayoutOption Width(float w) => new();
     public static GUILayoutOption Height(float h) => new();
 }
-public sealed class GUILayoutOption { }
+public sealed partial class GUILayoutOption { }
 
-public static class GUIUtility
+public static partial class GUIUtility
 {
     public static int hotControl { get; set; }
     public static int keyboardControl { get; set; }
@@ -236,25 +236,25 @@ public static class GUIUtility
     public static Vector2 ScreenToGUIPoint(Vector2 p) => GUI.ToLocal(p);
 }
 
-public static class Screen
+public static partial class Screen
 {
     public static int width { get; set; } = 1920;
     public static int height { get; set; } = 1080;
     public static float dpi => 96f;
 }
 
-public static class Cursor
+public static partial class Cursor
 {
     public static bool visible { get; set; } = true;
     public static CursorLockMode lockState { get; set; }
 }
 public enum CursorLockMode { None, Locked, Confined }
 
-public class Texture : Object { public int width { get; set; } public int height { get; set; } public FilterMode filterMode { get; set; } public TextureWrapMode wrapMode { get; set; } }
+public partial class Texture : Object { public int width { get; set; } public int height { get; set; } public FilterMode filterMode { get; set; } public TextureWrapMode wrapMode { get; set; } }
 public enum FilterMode { Point, Bilinear, Trilinear }
 public enum TextureWrapMode { Repeat, Clamp }
 public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
-public class Texture2D : Texture
+public partial class Texture2D : Texture
 {
     Color[] pixels;
     public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }

@@ -2,7 +2,7 @@
 // plain float math with the same meaning as the engine's.
 namespace UnityEngine;
 
-public struct Vector3 : IEquatable<Vector3>
+public partial struct Vector3 : IEquatable<Vector3>
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -74,7 +74,7 @@ public struct Vector3 : IEquatable<Vector3>
     }
 }
 
-public struct Vector2 : IEquatable<Vector2>
+public partial struct Vector2 : IEquatable<Vector2>
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
@@ -100,7 +100,7 @@ public struct Vector2 : IEquatable<Vector2>
     public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
-public struct Quaternion : IEquatable<Quaternion>
+public partial struct Quaternion : IEquatable<Quaternion>
 {
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -173,7 +173,7 @@ public struct Quaternion : IEquatable<Quaternion>
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 }
 
-public static class Mathf
+public static partial class Mathf
 {
     public const float PI = MathF.PI;
     public const float Deg2Rad = MathF.PI / 180f;
@@ -235,7 +235,7 @@ public static class Mathf
     }
 }
 
-public struct Color
+public partial struct Color
 {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -255,7 +255,7 @@ public struct Color
     public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
 
-public struct Rect
+public partial struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
@@ -270,7 +270,7 @@ public struct Rect
     public bool Contains(Vector3 p) => Contains((Vector2)p);
 }
 
-public struct Bounds
+public partial struct Bounds
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }

@@ -4,7 +4,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public static class Random
+    public static partial class Random
     {
         static System.Random rng = new(1234);
         public static void InitState(int seed) => rng = new System.Random(seed);
@@ -17,7 +17,7 @@ namespace UnityEngine
         public static Quaternion rotationUniform => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
-    public static class Resources
+    public static partial class Resources
     {
         /// <summary>Host: objects that Resources.Load answers by path.</summary>
         public static readonly Dictionary<string, Object> Assets = new();
@@ -27,7 +27,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
     }
 
-    public static class Application
+    public static partial class Application
     {
         public static string persistentDataPath => Path.Combine(Directory.GetCurrentDirectory(), "persistent");
         public static bool isFocused { get; set; } = true;
@@ -36,7 +36,7 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = 50;
     }
 
-    public class ParticleSystem : Component
+    public partial class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
@@ -47,13 +47,13 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
+    public partial struct Scene
     {
         public string name { get; set; }
         public int buildIndex { get; set; }
         public bool IsValid() => name != null;
     }
-    public static class SceneManager
+    public static partial class SceneManager
     {
         static Scene active = new() { name = "Main", buildIndex = 1 };
         public static Scene GetActiveScene() => active;
@@ -65,10 +65,10 @@ namespace UnityEngine.SceneManagement
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
-    public struct NavMeshHit { public Vector3 position { get; set; } public float distance { get; set; } public bool hit { get; set; } }
-    public class NavMeshPath { public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid; public Vector3[] corners { get; internal set; } = Array.Empty<Vector3>(); }
+    public partial struct NavMeshHit { public Vector3 position { get; set; } public float distance { get; set; } public bool hit { get; set; } }
+    public partial class NavMeshPath { public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid; public Vector3[] corners { get; internal set; } = Array.Empty<Vector3>(); }
     /// <summary>The stand-in's walkable surface is the open ground at y = 0 and above.</summary>
-    public static class NavMesh
+    public static partial class NavMesh
     {
         public const int AllAreas = -1;
         public static bool SamplePosition(Vector3 source, out NavMeshHit hit, float maxDistance, int areaMask)
@@ -92,7 +92,7 @@ namespace UnityEngine.AI
             return ok;
         }
     }
-    public class NavMeshAgent : Behaviour
+    public partial class NavMeshAgent : Behaviour
     {
         public Vector3 destination { get; set; }
         public float speed { get; set; } = 3.5f;
@@ -109,7 +109,7 @@ namespace UnityEngine.AI
 
 namespace UnityEngine.Events
 {
-    public class UnityEvent
+    public partial class UnityEvent
     {
         readonly List<Action> listeners = new();
         public void AddListener(Action a) => listeners.Add(a);
@@ -117,7 +117,7 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var a in listeners.ToList()) a(); }
     }
-    public class UnityEvent<T>
+    public partial class UnityEvent<T>
     {
         readonly List<Action<T>> listeners = new();
         public void AddListener(Action<T> a) => listeners.Add(a);
@@ -133,13 +133,13 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Localization
 {
-    public struct LocaleIdentifier { public string Code { get; set; } }
-    public class Locale : Object { public LocaleIdentifier Identifier { get; set; } }
+    public partial struct LocaleIdentifier { public string Code { get; set; } }
+    public partial class Locale : Object { public LocaleIdentifier Identifier { get; set; } }
 }
 
 namespace UnityEngine.Localization.Settings
 {
-    public static class LocalizationSettings
+    public static partial class LocalizationSettings
     {
         /// <summary>The game's language; the host sets "ja" for Japanese.</summary>
         public static Locale SelectedLocale { get; set; } = new() { Identifier = new LocaleIdentifier { Code = "en" } };

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-public class Object
+public partial class Object
 {
     static int nextId;
     readonly int id = ++nextId;
@@ -57,7 +57,7 @@ public enum FindObjectsSortMode { None, InstanceID }
 public enum FindObjectsInactive { Exclude, Include }
 public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
-public sealed class GameObject : Object
+public sealed partial class GameObject : Object
 {
     internal readonly List<Component> components = new();
     bool active = true;
@@ -117,7 +117,7 @@ public sealed class GameObject : Object
     public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.objects.OfType<GameObject>().Where(g => !g.destroyed && g.tag == tag).ToArray();
 }
 
-public class Component : Object
+public partial class Component : Object
 {
     internal GameObject owner;
     public GameObject gameObject => owner;
@@ -139,7 +139,7 @@ public class Component : Object
     public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => owner.SendMessage(method, value, options);
 }
 
-public class Behaviour : Component
+public partial class Behaviour : Component
 {
     bool on = true;
     public bool enabled
@@ -150,7 +150,7 @@ public class Behaviour : Component
     public bool isActiveAndEnabled => on && !destroyed && owner != null && owner.activeInHierarchy;
 }
 
-public class MonoBehaviour : Behaviour
+public partial class MonoBehaviour : Behaviour
 {
     public bool useGUILayout { get; set; } = true;
     public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
@@ -163,7 +163,7 @@ public class MonoBehaviour : Behaviour
     public static void print(object message) => Debug.Log(message);
 }
 
-public class Transform : Component, IEnumerable
+public partial class Transform : Component, IEnumerable
 {
     Transform parentTransform;
     readonly List<Transform> children = new();

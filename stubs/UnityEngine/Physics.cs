@@ -14,7 +14,7 @@ public enum RigidbodyConstraints
     FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
 }
 
-public class Rigidbody : Component
+public partial class Rigidbody : Component
 {
     public Vector3 linearVelocity { get; set; }
     public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
@@ -70,7 +70,7 @@ public class Rigidbody : Component
     }
 }
 
-public class Collider : Component
+public partial class Collider : Component
 {
     public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
@@ -85,21 +85,21 @@ public class Collider : Component
     public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
     public bool Raycast(Ray ray, out RaycastHit hit, float max) => Physics.Intersect(this, ray.origin, ray.direction, max, out hit);
 }
-public class BoxCollider : Collider
+public partial class BoxCollider : Collider
 {
     public Vector3 size { get; set; } = Vector3.one;
     public Vector3 center { get; set; }
     internal override Vector3 Size => size;
     internal override Vector3 Offset => center;
 }
-public class SphereCollider : Collider
+public partial class SphereCollider : Collider
 {
     public float radius { get; set; } = 0.5f;
     public Vector3 center { get; set; }
     internal override Vector3 Size => Vector3.one * (radius * 2f);
     internal override Vector3 Offset => center;
 }
-public class CapsuleCollider : Collider
+public partial class CapsuleCollider : Collider
 {
     public float radius { get; set; } = 0.5f;
     public float height { get; set; } = 2f;
@@ -108,17 +108,17 @@ public class CapsuleCollider : Collider
     internal override Vector3 Size => new(radius * 2f, MathF.Max(height, radius * 2f), radius * 2f);
     internal override Vector3 Offset => center;
 }
-public class MeshCollider : Collider { public bool convex { get; set; } }
-public class PhysicsMaterial : Object { public float bounciness { get; set; } public float dynamicFriction { get; set; } public float staticFriction { get; set; } }
+public partial class MeshCollider : Collider { public bool convex { get; set; } }
+public partial class PhysicsMaterial : Object { public float bounciness { get; set; } public float dynamicFriction { get; set; } public float staticFriction { get; set; } }
 
-public struct Ray
+public partial struct Ray
 {
     public Vector3 origin, direction;
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
     public Vector3 GetPoint(float d) => origin + direction * d;
 }
 
-public struct RaycastHit
+public partial struct RaycastHit
 {
     public Vector3 point { get; set; }
     public Vector3 normal { get; set; }
@@ -128,7 +128,7 @@ public struct RaycastHit
     public Rigidbody rigidbody => collider?.attachedRigidbody;
 }
 
-public struct ContactPoint
+public partial struct ContactPoint
 {
     public Vector3 point { get; set; }
     public Vector3 normal { get; set; }
@@ -136,7 +136,7 @@ public struct ContactPoint
     public Collider otherCollider { get; set; }
 }
 
-public class Collision
+public partial class Collision
 {
     public Collider collider { get; set; }
     public Vector3 relativeVelocity { get; set; }
@@ -149,7 +149,7 @@ public class Collision
     public Rigidbody rigidbody => collider?.attachedRigidbody;
 }
 
-public struct LayerMask
+public partial struct LayerMask
 {
     public int value;
     public static implicit operator int(LayerMask m) => m.value;
@@ -160,7 +160,7 @@ public struct LayerMask
     public static int GetMask(params string[] names) => names.Aggregate(0, (m, n) => m | 1 << NameToLayer(n));
 }
 
-public static class Physics
+public static partial class Physics
 {
     public const int DefaultRaycastLayers = -5;
     public const int AllLayers = -1;
