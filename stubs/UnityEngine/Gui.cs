@@ -41,6 +41,7 @@ public static partial class Input
 public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
 public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+public enum TextClipping { Overflow, Clip, Ellipsis }
 public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
 public partial class Event
@@ -98,7 +99,7 @@ public partial class GUIStyle
     public TextAnchor alignment { get; set; }
     public bool wordWrap { get; set; }
     public bool richText { get; set; }
-    public bool clipping { get; set; }
+    public TextClipping clipping { get; set; }
     public Font font { get; set; }
     public float fixedHeight { get; set; }
     public float fixedWidth { get; set; }
@@ -108,12 +109,14 @@ public partial class GUIStyle
     public GUIStyleState hover { get; set; } = new();
     public GUIStyleState active { get; set; } = new();
     public GUIStyleState focused { get; set; } = new();
+    public GUIStyleState onFocused { get; set; } = new();
     public GUIStyleState onNormal { get; set; } = new();
     public GUIStyleState onHover { get; set; } = new();
     public GUIStyleState onActive { get; set; } = new();
     public RectOffset padding { get; set; } = new();
     public RectOffset margin { get; set; } = new();
     public RectOffset border { get; set; } = new();
+    public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) => GUI.Label(position, content, this);
     public Vector2 CalcSize(GUIContent c) => new((c?.text?.Length ?? 0) * fontSize * 0.55f + padding.horizontal, fontSize * 1.4f + padding.vertical);
     public float CalcHeight(GUIContent c, float width)
     {

@@ -120,6 +120,13 @@ public partial struct Quaternion : IEquatable<Quaternion>
     public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public Quaternion normalized { get { float m = MathF.Sqrt(Dot(this, this)); return m < 1e-6f ? identity : new(x / m, y / m, z / m, w / m); } }
+    public void ToAngleAxis(out float angle, out Vector3 axis)
+    {
+        var q = w < 0 ? new Quaternion(-x, -y, -z, -w) : this;
+        angle = 2f * MathF.Acos(Math.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
+        float s = MathF.Sqrt(MathF.Max(0f, 1f - q.w * q.w));
+        axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
+    }
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
     public static Quaternion AngleAxis(float degrees, Vector3 axis)
     {

@@ -36,11 +36,16 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = 50;
     }
 
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public partial class ParticleSystem : Component
     {
+        public partial struct MainModule { public ParticleSystemScalingMode scalingMode { get; set; } }
+        public MainModule main { get; } = new();
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => isPlaying = false;
         public void Clear() { }
     }
 }
@@ -51,6 +56,7 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; set; }
         public int buildIndex { get; set; }
+        public int handle => buildIndex;
         public bool IsValid() => name != null;
     }
     public static partial class SceneManager
@@ -100,6 +106,11 @@ namespace UnityEngine.AI
         public float stoppingDistance { get; set; }
         public bool isStopped { get; set; }
         public bool isOnNavMesh => true;
+        public int agentTypeID { get; set; }
+        public int areaMask { get; set; } = NavMesh.AllAreas;
+        public float radius { get; set; } = 0.5f;
+        public bool hasPath => (destination - transform.position).sqrMagnitude > stoppingDistance * stoppingDistance;
+        public bool CalculatePath(Vector3 target, NavMeshPath path) => NavMesh.CalculatePath(transform.position, target, areaMask, path);
         public Vector3 velocity { get; set; }
         public bool SetDestination(Vector3 target) { destination = target; return true; }
         public void Warp(Vector3 p) => transform.position = p;

@@ -72,6 +72,7 @@ public sealed partial class GameObject : Object
     }
     public Transform transform => (Transform)components[0];
     public GameObject gameObject => this;
+    public UnityEngine.SceneManagement.Scene scene => UnityEngine.SceneManagement.SceneManager.GetActiveScene();
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public bool CompareTag(string t) => tag == t;

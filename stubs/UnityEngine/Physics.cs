@@ -108,7 +108,14 @@ public partial class CapsuleCollider : Collider
     internal override Vector3 Size => new(radius * 2f, MathF.Max(height, radius * 2f), radius * 2f);
     internal override Vector3 Offset => center;
 }
-public partial class MeshCollider : Collider { public bool convex { get; set; } }
+public partial class MeshCollider : Collider
+{
+    public bool convex { get; set; }
+    public Mesh sharedMesh { get; set; }
+    internal override Vector3 Size => sharedMesh?.bounds.size ?? Vector3.one;
+    internal override Vector3 Offset => sharedMesh?.bounds.center ?? Vector3.zero;
+}
+public partial class Mesh : Object { public Bounds bounds { get; set; } = new(Vector3.zero, Vector3.one); }
 public partial class PhysicsMaterial : Object { public float bounciness { get; set; } public float dynamicFriction { get; set; } public float staticFriction { get; set; } }
 
 public partial struct Ray
@@ -134,6 +141,7 @@ public partial struct ContactPoint
     public Vector3 normal { get; set; }
     public Collider thisCollider { get; set; }
     public Collider otherCollider { get; set; }
+    public float separation { get; set; }
 }
 
 public partial class Collision
