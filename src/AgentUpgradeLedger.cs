@@ -9,6 +9,7 @@ namespace GuestMedic
     internal sealed class AgentUpgradeLedger
     {
         internal readonly string Player; internal readonly string Upgrade; internal readonly string Stat; internal readonly Dictionary<string,int> Values;
+        internal string Kind=>Upgrade;
         internal int Hidden{get;private set;}
         /// <summary>
         /// A negative stored value counts as 0.

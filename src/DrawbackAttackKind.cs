@@ -1,6 +1,9 @@
 namespace GuestMedic;
 
+/// <summary>
+/// How an attack reached its target. Direct comes first, so an unset kind counts as Direct.
+/// </summary>
 internal enum DrawbackAttackKind
 {
-    None, Direct, Explosive, Firearm, Melee, SpecialPhysical, Staff, Strike
+    Direct, Melee, Firearm, Staff, Explosive, Strike, SpecialPhysical
 }

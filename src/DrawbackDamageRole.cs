@@ -1,6 +1,9 @@
 namespace GuestMedic;
 
+/// <summary>
+/// Roles whose outgoing damage RoleDrawbackDamageRules scales. None leaves damage unchanged.
+/// </summary>
 internal enum DrawbackDamageRole
 {
-    None, Medic, Brawler, Trapper, Blader, Muscle, Magnet
+    None, Medic, Magnet, Trapper, Brawler, Blader, Muscle
 }

@@ -11,6 +11,14 @@ internal sealed class MuscleRules
     double elapsed;
     double releasedSeconds;
 
+    /// <summary>
+    /// Phase values as the presentation hooks read them. Playing is phase 0, full strength.
+    /// </summary>
+    internal static class PresentationPhase
+    {
+        internal const int Playing = 0;
+    }
+
     internal int Bonus { get; private set; } = MaximumBonus;
     internal int Phase { get; private set; }
     internal double HeldSeconds { get; private set; }

@@ -414,7 +414,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 
         float original = repair.Original(value), current = repair.Current(value);
         double now = Time.timeAsDouble;
-        float power = repairRules.Tick(native.Id(player), player, value, original, current, now, native.ExpressionActive(player, (int)NativeExpressions.Laugh));
+        float power = repairRules.Tick(native.Id(player), player, value, original, current, now, native.ExpressionActive(player, RepairExpressionIndex));
         // Repair is applied only once accumulated power reaches 1.
         if (power < 1f) return;
         try { repair.Apply(detector, power, active.centerPoint); }
@@ -428,7 +428,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (!enabled || !hostReady || !modEnabled.Value || !player || repairRules.Selected == null || native.Id(player) != repairRules.Selected) return true;
         // The chosen mechanic may repair natively only while laughing, unpaused and outside
         // the menu.
-        return repairError == null && mapReady && !menuOpen && Time.timeScale > 0f && native.CanUse(player) && native.ExpressionActive(player, (int)NativeExpressions.Laugh);
+        return repairError == null && mapReady && !menuOpen && Time.timeScale > 0f && native.CanUse(player) && native.ExpressionActive(player, RepairExpressionIndex);
     }
 
     private string GrantedRoles(PlayerAvatar player)

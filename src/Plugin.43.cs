@@ -22,7 +22,7 @@ namespace GuestMedic
             Plugin.KataItem kataItem = this.scoutTrackerItem;
             // Recall is requested only while the owner has authority and the tracker is fully
             // presented, and never while the tracker is mid-equip or mid-unequip.
-            bool flag = this.ScoutTrackerAuthority && !this.scoutTrackerLeaving && this.scoutTrackerOwner && kataItem != null && kataItem.Object && kataItem.Ready && kataItem.Presented && kataItem.Equip && kataItem.Phys && !(bool)this.bladerEquipping.GetValue(kataItem.Equip) && !(bool)this.bladerUnequipping.GetValue(kataItem.Equip);
+            bool flag = this.ScoutTrackerAuthority && !this.scoutTrackerLeaving && this.scoutTrackerOwner && kataItem != null && kataItem.Object && kataItem.Ready && kataItem.Presented && kataItem.Equip && kataItem.Phys && !(bool)bladerEquipping.GetValue(kataItem.Equip) && !(bool)bladerUnequipping.GetValue(kataItem.Equip);
             bool flag2 = kataItem != null && this.MedicEquipmentHeldByOwner(this.scoutTrackerOwner, kataItem.Phys);
             if (!this.scoutTrackerRecall.Take(flag, flag2, Time.timeAsDouble))
             {
@@ -34,7 +34,7 @@ namespace GuestMedic
                 return;
             }
             // A tracker held by any other grabber is also left alone.
-            if (global::System.Linq.Enumerable.Any<PhysGrabber>(kataItem.Phys.playerGrabbing, (PhysGrabber g) => g && g != this.scoutTrackerOwner.physGrabber && g.grabbed && this.agentInventoryHeld.GetValue(g) as PhysGrabObject == kataItem.Phys))
+            if (global::System.Linq.Enumerable.Any<PhysGrabber>(kataItem.Phys.playerGrabbing, (PhysGrabber g) => g && g != this.scoutTrackerOwner.physGrabber && g.grabbed && agentInventoryHeld.GetValue(g) as PhysGrabObject == kataItem.Phys))
             {
                 return;
             }
@@ -95,11 +95,11 @@ namespace GuestMedic
             {
                 foreach (FieldInfo fieldInfo in new FieldInfo[]
                 {
-                    this.scoutVoiceLoudness,
-                    this.scoutVoiceMicrophone,
-                    this.scoutVoiceOverride,
-                    this.assassinVoiceOwner,
-                    this.roleVoiceChat
+                    scoutVoiceLoudness,
+                    scoutVoiceMicrophone,
+                    scoutVoiceOverride,
+                    assassinVoiceOwner,
+                    roleVoiceChat
                 })
                 {
                     // All reflected fields are checked before any patch is applied, so a missing
@@ -215,7 +215,7 @@ namespace GuestMedic
                     "OnObjectsFound"
                 })
                 {
-                    this.EM(typeof(ItemValuableBox), name);
+                    EM(typeof(ItemValuableBox), name);
                 }
                 foreach (string name2 in new string[]
                 {
@@ -225,7 +225,7 @@ namespace GuestMedic
                     "boxChecker"
                 })
                 {
-                    this.EF(typeof(ItemValuableBox), name2);
+                    EF(typeof(ItemValuableBox), name2);
                 }
                 foreach (string name3 in new string[]
                 {
@@ -234,7 +234,7 @@ namespace GuestMedic
                     "impactDetector"
                 })
                 {
-                    this.EF(typeof(EnemyValuable), name3);
+                    EF(typeof(EnemyValuable), name3);
                 }
                 this.shamanPatches = new Harmony("Guest-Role.Shaman");
                 this.ka(typeof(EnemyValuable), "Start", null, "OrbStart");
@@ -370,7 +370,7 @@ namespace GuestMedic
             this.TickShamanDetonation(playerAvatar, !this.menuOpen || !NativeContext.IsLocal(playerAvatar));
             this.TickShamanCarrier(playerAvatar);
             PhysGrabber physGrabber = playerAvatar.physGrabber;
-            PhysGrabObject physGrabObject = (physGrabber && physGrabber.grabbed) ? (this.burgerHeld.GetValue(physGrabber) as PhysGrabObject) : null;
+            PhysGrabObject physGrabObject = (physGrabber && physGrabber.grabbed) ? (burgerHeld.GetValue(physGrabber) as PhysGrabObject) : null;
             if (physGrabObject)
             {
                 this.ShamanGrab(playerAvatar, physGrabObject, false);
@@ -407,9 +407,9 @@ namespace GuestMedic
             {
                 return;
             }
-            PlayerVoiceChat playerVoiceChat = ((this.roleVoiceChat != null) ? (this.roleVoiceChat.GetValue(owner) as PlayerVoiceChat) : null);
+            PlayerVoiceChat playerVoiceChat = ((roleVoiceChat != null) ? (roleVoiceChat.GetValue(owner) as PlayerVoiceChat) : null);
             // Speech never starts while the shaman's TTS voice is already speaking.
-            if (!playerVoiceChat || !playerVoiceChat.ttsVoice || this.agentSpeaking == null || (bool)this.agentSpeaking.GetValue(playerVoiceChat.ttsVoice))
+            if (!playerVoiceChat || !playerVoiceChat.ttsVoice || agentSpeaking == null || (bool)agentSpeaking.GetValue(playerVoiceChat.ttsVoice))
             {
                 return;
             }
@@ -428,7 +428,7 @@ namespace GuestMedic
             // A gap of at least 1 s follows each line, in unscaled time so that pausing does not
             // stall the queue.
             this.shamanNextSpeech = Time.unscaledTime + 1f;
-            this.SendRoleSpeech(owner, text, ExplanationJapanese ? "ja-JP" : "en-US");
+            SendRoleSpeech(owner, text, ExplanationJapanese ? "ja-JP" : "en-US");
         }
 
         private Plugin.ShamanDeathKind ClassifyShamanDeath(PlayerAvatar ally, int enemyIndex)
@@ -516,7 +516,7 @@ namespace GuestMedic
                             PlayerDeathHead playerDeathHead = this.native.Head(playerAvatar);
                             // Sensing only counts a death head that is active, belongs to this
                             // player, and has been both set up and triggered.
-                            if (playerDeathHead && playerDeathHead.gameObject.activeInHierarchy && !(playerDeathHead.playerAvatar != playerAvatar) && (bool)this.burgerHeadSetup.GetValue(playerDeathHead) && (bool)this.burgerHeadTriggered.GetValue(playerDeathHead))
+                            if (playerDeathHead && playerDeathHead.gameObject.activeInHierarchy && !(playerDeathHead.playerAvatar != playerAvatar) && (bool)burgerHeadSetup.GetValue(playerDeathHead) && (bool)burgerHeadTriggered.GetValue(playerDeathHead))
                             {
                                 Vector3 vector = HeadPosition(playerDeathHead);
                                 if (Finite(owner.transform.position) && Finite(vector))
@@ -551,19 +551,19 @@ namespace GuestMedic
                 this.CreateShamanCarrier();
             }
             // Nothing happens until 0.6 s after spawn and until the carrier reports spawned.
-            if (!this.shamanCarrier || Time.time < this.shamanCarrierReady || !this.EV<bool>(this.shamanCarrierPhys, "spawned"))
+            if (!this.shamanCarrier || Time.time < this.shamanCarrierReady || !EV<bool>(this.shamanCarrierPhys, "spawned"))
             {
                 return;
             }
-            this.DisableOrbCarrierCollisions(this.shamanCarrier);
+            DisableOrbCarrierCollisions(this.shamanCarrier);
             // The 0.5 s overrides are renewed every tick, so they lapse soon after ticks stop.
             this.shamanCarrierPhys.OverrideKinematic(0.5f);
             this.shamanCarrierPhys.OverrideIndestructible(0.5f);
             // With no absorption running and the window passed, stored meshes are cleared and the
             // carrier is parked.
-            if (this.EV<IList>(this.shamanBox, "activeAbsorptions").Count == 0 && Time.time >= this.shamanAbsorbUntil)
+            if (EV<IList>(this.shamanBox, "activeAbsorptions").Count == 0 && Time.time >= this.shamanAbsorbUntil)
             {
-                this.EV<IList>(this.shamanBox, "storedMeshes").Clear();
+                EV<IList>(this.shamanBox, "storedMeshes").Clear();
                 this.shamanCarrierPhys.OverrideDeactivate(0.5f);
                 return;
             }
@@ -581,12 +581,12 @@ namespace GuestMedic
                 // This throws before any orb is touched, so a missing prefab consumes nothing.
                 throw new InvalidOperationException("Native absorption carrier missing; no orb consumed.");
             }
-            this.shamanCarrier = (SemiFunc.IsMultiplayer() ? PhotonNetwork.InstantiateRoomObject(this.shamanCarrierItem.prefab.ResourcePath, Plugin.EaterParking, Quaternion.identity, 0, new object[]
+            this.shamanCarrier = (SemiFunc.IsMultiplayer() ? PhotonNetwork.InstantiateRoomObject(this.shamanCarrierItem.prefab.ResourcePath, EaterParking, Quaternion.identity, 0, new object[]
             {
                 1E-05f,
                 1E-05f,
                 1E-05f
-            }) : REPOLib.Modules.Items.SpawnItem(this.shamanCarrierItem, Plugin.EaterParking, Quaternion.identity));
+            }) : REPOLib.Modules.Items.SpawnItem(this.shamanCarrierItem, EaterParking, Quaternion.identity));
             if (!this.shamanCarrier)
             {
                 throw new InvalidOperationException("Shaman absorption carrier spawn failed.");
@@ -600,13 +600,13 @@ namespace GuestMedic
             this.shamanCarrierPhys = this.shamanCarrier.GetComponent<PhysGrabObject>();
             this.shamanCarrierPhys.OverrideDeactivate(2f);
             // The value limit is raised to about int.MaxValue (2147483648 as a float).
-            this.ES(this.shamanBox, "valueLimit", 2.1474836E+09f);
-            PhysGrabObjectComponentInsideBoxChecker physGrabObjectComponentInsideBoxChecker = this.EV<PhysGrabObjectComponentInsideBoxChecker>(this.shamanBox, "boxChecker");
+            ES(this.shamanBox, "valueLimit", 2.1474836E+09f);
+            PhysGrabObjectComponentInsideBoxChecker physGrabObjectComponentInsideBoxChecker = EV<PhysGrabObjectComponentInsideBoxChecker>(this.shamanBox, "boxChecker");
             if (physGrabObjectComponentInsideBoxChecker)
             {
                 physGrabObjectComponentInsideBoxChecker.enabled = false;
             }
-            this.DisableOrbCarrierCollisions(this.shamanCarrier);
+            DisableOrbCarrierCollisions(this.shamanCarrier);
             foreach (ItemVehicle itemVehicle in this.shamanCarrier.GetComponentsInChildren<ItemVehicle>(true))
             {
                 itemVehicle.enabled = false;
@@ -616,7 +616,7 @@ namespace GuestMedic
 
         private void PositionShamanCarrier(PlayerAvatar owner)
         {
-            this.PositionOrbAbsorptionCarrier(owner, this.shamanCarrier, this.shamanCarrierPhys);
+            PositionOrbAbsorptionCarrier(owner, this.shamanCarrier, this.shamanCarrierPhys);
         }
 
         private void TryShamanAbsorb(PlayerAvatar owner, PhysGrabObject phys)
@@ -624,7 +624,7 @@ namespace GuestMedic
             // Absorbing is not re-entrant. It needs the selected shaman with expression 4 active,
             // an unpaused game, the local menu closed, a live enemy orb, and a spawned, ready
             // carrier.
-            if (this.shamanAbsorbing || !this.ShamanReady || !this.native.CanUse(owner) || this.native.Id(owner) != this.shamanSelected || !this.native.ExpressionActive(owner, 4) || Time.timeScale <= 0f || this.menuOpen && NativeContext.IsLocal(owner) || !phys || !phys.GetComponentInChildren<EnemyValuable>(true) || this.EV<bool>(phys, "dead") || !this.shamanCarrier || !this.shamanBox || Time.time < this.shamanCarrierReady || !this.EV<bool>(this.shamanCarrierPhys, "spawned"))
+            if (this.shamanAbsorbing || !this.ShamanReady || !this.native.CanUse(owner) || this.native.Id(owner) != this.shamanSelected || !this.native.ExpressionActive(owner, 4) || Time.timeScale <= 0f || this.menuOpen && NativeContext.IsLocal(owner) || !phys || !phys.GetComponentInChildren<EnemyValuable>(true) || EV<bool>(phys, "dead") || !this.shamanCarrier || !this.shamanBox || Time.time < this.shamanCarrierReady || !EV<bool>(this.shamanCarrierPhys, "spawned"))
             {
                 return;
             }
@@ -643,7 +643,7 @@ namespace GuestMedic
             {
                 return false;
             }
-            float num = this.EV<float>(component, "dollarValueCurrent");
+            float num = EV<float>(component, "dollarValueCurrent");
             // NaN, infinite or negative orb values are refused before anything is changed.
             if (float.IsNaN(num) || float.IsInfinity(num) || num < 0f)
             {
@@ -685,15 +685,15 @@ namespace GuestMedic
                     carrierPhys.transform.position,
                     Quaternion.identity
                 });
-                int count = this.EV<IList>(box, "activeAbsorptions").Count;
-                this.EC(box, "StartAbsorb", new object[]
+                int count = EV<IList>(box, "activeAbsorptions").Count;
+                EC(box, "StartAbsorb", new object[]
                 {
                     phys
                 });
                 // Acceptance is detected only by the activeAbsorptions count growing. If it does
                 // not grow, this throws before any heal, and the finally below still clears the
                 // absorbing flag.
-                if (this.EV<IList>(box, "activeAbsorptions").Count <= count)
+                if (EV<IList>(box, "activeAbsorptions").Count <= count)
                 {
                     throw new InvalidOperationException("Shaman native absorption was not accepted.");
                 }

@@ -159,7 +159,7 @@ namespace GuestMedic
             if (mapReady) FinishTankRevivals();
         }
 
-        private void SetTankHealth(PlayerAvatar player, int hp, int maximum, bool effect)
+        private void SetTankHealth(PlayerAvatar player, int hp, int maximum, bool effect = false)
         {
             // Health writes are host-only, because they are sent to everyone else over
             // UpdateHealthRPC.

@@ -641,6 +641,9 @@ namespace GuestMedic
             internal StatsManager Stats;
             internal object Room;
             internal object Stage;
+            internal string Player => Ledger.Player;
+            internal string Kind => Ledger.Upgrade;
+            internal Dictionary<string, int> Values => Ledger.Values;
         }
         // Riders are scoped to vehicles they can actually drive.
         private static class RiderVehicleHitHooks

@@ -140,8 +140,11 @@ public sealed partial class Plugin : BaseUnityPlugin
     enum DemonHoldMode
     {
         Unselected,
+        // Nothing held yet, so a player, an enemy or an object may be taken first.
+        Mixed = Unselected,
         Enemies,
-        Single
+        Single,
+        Objects
     }
 
     struct DragonFlameBox
