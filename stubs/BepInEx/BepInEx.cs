@@ -3,6 +3,7 @@
 // "[Level: Source] message" lines to standard output, Chainloader.PluginInfos, Paths, and
 // KeyboardShortcut answering the Input stand-in.
 using System.Globalization;
+using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -285,5 +286,8 @@ namespace HarmonyLib
     public static partial class HarmonyForkExtensions
     {
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+        /// <summary>The fork's Patch with an IL manipulator as sixth argument; none is passed here.</summary>
+        public static MethodInfo Patch(this Harmony harmony, MethodBase original, HarmonyMethod prefix, HarmonyMethod postfix, HarmonyMethod transpiler, HarmonyMethod finalizer, HarmonyMethod ilmanipulator)
+            => ilmanipulator == null ? harmony.Patch(original, prefix, postfix, transpiler, finalizer) : throw new NotSupportedException("IL manipulators");
     }
 }
