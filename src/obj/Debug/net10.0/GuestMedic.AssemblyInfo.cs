@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+7f489479fdf0b5b070c263047e80a0f9ddbb8fe9")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+279fc283ad9f4e3a4bd3dd59a7be0fa113731ece")]
 [assembly: System.Reflection.AssemblyProductAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyTitleAttribute("GuestMedic")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
