@@ -176,7 +176,44 @@ public static partial class Physics
     public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
     static readonly HashSet<(Collider, Collider)> ignored = new();
 
-    static Physics() => Engine.PhysicsStep += () => { foreach (var rb in Object.FindObjectsOfType<Rigidbody>()) rb.Step(); };
+    static readonly HashSet<(Collider, Collider)> touching = new();
+    static Physics() => Engine.PhysicsStep += () => { foreach (var rb in Object.FindObjectsOfType<Rigidbody>()) rb.Step(); Contacts(); };
+
+    /// <summary>Sends OnCollisionEnter/Stay/Exit (OnTrigger* for triggers) to both sides of each pair
+    /// of overlapping colliders of which at least one has a rigidbody.</summary>
+    static void Contacts()
+    {
+        var all = Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToArray();
+        var now = new HashSet<(Collider, Collider)>();
+        for (int i = 0; i < all.Length; i++)
+            for (int j = i + 1; j < all.Length; j++)
+            {
+                Collider a = all[i], b = all[j];
+                if (a.attachedRigidbody == null && b.attachedRigidbody == null || a.attachedRigidbody == b.attachedRigidbody) continue;
+                if (GetIgnoreCollision(a, b) || !a.bounds.Intersects(b.bounds)) continue;
+                now.Add((a, b));
+            }
+        foreach (var pair in now) Send(pair, touching.Contains(pair) ? "Stay" : "Enter");
+        foreach (var pair in touching.Where(p => !now.Contains(p)).ToList()) Send(pair, "Exit");
+        touching.Clear(); touching.UnionWith(now);
+    }
+
+    static void Send((Collider a, Collider b) pair, string phase)
+    {
+        foreach (var (self, other) in new[] { (pair.a, pair.b), (pair.b, pair.a) })
+        {
+            if (!self || !other) continue;
+            var target = self.attachedRigidbody ? self.attachedRigidbody.gameObject : self.gameObject;
+            if (self.isTrigger || other.isTrigger) { target.SendMessage("OnTrigger" + phase, other); continue; }
+            var point = self.bounds.ClosestPoint(other.bounds.center);
+            var velocity = (other.attachedRigidbody ? other.attachedRigidbody.linearVelocity : Vector3.zero) - (self.attachedRigidbody ? self.attachedRigidbody.linearVelocity : Vector3.zero);
+            target.SendMessage("OnCollision" + phase, new Collision
+            {
+                collider = other, relativeVelocity = velocity,
+                contacts = new[] { new ContactPoint { point = point, normal = (self.bounds.center - point).normalized, thisCollider = self, otherCollider = other } },
+            });
+        }
+    }
 
     static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) => Object.FindObjectsOfType<Collider>()
         .Where(c => c.enabled && (mask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
@@ -231,6 +268,10 @@ public static partial class Physics
     public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 dir, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         => Colliders(mask, q).Select(c => Intersect(c, origin, dir, max, out var h, radius) ? h : (RaycastHit?)null).Where(h => h.HasValue).Select(h => h.Value).OrderBy(h => h.distance).ToArray();
     public static RaycastHit[] SphereCastAll(Ray ray, float radius, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, max, mask, q);
+    public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 dir, RaycastHit[] results, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+    {
+        var all = SphereCastAll(origin, radius, dir, max, mask, q); int n = Math.Min(all.Length, results.Length); Array.Copy(all, results, n); return n;
+    }
     public static bool SphereCast(Vector3 origin, float radius, Vector3 dir, out RaycastHit hit, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
     {
         var all = SphereCastAll(origin, radius, dir, max, mask, q); hit = all.FirstOrDefault(); return all.Length > 0;
