@@ -26,11 +26,6 @@ public partial class LocalizedAsset : UnityEngine.Object
     static string Code(Locale locale) => (locale ?? LocalizationSettings.SelectedLocale).Identifier.Code;
 }
 
-public partial class GrabForce : UnityEngine.Object
-{
-    public float amount;
-}
-
 public partial class EnemyParent : MonoBehaviour
 {
     public enum Difficulty { Difficulty1, Difficulty2, Difficulty3 }

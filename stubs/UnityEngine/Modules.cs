@@ -126,7 +126,11 @@ namespace UnityEngine.Events
         public void AddListener(Action a) => listeners.Add(a);
         public void RemoveListener(Action a) => listeners.Remove(a);
         public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke() { foreach (var a in listeners.ToList()) a(); }
+        public void Invoke()
+        {
+            foreach (var a in listeners.ToList()) a();
+            foreach (var (target, method) in persistent.ToList()) if (target) Engine.Call(target, method);
+        }
     }
     public partial class UnityEvent<T>
     {

@@ -7,12 +7,4 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 source, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) => SamplePosition(source, out hit, maxDistance, filter.areaMask);
         public static bool CalculatePath(Vector3 a, Vector3 b, NavMeshQueryFilter filter, NavMeshPath path) => CalculatePath(a, b, filter.areaMask, path);
     }
-    public partial class NavMeshAgent
-    {
-        public int agentTypeID { get; set; }
-        public int areaMask { get; set; } = NavMesh.AllAreas;
-        public float radius { get; set; } = 0.5f;
-        public bool hasPath => (destination - transform.position).sqrMagnitude > 0.0001f;
-        public bool CalculatePath(Vector3 target, NavMeshPath path) => NavMesh.CalculatePath(transform.position, target, areaMask, path);
-    }
 }
