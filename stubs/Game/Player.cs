@@ -30,8 +30,6 @@ public partial class PlayerAvatar : MonoBehaviour
     internal bool overridePupilSizeActive;
     internal float overridePupilSizeTimer, overridePupilSizeMultiplierTarget = 1f;
     internal int overridePupilSizePrio;
-    // The last noise enemies could hear: where, how far, when.
-    internal (Vector3 position, float range, float time) noise;
     bool tumbleWingsPink, tumbleWingsOverride;
     float tumbleWingsOverrideTimer;
     bool upgradeTumbleWingsVisualsPink => tumbleWingsOverrideTimer > 0f ? tumbleWingsOverride : tumbleWingsPink;
@@ -39,8 +37,8 @@ public partial class PlayerAvatar : MonoBehaviour
     // The avatar prefab's parts are its children: the avatar links them in both directions.
     void Awake()
     {
-        if (!instance) instance = this;
         photonView = GetComponent<PhotonView>();
+        if (!instance && (!photonView || photonView.IsMine)) instance = this;
         playerCollider = GetComponent<Collider>();
         physGrabber = GetComponentInChildren<PhysGrabber>(true);
         playerHealth = GetComponentInChildren<PlayerHealth>(true);
@@ -58,9 +56,9 @@ public partial class PlayerAvatar : MonoBehaviour
         healthGrab = GetComponentInChildren<PlayerHealthGrab>(true);
         voiceChatFetched = voiceChat;
         if (playerHealth) playerHealth.playerAvatar = this;
-        if (playerDeathHead) { playerDeathHead.playerAvatar = this; playerDeathHead.setup = true; }
+        if (playerDeathHead) { playerDeathHead.playerAvatar = this; playerDeathHead.setup = true; if (playerDeathHead.gameObject != gameObject) playerDeathHead.gameObject.SetActive(false); }
         if (tumble) tumble.playerAvatar = this;
-        if (voiceChat) voiceChat.playerAvatar = this;
+        if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }
         if (healthGrab) healthGrab.playerAvatar = this;
         spawned = true;
     }
@@ -71,18 +69,24 @@ public partial class PlayerAvatar : MonoBehaviour
         fallDamageResetTimer -= Time.deltaTime;
         tumbleWingsOverrideTimer -= Time.deltaTime;
         overridePupilSizeTimer -= Time.deltaTime;
-        if (tumble) isTumbling = tumble.isTumbling;
     }
 
+    // Enemies within range of a noise go to investigate where it was made.
     internal void EnemyNoise(float range)
     {
-        if (investigateTimer <= 0f) noise = (transform.position, range, Time.time);
+        foreach (EnemyStateInvestigate enemy in FindObjectsOfType<EnemyStateInvestigate>())
+            if (Vector3.Distance(enemy.transform.position, transform.position) <= range) enemy.Set(transform.position, false);
     }
 
-    public void Footstep() => EnemyNoise(isSprinting ? 10f : isCrouching ? 2f : 5f);
+    void MovementNoise(float range)
+    {
+        if (investigateTimer <= 0f) EnemyNoise(range);
+    }
+
+    public void Footstep() => MovementNoise(isSprinting ? 10f : isCrouching ? 2f : 5f);
 
     [PunRPC]
-    public void LandRPC() => EnemyNoise(10f);
+    public void LandRPC() => MovementNoise(10f);
 
     public void OverrideDisableEnemyInvestigate(float _time) => investigateTimer = _time;
 
@@ -127,7 +131,7 @@ public partial class PlayerAvatar : MonoBehaviour
         if (playerDeathHead)
         {
             transform.position = playerDeathHead.transform.position;
-            playerDeathHead.triggered = false;
+            playerDeathHead.triggered = playerDeathHead.spectated = false;
             playerDeathHead.gameObject.SetActive(false);
         }
         deadSet = false;
@@ -244,7 +248,7 @@ public partial class PlayerTumble : MonoBehaviour
     public void TumbleRequestRPC(bool _isTumbling, bool _playerInput, int _revision, PhotonMessageInfo _info)
     {
         requestRevision = Mathf.Max(requestRevision, _revision);
-        if (_isTumbling || !tumbleOverride || _playerInput) TumbleSet(_isTumbling, _playerInput, false);
+        if (_isTumbling || !tumbleOverride) TumbleSet(_isTumbling, _playerInput, false);
     }
 
     public void TumbleForce(Vector3 _force) => GetComponent<PhotonView>().RPC("TumbleForceRPC", RpcTarget.All, _force);
@@ -331,6 +335,7 @@ public partial class PlayerDeathHead : MonoBehaviour
         triggered = true;
         triggeredTimer = 2f;
         triggeredPosition = transform.position;
+        spectated = playerAvatar && playerAvatar == PlayerAvatar.instance;
     }
 
     public void Revive()
@@ -363,8 +368,6 @@ public partial class PlayerVoiceChat : MonoBehaviour
     internal PlayerAvatar playerAvatar;
     internal float clipLoudness, clipLoudnessNoTTS, clipLoudnessTTS, overrideAddToClipLoudness, investigateTimer;
 
-    void Awake() => ttsVoice = GetComponentInChildren<TTSVoice>(true);
-
     // A loud voice makes enemies investigate, farther when loud, nearer when crouching.
     void Update()
     {
@@ -376,7 +379,7 @@ public partial class PlayerVoiceChat : MonoBehaviour
             ? clipLoudness > 0.05f ? 10f : clipLoudness > 0.025f ? 5f : 0f
             : clipLoudness > 0.05f ? 20f : clipLoudness > 0.025f ? 10f : 0f;
         if (range <= 0f) return;
-        playerAvatar.noise = (playerAvatar.transform.position, range, Time.time);
+        playerAvatar.EnemyNoise(range);
         investigateTimer = 1f;
     }
 
@@ -457,21 +460,8 @@ public partial class CameraNoise : MonoBehaviour
 public partial class CursorManager : MonoBehaviour
 {
     public static CursorManager instance;
-    float unlockTimer;
 
     void Awake() => instance = this;
-
-    void Update()
-    {
-        if (unlockTimer > 0f && (unlockTimer -= Time.unscaledDeltaTime) <= 0f) { Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false; }
-    }
-
-    public void Unlock(float _time)
-    {
-        unlockTimer = _time;
-        Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
-    }
 }
 
 public partial class ChatManager : MonoBehaviour
