@@ -33,33 +33,31 @@ public partial class RunManager : MonoBehaviour
         if (players.Count > 0 && players.All(p => (bool)typeof(PlayerAvatar).GetField("deadSet", Engine.Flags).GetValue(p))) ChangeLevel(false, true);
     }
 
+    /// <summary>While restarting, the current level is loaded again.</summary>
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType = ChangeLevelType.Normal)
     {
-        if (_completedLevel && levelCurrent == LevelType.Level) StatsManager.instance.runStats["level"]++;
-        levelCurrent = _levelFailed ? LevelType.LobbyMenu : levelCurrent switch { LevelType.Level => LevelType.Shop, LevelType.Shop => LevelType.Lobby, _ => LevelType.Level };
-        Load();
+        if (!restarting)
+        {
+            if (_completedLevel && levelCurrent == LevelType.Level) StatsManager.instance.runStats["level"]++;
+            levelCurrent = _levelFailed ? LevelType.LobbyMenu : levelCurrent switch { LevelType.Level => LevelType.Shop, LevelType.Shop => LevelType.Lobby, _ => LevelType.Level };
+        }
+        SemiFunc.OnSceneSwitch();
+        UnityEngine.SceneManagement.SceneManager.SetActive(levelCurrent.ToString());
+        if (LevelGenerator.Instance) Destroy(LevelGenerator.Instance.gameObject);
+        new GameObject("Level Generator").AddComponent<LevelGenerator>().Generate();
+        restarting = false;
     }
 
     public void RestartScene()
     {
         restarting = true;
-        Load();
-        restarting = false;
+        ChangeLevel(false, false);
     }
 
     public void ResetProgress()
     {
         StatsManager.instance.RunStartStats();
         levelCurrent = LevelType.Level;
-    }
-
-    /// <summary>The scene switch: a new scene with a new generated level.</summary>
-    void Load()
-    {
-        SemiFunc.OnSceneSwitch();
-        UnityEngine.SceneManagement.SceneManager.SetActive(levelCurrent.ToString());
-        if (LevelGenerator.Instance) Destroy(LevelGenerator.Instance.gameObject);
-        new GameObject("Level Generator").AddComponent<LevelGenerator>().Generate();
     }
 }
 
@@ -285,13 +283,17 @@ public partial class PunManager : MonoBehaviour
         StatsManager.instance.itemStatBattery[itemName] = 100;
     }
 
-    public void SetItemName(string name, ItemAttributes itemAttributes, int photonViewId) =>
-        typeof(ItemAttributes).GetField("instanceName", Engine.Flags).SetValue(itemAttributes, name);
+    public void SetItemName(string name, ItemAttributes itemAttributes, int photonViewId)
+    {
+        var view = PhotonView.Find(photonViewId);
+        if (SemiFunc.IsMultiplayer() && view) view.RPC("GetItemNameRPC", RpcTarget.All, name);
+        else itemAttributes.GetItemNameRPC(name);
+    }
 
-    /// <summary>Puts one item of the list that fits the volume on it, and takes it off the list.</summary>
+    /// <summary>Puts the first item of the list on the volume, and takes it off the list.</summary>
     public bool SpawnShopItem(ItemVolume itemVolume, List<Item> itemList, ref int spawnCount, bool isSecret = false)
     {
-        var chosen = itemList.FirstOrDefault(i => i && i.itemVolume == itemVolume.itemVolume);
+        var chosen = itemList.FirstOrDefault(i => i);
         if (!chosen) return false;
         itemList.Remove(chosen);
         var t = itemVolume.transform;
