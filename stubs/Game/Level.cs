@@ -30,6 +30,7 @@ public partial class RunManager : MonoBehaviour
     {
         if (allPlayersDeadCheckDisabled || restarting || !SemiFunc.RunIsLevel() || !LevelGenerator.Instance || !LevelGenerator.Instance.Generated) return;
         var players = SemiFunc.PlayerGetList();
+        // deadSet is the avatar's own private flag.
         if (players.Count > 0 && players.All(p => (bool)typeof(PlayerAvatar).GetField("deadSet", Engine.Flags).GetValue(p))) ChangeLevel(false, true);
     }
 
@@ -338,6 +339,7 @@ public partial class ExtractionPoint : MonoBehaviour
 {
     public enum State { None, Idle, Active, Success, Warning, Cancel, Extracting, Complete, Surplus, Closed }
     State currentState = State.Idle;
+    internal State CurrentState => currentState;
     State stateSetTo;
     bool settingState;
     float stateTimer;
@@ -452,7 +454,7 @@ public partial class ExtractionHalloweenTower : MonoBehaviour
     {
         switch (currentState)
         {
-            case State.Idle: if (extractionPoint && (int)typeof(ExtractionPoint).GetField("currentState", Engine.Flags).GetValue(extractionPoint) == (int)ExtractionPoint.State.Active) StateSet(State.Scan); break;
+            case State.Idle: if (extractionPoint && extractionPoint.CurrentState == ExtractionPoint.State.Active) StateSet(State.Scan); break;
             case State.Scan: rewardAccepted = true; StateSet(State.GoBackToNormal); break;
         }
     }
