@@ -55,10 +55,12 @@ public static partial class Engine
         if (obj is GameObject g)
         {
             foreach (var child in g.transform.Walk().Skip(1).Select(t => t.gameObject).ToList()) DestroyNow(child);
-            foreach (var c in g.components.ToList()) DestroyNow(c);
+            foreach (var c in g.components.Skip(1).ToList()) DestroyNow(c);
             g.transform.SetParent(null, false);
+            g.transform.destroyed = true;
+            objects.Remove(g.transform);
         }
-        else if (obj is Transform) { DestroyNow(((Component)obj).gameObject); return; }
+        else if (obj is Transform t) { DestroyNow(t.gameObject); return; }
         else if (obj is Component comp)
         {
             if (comp is MonoBehaviour b && b.gameObject.activeInHierarchy) { if (b.enabled) Call(b, "OnDisable"); Call(b, "OnDestroy"); }
