@@ -8,6 +8,7 @@ public partial class Item : MonoBehaviour
     public enum ItemKind { item, cart, pocket_cart, melee, staff, gun, grenade, mine, trap, launcher, throwable, weapon }
     public string itemName;
     public ItemKind itemType;
+    public SemiFunc.itemVolume itemVolume;
     public PrefabRef prefab;
 }
 

@@ -201,12 +201,14 @@ public static partial class GUI
     public static void DrawTexture(Rect r, Texture image) { }
     public static void DrawTexture(Rect r, Texture image, ScaleMode mode) { }
     public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend) { }
+    public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
     public static float VerticalSlider(Rect r, float value, float top, float bottom) => value;
     public static float VerticalSlider(Rect r, float value, float top, float bottom, GUIStyle slider, GUIStyle thumb) => value;
     public static float VerticalScrollbar(Rect r, float value, float size, float top, float bottom) => value;
     public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect view) { scroll.Push(scrollPosition - position.position); return scrollPosition; }
     public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect view, GUIStyle h, GUIStyle v) => BeginScrollView(position, scrollPosition, view);
     public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect view, bool alwaysH, bool alwaysV) => BeginScrollView(position, scrollPosition, view);
+    public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect view, bool alwaysH, bool alwaysV, GUIStyle h, GUIStyle v) => BeginScrollView(position, scrollPosition, view);
     public static void EndScrollView() { if (scroll.Count > 0) scroll.Pop(); }
     public static void EndScrollView(bool handleScrollWheel) => EndScrollView();
     public static void BeginGroup(Rect r) { scroll.Push(-r.position); }
@@ -270,4 +272,5 @@ public partial class Texture2D : Texture
     public void SetPixels(Color[] c) => pixels = (Color[])c.Clone();
     public Color[] GetPixels() => (Color[])pixels.Clone();
     public void Apply() { }
+    public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 }

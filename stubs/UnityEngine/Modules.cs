@@ -43,7 +43,9 @@ namespace UnityEngine
         public partial struct MainModule { public ParticleSystemScalingMode scalingMode { get; set; } }
         public MainModule main { get; } = new();
         public bool isPlaying { get; private set; }
+        public bool isEmitting => isPlaying;
         public void Play() => isPlaying = true;
+        public void Play(bool withChildren) => isPlaying = true;
         public void Stop() => isPlaying = false;
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => isPlaying = false;
         public void Clear() { }

@@ -230,3 +230,7 @@ public partial class Transform : Component, IEnumerable
 [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute(string tooltip) : Attribute { public string tooltip { get; } = tooltip; }
 [AttributeUsage(AttributeTargets.Field)] public sealed class SpaceAttribute : Attribute { }
 [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute(string header) : Attribute { public string header { get; } = header; }
+
+public partial class UnityException : Exception { public UnityException() { } public UnityException(string message) : base(message) { } }
+public partial class MissingComponentException : Exception { public MissingComponentException() { } public MissingComponentException(string message) : base(message) { } }
+public partial class MissingReferenceException : Exception { public MissingReferenceException() { } public MissingReferenceException(string message) : base(message) { } }
