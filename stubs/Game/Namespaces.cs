@@ -12,7 +12,8 @@ namespace Strobotnik.Klattersynth
 
         internal bool Busy => talking || scheduled.Count > 0;
 
-        internal void Schedule(string text) => scheduled.Enqueue(text ?? "");
+        // The sound a listener would hear is written to the log: "[Speech] <voice>: <text>".
+        internal void Schedule(string text) { scheduled.Enqueue(text ?? ""); UnityEngine.Debug.Log($"[Speech] {name}: {text}"); }
 
         void Update()
         {
