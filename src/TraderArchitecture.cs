@@ -15,7 +15,7 @@ internal static class TraderRules
     /// </summary>
     private static readonly int[] Prices = { 3000, 3000, 5000, 6000, 7000, 3000, 3000, 5000, 3000 };
     private static readonly int[] Weights = { 18, 18, 8, 0, 2, 18, 18, 8, 18 };
-    internal static int Cost(TraderUpgrade kind) => Prices[(int)kind];
+    internal static int CostOf(TraderUpgrade kind) => Prices[(int)kind];
 
     /// <summary>
     /// The value is floored, then upgrades are drawn until less than MinimumValue remains. Each
