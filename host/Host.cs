@@ -32,6 +32,8 @@ public sealed class Host
     {
         Directory.CreateDirectory(Paths.ConfigPath);
         PhotonNetwork.LocalPlayer.NickName = localName;
+        PhotonNetwork.CurrentRoom = new Room();
+        PhotonNetwork.CurrentRoom.Players[PhotonNetwork.LocalPlayer.ActorNumber] = PhotonNetwork.LocalPlayer;
         var game = new GameObject("Game");
         game.AddComponent<PhotonView>();
         foreach (var type in new[] { typeof(GameManager), typeof(RunManager), typeof(GameDirector), typeof(RoundDirector), typeof(StatsManager),
@@ -43,6 +45,13 @@ public sealed class Host
         Local = AddPlayer(localName, PhotonNetwork.LocalPlayer);
         PlayerController.instance.playerAvatarScript = Local;
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+    }
+
+    /// <summary>The game closes: the plugin's OnDestroy runs, then every object is gone.</summary>
+    public void Stop()
+    {
+        UnityEngine.Object.DestroyImmediate(Plugin.gameObject);
+        Engine.Reset();
     }
 
     PlayerAvatar AddPlayer(string name, Player owner)

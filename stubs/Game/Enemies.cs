@@ -86,10 +86,11 @@ public partial class Enemy : MonoBehaviour
         if (TeleportedTimer > 0f) TeleportedTimer -= Time.deltaTime;
         if (FreezeTimer > 0f) FreezeTimer -= Time.deltaTime;
     }
-    void OnVision()
+    void OnVision() => SetChaseTarget(Vision.onVisionTriggeredPlayer);
+    public void SetChaseTarget(PlayerAvatar playerAvatar)
     {
-        TargetPlayerAvatar = Vision.onVisionTriggeredPlayer;
-        TargetPlayerViewID = Vision.onVisionTriggeredID;
+        TargetPlayerAvatar = playerAvatar;
+        TargetPlayerViewID = playerAvatar && playerAvatar.photonView ? playerAvatar.photonView.ViewID : 0;
         if (CurrentState is EnemyState.Roaming or EnemyState.Investigate) CurrentState = EnemyState.ChaseBegin;
     }
     public bool IsStunned() => CurrentState == EnemyState.Stunned;

@@ -77,6 +77,8 @@ public partial class ItemBattery : MonoBehaviour
     void Update()
     {
         if (smallDeductionTimer > 0f) smallDeductionTimer -= Time.deltaTime;
+        // Items on the shop's shelves show a full battery.
+        if (SemiFunc.RunIsShop()) batteryLife = 100f;
         int bars = BatteryBarsGet();
         if (bars != batteryLifeInt) BatteryFullPercentChange(bars);
     }

@@ -43,6 +43,7 @@ public partial class RunManager : MonoBehaviour
             levelCurrent = _levelFailed ? LevelType.LobbyMenu : levelCurrent switch { LevelType.Level => LevelType.Shop, LevelType.Shop => LevelType.Lobby, _ => LevelType.Level };
         }
         SemiFunc.OnSceneSwitch();
+        StatsManager.instance.StuffNeedingResetAtTheEndOfAScene();
         UnityEngine.SceneManagement.SceneManager.SetActive(levelCurrent.ToString());
         if (LevelGenerator.Instance) Destroy(LevelGenerator.Instance.gameObject);
         new GameObject("Level Generator").AddComponent<LevelGenerator>().Generate();
@@ -143,6 +144,9 @@ public partial class StatsManager : MonoBehaviour
         runStats["level"] = 0;
         runStats["currency"] = 0;
     }
+
+    /// <summary>Item names are taken anew in each scene.</summary>
+    public void StuffNeedingResetAtTheEndOfAScene() => takenItemNames.Clear();
 
     public void ResetAllStats()
     {

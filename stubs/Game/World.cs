@@ -362,6 +362,8 @@ public partial class PhysGrabObjectComponentInsideBoxChecker : MonoBehaviour
 public partial class SyncedEventTimer : MonoBehaviour
 {
     public UnityEvent onTimerEnd = new();
+    [PunRPC]
+    void EndTimerRPC() => onTimerEnd.Invoke();
 }
 
 public partial class ValuableVolume : MonoBehaviour
