@@ -10,7 +10,15 @@ using UnityEngine;
 
 namespace GuestMedic.Host;
 
-public sealed class Host
+/// <summary>A host command written in any part of Host: `name args…`; the method takes the words after the name.</summary>
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class CommandAttribute(string name) : Attribute { public string Name { get; } = name; }
+
+/// <summary>A part of the game's world that a part of Host builds before the plugin starts (items, level objects).</summary>
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class WorldAttribute : Attribute { }
+
+public sealed partial class Host
 {
     readonly Dictionary<string, PlayerAvatar> players = new(StringComparer.OrdinalIgnoreCase);
     readonly HashSet<KeyCode> held = new();
@@ -42,6 +50,7 @@ public sealed class Host
             game.AddComponent(type);
         GameManager.instance.gameMode = 1;
         new GameObject("Level Generator").AddComponent<LevelGenerator>().Generate();
+        foreach (var build in Parts<WorldAttribute>()) build.Method.Invoke(this, null);
         Local = AddPlayer(localName, PhotonNetwork.LocalPlayer);
         PlayerController.instance.playerAvatarScript = Local;
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
@@ -92,6 +101,9 @@ public sealed class Host
         return go;
     }
 
+    static IEnumerable<(System.Reflection.MethodInfo Method, T Attribute)> Parts<T>() where T : Attribute =>
+        typeof(Host).GetMethods(Engine.Flags).Select(m => (m, m.GetCustomAttributes(typeof(T), false).OfType<T>().FirstOrDefault())).Where(p => p.Item2 != null);
+
     PlayerAvatar Find(string name) => players.TryGetValue(name, out var p) ? p : throw new ArgumentException("no player " + name);
 
     /// <summary>One frame of the game: the keys held now, then the engine's frame.</summary>
@@ -127,7 +139,11 @@ public sealed class Host
             case "chat": Chat(Find(words[1]), rest); break;
             case "screen": foreach (var text in GUI.Drawn) Console.WriteLine("[Screen] " + text); break;
             case "state": State(Find(words[1])); break;
-            default: Console.WriteLine("Unknown command: " + words[0]); break;
+            default:
+                var command = Parts<CommandAttribute>().FirstOrDefault(p => p.Attribute.Name == words[0]).Method;
+                if (command == null) Console.WriteLine("Unknown command: " + words[0]);
+                else command.Invoke(this, new object[] { words.Skip(1).ToArray() });
+                break;
         }
     }
 
