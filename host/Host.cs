@@ -39,6 +39,9 @@ public sealed partial class Host
     public void Start(string localName = "Host")
     {
         Directory.CreateDirectory(Paths.ConfigPath);
+        Resources.Assets.Clear();
+        REPOLib.Modules.Items.AllItems.Clear();
+        REPOLib.Modules.Valuables.AllValuables.Clear();
         PhotonNetwork.LocalPlayer.NickName = localName;
         PhotonNetwork.CurrentRoom = new Room();
         PhotonNetwork.CurrentRoom.Players[PhotonNetwork.LocalPlayer.ActorNumber] = PhotonNetwork.LocalPlayer;

@@ -33,6 +33,7 @@ public static partial class Engine
 
     internal static void Created(Component c)
     {
+        if (c.transform.root.gameObject.asset) return;
         objects.Add(c);
         if (c is not MonoBehaviour b) return;
         behaviours.Add(b);
@@ -71,15 +72,32 @@ public static partial class Engine
         objects.Remove(obj);
     }
 
+    /// <summary>A copy of the object's hierarchy, whose references into that hierarchy point at the
+    /// copy's own parts; the copies' Awake runs once all of it is there.</summary>
     internal static Object Clone(Object original, Transform parent)
     {
         if (original is Component c) return ((GameObject)Clone(c.gameObject, parent)).GetComponent(c.GetType());
         if (original is not GameObject g) return (Object)Activator.CreateInstance(original.GetType(), true);
-        var copy = new GameObject(g.name + "(Clone)") { layer = g.layer, tag = g.tag };
-        copy.transform.localScale = g.transform.localScale;
+        var map = new Dictionary<Object, Object>();
+        var copy = Copy(g, parent, map, g.name + "(Clone)");
+        if (parent == null) copy.transform.SetPositionAndRotation(g.transform.position, g.transform.rotation);
+        foreach (var clone in map.Values.OfType<Component>())
+            for (var t = clone.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly))
+                    if (f.GetValue(clone) is Object o && map.TryGetValue(o, out var mapped)) f.SetValue(clone, mapped);
+        foreach (var clone in map.Values.OfType<Component>().Where(x => x is not Transform).ToList()) Created(clone);
+        return copy;
+    }
+
+    static GameObject Copy(GameObject g, Transform parent, Dictionary<Object, Object> map, string name)
+    {
+        var copy = new GameObject(name) { layer = g.layer, tag = g.tag };
+        copy.SetActive(g.activeSelf);
         copy.transform.SetParent(parent, false);
-        copy.transform.position = parent == null ? g.transform.position : parent.position;
-        copy.transform.rotation = g.transform.rotation;
+        copy.transform.localPosition = g.transform.localPosition;
+        copy.transform.localRotation = g.transform.localRotation;
+        copy.transform.localScale = g.transform.localScale;
+        map[g] = copy; map[g.transform] = copy.transform;
         foreach (var comp in g.components.Skip(1).ToList())
         {
             var clone = (Component)Activator.CreateInstance(comp.GetType(), true);
@@ -87,11 +105,22 @@ public static partial class Engine
                 foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly)) f.SetValue(clone, f.GetValue(comp));
             clone.destroyed = false;
             copy.Attach(clone);
+            map[comp] = clone;
         }
-        foreach (var comp in copy.components.Skip(1).ToList()) { clone_owner(comp, copy); Created(comp); }
-        foreach (Transform child in g.transform) Clone(child.gameObject, copy.transform);
+        foreach (Transform child in g.transform) Copy(child.gameObject, copy.transform, map, child.name);
         return copy;
-        static void clone_owner(Component comp, GameObject owner) => comp.owner = owner;
+    }
+
+    /// <summary>Makes a GameObject an asset (a prefab): it and its parts leave the scene, so they are
+    /// neither found nor run; Instantiate makes live copies.</summary>
+    public static void MakeAsset(GameObject g)
+    {
+        foreach (var t in g.transform.Walk().ToList())
+        {
+            t.gameObject.asset = true;
+            objects.Remove(t.gameObject);
+            foreach (var c in t.gameObject.components) { objects.Remove(c); if (c is MonoBehaviour b) behaviours.Remove(b); }
+        }
     }
 
     /// <summary>Runs one frame: Start for new behaviours, FixedUpdate, physics, Update, coroutines,

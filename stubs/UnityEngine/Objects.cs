@@ -60,6 +60,7 @@ public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 public sealed partial class GameObject : Object
 {
     internal readonly List<Component> components = new();
+    internal bool asset;
     bool active = true;
     public GameObject() : this("New Game Object") { }
     public GameObject(string name, params Type[] types)
