@@ -45,6 +45,8 @@ public sealed partial class Host
         PhotonNetwork.LocalPlayer.NickName = localName;
         PhotonNetwork.CurrentRoom = new Room();
         PhotonNetwork.CurrentRoom.Players[PhotonNetwork.LocalPlayer.ActorNumber] = PhotonNetwork.LocalPlayer;
+        // BepInEx loads the plugin when the game starts; the level loads after.
+        Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         var game = new GameObject("Game");
         game.AddComponent<PhotonView>();
         foreach (var type in new[] { typeof(GameManager), typeof(RunManager), typeof(GameDirector), typeof(RoundDirector), typeof(StatsManager),
@@ -56,7 +58,6 @@ public sealed partial class Host
         foreach (var build in Parts<WorldAttribute>()) build.Method.Invoke(this, null);
         Local = AddPlayer(localName, PhotonNetwork.LocalPlayer);
         PlayerController.instance.playerAvatarScript = Local;
-        Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
     }
 
     /// <summary>The game closes: the plugin's OnDestroy runs, then every object is gone.</summary>
