@@ -38,4 +38,29 @@ public sealed partial class Host
         orb.AddComponent<EnemyValuable>();
         Frame();
     }
+
+    /// <summary>`grab NAME PLAYER`: the player grabs the other player's health grab (their hand).</summary>
+    [Command("grab")]
+    void Grab(string[] args)
+    {
+        var grabber = Find(args[0]).physGrabber;
+        var grab = Find(args[1]).GetComponentInChildren<StaticGrabObject>(true);
+        if (!grab.playerGrabbing.Contains(grabber)) grab.playerGrabbing.Add(grabber);
+        Frame();
+    }
+
+    /// <summary>`release NAME`: the player lets go of whatever he holds.</summary>
+    [Command("release")]
+    void Release(string[] args)
+    {
+        var grabber = Find(args[0]).physGrabber;
+        foreach (var grab in UnityEngine.Object.FindObjectsOfType<StaticGrabObject>()) grab.playerGrabbing.Remove(grabber);
+        foreach (var phys in UnityEngine.Object.FindObjectsOfType<PhysGrabObject>()) if (phys.playerGrabbing.Contains(grabber)) phys.GrabEnded(grabber);
+        Frame();
+    }
+
+    /// <summary>`kill NAME`: an enemy kills the player.</summary>
+    [Command("kill")]
+    void Kill(string[] args) { Find(args[0]).PlayerDeath(0); Frame(); }
 }
+

@@ -1,0 +1,55 @@
+using Xunit;
+
+namespace GuestMedic.Tests;
+
+public class DemonTraderRiderInfluencerTests
+{
+    /// <summary>Grants the role at that place of the panel's list to the highlighted player (rows: Host, then the others).</summary>
+    static void Grant(HostRun run, int role, int row = 0)
+    {
+        run.Run("key F8");
+        for (int i = 0; i < role; i++) run.Run("key RightArrow");
+        for (int i = 0; i < row; i++) run.Run("key DownArrow");
+        run.Run("key Return", "key Escape", "frames 20");
+    }
+
+    [Fact]
+    public void DemonLordBodyIsHighAndDrains()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        Grant(run, 23);
+        Assert.Contains("Granted DemonLord to Host", run.Log);
+        Assert.Equal(1000, run.Host.Local.playerHealth.maxHealth);
+        run.Run("wait 5");
+        Assert.InRange(run.Host.Local.playerHealth.health, 990, 997);
+    }
+
+    [Fact]
+    public void DemonLordAbsorbsOrbsWithTheJoyfulExpression()
+    {
+        using var run = new HostRun();
+        Grant(run, 23);
+        Assert.Contains("[Speech] Host: My power has not yet returned.", run.Run("orb Host", "face Host 6", "frames 100"));
+        Assert.Equal(1020, run.Host.Local.playerHealth.maxHealth);
+    }
+
+    [Fact]
+    public void DemonLordDrainsTheAllyItHolds()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        Grant(run, 23);
+        Assert.Contains("[Speech] Host: I shall take your life force.", run.Run("grab Host Alice", "wait 4.5"));
+        Assert.Equal(60, run.Host.Players["Alice"].playerHealth.health);
+    }
+
+    [Fact]
+    public void DemonLordRevivesAfterDeath()
+    {
+        using var run = new HostRun();
+        Grant(run, 23);
+        Assert.Contains("[Speech] Host: I shall not die.", run.Run("kill Host", "wait 8"));
+        Assert.False(run.Host.Local.deadSet);
+    }
+}
