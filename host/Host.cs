@@ -108,7 +108,7 @@ public sealed partial class Host
     static IEnumerable<(System.Reflection.MethodInfo Method, T Attribute)> Parts<T>() where T : Attribute =>
         typeof(Host).GetMethods(Engine.Flags).Select(m => (m, m.GetCustomAttributes(typeof(T), false).OfType<T>().FirstOrDefault())).Where(p => p.Item2 != null);
 
-    PlayerAvatar Find(string name) => players.TryGetValue(name, out var p) ? p : throw new ArgumentException("no player " + name);
+    public PlayerAvatar Find(string name) => players.TryGetValue(name, out var p) ? p : throw new ArgumentException("no player " + name);
 
     /// <summary>One frame of the game: the keys held now, then the engine's frame.</summary>
     public void Frame()
