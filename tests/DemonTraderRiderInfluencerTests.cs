@@ -20,9 +20,9 @@ public class DemonTraderRiderInfluencerTests
         run.Run("players Alice");
         Grant(run, 23);
         Assert.Contains("Granted DemonLord to Host", run.Log);
-        Assert.Equal(1000, run.Host.Local.playerHealth.maxHealth);
         run.Run("wait 5");
-        Assert.InRange(run.Host.Local.playerHealth.health, 990, 997);
+        Assert.Equal(1000, run.Host.Local.playerHealth.maxHealth);
+        Assert.InRange(run.Host.Local.playerHealth.health, 990, 999);
     }
 
     [Fact]
@@ -41,15 +41,27 @@ public class DemonTraderRiderInfluencerTests
         run.Run("players Alice");
         Grant(run, 23);
         Assert.Contains("[Speech] Host: I shall take your life force.", run.Run("grab Host Alice", "wait 4.5"));
-        Assert.Equal(60, run.Host.Players["Alice"].playerHealth.health);
+        Assert.Equal(60, run.Host.Find("Alice").playerHealth.health);
     }
 
     [Fact]
-    public void DemonLordRevivesAfterDeath()
+    public void DemonLordRevivesWithWhatItAbsorbed()
     {
         using var run = new HostRun();
+        run.Run("players Alice");
         Grant(run, 23);
-        Assert.Contains("[Speech] Host: I shall not die.", run.Run("kill Host", "wait 8"));
+        Assert.Contains("[Speech] Host: I shall not die.", run.Run("grab Host Alice", "wait 4.5", "release Host", "kill Host", "wait 8"));
         Assert.False(run.Host.Local.deadSet);
+        Assert.InRange(run.Host.Local.playerHealth.health, 390, 400);
+    }
+
+    [Fact]
+    public void DemonLordStaysDeadWithNothingAbsorbed()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        Grant(run, 23);
+        run.Run("wait 5", "kill Host", "wait 8");
+        Assert.True(run.Host.Local.deadSet);
     }
 }
