@@ -19,16 +19,20 @@ public static partial class Engine
 
     public const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
+    static readonly Dictionary<(Type, string, int), MethodInfo> methods = new();
+
     internal static object Call(Object target, string method, params object[] args)
     {
-        for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+        var key = (target.GetType(), method, args.Length);
+        if (!methods.TryGetValue(key, out var m))
         {
-            var m = type.GetMethods(Flags | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
-            if (m == null) continue;
-            try { return m.Invoke(target, args); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
+            for (var type = target.GetType(); m == null && type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+                m = type.GetMethods(Flags | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
+            methods[key] = m;
         }
-        return null;
+        if (m == null) return null;
+        try { return m.Invoke(target, args); }
+        catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
     }
 
     internal static void Created(Component c)
