@@ -134,7 +134,7 @@ public sealed partial class Host
                 break;
             case "frames": Frames(int.Parse(words[1])); break;
             case "wait": Frames((int)Math.Ceiling(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture) / Time.fixedDeltaTime)); break;
-            case "key": held.Add(Enum.Parse<KeyCode>(words[1], true)); Frame(); break;
+            case "key": held.Add(Enum.Parse<KeyCode>(words[1], true)); Frame(); Frame(); break;
             case "hold":
                 timed.Add((Enum.Parse<KeyCode>(words[1], true), Time.frameCount + (int)Math.Ceiling(float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture) / Time.fixedDeltaTime)));
                 break;
