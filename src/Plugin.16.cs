@@ -434,6 +434,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private string GrantedRoles(PlayerAvatar player)
     {
         string id = native.Id(player);
-        return (id == rules.Selected ? " [Medic]" : "") + (id == repairRules.Selected ? " [Mechanic]" : "") + (id == tankRules.Selected ? " [Tank]" : "") + (id == birdSelected ? " [Bird]" : "") + (id == meleeSpecialistSelected ? " [Brawler]" : "") + (id == burgerSelected ? " [Burger]" : "") + (id == assassinSelected ? " [Agent]" : "") + (id == trapperSelected ? " [Trapper]" : "") + (id == bomberSelected ? " [Bomber]" : "") + (id == bladerSelected ? " [Blader]" : "") + (id == eaterSelected ? " [Eater]" : "") + (id == zombieSelected ? " [Zombie]" : "") + (id == muscleSelected ? " [Muscle]" : "") + (id == negotiatorSelected ? " [Negotiator]" : "");
+        // Every role the panel lists, in PanelRoles order (the retired slot has no name).
+        return string.Concat(AssignedRoleOwners().Select((owner, role) => id == owner && PanelRoles[role] != null ? " [" + PanelRoles[role] + "]" : ""));
     }
 }

@@ -781,11 +781,15 @@ public partial class ItemDrone : MonoBehaviour
     }
 }
 
-public partial class ItemUpgrade : MonoBehaviour { }
-public partial class ItemUpgradePlayerHealth : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
-public partial class ItemUpgradePlayerSprintSpeed : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
-public partial class ItemUpgradePlayerGrabStrength : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
-public partial class ItemUpgradePlayerEnergy : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
+public partial class ItemUpgrade : MonoBehaviour
+{
+    /// <summary>The steam id of the player who used (toggled) the upgrade item.</summary>
+    internal static string User(Component item) => SemiFunc.PlayerAvatarGetFromPhotonID(item.GetComponent<ItemToggle>().playerTogglePhotonID)?.steamID;
+}
+public partial class ItemUpgradePlayerHealth : MonoBehaviour { public int upgrades; public void Upgrade() { upgrades++; PunManager.instance.UpgradePlayerHealth(ItemUpgrade.User(this)); } }
+public partial class ItemUpgradePlayerSprintSpeed : MonoBehaviour { public int upgrades; public void Upgrade() { upgrades++; PunManager.instance.UpgradePlayerSprintSpeed(ItemUpgrade.User(this)); } }
+public partial class ItemUpgradePlayerGrabStrength : MonoBehaviour { public int upgrades; public void Upgrade() { upgrades++; PunManager.instance.UpgradePlayerGrabStrength(ItemUpgrade.User(this)); } }
+public partial class ItemUpgradePlayerEnergy : MonoBehaviour { public int upgrades; public void Upgrade() { upgrades++; PunManager.instance.UpgradePlayerEnergy(ItemUpgrade.User(this)); } }
 public partial class ItemUpgradePlayerGrabRange : MonoBehaviour { }
 public partial class ItemUpgradeDeathHeadBattery : MonoBehaviour { }
 public partial class ItemUpgradePlayerTumbleLaunch : MonoBehaviour { }

@@ -1,0 +1,72 @@
+// Host commands for the core jobs: the game's locale, cosmetics, a listening enemy, saves and
+// stats, upgrades bought or used from an item, and a new level.
+using Photon.Pun;
+using UnityEngine;
+
+namespace GuestMedic.Host;
+
+public sealed partial class Host
+{
+    /// <summary>`locale CODE`: the game's language (en, ja).</summary>
+    [Command("locale")]
+    void CoreLocale(string[] args) => UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = new() { Identifier = new() { Code = args[0] } };
+
+    /// <summary>`wear NAME COSMETIC`: the player puts on a head accessory of that name.</summary>
+    [Command("wear")]
+    void CoreWear(string[] args)
+    {
+        var asset = new CosmeticAsset { name = args[1], assetName = args[1], type = SemiFunc.CosmeticType.HeadAccessory };
+        Find(args[0]).playerCosmetics.cosmeticEquippedRaw.Add(MetaManager.instance.AddCosmetic(asset));
+    }
+
+    /// <summary>`listener NAME`: an enemy that investigates noises stands beside the player.</summary>
+    [Command("listener")]
+    void CoreListener(string[] args)
+    {
+        var enemy = new GameObject("Listener", typeof(Enemy), typeof(EnemyStateInvestigate));
+        enemy.transform.position = Find(args[0]).transform.position + Vector3.forward;
+        enemy.GetComponent<Enemy>().CurrentState = EnemyState.Roaming;
+        Frame();
+    }
+
+    /// <summary>`enemies`: prints each enemy's state.</summary>
+    [Command("enemies")]
+    void CoreEnemies(string[] args) { foreach (var e in UnityEngine.Object.FindObjectsOfType<Enemy>()) Console.WriteLine($"[Enemy] {e.name}: {e.CurrentState}"); }
+
+    /// <summary>`buy NAME KIND [N]`: the player buys N (1) upgrades of KIND (Health, Speed, Strength, Stamina, …).</summary>
+    [Command("buy")]
+    void CoreBuy(string[] args)
+    {
+        var id = Find(args[0]).steamID;
+        var method = typeof(PunManager).GetMethods().First(m => m.Name.StartsWith("UpgradePlayer") && m.Name.EndsWith(args[1] == "Stamina" ? "Energy" : args[1] == "Speed" ? "SprintSpeed" : args[1] == "Strength" ? "GrabStrength" : args[1]));
+        method.Invoke(PunManager.instance, new object[] { id, args.Length > 2 ? int.Parse(args[2]) : 1 });
+        Frame();
+    }
+
+    /// <summary>`useupgrade NAME KIND`: the player uses an upgrade item (Health, Speed, Strength, Stamina).</summary>
+    [Command("useupgrade")]
+    void CoreUseUpgrade(string[] args)
+    {
+        var type = args[1] switch { "Health" => typeof(ItemUpgradePlayerHealth), "Speed" => typeof(ItemUpgradePlayerSprintSpeed), "Strength" => typeof(ItemUpgradePlayerGrabStrength), _ => typeof(ItemUpgradePlayerEnergy) };
+        var item = new GameObject("Upgrade " + args[1], typeof(PhotonView), typeof(ItemToggle), type);
+        item.GetComponent<ItemToggle>().ToggleItem(true, Find(args[0]).photonView.ViewID);
+        type.GetMethod("Upgrade").Invoke(item.GetComponent(type), null);
+        UnityEngine.Object.Destroy(item);
+        Frame();
+    }
+
+    /// <summary>`save NAME` / `load NAME` / `resetstats`: the game saves, loads or resets its stats.</summary>
+    [Command("save")] void CoreSave(string[] args) { StatsManager.instance.SaveGame(args[0]); Console.WriteLine("[Save] " + File.ReadAllText(Application.persistentDataPath + "/saves/" + args[0] + "/" + args[0] + ".es3")); }
+    [Command("load")] void CoreLoad(string[] args) { StatsManager.instance.LoadGame(args[0]); Frame(); }
+    [Command("resetstats")] void CoreResetStats(string[] args) { StatsManager.instance.ResetAllStats(); Frame(); }
+
+    /// <summary>`level`: the next level is generated and starts.</summary>
+    [Command("level")]
+    void CoreLevel(string[] args)
+    {
+        UnityEngine.Object.Destroy(LevelGenerator.Instance.gameObject);
+        Frame();
+        new GameObject("Level Generator").AddComponent<LevelGenerator>().Generate();
+        Frame();
+    }
+}
