@@ -69,4 +69,7 @@ public sealed partial class Host
         new GameObject("Level Generator").AddComponent<LevelGenerator>().Generate();
         Frame();
     }
+
+    /// <summary>`seed N`: the engine's random numbers start again from seed N.</summary>
+    [Command("seed")] void CoreSeed(string[] args) => UnityEngine.Random.InitState(int.Parse(args[0]));
 }
