@@ -22,7 +22,7 @@ public partial class ItemAttributes : MonoBehaviour
 {
     public Item item;
     public bool shopItem;
-    string instanceName;
+    internal string instanceName;
     string cachedItemName;
     void Start()
     {
@@ -166,8 +166,14 @@ public partial class ItemEquippable : MonoBehaviour
         if (currentState == ItemState.Idle) { ownerPlayer = null; inventorySpotIndex = -1; return; }
         var view = PhotonView.Find(physGrabberPhotonViewID);
         if (view) ownerPlayer = view.GetComponent<PlayerAvatar>();
+        // An item taken out of the inventory lands in its owner's hand; a forced unequip only drops it.
+        if (currentState == ItemState.Unequipping && !isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && GetComponent<PhysGrabObject>() is { } phys && phys) phys.GrabStarted(ownerPlayer.physGrabber);
         if (currentState == ItemState.Unequipping) { inventorySpotIndex = -1; stateTimer = unequipTime; return; }
         inventorySpotIndex = spotIndex;
+        // The host records an equipped item in the owner's inventory spot by its instance name.
+        var attributes = GetComponent<ItemAttributes>();
+        if (currentState == ItemState.Equipped && spotIndex >= 0 && ownerPlayer && attributes && SemiFunc.IsMasterClientOrSingleplayer() && StatsManager.instance)
+            StatsManager.instance.PlayerInventoryUpdate(ownerPlayer.steamID, attributes.instanceName, spotIndex, true);
         if (spotIndex >= 0 && ownerPlayer && ownerPlayer == PlayerAvatar.instance && Inventory.instance)
         {
             equippedSpot = Inventory.instance.GetSpotByIndex(spotIndex);
@@ -418,24 +424,26 @@ public partial class ItemGun : MonoBehaviour
     }
     void UpdateMaster()
     {
-        var toggle = GetComponent<ItemToggle>();
-        bool pulled = toggle && toggle.toggleState != prevToggleState;
-        if (toggle) prevToggleState = toggle.toggleState;
         var battery = GetComponent<ItemBattery>();
         if (stateCurrent == State.OutOfAmmo)
         {
             if (battery && battery.batteryLife > 0f) stateCurrent = State.Idle;
             return;
         }
-        if (pulled && stateCurrent == State.Idle && stateTimer <= 0f) ShootLogic();
+        if (stateCurrent == State.Idle) ShootLogic();
     }
     void AimTargetUpdate()
     {
         if (stateCurrent == State.OutOfAmmo || !gunMuzzle) return;
         aimTarget = gunMuzzle.position + gunMuzzle.forward * gunRange;
     }
+    // Each idle frame: a pull of the trigger fires once the gun has cooled down.
     void ShootLogic()
     {
+        var toggle = GetComponent<ItemToggle>();
+        bool pulled = toggle && toggle.toggleState != prevToggleState;
+        if (toggle) prevToggleState = toggle.toggleState;
+        if (!pulled || stateTimer > 0f) return;
         var battery = GetComponent<ItemBattery>();
         if (battery && battery.batteryLife <= 0f) { stateCurrent = State.OutOfAmmo; return; }
         StateShooting();
@@ -443,14 +451,16 @@ public partial class ItemGun : MonoBehaviour
     void StateShooting()
     {
         stateCurrent = State.Shooting;
-        if (Shoot()) stateTimer = shootCooldown;
+        Shoot();
         stateCurrent = State.Idle;
     }
+    // A shot is taken only after the cooldown of the last one.
     bool Shoot()
     {
-        if (!gunMuzzle) return false;
+        if (!gunMuzzle || stateTimer > 0f) return false;
         if (SemiFunc.IsMultiplayer()) GetComponent<PhotonView>().RPC("ShootRPC", RpcTarget.All);
         else ShootRPC();
+        stateTimer = shootCooldown;
         return true;
     }
     [PunRPC]

@@ -232,7 +232,13 @@ public partial class PunManager : MonoBehaviour
         d[id] = (d.TryGetValue(id, out int n) ? n : 0) + value;
         return d[id];
     }
-    public int UpgradePlayerHealth(string _steamID, int value = 1) => Upgrade("Health", _steamID, value);
+    /// <summary>Each Health level raises the player's maximum and current health by 20.</summary>
+    public int UpgradePlayerHealth(string _steamID, int value = 1)
+    {
+        foreach (var health in FindObjectsOfType<PlayerHealth>())
+            if (health.playerAvatar && health.playerAvatar.steamID == _steamID) { health.maxHealth += 20 * value; health.health += 20 * value; }
+        return Upgrade("Health", _steamID, value);
+    }
     public int UpgradePlayerEnergy(string _steamID, int value = 1) { UpdateEnergyRightAway(_steamID, value); return Upgrade("Stamina", _steamID, value); }
     public int UpgradePlayerExtraJump(string _steamID, int value = 1) { UpdateExtraJumpRightAway(_steamID, value); return Upgrade("ExtraJump", _steamID, value); }
     public int UpgradePlayerTumbleLaunch(string _steamID, int value = 1) => Upgrade("Launch", _steamID, value);

@@ -60,6 +60,7 @@ public partial class PlayerAvatar : MonoBehaviour
         if (tumble) tumble.playerAvatar = this;
         if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }
         if (healthGrab) healthGrab.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         spawned = true;
     }
 
