@@ -149,9 +149,9 @@ public sealed partial class Host
         var avatar = Find(a[0]);
         string Describe(Component c) => c.GetComponent<ItemAttributes>().item.itemName + (c.GetComponent<ItemBattery>() is { } b && b ? $" (battery {b.batteryLife:0.##}{(b.isUnchargable ? ", unchargeable" : "")})" : "");
         var held = avatar.physGrabber.grabbedPhysGrabObject;
-        var slots = UnityEngine.Object.FindObjectsOfType<ItemEquippable>().Where(e => e.IsEquipped() && e.GetOwnerPlayerAvatar() == avatar)
-            .OrderBy(e => (int)typeof(ItemEquippable).GetField("inventorySpotIndex", Engine.Flags).GetValue(e))
-            .Select(e => $"slot {(int)typeof(ItemEquippable).GetField("inventorySpotIndex", Engine.Flags).GetValue(e) + 1}: {Describe(e)}");
+        int Spot(ItemEquippable e) => (int)typeof(ItemEquippable).GetField("inventorySpotIndex", Engine.Flags).GetValue(e);
+        var slots = UnityEngine.Object.FindObjectsOfType<ItemEquippable>().Where(e => e.IsEquipped() && e.GetOwnerPlayerAvatar() == avatar && Spot(e) >= 0)
+            .OrderBy(Spot).Select(e => $"slot {Spot(e) + 1}: {Describe(e)}");
         Console.WriteLine($"[Inventory] {avatar.playerName}: holds {(held && held.GetComponent<ItemAttributes>() ? Describe(held) : "nothing")}"
             + string.Concat(slots.Select(s => "; " + s)));
     }
