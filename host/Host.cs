@@ -84,7 +84,11 @@ public sealed partial class Host
         Child(root, "Flashlight", typeof(FlashlightController));
         Child(root, "Room Check", typeof(RoomVolumeCheck));
         Child(root, "Stander", typeof(PlayerPhysObjectStander));
-        Child(root, "Tumble", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PlayerTumble)).GetComponent<PhotonView>().OwnerActorNr = owner.ActorNumber;
+        var tumble = Child(root, "Tumble", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject));
+        tumble.GetComponent<PhotonView>().OwnerActorNr = owner.ActorNumber;
+        Child(tumble, "Hurt Collider", typeof(HurtCollider)).SetActive(false);
+        tumble.AddComponent<PlayerTumble>();
+        Child(root, "Tumble Wings", typeof(ItemUpgradePlayerTumbleWingsLogic));
         Child(root, "Death Head", typeof(PhotonView), typeof(Rigidbody), typeof(SphereCollider), typeof(PhysGrabObject), typeof(PlayerDeathHead));
         Child(root, name, typeof(TTSVoice));
         Child(root, "Voice", typeof(PlayerVoiceChat));

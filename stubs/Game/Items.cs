@@ -325,6 +325,7 @@ public partial class ItemMelee : MonoBehaviour
     {
         currentState = (State)_state;
         if (IsSwinging()) newSwing = true;
+        else foreach (var hurt in GetComponentsInChildren<HurtCollider>(true)) hurt.gameObject.SetActive(false);
     }
     void FixedUpdate()
     {
@@ -461,7 +462,9 @@ public partial class ItemGun : MonoBehaviour
         var body = GetComponent<Rigidbody>();
         if (body) body.AddForce(-gunMuzzle.forward * gunRecoilForce, ForceMode.Impulse);
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-        bool hit = Physics.Raycast(gunMuzzle.position, gunMuzzle.forward, out RaycastHit info, gunRange);
+        // The shot passes through the gun's own colliders.
+        RaycastHit info = Physics.RaycastAll(gunMuzzle.position, gunMuzzle.forward, gunRange).FirstOrDefault(h => !h.collider.transform.IsChildOf(transform));
+        bool hit = info.collider;
         ShootBullet(hit ? info.point : gunMuzzle.position + gunMuzzle.forward * gunRange, hit, false);
     }
     public void ShootBullet(Vector3 _endPosition, bool _hit, bool _wildShot)
@@ -488,13 +491,19 @@ public partial class ItemGunBullet : MonoBehaviour
     public Vector3 hitPosition;
     public bool bulletHit;
     public HurtCollider hurtCollider;
+    // The bullet carries its hurt collider, off until a hit turns it on at the hit point.
+    void Awake()
+    {
+        hurtCollider = new GameObject("Bullet Hurt Collider", typeof(SphereCollider)).AddComponent<HurtCollider>();
+        hurtCollider.transform.SetParent(transform, false);
+        hurtCollider.gameObject.SetActive(false);
+    }
     public void ActivateAll()
     {
         if (bulletHit)
         {
-            hurtCollider = new GameObject("Bullet Hurt Collider").AddComponent<HurtCollider>();
-            hurtCollider.transform.SetParent(transform, false);
             hurtCollider.transform.position = hitPosition;
+            hurtCollider.gameObject.SetActive(true);
         }
         Destroy(gameObject, 0.5f);
     }

@@ -56,6 +56,7 @@ public partial class PlayerAvatar : MonoBehaviour
         healthGrab = GetComponentInChildren<PlayerHealthGrab>(true);
         voiceChatFetched = voiceChat;
         if (playerHealth) playerHealth.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         if (playerDeathHead) { playerDeathHead.playerAvatar = this; playerDeathHead.setup = true; if (playerDeathHead.gameObject != gameObject) playerDeathHead.gameObject.SetActive(false); }
         if (tumble) tumble.playerAvatar = this;
         if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }
@@ -69,6 +70,9 @@ public partial class PlayerAvatar : MonoBehaviour
         fallDamageResetTimer -= Time.deltaTime;
         tumbleWingsOverrideTimer -= Time.deltaTime;
         overridePupilSizeTimer -= Time.deltaTime;
+        // The local player's movement keys give the raw input direction (x right, z forward).
+        if (PlayerController.instance && PlayerController.instance.playerAvatarScript == this)
+            InputDirectionRaw = new Vector3((Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f), 0f, (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f));
     }
 
     // Enemies within range of a noise go to investigate where it was made.

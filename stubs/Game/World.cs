@@ -238,6 +238,7 @@ public partial class HurtCollider : MonoBehaviour
         if (!enemy || enemy == enemyHost || detectionOnly) return false;
         var health = enemy.GetComponent<EnemyHealth>();
         if (health && (enemyDamage > 0 || enemyKill)) health.Hurt(enemyKill ? 9999 : enemyDamage, applyForce.normalized);
+        if (enemyStun && enemy.StateStunned) enemy.StateStunned.Set(enemyStunTime);
         var body = enemy.GetComponentInChildren<Rigidbody>();
         if (body) { body.AddForce(applyForce + transform.forward * enemyHitForce, ForceMode.Impulse); body.AddTorque(applyTorque + Vector3.up * enemyHitTorque, ForceMode.Impulse); }
         return true;

@@ -102,7 +102,8 @@ public static partial class Engine
         {
             var clone = (Component)Activator.CreateInstance(comp.GetType(), true);
             for (var t = comp.GetType(); t != null && t != typeof(Component); t = t.BaseType)
-                foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly)) f.SetValue(clone, f.GetValue(comp));
+                // A list is copied as Unity serializes it, so copies never share one (who grabs an item, …).
+                foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly)) f.SetValue(clone, f.GetValue(comp) is System.Collections.IList list && list.GetType().IsGenericType ? Activator.CreateInstance(list.GetType(), list) : f.GetValue(comp));
             clone.destroyed = false;
             copy.Attach(clone);
             map[comp] = clone;

@@ -1,0 +1,199 @@
+// Host commands and world parts for the Bird, Brawler and Burger jobs: the game's part only
+// (a player tumbling, landing, grabbing, being hurt, wearing a cosmetic; enemies; weapons; saving).
+using Photon.Pun;
+using UnityEngine;
+
+namespace GuestMedic.Host;
+
+public sealed partial class Host
+{
+    /// <summary>The zero-gravity staff (its projectile's area effect holds the drift settings), a
+    /// sledgehammer, a handgun and the Burger head cosmetic.</summary>
+    [World]
+    void BuildBirdBrawlerBurger()
+    {
+        var staff = AddItem("Item Staff Zero Gravity", "Zero Gravity Staff", Item.ItemKind.staff, SemiFunc.itemVolume.medium, typeof(ItemStaffZeroGravity));
+        var affect = new GameObject("Semi Affect Zero Gravity", typeof(SemiAffectZeroGravity));
+        var projectile = new GameObject("Zero Gravity Projectile", typeof(SlowProjectile));
+        new GameObject("Area Of Effect", typeof(SemiAreaOfEffect)).transform.SetParent(projectile.transform, false);
+        projectile.GetComponentInChildren<SemiAreaOfEffect>().semiAffectPrefab = new PrefabRef { ResourcePath = "Effects/" + affect.name };
+        staff.prefab.Prefab.GetComponent<ItemStaffZeroGravity>().projectilePrefab = new PrefabRef { ResourcePath = "Projectiles/" + projectile.name };
+        foreach (var (path, prefab) in new[] { ("Effects/", affect), ("Projectiles/", projectile) }) { Engine.MakeAsset(prefab); Resources.Assets[path + prefab.name] = prefab; }
+
+        var hammer = AddItem("Item Melee Sledge Hammer", "Sledge Hammer", Item.ItemKind.melee, SemiFunc.itemVolume.large, typeof(ItemMelee)).prefab.Prefab;
+        var hitbox = new GameObject("Hurt Collider", typeof(BoxCollider), typeof(HurtCollider));
+        hitbox.GetComponent<BoxCollider>().isTrigger = true;
+        hitbox.transform.SetParent(hammer.transform, false);
+        hitbox.transform.localPosition = new Vector3(0f, 0f, 2f);
+        hitbox.SetActive(false);
+        Engine.MakeAsset(hammer);
+        AddItem("Item Gun Handgun", "Handgun", Item.ItemKind.gun, SemiFunc.itemVolume.medium, typeof(ItemToggle), typeof(ItemBattery), typeof(ItemGun));
+        MetaManager.instance.AddCosmetic(new CosmeticAsset { assetName = "Burger", type = SemiFunc.CosmeticType.HeadAccessory });
+    }
+
+    static T Spawned<T>(string assetName) where T : Component =>
+        UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Items/" + assetName)).GetComponent<T>();
+
+    EnemyParent FindEnemy(string name) =>
+        UnityEngine.Object.FindObjectsOfType<EnemyParent>().FirstOrDefault(e => e.enemyName == name) ?? throw new ArgumentException("no enemy " + name);
+
+    /// <summary>`enemy NAME [HEALTH] [X Y Z] [KIND]`: an enemy with health (default 100) spawns, by default 5 m ahead of
+    /// the host; KIND names the enemy's own part (Beamer gives EnemyBeamer).</summary>
+    [Command("enemy")]
+    void SpawnEnemy(string[] args)
+    {
+        var root = new GameObject("Enemy " + args[0]);
+        root.transform.position = args.Length >= 5 ? new Vector3(float.Parse(args[2]), float.Parse(args[3]), float.Parse(args[4])) : new Vector3(0f, 0f, 5f);
+        var parent = root.AddComponent<EnemyParent>();
+        parent.enemyName = args[0];
+        var body = new GameObject("Enable", typeof(BoxCollider), typeof(EnemyHealth), typeof(EnemyStateStunned), typeof(Enemy));
+        body.transform.SetParent(root.transform, false);
+        body.GetComponent<EnemyHealth>().health = args.Length > 1 ? int.Parse(args[1]) : 100;
+        if (args.Length > 5) body.AddComponent(typeof(Enemy).Assembly.GetType("Enemy" + args[5], true));
+        Frame();
+    }
+
+    /// <summary>`enemystate NAME`: prints the enemy's health and state.</summary>
+    [Command("enemystate")]
+    void PrintEnemy(string[] args)
+    {
+        var enemy = FindEnemy(args[0]).Enemy;
+        var health = enemy.GetComponent<EnemyHealth>();
+        var stun = enemy.GetComponent<EnemyStateStunned>();
+        Console.WriteLine($"[Enemy] {args[0]}: health {health.healthCurrent}/{health.health}; {enemy.CurrentState}{(stun && stun.stunTimer > 0f ? $" {stun.stunTimer:0.0}s" : "")}");
+    }
+
+    /// <summary>`tumble NAME`: the player jumps and tumbles in mid-air (tumble request by input).</summary>
+    [Command("tumble")]
+    void Tumble(string[] args)
+    {
+        var avatar = Find(args[0]);
+        avatar.isGrounded = false;
+        avatar.tumble.TumbleRequest(true, true);
+        Frame();
+    }
+
+    /// <summary>`untumble NAME`: the player asks to leave the tumble (exit request by input).</summary>
+    [Command("untumble")]
+    void Untumble(string[] args) { Find(args[0]).tumble.TumbleRequest(false, true); Frame(); }
+
+    /// <summary>`land NAME [DAMAGE]`: the player lands; a fall that deals DAMAGE hurts unless the fall-damage reset is running.</summary>
+    [Command("land")]
+    void Land(string[] args)
+    {
+        var avatar = Find(args[0]);
+        avatar.isGrounded = true;
+        if (avatar.isTumbling) avatar.tumble.TumbleSet(false, false, true);
+        if (args.Length > 1 && avatar.fallDamageResetTimer <= 0f) avatar.playerHealth.Hurt(int.Parse(args[1]), false);
+        Frame();
+    }
+
+    /// <summary>`pit NAME`: the player falls into a death pit, whose hurt collider kills.</summary>
+    [Command("pit")]
+    void Pit(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var pit = new GameObject("Death Pit").AddComponent<HurtCollider>();
+        pit.deathPit = pit.playerKill = true;
+        pit.PlayerHurt(avatar);
+        UnityEngine.Object.Destroy(pit.gameObject);
+        Frame();
+    }
+
+    /// <summary>`hurt NAME DAMAGE`: an enemy hits the player for DAMAGE.</summary>
+    [Command("hurt")]
+    void HurtPlayer(string[] args) { Find(args[0]).playerHealth.Hurt(int.Parse(args[1]), false, 0); Frame(); }
+
+    /// <summary>`body NAME`: prints the player's tumble body: tumbling, grounded, gravity, velocity, wings gauge.</summary>
+    [Command("body")]
+    void PrintBody(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var rb = avatar.tumble.GetComponent<Rigidbody>();
+        var wings = avatar.GetComponentInChildren<ItemUpgradePlayerTumbleWingsLogic>();
+        float gauge = wings ? (float)typeof(ItemUpgradePlayerTumbleWingsLogic).GetField("tumbleWingTimer", Engine.Flags).GetValue(wings) : 0f;
+        Console.WriteLine($"[Body] {avatar.playerName}: {(avatar.isTumbling ? "tumbling" : "standing")}, {(avatar.isGrounded ? "grounded" : "airborne")}, gravity {(rb.useGravity ? "on" : "off")}, velocity {rb.linearVelocity.x:0.00} {rb.linearVelocity.y:0.00} {rb.linearVelocity.z:0.00}, wings {gauge:0.00}");
+    }
+
+    /// <summary>`grab NAME TARGET`: the player grabs TARGET's tumbling body, or TARGET's death head when TARGET is dead.</summary>
+    [Command("grab")]
+    void Grab(string[] args)
+    {
+        var target = Find(args[1]);
+        var grabbed = target.deadSet ? target.playerDeathHead.GetComponent<PhysGrabObject>() : target.tumble.GetComponent<PhysGrabObject>();
+        grabbed.GrabStarted(Find(args[0]).physGrabber);
+        Frame();
+    }
+
+    /// <summary>`release NAME`: the player lets go of what they hold.</summary>
+    [Command("release")]
+    void Release(string[] args) { Find(args[0]).physGrabber.ReleaseObject(-1); Frame(); }
+
+    /// <summary>`wear NAME COSMETIC` / `unwear NAME COSMETIC`: the player puts a cosmetic on or takes it off.</summary>
+    [Command("wear")]
+    void Wear(string[] args) => WearCosmetic(args, true);
+
+    [Command("unwear")]
+    void Unwear(string[] args) => WearCosmetic(args, false);
+
+    void WearCosmetic(string[] args, bool on)
+    {
+        var assets = (List<CosmeticAsset>)typeof(MetaManager).GetField("cosmeticAssets", Engine.Flags).GetValue(MetaManager.instance);
+        int index = assets.FindIndex(a => a.assetName == args[1]);
+        var worn = Find(args[0]).playerCosmetics.cosmeticEquippedRaw;
+        if (on && !worn.Contains(index)) worn.Add(index);
+        if (!on) worn.Remove(index);
+        Frame();
+    }
+
+    /// <summary>`swing NAME ENEMY`: the player swings a sledgehammer (spawned into their hands the first time) at the enemy 2 m ahead and its hitbox strikes it.</summary>
+    [Command("swing")]
+    void Swing(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var melee = avatar.physGrabber.grabbedPhysGrabObject ? avatar.physGrabber.grabbedPhysGrabObject.GetComponent<ItemMelee>() : null;
+        if (!melee) { melee = Spawned<ItemMelee>("Item Melee Sledge Hammer"); melee.GetComponent<PhysGrabObject>().GrabStarted(avatar.physGrabber); }
+        melee.GetComponent<PhysGrabObject>().Teleport(FindEnemy(args[1]).Enemy.transform.position + Vector3.back * 2f, Quaternion.identity);
+        melee.StateSet(ItemMelee.State.Active);
+        Frames(15);
+        melee.StateSet(ItemMelee.State.Idle);
+        Frame();
+    }
+
+    /// <summary>`tumblehit NAME ENEMY`: the tumbling player crashes into the enemy (the tumble's hurt collider strikes it).</summary>
+    [Command("tumblehit")]
+    void TumbleHit(string[] args)
+    {
+        var avatar = Find(args[0]);
+        if (avatar.tumble.hurtCollider.EnemyHurt(FindEnemy(args[1]).Enemy)) avatar.tumble.HitEnemy();
+        Frame();
+    }
+
+    /// <summary>`shoot NAME ENEMY`: the player shoots a handgun (spawned into their hands the first time) at the enemy from 3 m.</summary>
+    [Command("shoot")]
+    void Shoot(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var gun = avatar.physGrabber.grabbedPhysGrabObject ? avatar.physGrabber.grabbedPhysGrabObject.GetComponent<ItemGun>() : null;
+        if (!gun) { gun = Spawned<ItemGun>("Item Gun Handgun"); gun.GetComponent<PhysGrabObject>().GrabStarted(avatar.physGrabber); }
+        var target = FindEnemy(args[1]).Enemy.transform.position;
+        gun.GetComponent<PhysGrabObject>().Teleport(target + Vector3.back * 3f, Quaternion.LookRotation(Vector3.forward));
+        var toggle = gun.GetComponent<ItemToggle>();
+        toggle.ToggleItem(!toggle.toggleState, avatar.photonView.ViewID);
+        Frames(3);
+    }
+
+    /// <summary>`save`: the game saves; prints each player's upgrades as the save file holds them.</summary>
+    [Command("save")]
+    void Save(string[] args)
+    {
+        StatsManager.instance.SaveGame("host");
+        var saved = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, int>>>(File.ReadAllText(Application.persistentDataPath + "/saves/host/host.es3"));
+        foreach (var avatar in players.Values)
+        {
+            var upgrades = string.Join(", ", saved.Where(d => d.Key.StartsWith("playerUpgrade") && d.Value.GetValueOrDefault(avatar.steamID) != 0)
+                .Select(d => $"{d.Key["playerUpgrade".Length..]} {d.Value[avatar.steamID]}"));
+            Console.WriteLine($"[Save] {avatar.playerName}: upgrades {(upgrades.Length > 0 ? upgrades : "none")}");
+        }
+    }
+}
