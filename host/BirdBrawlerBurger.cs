@@ -73,6 +73,16 @@ public sealed partial class Host
         Frame();
     }
 
+    /// <summary>`jump NAME VX VY VZ`: the player leaves the ground moving at that velocity.</summary>
+    [Command("jump")]
+    void Jump(string[] args)
+    {
+        var avatar = Find(args[0]);
+        avatar.isGrounded = false;
+        avatar.GetComponent<Rigidbody>().linearVelocity = new Vector3(float.Parse(args[1]), float.Parse(args[2]), float.Parse(args[3]));
+        Frame();
+    }
+
     /// <summary>`untumble NAME`: the player asks to leave the tumble (exit request by input).</summary>
     [Command("untumble")]
     void Untumble(string[] args) { Find(args[0]).tumble.TumbleRequest(false, true); Frame(); }
@@ -104,15 +114,16 @@ public sealed partial class Host
     [Command("hurt")]
     void HurtPlayer(string[] args) { Find(args[0]).playerHealth.Hurt(int.Parse(args[1]), false, 0); Frame(); }
 
-    /// <summary>`body NAME`: prints the player's tumble body: tumbling, grounded, gravity, velocity, wings gauge.</summary>
+    /// <summary>`body NAME`: prints the player's tumble body (tumbling, grounded, gravity, velocity), wings gauge and own velocity.</summary>
     [Command("body")]
     void PrintBody(string[] args)
     {
         var avatar = Find(args[0]);
         var rb = avatar.tumble.GetComponent<Rigidbody>();
+        var move = avatar.GetComponent<Rigidbody>().linearVelocity;
         var wings = avatar.GetComponentInChildren<ItemUpgradePlayerTumbleWingsLogic>();
         float gauge = wings ? (float)typeof(ItemUpgradePlayerTumbleWingsLogic).GetField("tumbleWingTimer", Engine.Flags).GetValue(wings) : 0f;
-        Console.WriteLine($"[Body] {avatar.playerName}: {(avatar.isTumbling ? "tumbling" : "standing")}, {(avatar.isGrounded ? "grounded" : "airborne")}, gravity {(rb.useGravity ? "on" : "off")}, velocity {rb.linearVelocity.x:0.00} {rb.linearVelocity.y:0.00} {rb.linearVelocity.z:0.00}, wings {gauge:0.00}");
+        Console.WriteLine($"[Body] {avatar.playerName}: {(avatar.isTumbling ? "tumbling" : "standing")}, {(avatar.isGrounded ? "grounded" : "airborne")}, gravity {(rb.useGravity ? "on" : "off")}, velocity {rb.linearVelocity.x:0.00} {rb.linearVelocity.y:0.00} {rb.linearVelocity.z:0.00}, wings {gauge:0.00}; moving {move.x:0.00} {move.y:0.00} {move.z:0.00}");
     }
 
     /// <summary>`grab NAME TARGET`: the player grabs TARGET's tumbling body, or TARGET's death head when TARGET is dead.</summary>

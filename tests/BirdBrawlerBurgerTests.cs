@@ -40,6 +40,13 @@ public class BirdBrawlerBurgerTests
     }
 
     [Fact]
+    public void BirdSteersInTheAirTowardTheInputKeepingItsSpeed()
+    {
+        using var run = Granted(Bird);
+        Assert.Matches(@"moving 4\.9\d 0\.00 0\.\d\d", run.Run("jump Host 0 0 5", "hold D 0.6", "frames 30", "body Host"));
+    }
+
+    [Fact]
     public void BirdTumbleExitIsDroppedWhileSteeringAndReplayedWhenStill()
     {
         using var run = Granted(Bird);

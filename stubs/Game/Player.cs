@@ -71,6 +71,7 @@ public partial class PlayerAvatar : MonoBehaviour
         tumbleWingsOverrideTimer -= Time.deltaTime;
         overridePupilSizeTimer -= Time.deltaTime;
         // The local player's movement keys give the raw input direction (x right, z forward).
+        if (GetComponent<Rigidbody>() is { } body && body) rbVelocityRaw = body.linearVelocity;
         if (PlayerController.instance && PlayerController.instance.playerAvatarScript == this)
             InputDirectionRaw = new Vector3((Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f), 0f, (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f));
     }
@@ -320,9 +321,11 @@ public partial class PlayerController : MonoBehaviour
         EnergyCurrent = EnergyStart;
     }
 
+    // The controller moves the local player's body.
     public void ForceImpulse(Vector3 force)
     {
-        if (rb) rb.AddForce(force, ForceMode.Impulse);
+        var body = rb ? rb : playerAvatarScript ? playerAvatarScript.GetComponent<Rigidbody>() : null;
+        if (body) body.AddForce(force, ForceMode.Impulse);
     }
 }
 
