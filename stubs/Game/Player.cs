@@ -70,8 +70,8 @@ public partial class PlayerAvatar : MonoBehaviour
         fallDamageResetTimer -= Time.deltaTime;
         tumbleWingsOverrideTimer -= Time.deltaTime;
         overridePupilSizeTimer -= Time.deltaTime;
-        // The local player's movement keys give the raw input direction (x right, z forward).
         if (GetComponent<Rigidbody>() is { } body && body) rbVelocityRaw = body.linearVelocity;
+        // The local player's movement keys give the raw input direction (x right, z forward).
         if (PlayerController.instance && PlayerController.instance.playerAvatarScript == this)
             InputDirectionRaw = new Vector3((Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f), 0f, (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f));
     }
