@@ -171,10 +171,11 @@ public sealed partial class Host
         avatar.isGrounded = true;
         avatar.isSprinting = a.Length > 2 && a[2] == "sprint";
         avatar.InputDirectionRaw = Vector3.forward;
-        avatar.rbVelocityRaw = Vector3.forward * (avatar.isSprinting ? 5f : 2f);
+        var body = avatar.GetComponent<Rigidbody>();
+        body.linearVelocity = Vector3.forward * (avatar.isSprinting ? 5f : 2f);
         Frames((int)Math.Ceiling(Number(a[1]) / Time.fixedDeltaTime));
         avatar.isSprinting = false;
-        avatar.InputDirectionRaw = avatar.rbVelocityRaw = Vector3.zero;
+        avatar.InputDirectionRaw = body.linearVelocity = Vector3.zero;
         Frame();
     }
 

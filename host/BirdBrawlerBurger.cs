@@ -27,15 +27,12 @@ public sealed partial class Host
         hitbox.transform.localPosition = new Vector3(0f, 0f, 2f);
         hitbox.SetActive(false);
         Engine.MakeAsset(hammer);
-        AddItem("Item Gun Handgun", "Handgun", Item.ItemKind.gun, SemiFunc.itemVolume.medium, typeof(ItemToggle), typeof(ItemBattery), typeof(ItemGun));
+        AddItem("Item Gun Handgun", "Handgun", Item.ItemKind.gun, SemiFunc.itemVolume.medium, typeof(ItemToggle), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemGun));
         MetaManager.instance.AddCosmetic(new CosmeticAsset { assetName = "Burger", type = SemiFunc.CosmeticType.HeadAccessory });
     }
 
     static T Spawned<T>(string assetName) where T : Component =>
         UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Items/" + assetName)).GetComponent<T>();
-
-    EnemyParent FindEnemy(string name) =>
-        UnityEngine.Object.FindObjectsOfType<EnemyParent>().FirstOrDefault(e => e.enemyName == name) ?? throw new ArgumentException("no enemy " + name);
 
     /// <summary>`enemy NAME [HEALTH] [X Y Z] [KIND]`: an enemy with health (default 100) spawns, by default 5 m ahead of
     /// the host; KIND names the enemy's own part (Beamer gives EnemyBeamer).</summary>
@@ -194,12 +191,13 @@ public sealed partial class Host
         Frames(3);
     }
 
-    /// <summary>`save`: the game saves; prints each player's upgrades as the save file holds them.</summary>
+    /// <summary>`save [FILE]`: the game saves (to "host" by default); prints each player's upgrades as the save file holds them.</summary>
     [Command("save")]
     void Save(string[] args)
     {
-        StatsManager.instance.SaveGame("host");
-        var saved = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, int>>>(File.ReadAllText(Application.persistentDataPath + "/saves/host/host.es3"));
+        string file = args.Length > 0 ? args[0] : "host";
+        StatsManager.instance.SaveGame(file);
+        var saved = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, int>>>(File.ReadAllText(Application.persistentDataPath + "/saves/" + file + "/" + file + ".es3"));
         foreach (var avatar in players.Values)
         {
             var upgrades = string.Join(", ", saved.Where(d => d.Key.StartsWith("playerUpgrade") && d.Value.GetValueOrDefault(avatar.steamID) != 0)

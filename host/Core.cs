@@ -11,14 +11,6 @@ public sealed partial class Host
     [Command("locale")]
     void CoreLocale(string[] args) => UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = new() { Identifier = new() { Code = args[0] } };
 
-    /// <summary>`wear NAME COSMETIC`: the player puts on a head accessory of that name.</summary>
-    [Command("wear")]
-    void CoreWear(string[] args)
-    {
-        var asset = new CosmeticAsset { name = args[1], assetName = args[1], type = SemiFunc.CosmeticType.HeadAccessory };
-        Find(args[0]).playerCosmetics.cosmeticEquippedRaw.Add(MetaManager.instance.AddCosmetic(asset));
-    }
-
     /// <summary>`listener NAME`: an enemy that investigates noises stands beside the player.</summary>
     [Command("listener")]
     void CoreListener(string[] args)
@@ -55,8 +47,7 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`save NAME` / `load NAME` / `resetstats`: the game saves, loads or resets its stats.</summary>
-    [Command("save")] void CoreSave(string[] args) { StatsManager.instance.SaveGame(args[0]); Console.WriteLine("[Save] " + File.ReadAllText(Application.persistentDataPath + "/saves/" + args[0] + "/" + args[0] + ".es3")); }
+    /// <summary>`load NAME` / `resetstats`: the game loads a save or resets its stats.</summary>
     [Command("load")] void CoreLoad(string[] args) { StatsManager.instance.LoadGame(args[0]); Frame(); }
     [Command("resetstats")] void CoreResetStats(string[] args) { StatsManager.instance.ResetAllStats(); Frame(); }
 

@@ -141,7 +141,7 @@ public class CoreTests
         run.Run("players Alice", "buy Alice Speed 2");
         Grant(run, 2, 6);
         Assert.Contains("upgrades Speed 1", run.Run("state Alice"));
-        Assert.Contains("\"playerUpgradeSpeed\":{\"Alice\":2}", run.Run("save s1"));
+        Assert.Contains("[Save] Alice: upgrades Speed 2", run.Run("save s1"));
         Assert.Contains("upgrades Speed 1", run.Run("state Alice"));
         var reset = run.Run("buy Alice Speed", "resetstats", "state Alice");
         Assert.Contains("Alice: role none", reset);
