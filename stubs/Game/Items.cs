@@ -781,6 +781,25 @@ public partial class ItemDrone : MonoBehaviour
     }
 }
 
+// The healing drone's part: while switched on and charged it drains its battery and heals the players near it once a second.
+public partial class ItemDroneHeal : MonoBehaviour
+{
+    public float healRadius = 4f, drainRate = 2f;
+    public int healAmount = 10;
+    float healTimer;
+    void Update()
+    {
+        var toggle = GetComponent<ItemToggle>();
+        var battery = GetComponent<ItemBattery>();
+        if (!toggle || !toggle.toggleState || !battery || battery.batteryLife <= 0f || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+        battery.DrainContinuous(drainRate);
+        if ((healTimer -= Time.deltaTime) > 0f) return;
+        healTimer = 1f;
+        foreach (var player in SemiFunc.PlayerGetList())
+            if (Vector3.Distance(player.transform.position, transform.position) <= healRadius) player.playerHealth.HealOther(healAmount, true);
+    }
+}
+
 public partial class ItemUpgrade : MonoBehaviour { }
 public partial class ItemUpgradePlayerHealth : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
 public partial class ItemUpgradePlayerSprintSpeed : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
