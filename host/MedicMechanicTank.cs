@@ -10,8 +10,12 @@ public sealed partial class Host
 {
     /// <summary>The game's healing drone: a battery drone that heals the players near it while switched on.</summary>
     [World]
-    void BuildHealingDrone() => AddItem("Item Drone Heal", "Healing Drone", Item.ItemKind.item, SemiFunc.itemVolume.small,
-        typeof(ItemDrone), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemDroneHeal));
+    void BuildHealingDrone()
+    {
+        var drone = AddItem("Item Drone Heal", "Healing Drone", Item.ItemKind.item, SemiFunc.itemVolume.small,
+            typeof(ItemDrone), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemDroneHeal));
+        drone.prefab.Prefab.GetComponent<Rigidbody>().useGravity = false; // the level has no floor to land on
+    }
 
     /// <summary>`die NAME`: the player dies; their death head drops where they stood.</summary>
     [Command("die")]
@@ -70,5 +74,22 @@ public sealed partial class Host
                 + $"held by {string.Join(",", phys.playerGrabbing.Select(g => g.playerAvatar.playerName))}; "
                 + (equip.IsEquipped() ? "in inventory of " + equip.GetOwnerPlayerAvatar()?.playerName : "not in inventory") + $"; at {drone.transform.position}");
         }
+    }
+
+    /// <summary>`hurt NAME DAMAGE [enemy]`: the player takes DAMAGE: from a fall, or from an enemy's hurt collider touching them.</summary>
+    [Command("hurt")]
+    void HurtCommand(string[] a)
+    {
+        var avatar = Find(a[0]);
+        int damage = int.Parse(a[1]);
+        if (a.Length < 3 || a[2] != "enemy") { avatar.playerHealth.Hurt(damage, false); Frame(); return; }
+        var enemy = UnityEngine.Object.FindObjectOfType<Enemy>() ?? new GameObject("Enemy", typeof(Enemy), typeof(EnemyHealth)).GetComponent<Enemy>();
+        var hit = new GameObject("Enemy Hurt Collider").AddComponent<HurtCollider>();
+        hit.transform.position = avatar.transform.position;
+        hit.enemyHost = enemy;
+        hit.playerDamage = damage;
+        hit.PlayerHurt(avatar);
+        UnityEngine.Object.Destroy(hit.gameObject);
+        Frame();
     }
 }

@@ -127,6 +127,13 @@ public partial class ItemEquippable : MonoBehaviour
         if (currentState != ItemState.Unequipping || (stateTimer -= Time.deltaTime) > 0f) return;
         currentState = ItemState.Idle;
         isUnequipping = false;
+        // An item taken out of the inventory comes out in its owner's hands.
+        var phys = GetComponent<PhysGrabObject>();
+        if (!isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && phys && !ownerPlayer.physGrabber.grabbed)
+        {
+            phys.Teleport(ownerPlayer.transform.position + Vector3.up + ownerPlayer.transform.forward * 0.6f, transform.rotation);
+            phys.GrabStarted(ownerPlayer.physGrabber);
+        }
         ownerPlayer = null;
     }
     public PlayerAvatar GetOwnerPlayerAvatar() => ownerPlayer;
