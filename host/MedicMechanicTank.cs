@@ -41,13 +41,14 @@ public sealed partial class Host
     [Command("release")]
     void ReleaseCommand(string[] a) { Find(a[0]).physGrabber.ReleaseObject(-1); Frame(); }
 
-    /// <summary>`face NAME INDEX [off]`: the player makes expression INDEX (0 angry … 4 eyes closed), or stops it.</summary>
+    /// <summary>`face NAME EXPRESSION|off`: the player makes an expression (its index or name: 0 Angry … 4 Closed eyes) at full strength, or drops every expression.</summary>
     [Command("face")]
     void FaceCommand(string[] a)
     {
         var avatar = Find(a[0]);
-        if (a.Length > 2 && a[2] == "off") avatar.photonView.RPC("PlayerExpressionStopRPC", RpcTarget.All, int.Parse(a[1]));
-        else avatar.photonView.RPC("PlayerExpressionSetRPC", RpcTarget.All, int.Parse(a[1]), 100f);
+        var info = new PhotonMessageInfo(avatar.photonView.Owner, PhotonNetwork.ServerTimestamp, avatar.photonView);
+        if (a[1] == "off") avatar.PlayerExpressionResetRPC(info);
+        else avatar.PlayerExpressionSetRPC(int.TryParse(a[1], out int i) ? i : avatar.playerExpression.expressions.FindIndex(e => e.expressionName == a[1]), 100f, info);
         Frame();
     }
 
@@ -91,5 +92,100 @@ public sealed partial class Host
         hit.PlayerHurt(avatar);
         UnityEngine.Object.Destroy(hit.gameObject);
         Frame();
+    }
+
+    /// <summary>`upgrade NAME KIND [N]`: the player takes N upgrades of that kind (Health, Stamina, Strength, Speed, …).</summary>
+    [Command("upgrade")]
+    void UpgradeCommand(string[] a)
+    {
+        var names = new Dictionary<string, string> { ["Stamina"] = "Energy", ["Strength"] = "GrabStrength", ["Range"] = "GrabRange", ["Speed"] = "SprintSpeed", ["Throw"] = "ThrowStrength", ["Launch"] = "TumbleLaunch" };
+        typeof(PunManager).GetMethod("UpgradePlayer" + names.GetValueOrDefault(a[1], a[1])).Invoke(PunManager.instance, new object[] { Find(a[0]).steamID, a.Length > 2 ? int.Parse(a[2]) : 1 });
+        Frame();
+    }
+
+    /// <summary>The game's baseball bat in the catalogue, and one lying in the level as "bat" (hits enemies for 20).</summary>
+    [World]
+    void BuildBat()
+    {
+        var bat = AddItem("Item Melee Baseball Bat", "Baseball Bat", Item.ItemKind.melee, SemiFunc.itemVolume.large, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable));
+        bat.prefab.Prefab.GetComponent<Rigidbody>().useGravity = false;
+        var hit = new GameObject("Bat Hurt Collider").AddComponent<HurtCollider>();
+        hit.transform.SetParent(bat.prefab.Prefab.transform, false);
+        hit.enemyDamage = 20;
+        UnityEngine.Object.Instantiate(bat.prefab.Prefab, new Vector3(1f, 0f, 1f), Quaternion.identity).name = "bat";
+    }
+
+    /// <summary>`swing NAME`: the weapon the player holds hits the enemy (one enemy of 100 health appears on the first swing); prints its health.</summary>
+    [Command("swing")]
+    void SwingCommand(string[] a)
+    {
+        var held = Find(a[0]).physGrabber.grabbedPhysGrabObject;
+        var hit = held ? held.GetComponentInChildren<HurtCollider>(true) : null;
+        if (!hit) { Console.WriteLine("[Host] " + a[0] + " holds no weapon"); return; }
+        var enemy = UnityEngine.Object.FindObjectOfType<Enemy>();
+        if (!enemy) { enemy = new GameObject("Enemy", typeof(Enemy), typeof(EnemyHealth)).GetComponent<Enemy>(); Frame(); }
+        hit.EnemyHurt(enemy);
+        Frame();
+        var health = enemy.GetComponent<EnemyHealth>();
+        Console.WriteLine($"[Enemy] health {health.healthCurrent}/{health.health}");
+    }
+
+    /// <summary>`loot NAME VALUE`: a valuable worth VALUE lies in the level as NAME.</summary>
+    [Command("loot")]
+    void LootCommand(string[] a)
+    {
+        var go = new GameObject(a[0], typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(ValuableObject), typeof(PhysGrabObjectImpactDetector));
+        go.GetComponent<Rigidbody>().useGravity = false;
+        go.transform.position = new Vector3(0f, 0f, 3f);
+        go.GetComponent<ValuableObject>().DollarValueSetRPC(float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture));
+        Frame();
+    }
+
+    /// <summary>`bump NAME SPEED`: the object hits the level at SPEED m/s; prints a valuable's value.</summary>
+    [Command("bump")]
+    void BumpCommand(string[] a)
+    {
+        var target = GameObject.Find(a[0]);
+        var wall = GameObject.Find("Wall") ?? new GameObject("Wall", typeof(BoxCollider));
+        target.GetComponent<PhysGrabObjectImpactDetector>().OnCollisionStay(new Collision { collider = wall.GetComponent<Collider>(), relativeVelocity = Vector3.forward * float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) });
+        Frame();
+        LootValue(target);
+    }
+
+    /// <summary>`value NAME`: prints the valuable's value.</summary>
+    [Command("value")]
+    void ValueCommand(string[] a) => LootValue(GameObject.Find(a[0]));
+
+    static void LootValue(GameObject target)
+    {
+        var valuable = target ? target.GetComponent<ValuableObject>() : null;
+        Console.WriteLine(valuable ? $"[Value] {target.name}: {valuable.dollarValueCurrent:0.##}/{valuable.dollarValueOriginal:0.##}" : "[Value] gone");
+    }
+
+    /// <summary>`trap NAME`: a propane tank trap lies in the level as NAME, next to the host; once set off its fire hurts the players within 2 m.</summary>
+    [Command("trap")]
+    void TrapCommand(string[] a)
+    {
+        var go = new GameObject(a[0], typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject));
+        go.GetComponent<Rigidbody>().useGravity = false;
+        go.transform.position = new Vector3(0f, 0f, 1f);
+        var trap = go.AddComponent<PropaneTankTrap>();
+        var fire = new GameObject("Fire", typeof(SphereCollider));
+        fire.transform.SetParent(go.transform, false);
+        fire.GetComponent<SphereCollider>().radius = 2f;
+        trap.hurtCollider = fire.AddComponent<HurtCollider>();
+        trap.hurtCollider.playerDamage = 25;
+        trap.hurtCollider.enabled = false;
+        Frame();
+    }
+
+    /// <summary>`trigger NAME`: a player sets the trap off; a frame later prints whether it is active.</summary>
+    [Command("trigger")]
+    void TriggerCommand(string[] a)
+    {
+        var trap = GameObject.Find(a[0]).GetComponent<Trap>();
+        trap.TrapActivateSync();
+        Frames(2);
+        Console.WriteLine($"[Trap] {a[0]}: active {trap.trapActive}");
     }
 }

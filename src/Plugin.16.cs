@@ -426,7 +426,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         // Players who are not the chosen mechanic, or when the mod is off, are never blocked.
         if (!enabled || !hostReady || !modEnabled.Value || !player || repairRules.Selected == null || native.Id(player) != repairRules.Selected) return true;
-        // The chosen mechanic may repair natively only while laughing, unpaused and outside
+        // The chosen mechanic may repair natively only while making the repair expression, unpaused and outside
         // the menu.
         return repairError == null && mapReady && !menuOpen && Time.timeScale > 0f && native.CanUse(player) && native.ExpressionActive(player, RepairExpressionIndex);
     }

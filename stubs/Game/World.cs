@@ -169,7 +169,9 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
             if (damage > 0) enemy.Hurt(damage, direction);
             enemyInteractionTimer = 0.5f;
         }
-        if (force > breakForce && !isIndestructible && !(physGrabObject && physGrabObject.Indestructible)) Break(force - breakForce, collision.collider.transform.position);
+        // breakForce scales how hard an impact strikes the object (10 is normal); impacts above 10 take value.
+        float impact = force * breakForce / 10f;
+        if (impact > 10f && !isIndestructible && !(physGrabObject && physGrabObject.Indestructible)) Break(impact - 10f, collision.collider.transform.position);
     }
     public void Break(float valueLost, Vector3 contactPoint)
     {
