@@ -188,4 +188,16 @@ public sealed partial class Host
         Frames(2);
         Console.WriteLine($"[Trap] {a[0]}: active {trap.trapActive}");
     }
+
+    /// <summary>`pit NAME`: the player's death head falls into a death pit: the pit's hurt collider touches it.</summary>
+    [Command("pit")]
+    void PitCommand(string[] a)
+    {
+        var head = Find(a[0]).playerDeathHead;
+        var pit = new GameObject("Death Pit").AddComponent<HurtCollider>();
+        pit.deathPit = true;
+        pit.CanHit(head.gameObject, 0.5f, false, head.transform.position, HurtCollider.HitType.PhysObject);
+        UnityEngine.Object.Destroy(pit.gameObject);
+        Frame();
+    }
 }

@@ -349,14 +349,17 @@ internal sealed class TankRules
     }
 
     /// <summary>
-    /// Always leaves at least 1 health. Example: incoming 40, health 25 absorbs 24.
+    /// Always leaves at least 1 health. Example: incoming 40, health 15 absorbs 14.
     /// </summary>
     internal static int Absorbed(int incoming, int health)
         => incoming > 0 && health > 1
             ? Math.Min(health - 1, TransferDamage(incoming)) : 0;
 
+    /// <summary>
+    /// The Tank pays 50% of the covered damage, rounded up: 7 costs 4.
+    /// </summary>
     internal static int TransferDamage(int incoming)
-        => Math.Max(0, incoming);
+        => incoming <= 0 ? 0 : (int)((incoming + 1L) / 2L);
 
     internal static int Maximum(int upgradeBonus)
         => (int)Math.Min(int.MaxValue, 200L + Math.Max(0, upgradeBonus));
