@@ -20,6 +20,8 @@ public class MedicMechanicTankTests
     public void MedicRevivesAnAllyWhoseDeathHeadSheHoldsForTwoAndAHalfSeconds()
     {
         using var run = Granted(0);
+        // A living ally's head cannot be used.
+        Assert.DoesNotContain("Native revive issued", run.Run("grab Host Alice", "wait 3", "release Host"));
         run.Run("die Alice", "grab Host Alice", "wait 2");
         Assert.Contains("health 0/100 (dead)", run.Run("state Alice"));
         var revived = run.Run("wait 1", "state Alice", "screen");
@@ -30,18 +32,16 @@ public class MedicMechanicTankTests
     }
 
     [Fact]
-    public void TheOneRevivalStockWaitsForItsCooldownAndAPitContactBlocksFiveSeconds()
+    public void APitContactBlocksRevivalFiveSecondsAndTheOneStockThenCoolsDown()
     {
         using var run = Granted(0);
-        run.Run("die Alice", "grab Host Alice", "wait 3", "die Bob", "grab Host Bob", "wait 3");
+        // The head fell into a pit: no revive until 5 s after, then the 2.5 s hold.
+        run.Run("die Alice", "pit Alice", "grab Host Alice", "wait 6");
+        Assert.Contains("health 0/100 (dead)", run.Run("state Alice"));
+        Assert.Contains("Native revive issued: Host -> Alice", run.Run("wait 2"));
+        run.Run("die Bob", "grab Host Bob", "wait 3");
         Assert.Contains("health 0/100 (dead)", run.Run("state Bob"));
         Assert.Contains("[Speech] Host: Revival cooldown: 59", run.Run("chat Host /c"));
-        Assert.Contains("[Speech] Host: Revival ready.", run.Run("release Host", "wait 600"));
-        Assert.Contains("[Speech] Host: Revival ready", run.Run("chat Host /c"));
-        // The head fell into a pit: no revive until 5 s after, then the 2.5 s hold.
-        run.Run("pit Bob", "grab Host Bob", "wait 6");
-        Assert.Contains("health 0/100 (dead)", run.Run("state Bob"));
-        Assert.Contains("Native revive issued: Host -> Bob", run.Run("wait 2"));
     }
 
     [Fact]
@@ -89,7 +89,7 @@ public class MedicMechanicTankTests
     }
 
     [Fact]
-    public void RepairStopsAtHalfTheValuePerStageAndTheAllowanceRefillsAfterTenMinutes()
+    public void RepairStopsAtHalfTheValuePerStageThenCoolsDown()
     {
         using var run = Granted(1);
         var spent = run.Run("loot jar 1000", "bump jar 610", "grab Host jar", "face Host 3", "wait 30", "value jar", "screen");
@@ -97,9 +97,6 @@ public class MedicMechanicTankTests
         Assert.Contains("[Value] jar: 900/1000", spent);
         Assert.Contains("[Screen] Mechanic repair exhausted: 50% used; replenishes in 10 minutes.", spent);
         Assert.Contains("[Speech] Host: Repair cooldown: 5", run.Run("chat Host /c"));
-        var refilled = run.Run("wait 600");
-        Assert.Contains("Mechanic repair allowance fully restored: player=Host", refilled);
-        Assert.Contains("[Speech] Host: Repair available", refilled);
     }
 
     [Fact]
@@ -155,6 +152,23 @@ public class MedicMechanicTankTests
         var cooling = run.Run("face Host Angry", "wait 1", "hurt Host 50 enemy", "state Host");
         Assert.DoesNotContain("[Speech] Host: Invincible\n", cooling);
         Assert.Contains("health 257/300", cooling);
-        Assert.Contains("[Speech] Host: Invincible available", run.Run("face Host off", "wait 590"));
+    }
+
+    [Fact]
+    public void RevivalRepairAndInvincibilityAreBackAfterTenMinutes()
+    {
+        using var run = Granted(0);
+        run.Run("key F8", "key RightArrow", "frames 1", "key DownArrow", "key Return", "frames 5");
+        run.Run("key F8", "key RightArrow", "frames 1", "key DownArrow", "frames 1", "key DownArrow", "key Return", "frames 5");
+        Assert.Contains("Alice: role [Mechanic]", run.Run("state Alice"));
+        Assert.Contains("Bob: role [Tank]", run.Run("state Bob"));
+        Assert.Contains("[Speech] Alice: Repair limit reached.", run.Run("loot jar 1000", "bump jar 610", "grab Alice jar", "face Alice 3", "wait 30"));
+        Assert.Contains("[Speech] Bob: Invincible", run.Run("face Alice off", "release Alice", "face Bob Angry", "wait 1", "face Bob off"));
+        Assert.Contains("Native revive issued: Host -> Alice", run.Run("die Alice", "grab Host Alice", "wait 3", "release Host"));
+        var back = run.Run("wait 600");
+        Assert.Contains("[Speech] Host: Revival ready.", back);
+        Assert.Contains("Mechanic repair allowance fully restored: player=Alice", back);
+        Assert.Contains("[Speech] Alice: Repair available", back);
+        Assert.Contains("[Speech] Bob: Invincible available", back);
     }
 }
