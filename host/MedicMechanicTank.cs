@@ -1,6 +1,7 @@
-// Host part for the Medic, Mechanic and Tank: the game's healing drone in the item catalogue, and
-// the game events those roles' jobs hook (a player dying, grabbing, making a face, using an item,
-// being hurt).
+// Host part for the Medic, Mechanic and Tank: the game's healing drone and baseball bat in the
+// item catalogue, valuables and a propane trap in the level, and the game events those roles' jobs
+// hook (a player dying, grabbing, making a face, using an item, being hurt, an object's impact, a
+// trap set off, a death pit touched).
 using Photon.Pun;
 using UnityEngine;
 
@@ -19,31 +20,31 @@ public sealed partial class Host
 
     /// <summary>`die NAME`: the player dies; their death head drops where they stood.</summary>
     [Command("die")]
-    void DieCommand(string[] a) { Find(a[0]).PlayerDeath(-1); Frame(); }
+    void PlayerDies(string[] a) { Find(a[0]).PlayerDeath(-1); Frame(); }
 
     /// <summary>`grab NAME WHAT`: the player grabs WHAT: a player's name (that player's death head),
     /// `drone` (the healing drone) or the name of an object in the level.</summary>
     [Command("grab")]
-    void GrabCommand(string[] a)
+    void PlayerGrabs(string[] a)
     {
         var grabber = Find(a[0]).physGrabber;
         if (grabber.grabbedPhysGrabObject) grabber.ReleaseObject(-1);
-        GrabTarget(a[1]).GrabStarted(grabber);
+        GrabbableNamed(a[1]).GrabStarted(grabber);
         Frame();
     }
 
-    PhysGrabObject GrabTarget(string what) =>
+    PhysGrabObject GrabbableNamed(string what) =>
         players.TryGetValue(what, out var owner) ? owner.playerDeathHead.GetComponent<PhysGrabObject>()
         : what == "drone" ? UnityEngine.Object.FindObjectsOfType<ItemDroneHeal>().Select(d => d.GetComponent<PhysGrabObject>()).FirstOrDefault()
         : GameObject.Find(what)?.GetComponent<PhysGrabObject>() ?? throw new ArgumentException("nothing to grab named " + what);
 
     /// <summary>`release NAME`: the player lets go of what they hold.</summary>
     [Command("release")]
-    void ReleaseCommand(string[] a) { Find(a[0]).physGrabber.ReleaseObject(-1); Frame(); }
+    void PlayerLetsGo(string[] a) { Find(a[0]).physGrabber.ReleaseObject(-1); Frame(); }
 
     /// <summary>`face NAME EXPRESSION|off`: the player makes an expression (its index or name: 0 Angry … 4 Closed eyes) at full strength, or drops every expression.</summary>
     [Command("face")]
-    void FaceCommand(string[] a)
+    void PlayerMakesFace(string[] a)
     {
         var avatar = Find(a[0]);
         var info = new PhotonMessageInfo(avatar.photonView.Owner, PhotonNetwork.ServerTimestamp, avatar.photonView);
@@ -54,7 +55,7 @@ public sealed partial class Host
 
     /// <summary>`use NAME`: the player switches the item they hold on or off.</summary>
     [Command("use")]
-    void UseCommand(string[] a)
+    void PlayerUsesItem(string[] a)
     {
         var avatar = Find(a[0]);
         var toggle = avatar.physGrabber.grabbedPhysGrabObject ? avatar.physGrabber.grabbedPhysGrabObject.GetComponent<ItemToggle>() : null;
@@ -65,7 +66,7 @@ public sealed partial class Host
 
     /// <summary>`drone`: prints the healing drones: where, battery, who holds or carries them.</summary>
     [Command("drone")]
-    void DroneCommand(string[] a)
+    void PrintHealingDrones(string[] a)
     {
         foreach (var drone in UnityEngine.Object.FindObjectsOfType<ItemDroneHeal>())
         {
@@ -79,7 +80,7 @@ public sealed partial class Host
 
     /// <summary>`hurt NAME DAMAGE [enemy]`: the player takes DAMAGE: from a fall, or from an enemy's hurt collider touching them.</summary>
     [Command("hurt")]
-    void HurtCommand(string[] a)
+    void PlayerIsHurt(string[] a)
     {
         var avatar = Find(a[0]);
         int damage = int.Parse(a[1]);
@@ -96,7 +97,7 @@ public sealed partial class Host
 
     /// <summary>`upgrade NAME KIND [N]`: the player takes N upgrades of that kind (Health, Stamina, Strength, Speed, …).</summary>
     [Command("upgrade")]
-    void UpgradeCommand(string[] a)
+    void PlayerTakesUpgrade(string[] a)
     {
         var names = new Dictionary<string, string> { ["Stamina"] = "Energy", ["Strength"] = "GrabStrength", ["Range"] = "GrabRange", ["Speed"] = "SprintSpeed", ["Throw"] = "ThrowStrength", ["Launch"] = "TumbleLaunch" };
         typeof(PunManager).GetMethod("UpgradePlayer" + names.GetValueOrDefault(a[1], a[1])).Invoke(PunManager.instance, new object[] { Find(a[0]).steamID, a.Length > 2 ? int.Parse(a[2]) : 1 });
@@ -105,7 +106,7 @@ public sealed partial class Host
 
     /// <summary>The game's baseball bat in the catalogue, and one lying in the level as "bat" (hits enemies for 20).</summary>
     [World]
-    void BuildBat()
+    void BuildBaseballBat()
     {
         var bat = AddItem("Item Melee Baseball Bat", "Baseball Bat", Item.ItemKind.melee, SemiFunc.itemVolume.large, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable));
         bat.prefab.Prefab.GetComponent<Rigidbody>().useGravity = false;
@@ -117,7 +118,7 @@ public sealed partial class Host
 
     /// <summary>`swing NAME`: the weapon the player holds hits the enemy (one enemy of 100 health appears on the first swing); prints its health.</summary>
     [Command("swing")]
-    void SwingCommand(string[] a)
+    void PlayerSwingsWeapon(string[] a)
     {
         var held = Find(a[0]).physGrabber.grabbedPhysGrabObject;
         var hit = held ? held.GetComponentInChildren<HurtCollider>(true) : null;
@@ -132,7 +133,7 @@ public sealed partial class Host
 
     /// <summary>`loot NAME VALUE`: a valuable worth VALUE lies in the level as NAME.</summary>
     [Command("loot")]
-    void LootCommand(string[] a)
+    void ValuableLies(string[] a)
     {
         var go = new GameObject(a[0], typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(ValuableObject), typeof(PhysGrabObjectImpactDetector));
         go.GetComponent<Rigidbody>().useGravity = false;
@@ -143,20 +144,20 @@ public sealed partial class Host
 
     /// <summary>`bump NAME SPEED`: the object hits the level at SPEED m/s; prints a valuable's value.</summary>
     [Command("bump")]
-    void BumpCommand(string[] a)
+    void ObjectBumps(string[] a)
     {
         var target = GameObject.Find(a[0]);
         var wall = GameObject.Find("Wall") ?? new GameObject("Wall", typeof(BoxCollider));
         target.GetComponent<PhysGrabObjectImpactDetector>().OnCollisionStay(new Collision { collider = wall.GetComponent<Collider>(), relativeVelocity = Vector3.forward * float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) });
         Frame();
-        LootValue(target);
+        PrintValuable(target);
     }
 
     /// <summary>`value NAME`: prints the valuable's value.</summary>
     [Command("value")]
-    void ValueCommand(string[] a) => LootValue(GameObject.Find(a[0]));
+    void PrintValue(string[] a) => PrintValuable(GameObject.Find(a[0]));
 
-    static void LootValue(GameObject target)
+    static void PrintValuable(GameObject target)
     {
         var valuable = target ? target.GetComponent<ValuableObject>() : null;
         Console.WriteLine(valuable ? $"[Value] {target.name}: {valuable.dollarValueCurrent:0.##}/{valuable.dollarValueOriginal:0.##}" : "[Value] gone");
@@ -164,7 +165,7 @@ public sealed partial class Host
 
     /// <summary>`trap NAME`: a propane tank trap lies in the level as NAME, next to the host; once set off its fire hurts the players within 2 m.</summary>
     [Command("trap")]
-    void TrapCommand(string[] a)
+    void PropaneTrapLies(string[] a)
     {
         var go = new GameObject(a[0], typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject));
         go.GetComponent<Rigidbody>().useGravity = false;
@@ -181,7 +182,7 @@ public sealed partial class Host
 
     /// <summary>`trigger NAME`: a player sets the trap off; a frame later prints whether it is active.</summary>
     [Command("trigger")]
-    void TriggerCommand(string[] a)
+    void TrapIsSetOff(string[] a)
     {
         var trap = GameObject.Find(a[0]).GetComponent<Trap>();
         trap.TrapActivateSync();
@@ -191,7 +192,7 @@ public sealed partial class Host
 
     /// <summary>`pit NAME`: the player's death head falls into a death pit: the pit's hurt collider touches it.</summary>
     [Command("pit")]
-    void PitCommand(string[] a)
+    void HeadTouchesPit(string[] a)
     {
         var head = Find(a[0]).playerDeathHead;
         var pit = new GameObject("Death Pit").AddComponent<HurtCollider>();

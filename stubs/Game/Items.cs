@@ -127,13 +127,6 @@ public partial class ItemEquippable : MonoBehaviour
         if (currentState != ItemState.Unequipping || (stateTimer -= Time.deltaTime) > 0f) return;
         currentState = ItemState.Idle;
         isUnequipping = false;
-        // An item taken out of the inventory comes out in its owner's hands.
-        var phys = GetComponent<PhysGrabObject>();
-        if (!isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && phys && !ownerPlayer.physGrabber.grabbed)
-        {
-            phys.Teleport(ownerPlayer.transform.position + Vector3.up + ownerPlayer.transform.forward * 0.6f, transform.rotation);
-            phys.GrabStarted(ownerPlayer.physGrabber);
-        }
         ownerPlayer = null;
     }
     public PlayerAvatar GetOwnerPlayerAvatar() => ownerPlayer;
@@ -173,6 +166,8 @@ public partial class ItemEquippable : MonoBehaviour
         if (currentState == ItemState.Idle) { ownerPlayer = null; inventorySpotIndex = -1; return; }
         var view = PhotonView.Find(physGrabberPhotonViewID);
         if (view) ownerPlayer = view.GetComponent<PlayerAvatar>();
+        // An item taken out of the inventory lands in its owner's hand; a forced unequip only drops it.
+        if (currentState == ItemState.Unequipping && !isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && GetComponent<PhysGrabObject>() is { } phys && phys) phys.GrabStarted(ownerPlayer.physGrabber);
         if (currentState == ItemState.Unequipping) { inventorySpotIndex = -1; stateTimer = unequipTime; return; }
         inventorySpotIndex = spotIndex;
         if (spotIndex >= 0 && ownerPlayer && ownerPlayer == PlayerAvatar.instance && Inventory.instance)
