@@ -95,22 +95,6 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`pit NAME`: the player falls into a death pit, whose hurt collider kills.</summary>
-    [Command("pit")]
-    void Pit(string[] args)
-    {
-        var avatar = Find(args[0]);
-        var pit = new GameObject("Death Pit").AddComponent<HurtCollider>();
-        pit.deathPit = pit.playerKill = true;
-        pit.PlayerHurt(avatar);
-        UnityEngine.Object.Destroy(pit.gameObject);
-        Frame();
-    }
-
-    /// <summary>`hurt NAME DAMAGE`: an enemy hits the player for DAMAGE.</summary>
-    [Command("hurt")]
-    void HurtPlayer(string[] args) { Find(args[0]).playerHealth.Hurt(int.Parse(args[1]), false, 0); Frame(); }
-
     /// <summary>`body NAME`: prints the player's tumble body (tumbling, grounded, gravity, velocity), wings gauge and own velocity.</summary>
     [Command("body")]
     void PrintBody(string[] args)
@@ -122,20 +106,6 @@ public sealed partial class Host
         float gauge = wings ? (float)typeof(ItemUpgradePlayerTumbleWingsLogic).GetField("tumbleWingTimer", Engine.Flags).GetValue(wings) : 0f;
         Console.WriteLine($"[Body] {avatar.playerName}: {(avatar.isTumbling ? "tumbling" : "standing")}, {(avatar.isGrounded ? "grounded" : "airborne")}, gravity {(rb.useGravity ? "on" : "off")}, velocity {rb.linearVelocity.x:0.00} {rb.linearVelocity.y:0.00} {rb.linearVelocity.z:0.00}, wings {gauge:0.00}; moving {move.x:0.00} {move.y:0.00} {move.z:0.00}");
     }
-
-    /// <summary>`grab NAME TARGET`: the player grabs TARGET's tumbling body, or TARGET's death head when TARGET is dead.</summary>
-    [Command("grab")]
-    void Grab(string[] args)
-    {
-        var target = Find(args[1]);
-        var grabbed = target.deadSet ? target.playerDeathHead.GetComponent<PhysGrabObject>() : target.tumble.GetComponent<PhysGrabObject>();
-        grabbed.GrabStarted(Find(args[0]).physGrabber);
-        Frame();
-    }
-
-    /// <summary>`release NAME`: the player lets go of what they hold.</summary>
-    [Command("release")]
-    void Release(string[] args) { Find(args[0]).physGrabber.ReleaseObject(-1); Frame(); }
 
     /// <summary>`wear NAME COSMETIC` / `unwear NAME COSMETIC`: the player puts a cosmetic on or takes it off.</summary>
     [Command("wear")]
@@ -151,20 +121,6 @@ public sealed partial class Host
         var worn = Find(args[0]).playerCosmetics.cosmeticEquippedRaw;
         if (on && !worn.Contains(index)) worn.Add(index);
         if (!on) worn.Remove(index);
-        Frame();
-    }
-
-    /// <summary>`swing NAME ENEMY`: the player swings a sledgehammer (spawned into their hands the first time) at the enemy 2 m ahead and its hitbox strikes it.</summary>
-    [Command("swing")]
-    void Swing(string[] args)
-    {
-        var avatar = Find(args[0]);
-        var melee = avatar.physGrabber.grabbedPhysGrabObject ? avatar.physGrabber.grabbedPhysGrabObject.GetComponent<ItemMelee>() : null;
-        if (!melee) { melee = Spawned<ItemMelee>("Item Melee Sledge Hammer"); melee.GetComponent<PhysGrabObject>().GrabStarted(avatar.physGrabber); }
-        melee.GetComponent<PhysGrabObject>().Teleport(FindEnemy(args[1]).Enemy.transform.position + Vector3.back * 2f, Quaternion.identity);
-        melee.StateSet(ItemMelee.State.Active);
-        Frames(15);
-        melee.StateSet(ItemMelee.State.Idle);
         Frame();
     }
 

@@ -102,10 +102,10 @@ public class BirdBrawlerBurgerTests
     {
         using var run = Granted(Brawler);
         run.Run("enemy Ox 1000");
-        var hits = run.Run("swing Host Ox", "enemystate Ox", "swing Host Ox", "enemystate Ox", "swing Host Ox", "enemystate Ox", "swing Host Ox", "enemystate Ox");
+        var hits = run.Run("swing Host Ox", "swing Host Ox", "swing Host Ox", "swing Host Ox");
         Assert.Equal(new[] { "980", "950", "910", "890" }, System.Text.RegularExpressions.Regex.Matches(hits, @"health (\d+)/").Select(m => m.Groups[1].Value));
-        Assert.Contains("health 870/1000", run.Run("wait 4", "swing Host Ox", "enemystate Ox"));
-        Assert.Contains("health 990/1000", run.Run("enemy Elk 1000 10 0 5", "swing Alice Elk", "enemystate Elk"));
+        Assert.Contains("health 870/1000", run.Run("wait 4", "swing Host Ox"));
+        Assert.Contains("health 990/1000", run.Run("enemy Elk 1000 10 0 5", "swing Alice Elk"));
     }
 
     [Fact]
