@@ -56,6 +56,7 @@ public partial class PlayerAvatar : MonoBehaviour
         healthGrab = GetComponentInChildren<PlayerHealthGrab>(true);
         voiceChatFetched = voiceChat;
         if (playerHealth) playerHealth.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         if (playerDeathHead) { playerDeathHead.playerAvatar = this; playerDeathHead.setup = true; if (playerDeathHead.gameObject != gameObject) playerDeathHead.gameObject.SetActive(false); }
         if (tumble) tumble.playerAvatar = this;
         if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }

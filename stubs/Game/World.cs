@@ -207,7 +207,7 @@ public partial class HurtCollider : MonoBehaviour
     void OnEnable() { Collider = GetComponent<Collider>(); hitTimes.Clear(); }
     void Update()
     {
-        if (!Collider) return;
+        if (!Collider && !(Collider = GetComponent<Collider>())) return;
         var bounds = Collider.bounds;
         foreach (var other in Physics.OverlapBox(bounds.center, bounds.extents, transform.rotation))
         {
@@ -299,6 +299,8 @@ public partial class ParticlePrefabExplosion : MonoBehaviour
 {
     public HurtCollider HurtCollider;
     internal PlayerAvatar playerCausingHurt;
+    // The blast lasts a moment, then the effect is gone.
+    void Start() => Destroy(gameObject, 0.5f);
 }
 
 public partial class ExplosionPreset

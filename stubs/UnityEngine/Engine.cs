@@ -85,6 +85,7 @@ public static partial class Engine
             for (var t = clone.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly))
                     if (f.GetValue(clone) is Object o && map.TryGetValue(o, out var mapped)) f.SetValue(clone, mapped);
+                    else if (f.GetValue(clone) is Events.UnityEvent e) f.SetValue(clone, e.Copy(map));
         foreach (var clone in map.Values.OfType<Component>().Where(x => x is not Transform).ToList()) Created(clone);
         return copy;
     }

@@ -67,6 +67,7 @@ public partial class Rigidbody : Component
         if (isKinematic) return;
         if (useGravity) linearVelocity += Physics.gravity * Time.fixedDeltaTime;
         position += linearVelocity * Time.fixedDeltaTime;
+        if (linearVelocity.y < 0f) Physics.Land(this);
     }
 }
 
@@ -196,6 +197,20 @@ public static partial class Physics
         foreach (var pair in now) Send(pair, touching.Contains(pair) ? "Stay" : "Enter");
         foreach (var pair in touching.Where(p => !now.Contains(p)).ToList()) Send(pair, "Exit");
         touching.Clear(); touching.UnionWith(now);
+    }
+
+    /// <summary>A falling body comes to rest on top of solid ground it reaches: an enabled, non-trigger collider without a rigidbody.</summary>
+    internal static void Land(Rigidbody rb)
+    {
+        var own = rb.GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger && c.attachedRigidbody == rb).ToArray();
+        foreach (var ground in Object.FindObjectsOfType<Collider>().Where(g => g.enabled && !g.isTrigger && g.attachedRigidbody == null))
+            foreach (var c in own)
+                if (c.bounds.Intersects(ground.bounds))
+                {
+                    rb.position += Vector3.up * (ground.bounds.max.y - c.bounds.min.y);
+                    rb.linearVelocity = rb.angularVelocity = Vector3.zero;
+                    return;
+                }
     }
 
     static void Send((Collider a, Collider b) pair, string phase)

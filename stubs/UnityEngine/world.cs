@@ -28,5 +28,12 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => persistent.Count;
         public Object GetPersistentTarget(int index) => persistent[index].Target;
         public string GetPersistentMethodName(int index) => persistent[index].Method;
+        /// <summary>The copy an instantiated prefab gets: its saved listeners point at the copy's own parts.</summary>
+        internal UnityEvent Copy(Dictionary<Object, Object> map)
+        {
+            var copy = new UnityEvent();
+            foreach (var (target, method) in persistent) copy.persistent.Add((target != null && map.TryGetValue(target, out var mapped) ? mapped : target, method));
+            return copy;
+        }
     }
 }

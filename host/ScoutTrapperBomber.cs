@@ -1,0 +1,118 @@
+// The game's part for the Scout, Trapper and Bomber jobs: the items the level has (tracker, mines,
+// grenades, the clown valuable, the explosion effect, the truck), enemies, and the player's actions.
+using Photon.Pun;
+using UnityEngine;
+
+namespace GuestMedic.Host;
+
+public sealed partial class Host
+{
+    [World]
+    void BuildScoutTrapperBomber()
+    {
+        // The level's floor: its top is at height 0, where the players stand.
+        var floor = new GameObject("Floor").AddComponent<BoxCollider>();
+        floor.size = new Vector3(200f, 1f, 200f);
+        floor.transform.position = Vector3.down * 0.5f;
+        AddItem("Item Tracker Valuable", "Valuable Tracker", Item.ItemKind.item, SemiFunc.itemVolume.small,
+            typeof(ItemEquippable), typeof(ItemBattery), typeof(ItemToggle), typeof(ItemTracker));
+        AddItem("Item Mine Explosive", "Explosive Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small,
+            typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine));
+        AddItem("Item Mine Stun", "Stun Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small,
+            typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine), typeof(ItemMineStun));
+        AddItem("Item Grenade Human", "Human Grenade", Item.ItemKind.grenade, SemiFunc.itemVolume.small,
+            typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemGrenade), typeof(ItemGrenadeHuman));
+        // The clown valuable: a trap whose timer ends in an explosion; and the explosion effect.
+        var clown = new GameObject("Valuable Clown", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject),
+            typeof(ValuableObject), typeof(ParticleScriptExplosion), typeof(ClownTrap), typeof(SyncedEventTimer));
+        clown.GetComponent<ParticleScriptExplosion>().explosionPreset = new ExplosionPreset();
+        clown.GetComponent<ClownTrap>().Center = clown.transform;
+        clown.GetComponent<SyncedEventTimer>().onTimerEnd.AddPersistentListener(clown.GetComponent<ClownTrap>(), "TrapStop");
+        Engine.MakeAsset(clown);
+        Resources.Assets["Valuables/Valuable Clown"] = clown;
+        REPOLib.Modules.Valuables.AllValuables.Add(new PrefabRef { ResourcePath = "Valuables/Valuable Clown" });
+        var explosion = new GameObject("Part Prefab Explosion", typeof(ParticlePrefabExplosion));
+        Engine.MakeAsset(explosion);
+        Resources.Assets["Effects/Part Prefab Explosion"] = explosion;
+    }
+
+    /// <summary>The player makes an expression by name (Angry, Closed, …), or stops it with "off".</summary>
+    [Command("expression")]
+    void Expression(string[] args)
+    {
+        var avatar = Find(args[0]);
+        int index = avatar.playerExpression.expressions.FindIndex(e => string.Equals(e.expressionName, args[1], StringComparison.OrdinalIgnoreCase));
+        if (index < 0) throw new ArgumentException("no expression " + args[1]);
+        if (args.Length > 2 && args[2] == "off") avatar.photonView.RPC("PlayerExpressionStopRPC", RpcTarget.All, index);
+        else avatar.photonView.RPC("PlayerExpressionSetRPC", RpcTarget.All, index, 100f);
+        Frame();
+    }
+
+    /// <summary>The player is hurt by DAMAGE; with an enemy's name, by that enemy.</summary>
+    [Command("hurt")]
+    void Hurt(string[] args)
+    {
+        var avatar = Find(args[0]);
+        int enemy = args.Length > 2 ? EnemyDirector.instance.enemiesSpawned.IndexOf(Enemy(args[2])) : -1;
+        avatar.playerHealth.Hurt(int.Parse(args[1]), false, enemy);
+        Frame();
+    }
+
+    /// <summary>An enemy of that kind and name spawns at X Z: its body, health, vision and investigation.</summary>
+    [Command("enemy")]
+    void SpawnEnemy(string[] args)
+    {
+        var parent = new GameObject("Enemy - " + args[0]).AddComponent<EnemyParent>();
+        parent.enemyName = args[0];
+        var position = new Vector3(Number(args[1]), 0f, Number(args[2]));
+        parent.transform.position = position;
+        var enemy = new GameObject("Enemy", typeof(Enemy), typeof(EnemyHealth), typeof(EnemyVision), typeof(EnemyStateInvestigate), typeof(EnemyStateStunned));
+        enemy.transform.SetParent(parent.transform, false);
+        var body = new GameObject("Rigidbody", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody));
+        body.transform.SetParent(enemy.transform, false);
+        Frame();
+    }
+
+    static float Number(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+
+    EnemyParent Enemy(string name) => EnemyDirector.instance.enemiesSpawned.FirstOrDefault(e => e && e.enemyName == name) ?? throw new ArgumentException("no enemy " + name);
+
+    /// <summary>Prints each enemy: state, health, target.</summary>
+    [Command("enemies")]
+    void Enemies(string[] args)
+    {
+        foreach (var parent in EnemyDirector.instance.enemiesSpawned.Where(e => e))
+        {
+            var enemy = parent.GetComponentInChildren<Enemy>(true);
+            var health = enemy.GetComponent<EnemyHealth>();
+            Console.WriteLine($"[Enemy] {parent.enemyName}: {enemy.CurrentState}; health {health.healthCurrent}/{health.health}" + (health.dead ? " (dead)" : ""));
+        }
+    }
+
+    /// <summary>The player takes the item in inventory slot N (1-3) out into the hand.</summary>
+    [Command("draw")]
+    void Draw(string[] args)
+    {
+        var avatar = Find(args[0]);
+        int slot = int.Parse(args[1]) - 1;
+        var item = FindObjectsOfType<ItemEquippable>().FirstOrDefault(e => e.IsEquipped() && e.GetOwnerPlayerAvatar() == avatar
+            && (int)typeof(ItemEquippable).GetField("inventorySpotIndex", Engine.Flags).GetValue(e) == slot) ?? throw new ArgumentException("nothing in slot " + args[1]);
+        item.RequestUnequip();
+        Frames(Mathf.CeilToInt(item.unequipTime / Time.fixedDeltaTime) + 1);
+        item.GetComponent<PhysGrabObject>().GrabStarted(avatar.physGrabber);
+        Frame();
+    }
+
+    static T[] FindObjectsOfType<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsOfType<T>();
+
+    /// <summary>The player presses Interact on the item in hand (the item's own toggle).</summary>
+    [Command("interact")]
+    void Interact(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var held = avatar.physGrabber.grabbedPhysGrabObject ?? throw new ArgumentException(args[0] + " holds nothing");
+        var toggle = held.GetComponent<ItemToggle>();
+        toggle.ToggleItem(!toggle.toggleState, avatar.photonView.ViewID);
+        Frame();
+    }
+}
