@@ -24,6 +24,7 @@ public sealed partial class Host
         prefab.GetComponent<ItemAttributes>().item = item;
         Resources.Assets[item.prefab.ResourcePath] = prefab;
         REPOLib.Modules.Items.AllItems.Add(item);
+        StatsManager.instance.itemDictionary[assetName] = item;
         return item;
     }
 }

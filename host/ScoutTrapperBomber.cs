@@ -14,13 +14,13 @@ public sealed partial class Host
         var floor = new GameObject("Floor").AddComponent<BoxCollider>();
         floor.size = new Vector3(200f, 1f, 200f);
         floor.transform.position = Vector3.down * 0.5f;
-        AddItem("Item Tracker Valuable", "Valuable Tracker", Item.ItemKind.item, SemiFunc.itemVolume.small,
+        AddItem("ItemTrackerValuable", "Valuable Tracker", Item.ItemKind.item, SemiFunc.itemVolume.small,
             typeof(ItemEquippable), typeof(ItemBattery), typeof(ItemToggle), typeof(ItemTracker));
-        AddItem("Item Mine Explosive", "Explosive Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small,
+        AddItem("ItemMineExplosive", "Explosive Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small,
             typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine));
-        AddItem("Item Mine Stun", "Stun Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small,
+        AddItem("ItemMineStun", "Stun Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small,
             typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine), typeof(ItemMineStun));
-        AddItem("Item Grenade Human", "Human Grenade", Item.ItemKind.grenade, SemiFunc.itemVolume.small,
+        AddItem("ItemGrenadeHuman", "Human Grenade", Item.ItemKind.grenade, SemiFunc.itemVolume.small,
             typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemGrenade), typeof(ItemGrenadeHuman));
         // The clown valuable: a trap whose timer ends in an explosion; and the explosion effect.
         var clown = new GameObject("Valuable Clown", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject),
@@ -113,6 +113,69 @@ public sealed partial class Host
         var held = avatar.physGrabber.grabbedPhysGrabObject ?? throw new ArgumentException(args[0] + " holds nothing");
         var toggle = held.GetComponent<ItemToggle>();
         toggle.ToggleItem(!toggle.toggleState, avatar.photonView.ViewID);
+        Frame();
+    }
+
+    /// <summary>An item of the catalogue (asset name) spawns in the player's inventory slot N (1-3).</summary>
+    [Command("give")]
+    void Give(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var item = Spawn(args[1], avatar.transform.position + Vector3.up);
+        Frames(2);
+        item.GetComponent<ItemEquippable>().RequestEquip(int.Parse(args[2]) - 1, avatar.photonView.ViewID);
+        Frame();
+    }
+
+    static GameObject Spawn(string asset, Vector3 position) =>
+        REPOLib.Modules.Items.SpawnItem(REPOLib.Modules.Items.AllItems.FirstOrDefault(i => i.name == asset) ?? throw new ArgumentException("no item " + asset), position, Quaternion.identity);
+
+    /// <summary>The player looks DEGREES down (0 ahead, 90 straight down).</summary>
+    [Command("look")]
+    void Look(string[] args)
+    {
+        Find(args[0]).localCamera.transform.rotation = Quaternion.Euler(Number(args[1]), 0f, 0f);
+        Frame();
+    }
+
+    /// <summary>The player crouches (on) or stands up (off).</summary>
+    [Command("crouch")]
+    void Crouch(string[] args)
+    {
+        Find(args[0]).isCrouching = args[1] != "off";
+        Frame();
+    }
+
+    /// <summary>The player buys an upgrade: Speed, Strength, Range, Throw, Health.</summary>
+    [Command("upgrade")]
+    void BuyUpgrade(string[] args)
+    {
+        var avatar = Find(args[0]);
+        typeof(PunManager).GetMethod(args[1] == "Speed" ? "UpgradePlayerSprintSpeed" : args[1] == "Throw" ? "UpgradePlayerThrowStrength" : args[1] == "Strength" ? "UpgradePlayerGrabStrength" : "UpgradePlayer" + args[1])
+            .Invoke(PunManager.instance, new object[] { avatar.steamID, 1 });
+        Frame();
+    }
+
+    /// <summary>The player hits the enemy with a weapon swing of DAMAGE.</summary>
+    [Command("hit")]
+    void Hit(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var hurt = new GameObject("Swing").AddComponent<HurtCollider>();
+        hurt.enemyDamage = int.Parse(args[2]);
+        hurt.playerCausingHurtOverride = avatar;
+        hurt.EnemyHurt(Enemy(args[1]).GetComponentInChildren<Enemy>(true));
+        UnityEngine.Object.Destroy(hurt.gameObject);
+        Frame();
+    }
+
+    /// <summary>The enemy sees the player (its vision triggers on them).</summary>
+    [Command("spot")]
+    void Spot(string[] args)
+    {
+        var enemy = Enemy(args[0]).GetComponentInChildren<Enemy>(true);
+        var avatar = Find(args[1]);
+        enemy.GetComponent<EnemyVision>().VisionTrigger(avatar.photonView.ViewID, avatar, true);
         Frame();
     }
 }

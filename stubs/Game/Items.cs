@@ -27,7 +27,7 @@ public partial class ItemAttributes : MonoBehaviour
     void Start()
     {
         var view = GetComponent<PhotonView>();
-        if (SemiFunc.IsMasterClientOrSingleplayer() && StatsManager.instance) StatsManager.instance.ItemFetchName(item ? item.itemName : name, this, view ? view.ViewID : -1);
+        if (SemiFunc.IsMasterClientOrSingleplayer() && StatsManager.instance) StatsManager.instance.ItemFetchName(item ? item.name : name, this, view ? view.ViewID : -1);
     }
     [PunRPC]
     public void GetItemNameRPC(string _name) => instanceName = _name;
@@ -158,16 +158,27 @@ public partial class ItemEquippable : MonoBehaviour
     [PunRPC]
     public void RPC_UpdateItemState(int state, int spotIndex, int physGrabberPhotonViewID)
     {
+        // The owner's inventory record (saved stats) follows the item in and out of its spot.
+        if (inventorySpotIndex >= 0 && ownerPlayer && StatsManager.instance) StatsManager.instance.PlayerInventoryUpdate(ownerPlayer.steamID, "", inventorySpotIndex, false);
         currentState = (ItemState)state;
         isEquipping = currentState == ItemState.Equipping;
         isUnequipping = currentState == ItemState.Unequipping;
         if (equippedSpot && equippedSpot.CurrentItem == this) equippedSpot.CurrentItem = null;
         equippedSpot = null;
+        // An item in an inventory is out of the world: no collisions, held still; it comes back at its owner's hands.
+        var body = GetComponent<Rigidbody>();
+        bool stored = currentState == ItemState.Equipped;
+        if (body && body.isKinematic != stored && ownerPlayer && !stored) transform.position = ownerPlayer.transform.position + Vector3.up + ownerPlayer.transform.forward * 0.5f;
+        if (body) body.isKinematic = stored;
+        foreach (var collider in GetComponentsInChildren<Collider>(true)) collider.enabled = !stored;
         if (currentState == ItemState.Idle) { ownerPlayer = null; inventorySpotIndex = -1; return; }
         var view = PhotonView.Find(physGrabberPhotonViewID);
         if (view) ownerPlayer = view.GetComponent<PlayerAvatar>();
         if (currentState == ItemState.Unequipping) { inventorySpotIndex = -1; stateTimer = unequipTime; return; }
         inventorySpotIndex = spotIndex;
+        var attributes = GetComponent<ItemAttributes>();
+        string instance = attributes ? (string)typeof(ItemAttributes).GetField("instanceName", Engine.Flags).GetValue(attributes) : null;
+        if (spotIndex >= 0 && ownerPlayer && StatsManager.instance && !string.IsNullOrEmpty(instance)) StatsManager.instance.PlayerInventoryUpdate(ownerPlayer.steamID, instance, spotIndex, false);
         if (spotIndex >= 0 && ownerPlayer && ownerPlayer == PlayerAvatar.instance && Inventory.instance)
         {
             equippedSpot = Inventory.instance.GetSpotByIndex(spotIndex);

@@ -66,6 +66,8 @@ public partial class PlayerAvatar : MonoBehaviour
 
     void Update()
     {
+        // Standing on ground: something solid other than the avatar's own parts right under the feet.
+        isGrounded = Physics.RaycastAll(transform.position + Vector3.up * 0.1f, Vector3.down, 0.2f).Any(h => !h.collider.transform.IsChildOf(transform));
         investigateTimer -= Time.deltaTime;
         fallDamageResetTimer -= Time.deltaTime;
         tumbleWingsOverrideTimer -= Time.deltaTime;

@@ -1,0 +1,96 @@
+using Xunit;
+
+namespace GuestMedic.Tests;
+
+public class ScoutTrapperBomberTests
+{
+    /// <summary>Alice joins; the host opens the panel, picks the role (RightArrow × role) and grants it to itself.</summary>
+    static string[] Grant(int role) =>
+        new[] { "players Alice", "frames 5", "key F8", "frames 1" }
+            .Concat(Enumerable.Repeat(new[] { "key RightArrow", "frames 1" }, role).SelectMany(k => k))
+            .Concat(new[] { "key Return", "frames 30" }).ToArray();
+
+    [Fact]
+    public void ScoutTrackerNamesTheNearestEnemyAndInteractSwitchesToValuables()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(6));
+        run.Run("enemy Duck 9 0", "enemy Gnome 3 0", "frames 60");
+        Assert.Contains("[Speech] Host: Gnome", run.Run("draw Host 1", "frames 60"));
+        Assert.Contains("[Speech] Host: Switching to valuable detection", run.Run("interact Host", "frames 60"));
+        Assert.Contains("[Speech] Host: Switching to enemy detection", run.Run("interact Host", "frames 60"));
+        Assert.DoesNotContain("Duck", run.Log);
+    }
+
+    [Fact]
+    public void ScoutUnseenHitsDealHalfAgainAsMuchAndSeenHitsDoNot()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(6));
+        run.Run("enemy Gnome 3 0");
+        Assert.Contains("Gnome: Roaming; health 85/100", run.Run("hit Host Gnome 10", "enemies"));
+        Assert.Contains("Gnome: ChaseBegin; health 75/100", run.Run("spot Gnome Host", "hit Host Gnome 10", "enemies"));
+    }
+
+    [Fact]
+    public void ScoutSpeechDrawsNoEnemyWhileAnotherPlayersDoes()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(6));
+        run.Run("enemy Duck 5 0");
+        Assert.Contains("Duck: Roaming", run.Run("chat Host hello there", "frames 5", "enemies"));
+        Assert.Contains("Duck: Investigate", run.Run("chat Alice hello there", "frames 5", "enemies"));
+    }
+
+    [Fact]
+    public void ScoutHidesOneSpeedLevelUntilTheRoleIsCleared()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(6));
+        Assert.Contains("upgrades Speed 1", run.Run("upgrade Host Speed", "upgrade Host Speed", "frames 5", "state Host"));
+        Assert.Contains("Cleared Guest-Role role from Host", run.Run("key F8", "frames 2", "key Backspace", "frames 5"));
+        Assert.Contains("upgrades Speed 2", run.Run("state Host"));
+    }
+
+    [Fact]
+    public void TrapperLookingDownAndCrouchingPlacesACopyAndAnnouncesTheRest()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(7));
+        var placed = run.Run("give Host ItemMineExplosive 1", "look Host 80", "crouch Host on", "wait 1");
+        Assert.Contains("[Speech] Host: 5", placed);
+        Assert.Contains("Trapper placed armed inventory mine for Host", placed);
+    }
+
+    [Fact]
+    public void TrapperWithNoTrapInTheInventoryPlacesNothing()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(7));
+        Assert.DoesNotContain("Trapper placed", run.Run("look Host 80", "crouch Host on", "wait 1"));
+    }
+
+    [Fact]
+    public void BomberAngryFaceCountsDownExplodesAndAKillRevivesThem()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(8));
+        run.Run("enemy Gnome 1 0");
+        var blast = run.Run("expression Host Angry", "wait 4", "enemies");
+        Assert.Contains("[Speech] Host: Self-destruct in 3", blast);
+        Assert.Contains("Bomber explosion killed an enemy; revival scheduled in 2 seconds.", blast);
+        Assert.Contains("Gnome: Despawn; health 0/100 (dead)", blast);
+        Assert.Contains("Bomber automatic revival: Host; count=1; hp=100", run.Run("wait 3"));
+        Assert.Contains("health 100/100", run.Run("state Host"));
+    }
+
+    [Fact]
+    public void BomberKilledByAnEnemySetsItOffAndTakesMoreDamage()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(8));
+        Assert.Contains("health 88/100", run.Run("hurt Host 10", "state Host"));
+        run.Run("enemy Gnome 1 0");
+        Assert.Contains("Bomber explosion killed an enemy", run.Run("hurt Host 200 Gnome", "frames 5"));
+    }
+}
