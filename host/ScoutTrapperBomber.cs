@@ -22,6 +22,12 @@ public sealed partial class Host
             typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine), typeof(ItemMineStun));
         AddItem("ItemGrenadeHuman", "Human Grenade", Item.ItemKind.grenade, SemiFunc.itemVolume.small,
             typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemGrenade), typeof(ItemGrenadeHuman));
+        // The truck: a room volume behind the players.
+        var truck = new GameObject("Truck", typeof(RoomVolume), typeof(BoxCollider));
+        truck.GetComponent<RoomVolume>().Truck = true;
+        truck.GetComponent<BoxCollider>().isTrigger = true;
+        truck.GetComponent<BoxCollider>().size = new Vector3(4f, 3f, 6f);
+        truck.transform.position = new Vector3(0f, 1.5f, -10f);
         // The clown valuable: a trap whose timer ends in an explosion; and the explosion effect.
         var clown = new GameObject("Valuable Clown", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject),
             typeof(ValuableObject), typeof(ParticleScriptExplosion), typeof(ClownTrap), typeof(SyncedEventTimer));
@@ -85,7 +91,9 @@ public sealed partial class Host
         {
             var enemy = parent.GetComponentInChildren<Enemy>(true);
             var health = enemy.GetComponent<EnemyHealth>();
-            Console.WriteLine($"[Enemy] {parent.enemyName}: {enemy.CurrentState}; health {health.healthCurrent}/{health.health}" + (health.dead ? " (dead)" : ""));
+            var investigate = enemy.GetComponent<EnemyStateInvestigate>();
+            Console.WriteLine($"[Enemy] {parent.enemyName}: {enemy.CurrentState}" + (enemy.CurrentState == EnemyState.Investigate ? $" {investigate.investigatePosition}" : "")
+                + $"; health {health.healthCurrent}/{health.health}" + (health.dead ? " (dead)" : ""));
         }
     }
 
@@ -177,5 +185,13 @@ public sealed partial class Host
         var avatar = Find(args[1]);
         enemy.GetComponent<EnemyVision>().VisionTrigger(avatar.photonView.ViewID, avatar, true);
         Frame();
+    }
+
+    /// <summary>An item of the catalogue (asset name) is put in the truck.</summary>
+    [Command("truck")]
+    void PutInTruck(string[] args)
+    {
+        Spawn(args[0], new Vector3(0f, 0.5f, -10f));
+        Frames(2);
     }
 }

@@ -721,6 +721,7 @@ namespace GuestMedic
                 InitializeTrapperInventoryPatch();
                 InitializeTrapperIdentity();
                 InitializeTrapperChargePersistence();
+                InitializeTrapperLure();
             }
             catch (Exception error)
             {
@@ -803,6 +804,7 @@ namespace GuestMedic
                 // After a failure, placement is paused for 2 s.
                 if (Time.timeAsDouble < trapperRetryAt) return;
                 TickTrapperSupply();
+                TickTrapperLures();
                 PlayerAvatar? p = trapperSelected is null || !hostReady ? null
                     : SemiFunc.PlayerGetList().FirstOrDefault(
                         player => player && native.Id(player) == trapperSelected);

@@ -71,6 +71,33 @@ public class ScoutTrapperBomberTests
     }
 
     [Fact]
+    public void TrapperPlacedCopyLuresANearbyEnemyThatThenIgnoresThePlayer()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(7));
+        run.Run("enemy Gnome 4 0", "give Host ItemMineExplosive 1", "look Host 80", "crouch Host on", "wait 1", "frames 10");
+        Assert.Contains("Gnome: Investigate (0.00, 0.50, 0.30)", run.Run("spot Gnome Host", "enemies"));
+    }
+
+    [Fact]
+    public void TrapperWithNoTrapGetsOneFromTheTruck()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(7));
+        Assert.Contains("Trapper transferred truck stock to Host.", run.Run("truck ItemMineStun", "wait 2"));
+        Assert.Contains("Trapper placed armed inventory mine for Host; mine=ItemMineStun", run.Run("look Host 80", "crouch Host on", "wait 1"));
+    }
+
+    [Fact]
+    public void BomberWithNoGrenadeAnywhereGetsOneDeliveredAfter300Seconds()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(8));
+        Assert.DoesNotContain("supply delivered", run.Run("wait 290"));
+        Assert.Contains("Bomber 300-second supply delivered to Host.", run.Run("wait 30"));
+    }
+
+    [Fact]
     public void BomberAngryFaceCountsDownExplodesAndAKillRevivesThem()
     {
         using var run = new HostRun();

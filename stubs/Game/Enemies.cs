@@ -499,3 +499,29 @@ public partial class EnemySnatcher : MonoBehaviour
     void PlayerTargetAssign(PlayerAvatar player) => playerTarget = player;
     [PunRPC] void SetPlayerTargetRPC(int _playerID, PhotonMessageInfo _info) => PlayerTargetAssign(SemiFunc.PlayerAvatarGetFromPhotonID(_playerID));
 }
+
+// Investigating: an enemy that reaches the point it investigates (within about 1.5 m) goes back to roaming.
+static class EnemyInvestigation
+{
+    internal static Vector3 Point(Component body) { var state = body.GetComponent<EnemyStateInvestigate>(); return state ? state.investigatePosition : body.transform.position; }
+    internal static Vector3 Body(Component body) { var enemy = body.GetComponent<Enemy>(); return enemy && enemy.Rigidbody ? enemy.Rigidbody.transform.position : body.transform.position; }
+    internal static void Set(Component body, EnemyState state) { var enemy = body.GetComponent<Enemy>(); if (enemy && enemy.CurrentState == EnemyState.Investigate) enemy.CurrentState = state; }
+}
+public partial class EnemyAnimal { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyBirthdayBoy { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyBowtie { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyFloater { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyRobe { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyRunner { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemySlowMouth { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemySlowWalker { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemySpinny { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyTick { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyTumbler { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyUpscream { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyValuableThrower { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyVirus { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyElsa { void StateInvestigateSmall() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyBeamer { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f || Vector3.Distance(EnemyInvestigation.Body(this), EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemyTricycle { void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < 1.5f || Vector3.Distance(EnemyInvestigation.Body(this), EnemyInvestigation.Point(this)) < 1.5f ? EnemyState.Roaming : EnemyState.Investigate); }
+public partial class EnemySnatcher { float investigateReachDistance = 1.5f; void StateInvestigate() => EnemyInvestigation.Set(this, Vector3.Distance(transform.position, EnemyInvestigation.Point(this)) < investigateReachDistance || Vector3.Distance(EnemyInvestigation.Body(this), EnemyInvestigation.Point(this)) < investigateReachDistance ? EnemyState.Roaming : EnemyState.Investigate); }
