@@ -164,16 +164,17 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>The player hits the enemy with a weapon swing of DAMAGE.</summary>
+    /// <summary>The player hits the enemy with a weapon swing of DAMAGE, or with "gun" a bullet of a gun.</summary>
     [Command("hit")]
     void Hit(string[] args)
     {
         var avatar = Find(args[0]);
         var hurt = new GameObject("Swing").AddComponent<HurtCollider>();
+        if (args.Length > 3 && args[3] == "gun") hurt.transform.SetParent(new GameObject("Bullet", typeof(ItemGunBullet)).transform, false);
         hurt.enemyDamage = int.Parse(args[2]);
         hurt.playerCausingHurtOverride = avatar;
         hurt.EnemyHurt(Enemy(args[1]).GetComponentInChildren<Enemy>(true));
-        UnityEngine.Object.Destroy(hurt.gameObject);
+        UnityEngine.Object.Destroy(hurt.transform.root.gameObject);
         Frame();
     }
 

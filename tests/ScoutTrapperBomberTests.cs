@@ -89,6 +89,16 @@ public class ScoutTrapperBomberTests
     }
 
     [Fact]
+    public void TrapperGunHitsDealSlightlyLessThanAnotherPlayers()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(7));
+        run.Run("enemy Gnome 3 0");
+        Assert.Contains("health 82/100", run.Run("hit Host Gnome 20 gun", "enemies"));
+        Assert.Contains("health 62/100", run.Run("hit Alice Gnome 20 gun", "enemies"));
+    }
+
+    [Fact]
     public void BomberWithNoGrenadeAnywhereGetsOneDeliveredAfter300Seconds()
     {
         using var run = new HostRun();
