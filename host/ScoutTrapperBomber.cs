@@ -195,4 +195,15 @@ public sealed partial class Host
         Spawn(args[0], new Vector3(0f, 0.5f, -10f));
         Frames(2);
     }
+
+    /// <summary>The player grabs the nearest object made from that asset (catalogue name).</summary>
+    [Command("grab")]
+    void Grab(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var target = FindObjectsOfType<PhysGrabObject>().Where(p => p.name.StartsWith(args[1] + "(Clone)"))
+            .OrderBy(p => Vector3.Distance(p.transform.position, avatar.transform.position)).FirstOrDefault() ?? throw new ArgumentException("no " + args[1]);
+        target.GrabStarted(avatar.physGrabber);
+        Frame();
+    }
 }

@@ -23,6 +23,14 @@ public class ScoutTrapperBomberTests
     }
 
     [Fact]
+    public void AnotherPlayerGrabbingTheScoutTrackerIsToldOffAndLetGo()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(6));
+        Assert.Contains("[Speech] Alice: Only the Scout can hold this.", run.Run("frames 60", "draw Host 1", "grab Alice ItemTrackerValuable", "frames 5"));
+    }
+
+    [Fact]
     public void ScoutUnseenHitsDealHalfAgainAsMuchAndSeenHitsDoNot()
     {
         using var run = new HostRun();
