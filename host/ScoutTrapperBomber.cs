@@ -16,10 +16,11 @@ public sealed partial class Host
         floor.transform.position = Vector3.down * 0.5f;
         AddItem("ItemTrackerValuable", "Valuable Tracker", Item.ItemKind.item, SemiFunc.itemVolume.small,
             typeof(ItemEquippable), typeof(ItemBattery), typeof(ItemToggle), typeof(ItemTracker));
-        AddItem("ItemMineExplosive", "Explosive Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small,
-            typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine));
-        AddItem("ItemMineStun", "Stun Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small,
-            typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine), typeof(ItemMineStun));
+        // Mines are flat discs, a little wider than a hand.
+        foreach (var mine in new[] {
+            AddItem("ItemMineExplosive", "Explosive Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small, typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine)),
+            AddItem("ItemMineStun", "Stun Mine", Item.ItemKind.mine, SemiFunc.itemVolume.small, typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemMine), typeof(ItemMineStun)) })
+            mine.prefab.Prefab.GetComponent<BoxCollider>().size = new Vector3(0.25f, 0.08f, 0.25f);
         AddItem("ItemGrenadeHuman", "Human Grenade", Item.ItemKind.grenade, SemiFunc.itemVolume.small,
             typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemGrenade), typeof(ItemGrenadeHuman));
         // The truck: a room volume behind the players.

@@ -71,6 +71,19 @@ public class ScoutTrapperBomberTests
     }
 
     [Fact]
+    public void TrapperSixthCopyUsesUpTheOriginal()
+    {
+        using var run = new HostRun();
+        run.Run(Grant(7));
+        run.Run("give Host ItemMineExplosive 1", "look Host 80");
+        for (int i = 0; i < 6; i++) run.Run("crouch Host on", "wait 1", "crouch Host off", "frames 5");
+        Assert.Contains("[Speech] Host: 1", run.Log);
+        Assert.Contains("[Speech] Host: 0", run.Log);
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<ItemEquippable>(), e => e.IsEquipped());
+        Assert.Empty(StatsManager.instance.playerInventorySpot1);
+    }
+
+    [Fact]
     public void TrapperWithNoTrapInTheInventoryPlacesNothing()
     {
         using var run = new HostRun();
@@ -84,7 +97,7 @@ public class ScoutTrapperBomberTests
         using var run = new HostRun();
         run.Run(Grant(7));
         run.Run("enemy Gnome 4 0", "give Host ItemMineExplosive 1", "look Host 80", "crouch Host on", "wait 1", "frames 10");
-        Assert.Contains("Gnome: Investigate (0.00, 0.50, 0.30)", run.Run("spot Gnome Host", "enemies"));
+        Assert.Contains("Gnome: Investigate (0.00, 0.04, 0.30)", run.Run("spot Gnome Host", "enemies"));
     }
 
     [Fact]
