@@ -84,16 +84,16 @@ public sealed partial class Host
 
     /// <summary>The item named (by its item name, spaces written as '_') nearest to the player.</summary>
     PhysGrabObject FindItem(PlayerAvatar near, string itemName) => UnityEngine.Object.FindObjectsOfType<ItemAttributes>()
-        .Where(i => i.item && i.item.itemName == itemName.Replace('_', ' ') && i.gameObject.scene.IsValid())
+        .Where(i => i.item && (i.item.itemName == itemName.Replace('_', ' ') || i.item.name == itemName) && i.gameObject.scene.IsValid())
         .OrderBy(i => Vector3.Distance(i.transform.position, near.transform.position)).Select(i => i.GetComponent<PhysGrabObject>()).FirstOrDefault()
         ?? throw new ArgumentException("no item " + itemName);
 
-    /// <summary>`give NAME ITEM [SLOT [BATTERY]]`: an item of the catalogue appears at the player (with its battery at BATTERY percent);
+    /// <summary>`give NAME ITEM [SLOT [BATTERY]]`: an item of the catalogue (item or asset name) appears at the player (with its battery at BATTERY percent);
     /// with SLOT (1-3) the player puts it in that inventory slot.</summary>
     [Command("give")] void Give(string[] a)
     {
         var avatar = Find(a[0]);
-        var item = REPOLib.Modules.Items.AllItems.First(i => i.itemName == a[1].Replace('_', ' '));
+        var item = REPOLib.Modules.Items.AllItems.First(i => i.itemName == a[1].Replace('_', ' ') || i.name == a[1]);
         var obj = REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(item.prefab, avatar.transform.position + Vector3.up, Quaternion.identity);
         obj.GetComponent<Rigidbody>().useGravity = false;
         Frames(2);

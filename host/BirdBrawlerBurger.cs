@@ -34,22 +34,6 @@ public sealed partial class Host
     static T Spawned<T>(string assetName) where T : Component =>
         UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Items/" + assetName)).GetComponent<T>();
 
-    /// <summary>`enemy NAME [HEALTH] [X Y Z] [KIND]`: an enemy with health (default 100) spawns, by default 5 m ahead of
-    /// the host; KIND names the enemy's own part (Beamer gives EnemyBeamer).</summary>
-    [Command("enemy")]
-    void SpawnEnemy(string[] args)
-    {
-        var root = new GameObject("Enemy " + args[0]);
-        root.transform.position = args.Length >= 5 ? new Vector3(float.Parse(args[2]), float.Parse(args[3]), float.Parse(args[4])) : new Vector3(0f, 0f, 5f);
-        var parent = root.AddComponent<EnemyParent>();
-        parent.enemyName = args[0];
-        var body = new GameObject("Enable", typeof(BoxCollider), typeof(EnemyHealth), typeof(EnemyStateStunned), typeof(Enemy));
-        body.transform.SetParent(root.transform, false);
-        body.GetComponent<EnemyHealth>().health = args.Length > 1 ? int.Parse(args[1]) : 100;
-        if (args.Length > 5) body.AddComponent(typeof(Enemy).Assembly.GetType("Enemy" + args[5], true));
-        Frame();
-    }
-
     /// <summary>`enemystate NAME`: prints the enemy's health and state.</summary>
     [Command("enemystate")]
     void PrintEnemy(string[] args)
@@ -65,6 +49,7 @@ public sealed partial class Host
     void Tumble(string[] args)
     {
         var avatar = Find(args[0]);
+        avatar.transform.position += Vector3.up * 2f;
         avatar.isGrounded = false;
         avatar.tumble.TumbleRequest(true, true);
         Frame();
@@ -75,6 +60,7 @@ public sealed partial class Host
     void Jump(string[] args)
     {
         var avatar = Find(args[0]);
+        avatar.transform.position += Vector3.up * 2f;
         avatar.isGrounded = false;
         avatar.GetComponent<Rigidbody>().linearVelocity = new Vector3(float.Parse(args[1]), float.Parse(args[2]), float.Parse(args[3]));
         Frame();
@@ -89,6 +75,7 @@ public sealed partial class Host
     void Land(string[] args)
     {
         var avatar = Find(args[0]);
+        avatar.transform.position = Vector3.Scale(avatar.transform.position, new Vector3(1f, 0f, 1f));
         avatar.isGrounded = true;
         if (avatar.isTumbling) avatar.tumble.TumbleSet(false, false, true);
         if (args.Length > 1 && avatar.fallDamageResetTimer <= 0f) avatar.playerHealth.Hurt(int.Parse(args[1]), false);

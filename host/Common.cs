@@ -55,7 +55,7 @@ public sealed partial class Host
     {
         var avatar = Find(a[0]);
         var info = new PhotonMessageInfo(avatar.photonView.Owner, PhotonNetwork.ServerTimestamp, avatar.photonView);
-        int Index(string s) => int.TryParse(s, out int i) ? i : avatar.playerExpression.expressions.FindIndex(e => e.expressionName == s);
+        int Index(string s) => int.TryParse(s, out int i) ? i : avatar.playerExpression.expressions.FindIndex(e => string.Equals(e.expressionName, s, StringComparison.OrdinalIgnoreCase));
         if (a[1] != "off") avatar.PlayerExpressionSetRPC(Index(a[1]), 100f, info);
         else if (a.Length > 2) avatar.PlayerExpressionStopRPC(Index(a[2]), info);
         else avatar.PlayerExpressionResetRPC(info);
@@ -73,13 +73,15 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`hurt NAME DAMAGE [enemy]`: the player takes DAMAGE: from a fall, or from an enemy's hurt collider touching him.</summary>
+    /// <summary>`hurt NAME DAMAGE [enemy|ENEMY]`: the player takes DAMAGE: from a fall, or from the hurt collider of an
+    /// enemy (the named one, else the first; one appears if there is none) touching him.</summary>
     [Command("hurt")] void Hurt(string[] a)
     {
         var avatar = Find(a[0]);
         int damage = int.Parse(a[1]);
-        if (a.Length < 3 || a[2] != "enemy") { avatar.playerHealth.Hurt(damage, false); Frame(); return; }
-        var enemy = UnityEngine.Object.FindObjectOfType<Enemy>() ?? new GameObject("Enemy", typeof(Enemy), typeof(EnemyHealth)).GetComponent<Enemy>();
+        if (a.Length < 3) { avatar.playerHealth.Hurt(damage, false); Frame(); return; }
+        if (a[2] == "enemy" && !UnityEngine.Object.FindObjectOfType<EnemyParent>()) SpawnEnemy(new[] { "Enemy" });
+        var enemy = (a[2] == "enemy" ? UnityEngine.Object.FindObjectOfType<EnemyParent>() : FindEnemy(a[2])).Enemy;
         var hit = new GameObject("Enemy Hurt Collider").AddComponent<HurtCollider>();
         hit.transform.position = avatar.transform.position;
         hit.enemyHost = enemy;
@@ -103,6 +105,21 @@ public sealed partial class Host
 
     /// <summary>`die NAME`: the player dies; his death head drops where he stood.</summary>
     [Command("die")] void Die(string[] a) { Find(a[0]).PlayerDeath(-1); Frame(); }
+
+    /// <summary>`enemy NAME [HEALTH] [X Y Z] [KIND]`: an enemy spawns (health 100, 5 m ahead of the origin by default)
+    /// with its body, health, vision, investigation and stun; KIND adds that enemy's own part (Beamer gives EnemyBeamer).</summary>
+    [Command("enemy")] void SpawnEnemy(string[] a)
+    {
+        var root = new GameObject("Enemy - " + a[0]);
+        root.transform.position = a.Length >= 5 ? new Vector3(Number(a[2]), Number(a[3]), Number(a[4])) : new Vector3(0f, 0f, 5f);
+        root.AddComponent<EnemyParent>().enemyName = a[0];
+        var enemy = new GameObject("Enemy", typeof(EnemyHealth), typeof(EnemyVision), typeof(EnemyStateInvestigate), typeof(EnemyStateStunned), typeof(Enemy));
+        enemy.transform.SetParent(root.transform, false);
+        enemy.GetComponent<EnemyHealth>().health = a.Length > 1 ? int.Parse(a[1]) : 100;
+        new GameObject("Rigidbody", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody)).transform.SetParent(enemy.transform, false);
+        if (a.Length > 5) enemy.AddComponent(typeof(Enemy).Assembly.GetType("Enemy" + a[5], true));
+        Frame();
+    }
 
     /// <summary>`swing NAME [ENEMY]`: the player swings the melee weapon he holds (a sledgehammer is put in his
     /// hands if he holds none) and its hitbox strikes ENEMY (the first enemy; one appears if there is none);

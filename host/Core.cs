@@ -21,20 +21,6 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`enemies`: prints each enemy's state.</summary>
-    [Command("enemies")]
-    void CoreEnemies(string[] args) { foreach (var e in UnityEngine.Object.FindObjectsOfType<Enemy>()) Console.WriteLine($"[Enemy] {e.name}: {e.CurrentState}"); }
-
-    /// <summary>`buy NAME KIND [N]`: the player buys N (1) upgrades of KIND (Health, Speed, Strength, Stamina, …).</summary>
-    [Command("buy")]
-    void CoreBuy(string[] args)
-    {
-        var id = Find(args[0]).steamID;
-        var method = typeof(PunManager).GetMethods().First(m => m.Name.StartsWith("UpgradePlayer") && m.Name.EndsWith(args[1] == "Stamina" ? "Energy" : args[1] == "Speed" ? "SprintSpeed" : args[1] == "Strength" ? "GrabStrength" : args[1]));
-        method.Invoke(PunManager.instance, new object[] { id, args.Length > 2 ? int.Parse(args[2]) : 1 });
-        Frame();
-    }
-
     /// <summary>`useupgrade NAME KIND`: the player uses an upgrade item (Health, Speed, Strength, Stamina).</summary>
     [Command("useupgrade")]
     void CoreUseUpgrade(string[] args)

@@ -18,10 +18,6 @@ public sealed partial class Host
         drone.prefab.Prefab.GetComponent<Rigidbody>().useGravity = false; // the level has no floor to land on
     }
 
-    /// <summary>`die NAME`: the player dies; their death head drops where they stood.</summary>
-    [Command("die")]
-    void PlayerDies(string[] a) { Find(a[0]).PlayerDeath(-1); Frame(); }
-
     PhysGrabObject GrabbableNamed(string what) =>
         players.TryGetValue(what, out var owner) ? owner.playerDeathHead.GetComponent<PhysGrabObject>()
         : what == "drone" ? UnityEngine.Object.FindObjectsOfType<ItemDroneHeal>().Select(d => d.GetComponent<PhysGrabObject>()).FirstOrDefault()

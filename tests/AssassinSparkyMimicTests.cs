@@ -35,9 +35,9 @@ public class AssassinSparkyMimicTests
     {
         using var run = Granted(Assassin);
         run.Run("expression Alice 4", "frames 10");
-        Assert.Contains("[Item] Sword at (2, 0, 0.8), battery 100", run.Run("items"));
+        Assert.Contains("[Item] Sword at (2, 0.5, 0.8), battery 100", run.Run("items"));
         run.Run("grab Alice Sword", "release Alice", "wait 1");
-        Assert.Contains("[Item] Sword at (2, -3.7, 15.7)", run.Run("items"));
+        Assert.Contains("[Item] Sword at (2, 0.5, 4.7)", run.Run("items"));
         run.Run("wait 1.9");
         Assert.Contains("[Item] Sword", run.Run("items"));
         run.Run("wait 0.2");

@@ -209,7 +209,7 @@ public partial class HurtCollider : MonoBehaviour
     void OnEnable() { Collider = GetComponent<Collider>(); hitTimes.Clear(); }
     void Update()
     {
-        if (!Collider) return;
+        if (!Collider && !(Collider = GetComponent<Collider>())) return;
         var bounds = Collider.bounds;
         foreach (var other in Physics.OverlapBox(bounds.center, bounds.extents, transform.rotation))
         {
@@ -233,7 +233,8 @@ public partial class HurtCollider : MonoBehaviour
     {
         if (!player || detectionOnly || ignorePlayers.Contains(player) || !player.playerHealth) return;
         playerCausingHurt = playerCausingHurtOverride;
-        if (playerKill || playerDamage > 0) player.playerHealth.Hurt(playerKill ? 999 : playerDamage, false);
+        int enemyIndex = enemyHost && EnemyDirector.instance ? EnemyDirector.instance.enemiesSpawned.IndexOf(enemyHost.EnemyParent) : -1;
+        if (playerKill || playerDamage > 0) player.playerHealth.Hurt(playerKill ? 999 : playerDamage, false, enemyIndex);
     }
     public bool EnemyHurt(Enemy enemy)
     {
@@ -302,6 +303,8 @@ public partial class ParticlePrefabExplosion : MonoBehaviour
 {
     public HurtCollider HurtCollider;
     internal PlayerAvatar playerCausingHurt;
+    // The blast lasts a moment, then the effect is gone.
+    void Start() => Destroy(gameObject, 0.5f);
 }
 
 public partial class ExplosionPreset
