@@ -274,7 +274,7 @@ public partial class RoomVolumeCheck : MonoBehaviour
 {
     public List<RoomVolume> CurrentRooms = new();
     internal bool inTruck;
-    internal LayerMask Mask;
+    internal LayerMask Mask = ~0;
     internal Vector3 currentSize, CheckPosition;
     void Start() { CheckSet(); }
     public void CheckSet()

@@ -1,0 +1,80 @@
+// Host parts for the Negotiator, Magnet, Mage and King: an extraction point with its room volume,
+// valuables, players moving and making faces, and the other game events these roles act on.
+using Photon.Pun;
+using UnityEngine;
+using Inv = System.Globalization.CultureInfo;
+
+namespace GuestMedic.Host;
+
+public sealed partial class Host
+{
+    static float F(string s) => float.Parse(s, Inv.InvariantCulture);
+
+    static void SetField(object target, string name, object value) =>
+        target.GetType().GetField(name, Engine.Flags).SetValue(target, value);
+
+    /// <summary>The level's extraction point at (20,0,0): a 4×2×4 room volume, a quota of 1000.</summary>
+    [World]
+    void BuildExtractionPoint()
+    {
+        RoundDirector.instance.haulGoal = 1000;
+        var point = new GameObject("Extraction Point");
+        point.transform.position = new Vector3(20f, 0f, 0f);
+        var extraction = point.AddComponent<ExtractionPoint>();
+        var room = new GameObject("Room Volume");
+        room.transform.SetParent(point.transform, false);
+        room.transform.localPosition = Vector3.up;
+        room.AddComponent<RoomVolume>().Extraction = true;
+        var box = room.AddComponent<BoxCollider>();
+        box.size = new Vector3(4f, 2f, 4f);
+        box.isTrigger = true;
+        SetField(extraction, "roomVolume", room);
+    }
+
+    /// <summary>`move NAME X Y Z`: the player walks to that point.</summary>
+    [Command("move")]
+    void Move(string[] a) => Find(a[0]).transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
+
+    /// <summary>`valuable VALUE X Y Z`: a valuable worth VALUE lies at that point.</summary>
+    [Command("valuable")]
+    void Valuable(string[] a)
+    {
+        var go = new GameObject("Valuable " + a[0]);
+        go.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
+        go.AddComponent<PhotonView>();
+        go.AddComponent<Rigidbody>().useGravity = false;
+        go.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+        go.AddComponent<PhysGrabObject>();
+        var valuable = go.AddComponent<ValuableObject>();
+        go.AddComponent<PhysGrabObjectImpactDetector>();
+        valuable.DollarValueSetRPC(F(a[0]));
+        Frame();
+    }
+
+    /// <summary>`extract`: a player presses the extraction point's button.</summary>
+    [Command("extract")]
+    void Extract(string[] a) { UnityEngine.Object.FindObjectOfType<ExtractionPoint>().ButtonPress(); Frame(); }
+
+    /// <summary>`point`: prints the extraction point's state, its haul and the values of the valuables.</summary>
+    [Command("point")]
+    void Point(string[] a)
+    {
+        var point = UnityEngine.Object.FindObjectOfType<ExtractionPoint>();
+        var values = UnityEngine.Object.FindObjectsOfType<ValuableObject>().Select(v => v.dollarValueCurrent.ToString(Inv.InvariantCulture));
+        Console.WriteLine($"[Point] {point.CurrentState}; haul {point.haulCurrent}/{RoundDirector.instance.haulGoal}; valuables {string.Join(", ", values)}");
+    }
+
+    /// <summary>`upgrade NAME KIND [N]`: the player takes N upgrades of that kind (Health, Stamina, Strength, …).</summary>
+    [Command("upgrade")]
+    void Upgrade(string[] a)
+    {
+        var names = new Dictionary<string, string> { ["Stamina"] = "Energy", ["Strength"] = "GrabStrength", ["Range"] = "GrabRange", ["Speed"] = "SprintSpeed", ["Throw"] = "ThrowStrength", ["Launch"] = "TumbleLaunch" };
+        var method = typeof(PunManager).GetMethod("UpgradePlayer" + names.GetValueOrDefault(a[1], a[1]));
+        method.Invoke(PunManager.instance, new object[] { Find(a[0]).steamID, a.Length > 2 ? int.Parse(a[2]) : 1 });
+        Frame();
+    }
+
+    /// <summary>`seed N`: the game's random numbers start from seed N.</summary>
+    [Command("seed")]
+    void Seed(string[] a) => UnityEngine.Random.InitState(int.Parse(a[0]));
+}

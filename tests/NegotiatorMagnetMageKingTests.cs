@@ -1,0 +1,58 @@
+using Xunit;
+
+namespace GuestMedic.Tests;
+
+public class NegotiatorMagnetMageKingTests
+{
+    const int Negotiator = 13, Magnet = 14, Mage = 15, King = 16;
+
+    /// <summary>The host opens the panel, steps right to the role, down to the player, and grants.</summary>
+    static string[] Grant(int role, int row = 0) =>
+        new[] { "key F8", "frames 1" }.Concat(Enumerable.Repeat(new[] { "key RightArrow", "frames 1" }, role).SelectMany(k => k))
+        .Concat(Enumerable.Repeat(new[] { "key DownArrow", "frames 1" }, row).SelectMany(k => k)).Concat(new[] { "key Return", "frames 1" }).ToArray();
+
+    static HostRun Start(int role, params string[] before)
+    {
+        var run = new HostRun();
+        run.Run(new[] { "players Alice", "frames 5" }.Concat(before).ToArray());
+        run.Run(Grant(role));
+        return run;
+    }
+
+    // Negotiator
+
+    [Fact]
+    public void NegotiatorInsideAFundedPointHoldsItAndAsksTheTaxman()
+    {
+        using var run = Start(Negotiator, "valuable 600 20 0.5 0", "valuable 500 21 0.5 1", "extract");
+        string held = run.Run("move Host 20 0 0", "wait 5", "point");
+        Assert.Contains("[Speech] Host: Taxman", held);
+        Assert.Contains("[Point] Active; haul 1100/1000", held);
+        Assert.Contains("[Point] Extracting", run.Run("move Host 0 0 0", "wait 5", "point"));
+    }
+
+    [Fact]
+    public void NegotiateChangesTheValuablesAtThePointOncePerPoint()
+    {
+        using var run = Start(Negotiator, "valuable 600 20 0.5 0", "valuable 500 21 0.5 1", "extract", "seed 1");
+        string log = run.Run("move Host 20 0 0", "wait 1", "chat Host negotiate", "wait 9", "point");
+        Assert.Contains("[Speech] Host: These valuables should be worth more.", log);
+        Assert.Contains(log.Contains("We have a deal.") ? "valuables 660, 550" : log.Contains("broken down") ? "valuables 540, 450" : "valuables 600, 500", log);
+        Assert.Contains("[Speech] Host: I've already negotiated here.", run.Run("chat Host negotiate"));
+    }
+
+    [Fact]
+    public void NegotiateOutsideAnExtractionPointIsPlainChat()
+    {
+        using var run = Start(Negotiator, "valuable 600 20 0.5 0", "extract");
+        Assert.Contains("[Speech] Host: negotiate", run.Run("chat Host negotiate", "wait 9"));
+        Assert.DoesNotContain("worth more", run.Log);
+    }
+
+    [Fact]
+    public void NegotiatorHidesOneStaminaLevel()
+    {
+        using var run = Start(Negotiator, "upgrade Host Stamina 2");
+        Assert.Contains("upgrades Stamina 1", run.Run("wait 1", "state Host"));
+    }
+}
