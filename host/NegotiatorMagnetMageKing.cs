@@ -77,4 +77,61 @@ public sealed partial class Host
     /// <summary>`seed N`: the game's random numbers start from seed N.</summary>
     [Command("seed")]
     void Seed(string[] a) => UnityEngine.Random.InitState(int.Parse(a[0]));
+
+    /// <summary>`face NAME EXPRESSION|off`: the player makes an expression (its index or name, e.g. 3 or Crazy) at full strength, or drops every expression.</summary>
+    [Command("face")]
+    void Face(string[] a)
+    {
+        var avatar = Find(a[0]);
+        var info = new PhotonMessageInfo(avatar.photonView.Owner, PhotonNetwork.ServerTimestamp, avatar.photonView);
+        if (a[1] == "off") avatar.PlayerExpressionResetRPC(info);
+        else avatar.PlayerExpressionSetRPC(int.TryParse(a[1], out int i) ? i : avatar.playerExpression.expressions.FindIndex(e => e.expressionName == a[1]), 100f, info);
+        Frame();
+    }
+
+    /// <summary>`pos NAME`: prints where the player or the named object is.</summary>
+    [Command("pos")]
+    void Pos(string[] a)
+    {
+        var target = players.TryGetValue(a[0], out var p) ? p.gameObject : GameObject.Find(string.Join(' ', a));
+        var v = target.transform.position;
+        Console.WriteLine(FormattableString.Invariant($"[Pos] {string.Join(' ', a)}: {v.x:0.00} {v.y:0.00} {v.z:0.00}"));
+    }
+
+    /// <summary>`enemy NAME X Y Z [DIFFICULTY]`: an enemy (difficulty 1 to 3) spawns there.</summary>
+    [Command("enemy")]
+    void SpawnEnemy(string[] a)
+    {
+        var parent = new GameObject("Enemy " + a[0]).AddComponent<EnemyParent>();
+        parent.enemyName = a[0];
+        parent.difficulty = (EnemyParent.Difficulty)(a.Length > 4 ? int.Parse(a[4]) - 1 : 0);
+        var enemy = new GameObject("Enemy", typeof(Enemy), typeof(EnemyHealth), typeof(EnemyStateStunned));
+        enemy.transform.SetParent(parent.transform, false);
+        var body = new GameObject(a[0], typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody));
+        body.transform.SetParent(parent.transform, false);
+        body.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
+        body.GetComponent<Rigidbody>().useGravity = false;
+        enemy.GetComponent<Enemy>().CenterTransform = body.transform;
+        Frame();
+    }
+
+    /// <summary>`enemies`: prints each spawned enemy's state, health, stun time and position.</summary>
+    [Command("enemies")]
+    void Enemies(string[] a)
+    {
+        foreach (var parent in EnemyDirector.instance.enemiesSpawned.Where(p => p))
+        {
+            var e = parent.Enemy; var v = e.CenterTransform.position;
+            Console.WriteLine(FormattableString.Invariant($"[Enemy] {parent.enemyName}: {e.CurrentState}; health {e.Health.healthCurrent}; stun {e.StateStunned.stunTimer:0.0}; at {v.x:0.00} {v.y:0.00} {v.z:0.00}"));
+        }
+    }
+
+    /// <summary>`wall X Y Z SX SY SZ`: a solid static box of that size stands there.</summary>
+    [Command("wall")]
+    void Wall(string[] a)
+    {
+        var wall = new GameObject("Wall");
+        wall.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2]));
+        wall.AddComponent<BoxCollider>().size = new Vector3(F(a[3]), F(a[4]), F(a[5]));
+    }
 }

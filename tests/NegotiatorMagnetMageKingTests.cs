@@ -55,4 +55,34 @@ public class NegotiatorMagnetMageKingTests
         using var run = Start(Negotiator, "upgrade Host Stamina 2");
         Assert.Contains("upgrades Stamina 1", run.Run("wait 1", "state Host"));
     }
+
+    // Magnet
+
+    [Fact]
+    public void MagnetNarrowedEyesPullObjectsIn()
+    {
+        using var run = Start(Magnet, "valuable 100 3 0.3 0");
+        string log = run.Run("face Host 3", "wait 1.5", "pos Valuable 100");
+        Assert.Contains("[Speech] Host: Attraction", log);
+        Assert.Contains("[Pos] Valuable 100: 0.85 0.30 0.00", log);
+    }
+
+    [Fact]
+    public void MagnetWideEyesPushObjectsAwayAndStunEnemies()
+    {
+        using var run = Start(Magnet, "enemy Duck 2 0.3 0", "valuable 100 0 0.3 2");
+        string log = run.Run("face Host Crazy", "wait 0.5", "enemies", "pos Valuable 100");
+        Assert.Contains("[Speech] Host: Repulsion unleashed!", log);
+        Assert.Matches(@"\[Enemy\] Duck: Stunned; health 100; stun 1\.\d; at [4-9]\.", log);
+        Assert.Matches(@"\[Pos\] Valuable 100: 0\.00 \S+ [4-9]\.", log);
+    }
+
+    [Fact]
+    public void MagnetFieldCostsTwoHealthASecondAndGivesItBackLater()
+    {
+        using var run = Start(Magnet);
+        Assert.Contains("health 94/100", run.Run("face Host 3", "wait 3.1", "face Host off", "state Host"));
+        Assert.Contains("health 94/100", run.Run("wait 11", "state Host"));
+        Assert.Contains("health 100/100", run.Run("wait 5", "state Host"));
+    }
 }
