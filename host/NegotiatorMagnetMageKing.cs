@@ -134,4 +134,78 @@ public sealed partial class Host
         wall.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2]));
         wall.AddComponent<BoxCollider>().size = new Vector3(F(a[3]), F(a[4]), F(a[5]));
     }
+
+    /// <summary>A slow projectile the game spawns by path: a small ball that flies and bursts on contact.</summary>
+    static PrefabRef Projectile(string path)
+    {
+        var shot = new GameObject(path.Split('/').Last());
+        Engine.MakeAsset(shot);
+        shot.AddComponent<PhotonView>();
+        shot.AddComponent<Rigidbody>().useGravity = false;
+        shot.AddComponent<SphereCollider>().isTrigger = true;
+        shot.AddComponent<SlowProjectile>();
+        var area = new GameObject("Area Of Effect").AddComponent<SemiAreaOfEffect>();
+        area.transform.SetParent(shot.transform, false);
+        area.affectTimeMin = area.affectTimeMax = 5f;
+        Engine.MakeAsset(shot);
+        Resources.Assets[path] = shot;
+        return new PrefabRef { ResourcePath = path };
+    }
+
+    /// <summary>The staffs the shop sells (zero gravity, torque) and the star wand valuable, each with its projectile.</summary>
+    [World]
+    void BuildStaffs()
+    {
+        AddItem("Item Staff Zero Gravity", "Zero Gravity Staff", Item.ItemKind.staff, SemiFunc.itemVolume.medium, typeof(ItemStaffZeroGravity))
+            .prefab.Prefab.GetComponent<ItemStaffZeroGravity>().projectilePrefab = Projectile("Projectiles/Zero Gravity Orb");
+        AddItem("Item Staff Torque", "Torque Staff", Item.ItemKind.staff, SemiFunc.itemVolume.medium, typeof(ItemStaffTorque))
+            .prefab.Prefab.GetComponent<ItemStaffTorque>().projectilePrefab = Projectile("Projectiles/Torque Orb");
+        var wand = new GameObject("Valuable Star Wand", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(ValuableObject), typeof(ValuableStarWand));
+        Engine.MakeAsset(wand);
+        wand.GetComponent<ValuableStarWand>().bulletPrefab = Projectile("Projectiles/Star");
+        Resources.Assets["Valuables/Valuable Star Wand"] = wand;
+        REPOLib.Modules.Valuables.AllValuables.Add(new PrefabRef { ResourcePath = "Valuables/Valuable Star Wand" });
+    }
+
+    /// <summary>The scene object whose name starts with the given words (an item's prefab name, an enemy's name).</summary>
+    static GameObject Named(IEnumerable<string> words)
+    {
+        string name = string.Join(' ', words);
+        return UnityEngine.Object.FindObjectsOfType<PhysGrabObject>().Select(p => p.gameObject).FirstOrDefault(g => g.name.StartsWith(name))
+            ?? throw new ArgumentException("no object " + name);
+    }
+
+    /// <summary>`item X Y Z ASSET`: the item with that asset name (e.g. Item Staff Torque) is spawned there.</summary>
+    [Command("item")]
+    void SpawnItem(string[] a)
+    {
+        var item = REPOLib.Modules.Items.AllItems.First(i => i.name == string.Join(' ', a.Skip(3)));
+        REPOLib.Modules.Items.SpawnItem(item, new Vector3(F(a[0]), F(a[1]), F(a[2])), Quaternion.identity).GetComponent<Rigidbody>().useGravity = false;
+        Frame();
+    }
+
+    /// <summary>`grab NAME OBJECT`: the player grabs the object (its name's start), `grab NAME` lets go.</summary>
+    [Command("grab")]
+    void Grab(string[] a)
+    {
+        var grabber = Find(a[0]).physGrabber;
+        if (a.Length == 1) grabber.grabbedPhysGrabObject?.GrabEnded(grabber);
+        else Named(a.Skip(1)).GetComponent<PhysGrabObject>().GrabStarted(grabber);
+        Frame();
+    }
+
+    /// <summary>`use NAME`: the player uses the staff they hold; it fires its projectile, and the
+    /// host prints how long the projectile's effect lasts.</summary>
+    [Command("use")]
+    void Use(string[] a)
+    {
+        var avatar = Find(a[0]);
+        var staff = avatar.physGrabber.grabbedPhysGrabObject.gameObject;
+        var prefab = staff.GetComponent<ItemStaffZeroGravity>()?.projectilePrefab ?? staff.GetComponent<ItemStaffTorque>()?.projectilePrefab;
+        var shot = UnityEngine.Object.Instantiate(prefab.Prefab, staff.transform.position + avatar.transform.forward, Quaternion.identity).GetComponent<SlowProjectile>();
+        shot.SetSpawner(staff);
+        shot.Launch(avatar.transform.forward);
+        Console.WriteLine(FormattableString.Invariant($"[Use] {avatar.playerName}: {staff.name} fires; effect lasts {shot.GetComponentInChildren<SemiAreaOfEffect>().affectTimeMax:0.0} s"));
+        Frame();
+    }
 }

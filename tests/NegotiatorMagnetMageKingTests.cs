@@ -85,4 +85,55 @@ public class NegotiatorMagnetMageKingTests
         Assert.Contains("health 94/100", run.Run("wait 11", "state Host"));
         Assert.Contains("health 100/100", run.Run("wait 5", "state Host"));
     }
+
+    // Mage
+
+    [Fact]
+    public void MageChatCastsSpellsForHealthUntilManaRunsOutAndHealthReturns()
+    {
+        using var run = Start(Mage);
+        string log = run.Run("chat Host g", "chat Host r", "chat Host s", "state Host");
+        Assert.Contains("[Speech] Host: Gravity", log);
+        Assert.Contains("[Speech] Host: Roll", log);
+        Assert.Contains("[Speech] Host: Star", log);
+        Assert.Contains("health 75/100", log);
+        Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<SlowProjectile>().Length);
+        Assert.Contains("[Speech] Host: Out of mana. Available in 30 seconds.", run.Run("chat Host g"));
+        Assert.Contains("health 80/100", run.Run("wait 13", "state Host"));
+    }
+
+    [Fact]
+    public void MageUnknownSpellLetterIsPlainChat()
+    {
+        using var run = Start(Mage);
+        string log = run.Run("chat Host x", "state Host");
+        Assert.Contains("[Speech] Host: x", log);
+        Assert.Contains("health 100/100", log);
+    }
+
+    [Fact]
+    public void MagePreparedSpellIsCastByWideEyes()
+    {
+        using var run = Start(Mage);
+        string log = run.Run("chat Host gs", "state Host", "face Host Crazy", "state Host");
+        Assert.Contains("[Speech] Host: Gravity Set", log);
+        Assert.Contains("health 100/100", log);
+        Assert.Contains("Mage prepared cast requested: Gravity", log);
+        Assert.Contains("health 90/100", log);
+    }
+
+    [Fact]
+    public void StaffHeldByTheMageLastsLonger()
+    {
+        using var run = Start(Mage, "item 0 1 1 Item Staff Torque");
+        Assert.Contains("effect lasts 6.5 s", run.Run("grab Host Item Staff Torque", "use Host"));
+        Assert.Contains("effect lasts 5.0 s", run.Run("grab Host", "grab Alice Item Staff Torque", "use Alice"));
+    }
+
+    [Fact]
+    public void MageHidesOneHealthLevel()
+    {
+        using var run = Start(Mage, "upgrade Host Health 2");
+        Assert.Contains("health 120/120; upgrades Health 1", run.Run("wait 1", "state Host"));
+    }
 }

@@ -232,7 +232,7 @@ public partial class PunManager : MonoBehaviour
         d[id] = (d.TryGetValue(id, out int n) ? n : 0) + value;
         return d[id];
     }
-    public int UpgradePlayerHealth(string _steamID, int value = 1) => Upgrade("Health", _steamID, value);
+    public int UpgradePlayerHealth(string _steamID, int value = 1) { UpdateHealthRightAway(_steamID, value); return Upgrade("Health", _steamID, value); }
     public int UpgradePlayerEnergy(string _steamID, int value = 1) { UpdateEnergyRightAway(_steamID, value); return Upgrade("Stamina", _steamID, value); }
     public int UpgradePlayerExtraJump(string _steamID, int value = 1) { UpdateExtraJumpRightAway(_steamID, value); return Upgrade("ExtraJump", _steamID, value); }
     public int UpgradePlayerTumbleLaunch(string _steamID, int value = 1) => Upgrade("Launch", _steamID, value);
@@ -248,6 +248,12 @@ public partial class PunManager : MonoBehaviour
 
     /// <summary>The local player's controller takes an energy or extra-jump change at once.</summary>
     void UpdateEnergyRightAway(string _steamID, int value) => LocalController(_steamID, c => { Add(c, "EnergyStart", value * 10f); Add(c, "EnergyCurrent", value * 10f); });
+    /// <summary>Each Health level adds 20 to the player's maximum and current health.</summary>
+    void UpdateHealthRightAway(string _steamID, int value)
+    {
+        var health = SemiFunc.PlayerGetList().FirstOrDefault(p => p && p.steamID == _steamID)?.playerHealth;
+        if (health) { health.maxHealth += 20 * value; health.health += 20 * value; }
+    }
     void UpdateExtraJumpRightAway(string _steamID, int value) => LocalController(_steamID, c => Add(c, "JumpExtra", value));
     static void LocalController(string id, Action<PlayerController> apply)
     {

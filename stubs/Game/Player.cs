@@ -60,6 +60,7 @@ public partial class PlayerAvatar : MonoBehaviour
         if (tumble) tumble.playerAvatar = this;
         if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }
         if (healthGrab) healthGrab.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         spawned = true;
     }
 
@@ -531,6 +532,7 @@ public partial class PlayerAvatarVisuals : MonoBehaviour
 public partial class FlashlightController : MonoBehaviour
 {
     public Transform FollowTransformClient;
+    void Awake() { if (!FollowTransformClient) FollowTransformClient = transform; }
 }
 
 public partial class PlayerPhysObjectStander : MonoBehaviour
