@@ -208,4 +208,34 @@ public sealed partial class Host
         Console.WriteLine(FormattableString.Invariant($"[Use] {avatar.playerName}: {staff.name} fires; effect lasts {shot.GetComponentInChildren<SemiAreaOfEffect>().affectTimeMax:0.0} s"));
         Frame();
     }
+
+    /// <summary>`hurt NAME N`: the player takes N damage (and dies at 0 health).</summary>
+    [Command("hurt")]
+    void HurtByGame(string[] a) { Find(a[0]).playerHealth.Hurt(int.Parse(a[1]), false); Frame(); }
+
+    /// <summary>Melee weapons the shop sells: an iron sledge hammer and a baseball bat, each striking for 20.</summary>
+    [World]
+    void BuildMeleeWeapons()
+    {
+        foreach (var (asset, name) in new[] { ("Item Melee Sledge Hammer", "Sledge Hammer"), ("Item Melee Baseball Bat", "Baseball Bat") })
+        {
+            var prefab = AddItem(asset, name, Item.ItemKind.melee, SemiFunc.itemVolume.large, typeof(ItemMelee)).prefab.Prefab;
+            var hurt = new GameObject("Hurt Collider", typeof(BoxCollider), typeof(HurtCollider));
+            hurt.transform.SetParent(prefab.transform, false);
+            hurt.GetComponent<HurtCollider>().enemyDamage = 20;
+            hurt.SetActive(false);
+            Engine.MakeAsset(prefab);
+        }
+    }
+
+    /// <summary>`hit NAME ENEMY`: the weapon the player holds strikes the enemy, and the host prints the enemy's health.</summary>
+    [Command("hit")]
+    void Hit(string[] a)
+    {
+        var hurt = Find(a[0]).physGrabber.grabbedPhysGrabObject.GetComponentInChildren<HurtCollider>(true);
+        var enemy = EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName == a[1]).Enemy;
+        hurt.EnemyHurt(enemy);
+        Console.WriteLine($"[Hit] {a[0]} hits {a[1]}: health {enemy.Health.healthCurrent}");
+        Frame();
+    }
 }

@@ -239,14 +239,14 @@ public sealed partial class Plugin : BaseUnityPlugin {
         if (restricted != null) { limit = 2; return restricted.Ledger; }
         AgentUpgradeLedger ledger = agentUpgradeLedgers.FirstOrDefault(delegate(AgentUpgradeLedger L) { return L.Player == e.Player && L.Kind == e.Kind && L.Values == e.Values; });
         if (ledger != null) { limit = 1; return ledger; }
-        if (assassinRoleHealth.Player == e.Player && assassinRoleHealth.Kind == e.Kind && assassinRoleHealth.Values == e.Values) { limit = 1; return assassinRoleHealth; }
-        if (mimicHealth.Player == e.Player && mimicHealth.Kind == e.Kind && mimicHealth.Values == e.Values) { limit = 1; return mimicHealth; }
-        if (mageHealth.Player == e.Player && mageHealth.Kind == e.Kind && mageHealth.Values == e.Values) { limit = 1; return mageHealth; }
-        if (batteryHealth.Player == e.Player && batteryHealth.Kind == e.Kind && batteryHealth.Values == e.Values) { limit = 1; return batteryHealth; }
-        if (negotiatorStamina.Player == e.Player && negotiatorStamina.Kind == e.Kind && negotiatorStamina.Values == e.Values) { limit = 1; return negotiatorStamina; }
-        if (shamanStamina.Player == e.Player && shamanStamina.Kind == e.Kind && shamanStamina.Values == e.Values) { limit = 1; return shamanStamina; }
-        if (riderStamina.Player == e.Player && riderStamina.Kind == e.Kind && riderStamina.Values == e.Values) { limit = 1; return riderStamina; }
-        if (jetStrength.Player == e.Player && jetStrength.Kind == e.Kind && jetStrength.Values == e.Values) { limit = 1; return jetStrength; }
+        if (assassinRoleHealth?.Player == e.Player && assassinRoleHealth.Kind == e.Kind && assassinRoleHealth.Values == e.Values) { limit = 1; return assassinRoleHealth; }
+        if (mimicHealth?.Player == e.Player && mimicHealth.Kind == e.Kind && mimicHealth.Values == e.Values) { limit = 1; return mimicHealth; }
+        if (mageHealth?.Player == e.Player && mageHealth.Kind == e.Kind && mageHealth.Values == e.Values) { limit = 1; return mageHealth; }
+        if (batteryHealth?.Player == e.Player && batteryHealth.Kind == e.Kind && batteryHealth.Values == e.Values) { limit = 1; return batteryHealth; }
+        if (negotiatorStamina?.Player == e.Player && negotiatorStamina.Kind == e.Kind && negotiatorStamina.Values == e.Values) { limit = 1; return negotiatorStamina; }
+        if (shamanStamina?.Player == e.Player && shamanStamina.Kind == e.Kind && shamanStamina.Values == e.Values) { limit = 1; return shamanStamina; }
+        if (riderStamina?.Player == e.Player && riderStamina.Kind == e.Kind && riderStamina.Values == e.Values) { limit = 1; return riderStamina; }
+        if (jetStrength?.Player == e.Player && jetStrength.Kind == e.Kind && jetStrength.Values == e.Values) { limit = 1; return jetStrength; }
         return null;
     }
 

@@ -86,6 +86,17 @@ public class NegotiatorMagnetMageKingTests
         Assert.Contains("health 100/100", run.Run("wait 5", "state Host"));
     }
 
+    [Fact]
+    public void MagnetIronWeaponsDealHalfDamage()
+    {
+        using var run = Start(Magnet, "enemy Duck 0 0.3 3", "item 0 1 1 Item Melee Sledge Hammer", "item 1 1 1 Item Melee Baseball Bat");
+        string log = run.Run("grab Host Item Melee Sledge", "hit Host Duck", "grab Host", "grab Host Item Melee Baseball", "hit Host Duck", "grab Host", "grab Alice Item Melee Sledge", "hit Alice Duck");
+        Assert.Contains("[Speech] Host: This weapon doesn't suit me.", log);
+        Assert.Contains("[Hit] Host hits Duck: health 90", log);
+        Assert.Contains("[Hit] Host hits Duck: health 70", log);
+        Assert.Contains("[Hit] Alice hits Duck: health 50", log);
+    }
+
     // Mage
 
     [Fact]
@@ -135,5 +146,55 @@ public class NegotiatorMagnetMageKingTests
     {
         using var run = Start(Mage, "upgrade Host Health 2");
         Assert.Contains("health 120/120; upgrades Health 1", run.Run("wait 1", "state Host"));
+    }
+
+    // King
+
+    [Fact]
+    public void KingRaisesEveryUpgradeAndNearAlliesGetMoreStrength()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice Bob", "frames 5");
+        run.Run(Grant(King, 1));
+        string log = run.Run("wait 1", "state Alice", "state Bob");
+        Assert.Contains("[State] Alice: role none; health 100/120; upgrades CrouchRest 1, ExtraJump 1, Health 1, Range 1, Stamina 1, Strength 1", log);
+        Assert.Contains("[State] Bob: role none; health 100/120; upgrades CrouchRest 1, ExtraJump 1, Health 1, Range 1, Stamina 1, Strength 2", log);
+        Assert.Contains("Range 1, Stamina 1, Strength 1", run.Run("move Bob 30 0 0", "wait 1", "state Bob"));
+    }
+
+    [Fact]
+    public void DeadKingLowersEveryUpgrade()
+    {
+        using var run = Start(King, "upgrade Alice Stamina 2");
+        Assert.Contains("Stamina 3", run.Run("wait 1", "state Alice"));
+        Assert.Contains("upgrades Stamina 1", run.Run("hurt Host 200", "wait 1", "state Alice"));
+    }
+
+    [Fact]
+    public void AlliesNearTheKingDealMoreDamage()
+    {
+        using var run = Start(King, "enemy Duck 0 0.3 4", "item 1 1 1 Item Melee Baseball Bat", "grab Alice Item Melee Baseball");
+        Assert.Contains("[Hit] Alice hits Duck: health 78", run.Run("hit Alice Duck"));
+        Assert.Contains("[Hit] Alice hits Duck: health 58", run.Run("move Alice 20 0 0", "hit Alice Duck"));
+    }
+
+    [Fact]
+    public void KingWideEyesStunEnemiesInFrontByDifficulty()
+    {
+        using var run = Start(King, "enemy Duck 0 0.3 4 2", "enemy Crab 0 0.3 -4");
+        string log = run.Run("face Host Crazy", "enemies");
+        Assert.Contains("[Speech] Host: Bow before me.", log);
+        Assert.Matches(@"\[Enemy\] Duck: Stunned; health 100; stun (9\.[5-9]|10\.0)", log);
+        Assert.Contains("[Enemy] Crab: Roaming", log);
+    }
+
+    [Fact]
+    public void KingCommandAgainDuringTheCooldownIsInsolent()
+    {
+        using var run = Start(King, "enemy Duck 0 0.3 4 3");
+        run.Run("face Host Crazy", "face Host off", "wait 6");
+        string log = run.Run("face Host Crazy", "wait 0.5", "enemies");
+        Assert.Contains("[Speech] Host: Insolent.", log);
+        Assert.Contains("[Enemy] Duck: Roaming", log);
     }
 }
