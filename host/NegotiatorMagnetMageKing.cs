@@ -238,4 +238,40 @@ public sealed partial class Host
         Console.WriteLine($"[Hit] {a[0]} hits {a[1]}: health {enemy.Health.healthCurrent}");
         Frame();
     }
+
+    /// <summary>`shop`: the level is won and the run goes to the shop: a keeper and two shelves (medium, large)
+    /// stocked from the game's item catalogue.</summary>
+    [Command("shop")]
+    void Shop(string[] a)
+    {
+        foreach (var item in REPOLib.Modules.Items.AllItems) StatsManager.instance.itemDictionary[item.name] = item;
+        RunManager.instance.ChangeLevel(true, false);
+        new GameObject("Shop Keeper").AddComponent<ShopKeeper>();
+        ShopManager.instance.GetAllItemsFromStatsManager();
+        int count = 0;
+        foreach (var (volume, x) in new[] { (SemiFunc.itemVolume.medium, 5f), (SemiFunc.itemVolume.large, 7f) })
+        {
+            var shelf = new GameObject("Shelf " + volume).AddComponent<ItemVolume>();
+            shelf.itemVolume = volume;
+            shelf.transform.position = new Vector3(x, 1f, 5f);
+            PunManager.instance.SpawnShopItem(shelf, ShopManager.instance.potentialItems, ref count);
+        }
+        Frames(10);
+    }
+
+    /// <summary>`show NAME`: the player shows the item they hold to the shop keeper, and the host prints the keeper's verdict.</summary>
+    [Command("show")]
+    void Show(string[] a)
+    {
+        var avatar = Find(a[0]);
+        var keeper = UnityEngine.Object.FindObjectOfType<ShopKeeper>();
+        keeper.ItemReact(avatar.physGrabber.grabbedPhysGrabObject, avatar);
+        int verdict = (int)typeof(ShopKeeper).GetField("verdict", Engine.Flags).GetValue(keeper);
+        Console.WriteLine($"[Keeper] {a[0]}: {(verdict == 0 ? "discount" : "no discount")}");
+    }
+
+    /// <summary>`items`: prints the names of the items lying in the level.</summary>
+    [Command("items")]
+    void Items(string[] a) =>
+        Console.WriteLine("[Items] " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Select(i => i.gameObject.name)));
 }

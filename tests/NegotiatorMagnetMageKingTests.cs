@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace GuestMedic.Tests;
@@ -54,6 +55,28 @@ public class NegotiatorMagnetMageKingTests
     {
         using var run = Start(Negotiator, "upgrade Host Stamina 2");
         Assert.Contains("upgrades Stamina 1", run.Run("wait 1", "state Host"));
+    }
+
+    [Fact]
+    public void NegotiateInTheShopPutsExtraStockOnTheShelvesOncePerShop()
+    {
+        using var run = Start(Negotiator, "shop", "seed 1");
+        string log = run.Run("chat Host negotiate", "wait 9", "items");
+        Assert.Contains("[Speech] Host: You have some stock that isn't on the shelves yet.", log);
+        Assert.Contains("[Speech] Host: Not bad.", log);
+        Assert.Contains("[Items] Item Staff Zero Gravity(Clone), Item Staff Torque(Clone), Item Melee Sledge Hammer(Clone)", log);
+        Assert.Contains("[Speech] Host: I've already negotiated at this shop.", run.Run("chat Host negotiate"));
+    }
+
+    [Fact]
+    public void ShopKeeperGivesTheNegotiatorDiscountsMoreOften()
+    {
+        using var run = Start(Negotiator, "shop", "item 0 1 1 Item Staff Torque");
+        int Discounts(string player) => Regex.Matches(run.Run(new[] { "seed 5", "grab " + player + " Item Staff Torque" }
+            .Concat(Enumerable.Repeat("show " + player, 60)).Append("grab " + player).ToArray()), ": discount").Count;
+        int negotiator = Discounts("Host"), other = Discounts("Alice");
+        Assert.InRange(negotiator, 26, 38);
+        Assert.InRange(other, 12, 28);
     }
 
     // Magnet
