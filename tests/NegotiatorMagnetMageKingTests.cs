@@ -101,6 +101,16 @@ public class NegotiatorMagnetMageKingTests
     }
 
     [Fact]
+    public void MagnetPushHurtsAnEnemyPinnedAgainstAWallEveryTwoSeconds()
+    {
+        using var run = Start(Magnet, "enemy Duck 1.5 0.3 0", "wall 3.5 0.3 0 1 4 4");
+        string log = run.Run("face Host Crazy", "wait 1", "enemies", "wait 2", "enemies", "wait 2", "enemies");
+        Assert.Contains("[Enemy] Duck: Stunned; health 100", log);
+        Assert.Contains("[Enemy] Duck: Stunned; health 90", log);
+        Assert.Contains("[Enemy] Duck: Stunned; health 80", log);
+    }
+
+    [Fact]
     public void MagnetFieldCostsTwoHealthASecondAndGivesItBackLater()
     {
         using var run = Start(Magnet);

@@ -66,7 +66,15 @@ public partial class Rigidbody : Component
     {
         if (isKinematic) return;
         if (useGravity) linearVelocity += Physics.gravity * Time.fixedDeltaTime;
+        // Solid static geometry (a collider with no rigidbody) stops a body that runs into it; it stays touching.
+        var own = GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger && c.attachedRigidbody == this).ToArray();
+        bool Touching() => own.Length > 0 && Object.FindObjectsOfType<Collider>().Any(c => c.enabled && !c.isTrigger && !c.attachedRigidbody && own.Any(o => o.bounds.Intersects(c.bounds)));
+        bool before = Touching();
+        var from = position;
         position += linearVelocity * Time.fixedDeltaTime;
+        if (!Touching()) return;
+        if (before) position = from;
+        linearVelocity = Vector3.zero;
     }
 }
 
