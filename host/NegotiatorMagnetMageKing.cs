@@ -51,17 +51,18 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`extract`: a player presses the extraction point's button.</summary>
+    /// <summary>`extract`: a player presses the extraction points' buttons.</summary>
     [Command("extract")]
-    void Extract(string[] a) { UnityEngine.Object.FindObjectOfType<ExtractionPoint>().ButtonPress(); Frame(); }
+    void Extract(string[] a) { foreach (var point in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>()) point.ButtonPress(); Frame(); }
 
-    /// <summary>`point`: prints the extraction point's state, its haul and the values of the valuables.</summary>
+    /// <summary>`point`: prints the first extraction point's state, its haul, the values of the valuables and of the tower's pumpkins.</summary>
     [Command("point")]
     void Point(string[] a)
     {
         var point = UnityEngine.Object.FindObjectOfType<ExtractionPoint>();
         var values = UnityEngine.Object.FindObjectsOfType<ValuableObject>().Select(v => v.dollarValueCurrent.ToString(Inv.InvariantCulture));
-        Console.WriteLine($"[Point] {point.CurrentState}; haul {point.haulCurrent}/{RoundDirector.instance.haulGoal}; valuables {string.Join(", ", values)}");
+        var pumpkins = UnityEngine.Object.FindObjectsOfType<ExtractionHalloweenPumpkin>().Select(p => typeof(ExtractionHalloweenPumpkin).GetField("value", Engine.Flags).GetValue(p));
+        Console.WriteLine($"[Point] {point.CurrentState}; haul {point.haulCurrent}/{RoundDirector.instance.haulGoal}; valuables {string.Join(", ", values)}; pumpkins {string.Join(", ", pumpkins)}");
     }
 
     /// <summary>`upgrade NAME KIND [N]`: the player takes N upgrades of that kind (Health, Stamina, Strength, …).</summary>
@@ -274,4 +275,40 @@ public sealed partial class Host
     [Command("items")]
     void Items(string[] a) =>
         Console.WriteLine("[Items] " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Select(i => i.gameObject.name)));
+
+    /// <summary>`tower`: a second extraction point at (40,0,0) with a Halloween tower: a 4×0.2×4 floor, beams and pumpkin prefabs.</summary>
+    [Command("tower")]
+    void Tower(string[] a)
+    {
+        var point = new GameObject("Tower Point");
+        point.SetActive(false);
+        point.transform.position = new Vector3(40f, 0f, 0f);
+        var extraction = point.AddComponent<ExtractionPoint>();
+        var room = new GameObject("Room Volume");
+        room.transform.SetParent(point.transform, false);
+        room.transform.localPosition = Vector3.up;
+        room.AddComponent<RoomVolume>().Extraction = true;
+        var box = room.AddComponent<BoxCollider>();
+        box.size = new Vector3(4f, 2f, 4f);
+        box.isTrigger = true;
+        SetField(extraction, "roomVolume", room);
+        var floor = new GameObject("Extraction Floor");
+        floor.transform.SetParent(point.transform, false);
+        var floorBox = floor.AddComponent<BoxCollider>();
+        floorBox.size = new Vector3(4f, 0.2f, 4f);
+        var tower = point.AddComponent<ExtractionHalloweenTower>();
+        SetField(tower, "extractionFloor", floorBox);
+        SetField(tower, "beams", point.AddComponent<ExtractionHalloweenBeams>());
+        foreach (var (field, size) in new[] { ("smallPumpkin", 0.5f), ("mediumPumpkin", 0.8f), ("bigPumpkin", 1.2f) })
+        {
+            var pumpkin = new GameObject("Pumpkin " + field, typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(ValuableObject), typeof(ExtractionHalloweenPumpkin));
+            pumpkin.GetComponent<BoxCollider>().size = Vector3.one * size;
+            pumpkin.GetComponent<Rigidbody>().useGravity = false;
+            Engine.MakeAsset(pumpkin);
+            Resources.Assets["Valuables/" + field] = pumpkin;
+            SetField(tower, field, new PrefabRef { ResourcePath = "Valuables/" + field });
+        }
+        point.SetActive(true);
+        Frame();
+    }
 }

@@ -51,6 +51,28 @@ public class NegotiatorMagnetMageKingTests
     }
 
     [Fact]
+    public void NarrowedEyesAtAHighStackEarnAPumpkinBonusAfterLeaving()
+    {
+        using var run = Start(Negotiator, "tower", "extract", "valuable 300 40 0.34 0", "valuable 300 40 0.83 0", "valuable 300 40 1.32 0");
+        Assert.Contains("[Speech] Host: Height bonus ready", run.Run("move Host 40 0 0", "face Host 3", "wait 2"));
+        string log = run.Run("move Host 45 0 0", "wait 12", "point");
+        Assert.Contains("[Speech] Host: Bonus arrives in", log);
+        Assert.Contains("[Speech] Host: 1", log);
+        Assert.Contains("[Speech] Host: Bonus received", log);
+        Assert.Contains("pumpkins 300", log);
+    }
+
+    [Fact]
+    public void AStackBelowTheRequiredHeightEarnsNoBonus()
+    {
+        using var run = Start(Negotiator, "tower", "extract", "valuable 300 40 0.34 0", "valuable 300 40 0.83 0");
+        string log = run.Run("move Host 40 0 0", "face Host 3", "wait 3", "move Host 45 0 0", "wait 10", "point");
+        Assert.Contains("[Speech] Host: Almost there", log);
+        Assert.DoesNotContain("Bonus", log);
+        Assert.EndsWith("pumpkins \n", log);
+    }
+
+    [Fact]
     public void NegotiatorHidesOneStaminaLevel()
     {
         using var run = Start(Negotiator, "upgrade Host Stamina 2");
