@@ -220,7 +220,7 @@ namespace GuestMedic
             {
                 if (mageError != null) { SetNotice("Mage unavailable: " + mageError); return false; }
                 ClearConflictingRoles(id,role);
-                SelectMage(id); SetNotice("Mage: " + PlayerLabel(player) + ". Chat g/r/v: Gravity/Roll/Void. Costs 10 HP; each cast recovers 10 HP after 10s over 10s. Held staffs last 1.3x; two Health upgrades suspended.");
+                SelectMage(id); SetNotice("Mage: " + PlayerLabel(player) + ". Chat g/r/s: Gravity/Roll/Star. Costs 10 HP (Star 5); each cast recovers 10 HP after 10s over 10s. Held staffs last 1.3x; one Health upgrade suspended.");
             }
             else if (role == 16)
             {

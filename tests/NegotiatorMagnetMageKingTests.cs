@@ -169,12 +169,16 @@ public class NegotiatorMagnetMageKingTests
     }
 
     [Fact]
-    public void MageUnknownSpellLetterIsPlainChat()
+    public void MageUnknownSpellLetterIsPlainChatAndASpellNeedsMoreHealthThanItCosts()
     {
         using var run = Start(Mage);
         string log = run.Run("chat Host x", "state Host");
         Assert.Contains("[Speech] Host: x", log);
         Assert.Contains("health 100/100", log);
+        log = run.Run("hurt Host 90", "chat Host g", "state Host");
+        Assert.Contains("[Speech] Host: Not enough health", log);
+        Assert.Contains("health 10/100", log);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<SlowProjectile>());
     }
 
     [Fact]
