@@ -8,7 +8,7 @@ namespace GuestMedic.Host;
 
 public sealed partial class Host
 {
-    static float F(string s) => float.Parse(s, Inv.InvariantCulture);
+    static float Num(string s) => float.Parse(s, Inv.InvariantCulture);
 
     static void SetField(object target, string name, object value) =>
         target.GetType().GetField(name, Engine.Flags).SetValue(target, value);
@@ -33,21 +33,21 @@ public sealed partial class Host
 
     /// <summary>`move NAME X Y Z`: the player walks to that point.</summary>
     [Command("move")]
-    void Move(string[] a) => Find(a[0]).transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
+    void Move(string[] a) => Find(a[0]).transform.position = new Vector3(Num(a[1]), Num(a[2]), Num(a[3]));
 
     /// <summary>`valuable VALUE X Y Z`: a valuable worth VALUE lies at that point.</summary>
     [Command("valuable")]
     void Valuable(string[] a)
     {
         var go = new GameObject("Valuable " + a[0]);
-        go.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
+        go.transform.position = new Vector3(Num(a[1]), Num(a[2]), Num(a[3]));
         go.AddComponent<PhotonView>();
         go.AddComponent<Rigidbody>().useGravity = false;
         go.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
         go.AddComponent<PhysGrabObject>();
         var valuable = go.AddComponent<ValuableObject>();
         go.AddComponent<PhysGrabObjectImpactDetector>();
-        valuable.DollarValueSetRPC(F(a[0]));
+        valuable.DollarValueSetRPC(Num(a[0]));
         Frame();
     }
 
@@ -67,7 +67,7 @@ public sealed partial class Host
 
     /// <summary>`upgrade NAME KIND [N]`: the player takes N upgrades of that kind (Health, Stamina, Strength, …).</summary>
     [Command("upgrade")]
-    void Upgrade(string[] a)
+    void TakeUpgrade(string[] a)
     {
         var names = new Dictionary<string, string> { ["Stamina"] = "Energy", ["Strength"] = "GrabStrength", ["Range"] = "GrabRange", ["Speed"] = "SprintSpeed", ["Throw"] = "ThrowStrength", ["Launch"] = "TumbleLaunch" };
         var method = typeof(PunManager).GetMethod("UpgradePlayer" + names.GetValueOrDefault(a[1], a[1]));
@@ -101,7 +101,7 @@ public sealed partial class Host
 
     /// <summary>`enemy NAME X Y Z [DIFFICULTY]`: an enemy (difficulty 1 to 3) spawns there.</summary>
     [Command("enemy")]
-    void SpawnEnemy(string[] a)
+    void EnemyAt(string[] a)
     {
         var parent = new GameObject("Enemy " + a[0]).AddComponent<EnemyParent>();
         parent.enemyName = a[0];
@@ -110,7 +110,7 @@ public sealed partial class Host
         enemy.transform.SetParent(parent.transform, false);
         var body = new GameObject(a[0], typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody));
         body.transform.SetParent(parent.transform, false);
-        body.transform.position = new Vector3(F(a[1]), F(a[2]), F(a[3]));
+        body.transform.position = new Vector3(Num(a[1]), Num(a[2]), Num(a[3]));
         body.GetComponent<Rigidbody>().useGravity = false;
         enemy.GetComponent<Enemy>().CenterTransform = body.transform;
         Frame();
@@ -118,7 +118,7 @@ public sealed partial class Host
 
     /// <summary>`enemies`: prints each spawned enemy's state, health, stun time and position.</summary>
     [Command("enemies")]
-    void Enemies(string[] a)
+    void ListEnemies(string[] a)
     {
         foreach (var parent in EnemyDirector.instance.enemiesSpawned.Where(p => p))
         {
@@ -132,8 +132,8 @@ public sealed partial class Host
     void Wall(string[] a)
     {
         var wall = new GameObject("Wall");
-        wall.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2]));
-        wall.AddComponent<BoxCollider>().size = new Vector3(F(a[3]), F(a[4]), F(a[5]));
+        wall.transform.position = new Vector3(Num(a[0]), Num(a[1]), Num(a[2]));
+        wall.AddComponent<BoxCollider>().size = new Vector3(Num(a[3]), Num(a[4]), Num(a[5]));
     }
 
     /// <summary>A slow projectile the game spawns by path: a small ball that flies and bursts on contact.</summary>
@@ -181,13 +181,13 @@ public sealed partial class Host
     void SpawnItem(string[] a)
     {
         var item = REPOLib.Modules.Items.AllItems.First(i => i.name == string.Join(' ', a.Skip(3)));
-        REPOLib.Modules.Items.SpawnItem(item, new Vector3(F(a[0]), F(a[1]), F(a[2])), Quaternion.identity).GetComponent<Rigidbody>().useGravity = false;
+        REPOLib.Modules.Items.SpawnItem(item, new Vector3(Num(a[0]), Num(a[1]), Num(a[2])), Quaternion.identity).GetComponent<Rigidbody>().useGravity = false;
         Frame();
     }
 
     /// <summary>`grab NAME OBJECT`: the player grabs the object (its name's start), `grab NAME` lets go.</summary>
     [Command("grab")]
-    void Grab(string[] a)
+    void GrabObject(string[] a)
     {
         var grabber = Find(a[0]).physGrabber;
         if (a.Length == 1) grabber.grabbedPhysGrabObject?.GrabEnded(grabber);
@@ -231,7 +231,7 @@ public sealed partial class Host
 
     /// <summary>`hit NAME ENEMY`: the weapon the player holds strikes the enemy, and the host prints the enemy's health.</summary>
     [Command("hit")]
-    void Hit(string[] a)
+    void StrikeEnemy(string[] a)
     {
         var hurt = Find(a[0]).physGrabber.grabbedPhysGrabObject.GetComponentInChildren<HurtCollider>(true);
         var enemy = EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName == a[1]).Enemy;
