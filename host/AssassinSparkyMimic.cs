@@ -32,7 +32,6 @@ public sealed partial class Host
         }
         CatalogueItem("Item Melee Stun Baton", "Prodzap", Item.ItemKind.melee, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemStunBaton));
         CatalogueItem("Item Gun Bolt Zap", "Bolt Zap", Item.ItemKind.gun, typeof(ItemGun), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemToggle));
-        CatalogueItem("Item Gun Handgun", "Handgun", Item.ItemKind.gun, typeof(ItemGun), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemToggle));
         CatalogueItem("Item Health Pack Small", "Health Pack", Item.ItemKind.item, typeof(ItemEquippable), typeof(ItemHealthPack));
     }
 
@@ -152,8 +151,8 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`hit NAME`: the melee item the player holds lands a swing (its swing-hit RPC).</summary>
-    [Command("hit")] void Hit(string[] a)
+    /// <summary>The melee item the player holds lands a swing (its swing-hit RPC): `hit NAME`.</summary>
+    void HeldSwingLands(string[] a)
     {
         Find(a[0]).physGrabber.grabbedPhysGrabObject.GetComponent<PhotonView>().RPC("SwingHitRPC", RpcTarget.All, true);
         Frame();

@@ -7,27 +7,10 @@ namespace GuestMedic.Host;
 
 public sealed partial class Host
 {
-    /// <summary>The zero-gravity staff (its projectile's area effect holds the drift settings), a
-    /// sledgehammer, a handgun and the Burger head cosmetic.</summary>
+    /// <summary>The Burger head cosmetic.</summary>
     [World]
     void BuildBirdBrawlerBurger()
     {
-        var staff = AddItem("Item Staff Zero Gravity", "Zero Gravity Staff", Item.ItemKind.staff, SemiFunc.itemVolume.medium, typeof(ItemStaffZeroGravity));
-        var affect = new GameObject("Semi Affect Zero Gravity", typeof(SemiAffectZeroGravity));
-        var projectile = new GameObject("Zero Gravity Projectile", typeof(SlowProjectile));
-        new GameObject("Area Of Effect", typeof(SemiAreaOfEffect)).transform.SetParent(projectile.transform, false);
-        projectile.GetComponentInChildren<SemiAreaOfEffect>().semiAffectPrefab = new PrefabRef { ResourcePath = "Effects/" + affect.name };
-        staff.prefab.Prefab.GetComponent<ItemStaffZeroGravity>().projectilePrefab = new PrefabRef { ResourcePath = "Projectiles/" + projectile.name };
-        foreach (var (path, prefab) in new[] { ("Effects/", affect), ("Projectiles/", projectile) }) { Engine.MakeAsset(prefab); Resources.Assets[path + prefab.name] = prefab; }
-
-        var hammer = AddItem("Item Melee Sledge Hammer", "Sledge Hammer", Item.ItemKind.melee, SemiFunc.itemVolume.large, typeof(ItemMelee)).prefab.Prefab;
-        var hitbox = new GameObject("Hurt Collider", typeof(BoxCollider), typeof(HurtCollider));
-        hitbox.GetComponent<BoxCollider>().isTrigger = true;
-        hitbox.transform.SetParent(hammer.transform, false);
-        hitbox.transform.localPosition = new Vector3(0f, 0f, 2f);
-        hitbox.SetActive(false);
-        Engine.MakeAsset(hammer);
-        AddItem("Item Gun Handgun", "Handgun", Item.ItemKind.gun, SemiFunc.itemVolume.medium, typeof(ItemToggle), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemGun));
         MetaManager.instance.AddCosmetic(new CosmeticAsset { assetName = "Burger", type = SemiFunc.CosmeticType.HeadAccessory });
     }
 

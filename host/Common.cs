@@ -7,15 +7,17 @@ namespace GuestMedic.Host;
 
 public sealed partial class Host
 {
-    /// <summary>`grab NAME TARGET`: the player lets go of what he holds and grabs TARGET: another player
+    /// <summary>`grab NAME [TARGET]`: the player lets go of what he holds and grabs TARGET: another player
     /// (his death head when dead, his tumbling body while tumbling, else his hand), `head:PLAYER`,
     /// `held:PLAYER` (what that player holds), `drone` (the healing drone), an enemy, or an object or
-    /// item by name (spaces in an item name written as '_').</summary>
+    /// item by name (or the beginning of its name; spaces in an item name written as '_').</summary>
     [Command("grab")] void Grab(string[] a)
     {
         var avatar = Find(a[0]);
         var grabber = avatar.physGrabber;
         LetGo(grabber);
+        if (a.Length < 2) { Frame(); return; }
+        a = new[] { a[0], string.Join(' ', a.Skip(1)) };
         grabber.grabRevision++;
         if (players.TryGetValue(a[1], out var ally) && !ally.deadSet && !ally.isTumbling)
         {
@@ -36,7 +38,7 @@ public sealed partial class Host
         if (named) return named.GetComponentInParent<PhysGrabObject>() ?? named.GetComponentInChildren<PhysGrabObject>();
         var enemy = UnityEngine.Object.FindObjectsOfType<EnemyParent>().FirstOrDefault(e => e.enemyName == target);
         if (enemy) return enemy.GetComponentInChildren<EnemyRigidbody>(true).GetComponent<PhysGrabObject>();
-        return FindItem(near, target);
+        return UnityEngine.Object.FindObjectsOfType<PhysGrabObject>().FirstOrDefault(p => p.name.StartsWith(target)) ?? FindItem(near, target);
     }
 
     static void LetGo(PhysGrabber grabber)
@@ -106,18 +108,23 @@ public sealed partial class Host
     /// <summary>`die NAME`: the player dies; his death head drops where he stood.</summary>
     [Command("die")] void Die(string[] a) { Find(a[0]).PlayerDeath(-1); Frame(); }
 
-    /// <summary>`enemy NAME [HEALTH] [X Y Z] [KIND]`: an enemy spawns (health 100, 5 m ahead of the origin by default)
-    /// with its body, health, vision, investigation and stun; KIND adds that enemy's own part (Beamer gives EnemyBeamer).</summary>
+    /// <summary>`enemy NAME [HEALTH] [X Y Z] [KIND|-] [DIFFICULTY]`: an enemy spawns (health 100, 5 m ahead of the origin by
+    /// default) with its body, health, vision, investigation and stun; KIND adds that enemy's own part (Beamer gives
+    /// EnemyBeamer); DIFFICULTY is 1 to 3.</summary>
     [Command("enemy")] void SpawnEnemy(string[] a)
     {
         var root = new GameObject("Enemy - " + a[0]);
         root.transform.position = a.Length >= 5 ? new Vector3(Number(a[2]), Number(a[3]), Number(a[4])) : new Vector3(0f, 0f, 5f);
-        root.AddComponent<EnemyParent>().enemyName = a[0];
+        var parent = root.AddComponent<EnemyParent>();
+        parent.enemyName = a[0];
+        if (a.Length > 6) parent.difficulty = (EnemyParent.Difficulty)(int.Parse(a[6]) - 1);
         var enemy = new GameObject("Enemy", typeof(EnemyHealth), typeof(EnemyVision), typeof(EnemyStateInvestigate), typeof(EnemyStateStunned), typeof(Enemy));
         enemy.transform.SetParent(root.transform, false);
         enemy.GetComponent<EnemyHealth>().health = a.Length > 1 ? int.Parse(a[1]) : 100;
-        new GameObject("Rigidbody", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody)).transform.SetParent(enemy.transform, false);
-        if (a.Length > 5) enemy.AddComponent(typeof(Enemy).Assembly.GetType("Enemy" + a[5], true));
+        var body = new GameObject("Rigidbody", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody));
+        body.transform.SetParent(enemy.transform, false);
+        enemy.GetComponent<Enemy>().CenterTransform = body.transform;
+        if (a.Length > 5 && a[5] != "-") enemy.AddComponent(typeof(Enemy).Assembly.GetType("Enemy" + a[5], true));
         Frame();
     }
 

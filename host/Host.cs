@@ -72,7 +72,7 @@ public sealed partial class Host
         var root = new GameObject("Player " + name);
         root.transform.position = new Vector3(players.Count * 2f, 0f, 0f);
         root.AddComponent<Rigidbody>().useGravity = false;
-        root.AddComponent<CapsuleCollider>();
+        root.AddComponent<CapsuleCollider>().center = Vector3.up;
         root.AddComponent<PhotonView>().OwnerActorNr = owner.ActorNumber;
         root.AddComponent<PlayerHealth>();
         Child(root, "Grabber", typeof(PhotonView), typeof(PhysGrabber)).GetComponent<PhotonView>().OwnerActorNr = owner.ActorNumber;
@@ -82,7 +82,8 @@ public sealed partial class Host
         foreach (var n in new[] { "Angry", "Narrowed", "Sad", "Happy", "Closed", "Tongue", "Crazy" }) expression.expressions.Add(new PlayerExpression.Expression { expressionName = n });
         Child(root, "Cosmetics", typeof(PlayerCosmetics));
         Child(root, "Visuals", typeof(PlayerAvatarVisuals));
-        Child(root, "Flashlight", typeof(FlashlightController));
+        // The flashlight (the hand that fires) is at chest height.
+        Child(root, "Flashlight", typeof(FlashlightController)).transform.localPosition = Vector3.up;
         Child(root, "Room Check", typeof(RoomVolumeCheck));
         Child(root, "Stander", typeof(PlayerPhysObjectStander));
         var tumble = Child(root, "Tumble", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject));

@@ -27,4 +27,31 @@ public sealed partial class Host
         StatsManager.instance.itemDictionary[assetName] = item;
         return item;
     }
+
+    /// <summary>The weapons and staffs that the jobs of several roles use: a sledge hammer and a baseball
+    /// bat (each striking for 20), a handgun, and the zero-gravity and torque staffs with their projectiles
+    /// (the zero-gravity one's area effect holds the drift settings).</summary>
+    [World]
+    void BuildWeaponsAndStaffs()
+    {
+        foreach (var (asset, name) in new[] { ("Item Melee Sledge Hammer", "Sledge Hammer"), ("Item Melee Baseball Bat", "Baseball Bat") })
+        {
+            var prefab = AddItem(asset, name, Item.ItemKind.melee, SemiFunc.itemVolume.large, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable)).prefab.Prefab;
+            var hitbox = new GameObject("Hurt Collider", typeof(BoxCollider), typeof(HurtCollider));
+            hitbox.GetComponent<BoxCollider>().isTrigger = true;
+            hitbox.GetComponent<HurtCollider>().enemyDamage = 20;
+            hitbox.transform.SetParent(prefab.transform, false);
+            hitbox.SetActive(false);
+        }
+        AddItem("Item Gun Handgun", "Handgun", Item.ItemKind.gun, SemiFunc.itemVolume.medium, typeof(ItemToggle), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemGun));
+        var zeroGravity = Projectile("Projectiles/Zero Gravity Orb");
+        var affect = new GameObject("Semi Affect Zero Gravity", typeof(SemiAffectZeroGravity));
+        Engine.MakeAsset(affect);
+        Resources.Assets["Effects/" + affect.name] = affect;
+        zeroGravity.Prefab.GetComponentInChildren<SemiAreaOfEffect>(true).semiAffectPrefab = new PrefabRef { ResourcePath = "Effects/" + affect.name };
+        AddItem("Item Staff Zero Gravity", "Zero Gravity Staff", Item.ItemKind.staff, SemiFunc.itemVolume.medium, typeof(ItemStaffZeroGravity))
+            .prefab.Prefab.GetComponent<ItemStaffZeroGravity>().projectilePrefab = zeroGravity;
+        AddItem("Item Staff Torque", "Torque Staff", Item.ItemKind.staff, SemiFunc.itemVolume.medium, typeof(ItemStaffTorque))
+            .prefab.Prefab.GetComponent<ItemStaffTorque>().projectilePrefab = Projectile("Projectiles/Torque Orb");
+    }
 }

@@ -23,9 +23,8 @@ public sealed partial class Host
         : what == "drone" ? UnityEngine.Object.FindObjectsOfType<ItemDroneHeal>().Select(d => d.GetComponent<PhysGrabObject>()).FirstOrDefault()
         : GameObject.Find(what)?.GetComponent<PhysGrabObject>() ?? throw new ArgumentException("nothing to grab named " + what);
 
-    /// <summary>`use NAME`: the player switches the item they hold on or off.</summary>
-    [Command("use")]
-    void PlayerUsesItem(string[] a)
+    /// <summary>The player switches the item they hold on or off: `use NAME` on an item that is no staff.</summary>
+    void ToggleHeld(string[] a)
     {
         var avatar = Find(a[0]);
         var toggle = avatar.physGrabber.grabbedPhysGrabObject ? avatar.physGrabber.grabbedPhysGrabObject.GetComponent<ItemToggle>() : null;
@@ -48,18 +47,13 @@ public sealed partial class Host
         }
     }
 
-    /// <summary>The game's baseball bat in the catalogue, and one lying in the level as "bat" (hits enemies for 20).</summary>
+    /// <summary>A baseball bat lying in the level as "bat".</summary>
     [World]
     void BuildBaseballBat()
     {
-        var bat = AddItem("Item Melee Baseball Bat", "Baseball Bat", Item.ItemKind.melee, SemiFunc.itemVolume.large, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable));
-        bat.prefab.Prefab.GetComponent<Rigidbody>().useGravity = false;
-        var hit = new GameObject("Bat Hurt Collider", typeof(BoxCollider), typeof(HurtCollider)).GetComponent<HurtCollider>();
-        hit.GetComponent<BoxCollider>().isTrigger = true;
-        hit.transform.SetParent(bat.prefab.Prefab.transform, false);
-        hit.enemyDamage = 20;
-        hit.gameObject.SetActive(false);
-        UnityEngine.Object.Instantiate(bat.prefab.Prefab, new Vector3(1f, 0f, 1f), Quaternion.identity).name = "bat";
+        var bat = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Items/Item Melee Baseball Bat"), new Vector3(1f, 0f, 1f), Quaternion.identity);
+        bat.name = "bat";
+        bat.GetComponent<Rigidbody>().useGravity = false;
     }
 
     /// <summary>`loot NAME VALUE`: a valuable worth VALUE lies in the level as NAME.</summary>

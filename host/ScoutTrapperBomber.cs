@@ -45,7 +45,7 @@ public sealed partial class Host
 
     EnemyParent Enemy(string name) => EnemyDirector.instance.enemiesSpawned.FirstOrDefault(e => e && e.enemyName == name) ?? throw new ArgumentException("no enemy " + name);
 
-    /// <summary>Prints each enemy: state, health, target.</summary>
+    /// <summary>`enemies`: prints each enemy: state (with the point it investigates), health, stun time left and position.</summary>
     [Command("enemies")]
     void Enemies(string[] args)
     {
@@ -54,7 +54,9 @@ public sealed partial class Host
             var health = enemy.GetComponent<EnemyHealth>();
             var investigate = enemy.GetComponent<EnemyStateInvestigate>();
             Console.WriteLine($"[Enemy] {(enemy.GetComponentInParent<EnemyParent>() is { } parent && parent ? parent.enemyName : enemy.name)}: {enemy.CurrentState}" + (enemy.CurrentState == EnemyState.Investigate ? $" {investigate.investigatePosition}" : "")
-                + (health ? $"; health {health.healthCurrent}/{health.health}" + (health.dead ? " (dead)" : "") : ""));
+                + (health ? $"; health {health.healthCurrent}/{health.health}" + (health.dead ? " (dead)" : "") : "")
+                + (enemy.StateStunned ? FormattableString.Invariant($"; stun {enemy.StateStunned.stunTimer:0.0}") : "")
+                + FormattableString.Invariant($"; at {(enemy.CenterTransform ? enemy.CenterTransform : enemy.transform).position.x:0.00} {(enemy.CenterTransform ? enemy.CenterTransform : enemy.transform).position.y:0.00} {(enemy.CenterTransform ? enemy.CenterTransform : enemy.transform).position.z:0.00}"));
         }
     }
 

@@ -103,9 +103,9 @@ public class BirdBrawlerBurgerTests
         using var run = Granted(Brawler);
         run.Run("enemy Ox 1000");
         var hits = run.Run("swing Host Ox", "swing Host Ox", "swing Host Ox", "swing Host Ox");
-        Assert.Equal(new[] { "980", "950", "910", "890" }, System.Text.RegularExpressions.Regex.Matches(hits, @"health (\d+)/").Select(m => m.Groups[1].Value));
-        Assert.Contains("health 870/1000", run.Run("wait 4", "swing Host Ox"));
-        Assert.Contains("health 990/1000", run.Run("enemy Elk 1000 10 0 5", "swing Alice Elk"));
+        Assert.Equal(new[] { "970", "930", "880", "850" }, System.Text.RegularExpressions.Regex.Matches(hits, @"health (\d+)/").Select(m => m.Groups[1].Value));
+        Assert.Contains("health 820/1000", run.Run("wait 4", "swing Host Ox"));
+        Assert.Contains("health 980/1000", run.Run("enemy Elk 1000 10 0 5", "swing Alice Elk"));
     }
 
     [Fact]

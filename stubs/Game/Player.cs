@@ -541,6 +541,7 @@ public partial class PlayerAvatarVisuals : MonoBehaviour
 public partial class FlashlightController : MonoBehaviour
 {
     public Transform FollowTransformClient;
+    void Awake() { if (!FollowTransformClient) FollowTransformClient = transform; }
 }
 
 public partial class PlayerPhysObjectStander : MonoBehaviour

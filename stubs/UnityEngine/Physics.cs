@@ -66,8 +66,18 @@ public partial class Rigidbody : Component
     {
         if (isKinematic) return;
         if (useGravity) linearVelocity += Physics.gravity * Time.fixedDeltaTime;
+        // Solid static geometry (a collider with no rigidbody) carries a falling body that lands on it, and stops
+        // a body that runs into it from the side; the body stays touching it.
+        var own = GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger && c.attachedRigidbody == this).ToArray();
+        bool Blocked() => own.Length > 0 && Object.FindObjectsOfType<Collider>().Any(c => c.enabled && !c.isTrigger && !c.attachedRigidbody
+            && own.Any(o => { var b = o.bounds; b.center += Vector3.up * 0.01f; return b.Intersects(c.bounds); }));
+        bool before = Blocked();
+        var from = position;
         position += linearVelocity * Time.fixedDeltaTime;
         if (linearVelocity.y < 0f) Physics.Land(this);
+        if (!Blocked()) return;
+        if (before) position = from;
+        linearVelocity = Vector3.zero;
     }
 }
 
