@@ -74,7 +74,7 @@ public sealed partial class Host
         root.AddComponent<CapsuleCollider>();
         root.AddComponent<PhotonView>().OwnerActorNr = owner.ActorNumber;
         root.AddComponent<PlayerHealth>();
-        Child(root, "Grabber", typeof(PhysGrabber));
+        Child(root, "Grabber", typeof(PhotonView), typeof(PhysGrabber)).GetComponent<PhotonView>().OwnerActorNr = owner.ActorNumber;
         Child(root, "Camera", typeof(PlayerLocalCamera));
         Child(root, "Vision", typeof(PlayerVisionTarget));
         var expression = Child(root, "Expression", typeof(PlayerExpression)).GetComponent<PlayerExpression>();

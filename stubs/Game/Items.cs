@@ -166,7 +166,8 @@ public partial class ItemEquippable : MonoBehaviour
         if (currentState == ItemState.Idle) { ownerPlayer = null; inventorySpotIndex = -1; return; }
         var view = PhotonView.Find(physGrabberPhotonViewID);
         if (view) ownerPlayer = view.GetComponent<PlayerAvatar>();
-        if (currentState == ItemState.Unequipping) { inventorySpotIndex = -1; stateTimer = unequipTime; return; }
+        // Unequipping brings the item to its owner's hand, who grabs it.
+        if (currentState == ItemState.Unequipping) { inventorySpotIndex = -1; stateTimer = unequipTime; if (ownerPlayer && ownerPlayer.physGrabber && !ownerPlayer.physGrabber.grabbed) GetComponent<PhysGrabObject>()?.GrabStarted(ownerPlayer.physGrabber); return; }
         inventorySpotIndex = spotIndex;
         if (spotIndex >= 0 && ownerPlayer && ownerPlayer == PlayerAvatar.instance && Inventory.instance)
         {
@@ -330,6 +331,7 @@ public partial class ItemMelee : MonoBehaviour
     {
         if (hitTimer > 0f) hitTimer -= Time.fixedDeltaTime;
         if (IsSwinging()) ActivateHitbox();
+        else foreach (var hurt in GetComponentsInChildren<HurtCollider>()) hurt.gameObject.SetActive(false);
         BatteryCheckLogic();
     }
     void ActivateHitbox()

@@ -58,6 +58,7 @@ public partial class PlayerAvatar : MonoBehaviour
         if (playerHealth) playerHealth.playerAvatar = this;
         if (playerDeathHead) { playerDeathHead.playerAvatar = this; playerDeathHead.setup = true; if (playerDeathHead.gameObject != gameObject) playerDeathHead.gameObject.SetActive(false); }
         if (tumble) tumble.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }
         if (healthGrab) healthGrab.playerAvatar = this;
         spawned = true;

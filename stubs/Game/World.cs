@@ -215,6 +215,7 @@ public partial class HurtCollider : MonoBehaviour
             var player = other.GetComponentInParent<PlayerAvatar>();
             if (player && playerLogic) { if (CanHit(player.gameObject, playerDamageCooldown, playerRayCast, player.transform.position, HitType.Player)) PlayerHurt(player); continue; }
             var enemy = other.GetComponentInParent<Enemy>();
+            if (!enemy && other.GetComponentInParent<EnemyRigidbody>() is { } body) enemy = body.enemy;
             if (enemy && enemyLogic) { if (CanHit(enemy.gameObject, 0.5f, false, enemy.transform.position, HitType.Enemy)) EnemyHurt(enemy); continue; }
             var phys = other.GetComponentInParent<PhysGrabObject>();
             if (phys && physLogic && CanHit(phys.gameObject, 0.5f, false, phys.transform.position, HitType.PhysObject)) PhysObjectHurt(phys);
@@ -238,6 +239,7 @@ public partial class HurtCollider : MonoBehaviour
         if (!enemy || enemy == enemyHost || detectionOnly) return false;
         var health = enemy.GetComponent<EnemyHealth>();
         if (health && (enemyDamage > 0 || enemyKill)) health.Hurt(enemyKill ? 9999 : enemyDamage, applyForce.normalized);
+        if (enemyStun && enemy.Type <= enemyStunType && enemy.StateStunned) enemy.StateStunned.Set(enemyStunTime);
         var body = enemy.GetComponentInChildren<Rigidbody>();
         if (body) { body.AddForce(applyForce + transform.forward * enemyHitForce, ForceMode.Impulse); body.AddTorque(applyTorque + Vector3.up * enemyHitTorque, ForceMode.Impulse); }
         return true;

@@ -102,7 +102,7 @@ public static partial class Engine
         {
             var clone = (Component)Activator.CreateInstance(comp.GetType(), true);
             for (var t = comp.GetType(); t != null && t != typeof(Component); t = t.BaseType)
-                foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly)) f.SetValue(clone, f.GetValue(comp));
+                foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly)) f.SetValue(clone, Own(f.GetValue(comp), f.GetValue(clone)));
             clone.destroyed = false;
             copy.Attach(clone);
             map[comp] = clone;
@@ -110,6 +110,15 @@ public static partial class Engine
         foreach (Transform child in g.transform) Copy(child.gameObject, copy.transform, map, child.name);
         return copy;
     }
+
+    /// <summary>A copy's own collections: lists and arrays are copied, other collections start as the new instance's own.</summary>
+    static object Own(object value, object fresh) => value switch
+    {
+        Array a => a.Clone(),
+        IList l when l.GetType().IsGenericType => Activator.CreateInstance(l.GetType(), l),
+        ICollection => fresh,
+        _ => value,
+    };
 
     /// <summary>Makes a GameObject an asset (a prefab): it and its parts leave the scene, so they are
     /// neither found nor run; Instantiate makes live copies.</summary>

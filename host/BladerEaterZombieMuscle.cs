@@ -1,0 +1,126 @@
+// Host commands and world parts for the Blader, Eater, Zombie and Muscle jobs: the game's sword,
+// valuables, extraction point and enemies, and what players and enemies do (expressions, grabs, swings, contact).
+using Photon.Pun;
+using UnityEngine;
+
+namespace GuestMedic.Host;
+
+public sealed partial class Host
+{
+    readonly Dictionary<string, EnemyParent> enemies = new(StringComparer.OrdinalIgnoreCase);
+
+    static Vector3 At(string[] a, int i) => a.Length > i + 2 ? new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2])) : Vector3.zero;
+    static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>The stock sword: a melee item with a battery and a hitbox child.</summary>
+    [World] void BuildSword()
+    {
+        var item = AddItem("Item Melee Sword", "Sword", Item.ItemKind.melee, SemiFunc.itemVolume.medium, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable), typeof(PhysGrabObjectCollider));
+        var hit = new GameObject("Hurt Collider", typeof(BoxCollider), typeof(HurtCollider));
+        hit.GetComponent<BoxCollider>().isTrigger = true;
+        hit.GetComponent<HurtCollider>().enemyDamage = 50;
+        hit.transform.SetParent(item.prefab.Prefab.transform, false);
+        hit.transform.localPosition = new Vector3(0f, 0f, 0.5f);
+        hit.SetActive(false);
+    }
+
+    /// <summary>`expression NAME INDEX` (the player makes expression INDEX; 4 closes the eyes, 6 is joy) or `expression NAME off INDEX`.</summary>
+    [Command("expression")] void ExpressionCommand(string[] a)
+    {
+        var avatar = Find(a[0]);
+        var info = new PhotonMessageInfo(avatar.photonView.Owner, PhotonNetwork.ServerTimestamp, avatar.photonView);
+        if (a[1] == "off") avatar.PlayerExpressionStopRPC(int.Parse(a[2]), info);
+        else avatar.PlayerExpressionSetRPC(int.Parse(a[1]), 100f, info);
+        Frame();
+    }
+
+    /// <summary>`enemy NAME [TYPE X Y Z [HEALTH [KIND]]]`: an enemy spawns (KIND a component such as EnemyTick, EnemyGnome, EnemyBeamer);
+    /// with only NAME, prints its health and state.</summary>
+    [Command("enemy")] void EnemyCommand(string[] a)
+    {
+        if (a.Length == 1)
+        {
+            var e = enemies[a[0]].Enemy;
+            var h = e.GetComponent<EnemyHealth>();
+            Console.WriteLine($"[Enemy] {a[0]}: health {h.healthCurrent}/{h.health}{(h.dead ? " (dead)" : "")}; state {e.CurrentState}");
+            return;
+        }
+        var root = new GameObject("Enemy " + a[0]);
+        root.transform.position = At(a, 2);
+        var parent = root.AddComponent<EnemyParent>();
+        parent.enemyName = a[0];
+        var kinds = new List<Type> { typeof(PhotonView), typeof(Enemy), typeof(EnemyHealth), typeof(EnemyStateStunned) };
+        if (a.Length > 6) kinds.Add(typeof(EnemyParent).Assembly.GetType(a[6], true));
+        var enemyObject = new GameObject("Enable", kinds.ToArray());
+        enemyObject.transform.SetParent(root.transform, false);
+        var enemy = enemyObject.GetComponent<Enemy>();
+        enemy.Type = Enum.Parse<EnemyType>(a[1], true);
+        if (a.Length > 5) enemyObject.GetComponent<EnemyHealth>().health = int.Parse(a[5]);
+        var body = new GameObject("Rigidbody", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody));
+        body.transform.SetParent(root.transform, false);
+        body.GetComponent<Rigidbody>().useGravity = false;
+        body.GetComponent<PhysGrabObject>().isEnemy = true;
+        body.GetComponent<EnemyRigidbody>().grabForceNeeded = new GrabForce { amount = 1f };
+        enemies[a[0]] = parent;
+        Frame();
+    }
+
+    /// <summary>`grab NAME OBJECT`: the player grabs a held object (an enemy by name, a player's death head as `head:NAME`, or an object by name); `grab NAME` lets go.</summary>
+    [Command("grab")] void GrabCommand(string[] a)
+    {
+        var avatar = Find(a[0]);
+        var grabber = avatar.physGrabber;
+        if (a.Length == 1) { if (grabber.grabbedPhysGrabObject) grabber.grabbedPhysGrabObject.GrabEndedRPC(grabber.photonView.ViewID); grabber.ReleaseObject(-1); Frame(); return; }
+        var target = GrabTarget(a[1]);
+        target.GrabLinkRPC(grabber.photonView.ViewID, 0, target.transform.position, Vector3.zero, Quaternion.identity, grabber.grabRevision + 1);
+        Frame();
+    }
+
+    /// <summary>`swing NAME ENEMY`: the player swings the melee weapon in hand so its blade passes through the enemy.</summary>
+    [Command("swing")] void SwingCommand(string[] a)
+    {
+        var melee = Find(a[0]).physGrabber.grabbedPhysGrabObject?.GetComponent<ItemMelee>() ?? throw new ArgumentException(a[0] + " holds no melee weapon");
+        var target = enemies[a[1]].GetComponentInChildren<Enemy>(true).transform.position;
+        var blade = melee.GetComponentInChildren<HurtCollider>(true).transform;
+        melee.GetComponent<PhysGrabObject>().Teleport(target - (blade.position - melee.transform.position), melee.transform.rotation);
+        melee.StateSet(ItemMelee.State.Active);
+        Frames(10);
+        melee.StateSet(ItemMelee.State.Idle);
+        Frame();
+    }
+
+    /// <summary>`holding NAME`: prints what the player holds, and where each sword is.</summary>
+    [Command("holding")] void HoldingCommand(string[] a)
+    {
+        var held = Find(a[0]).physGrabber.grabbedPhysGrabObject;
+        Console.WriteLine($"[Holding] {a[0]}: {(held ? held.name : "nothing")}");
+        foreach (var melee in UnityEngine.Object.FindObjectsOfType<ItemMelee>(true))
+        {
+            Console.WriteLine($"[Melee] {melee.name} at {melee.transform.position} scale {melee.transform.localScale.x} held by {string.Join(",", melee.GetComponent<PhysGrabObject>().playerGrabbing.Select(g => g.playerAvatar.playerName))}");
+        }
+    }
+
+    /// <summary>`battery NAME PERCENT`: the battery of the item the player holds is at PERCENT (spent or charged).</summary>
+    [Command("battery")] void BatteryCommand(string[] a)
+    {
+        var battery = Find(a[0]).physGrabber.grabbedPhysGrabObject?.GetComponent<ItemBattery>() ?? throw new ArgumentException(a[0] + " holds no battery item");
+        battery.SetBatteryLife(int.Parse(a[1]));
+        Frame();
+    }
+
+    /// <summary>`spawn NAME ASSET X Y Z`: an item of the game's catalogue (asset name, `_` for spaces) appears, named NAME.</summary>
+    [Command("spawn")] void SpawnCommand(string[] a)
+    {
+        var item = REPOLib.Modules.Items.AllItems.First(i => i.prefab.ResourcePath == "Items/" + a[1].Replace('_', ' '));
+        REPOLib.Modules.Items.SpawnItem(item, At(a, 2), Quaternion.identity).name = a[0];
+        Frame();
+    }
+
+    PhysGrabObject GrabTarget(string name)
+    {
+        if (enemies.TryGetValue(name, out var e)) return e.GetComponentInChildren<PhysGrabObject>(true);
+        if (name.StartsWith("held:")) return Find(name[5..]).physGrabber.grabbedPhysGrabObject;
+        if (name.StartsWith("head:")) return Find(name[5..]).playerDeathHead.GetComponent<PhysGrabObject>();
+        return UnityEngine.Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None).FirstOrDefault(p => p.name.StartsWith(name)) ?? throw new ArgumentException("no object " + name);
+    }
+}
