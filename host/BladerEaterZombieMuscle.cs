@@ -24,6 +24,58 @@ public sealed partial class Host
         hit.SetActive(false);
     }
 
+    /// <summary>The cargo bike: an item whose box stores the valuables put in it.</summary>
+    [World] void BuildCargoBike() => AddItem("Item Cargo Bike", "Cargo Bike", Item.ItemKind.cart, SemiFunc.itemVolume.large, typeof(ItemValuableBox));
+
+    /// <summary>`valuable NAME SIZE VALUE X Y Z`: a valuable (SIZE Tiny, Small, Medium, Big, …) worth VALUE lies there.</summary>
+    [Command("valuable")] void ValuableCommand(string[] a)
+    {
+        var go = new GameObject(a[0], typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(PhysGrabObjectImpactDetector), typeof(ValuableObject));
+        go.transform.position = At(a, 3);
+        go.GetComponent<Rigidbody>().useGravity = false;
+        var valuable = go.GetComponent<ValuableObject>();
+        valuable.volumeType = Enum.Parse<ValuableVolume.Type>(a[1], true);
+        valuable.DollarValueSetRPC(F(a[2]));
+        Frame();
+    }
+
+    /// <summary>`point X Y Z GOAL`: an extraction point (a 4 m room) with haul goal GOAL; `point press`: a player presses its button;
+    /// `point`: prints its state, haul and the run's currency.</summary>
+    [Command("point")] void PointCommand(string[] a)
+    {
+        var point = UnityEngine.Object.FindObjectOfType<ExtractionPoint>();
+        if (a.Length == 0) { Console.WriteLine($"[Point] {point.CurrentState}; haul {point.haulCurrent}; currency {SemiFunc.StatGetRunCurrency()}"); return; }
+        if (a[0] == "press") { point.ButtonPress(); Frame(); return; }
+        var go = new GameObject("Extraction Point");
+        go.transform.position = At(a, 0);
+        point = go.AddComponent<ExtractionPoint>();
+        var room = new GameObject("Room Volume", typeof(BoxCollider), typeof(RoomVolume));
+        room.GetComponent<BoxCollider>().size = Vector3.one * 4f;
+        room.GetComponent<BoxCollider>().isTrigger = true;
+        room.GetComponent<RoomVolume>().Extraction = true;
+        room.transform.SetParent(go.transform, false);
+        var hurt = new GameObject("Hurt Colliders");
+        hurt.transform.SetParent(go.transform, false);
+        hurt.SetActive(false);
+        typeof(ExtractionPoint).GetField("roomVolume", Engine.Flags).SetValue(point, room);
+        typeof(ExtractionPoint).GetField("hurtColliders", Engine.Flags).SetValue(point, hurt);
+        RoundDirector.instance.haulGoal = int.Parse(a[3]);
+        Frame();
+    }
+
+    /// <summary>`upgrade NAME KIND N`: the player buys N levels of an upgrade (KIND as PunManager names it: GrabStrength, Health, SprintSpeed, …).</summary>
+    [Command("upgrade")] void BuyUpgradeCommand(string[] a)
+    {
+        typeof(PunManager).GetMethod("UpgradePlayer" + a[1]).Invoke(PunManager.instance, new object[] { Find(a[0]).steamID, int.Parse(a[2]) });
+        Frame();
+    }
+
+    /// <summary>`die NAME`: the player dies (killed by no enemy).</summary>
+    [Command("die")] void DieCommand(string[] a) { Find(a[0]).PlayerDeath(-1); Frame(); }
+
+    /// <summary>`move NAME X Y Z`: the player walks there.</summary>
+    [Command("move")] void MoveCommand(string[] a) { Find(a[0]).transform.position = At(a, 1); Frame(); }
+
     /// <summary>`expression NAME INDEX` (the player makes expression INDEX; 4 closes the eyes, 6 is joy) or `expression NAME off INDEX`.</summary>
     [Command("expression")] void ExpressionCommand(string[] a)
     {

@@ -4,11 +4,13 @@ namespace GuestMedic.Tests;
 
 public class BladerEaterZombieMuscleTests
 {
-    /// <summary>Starts the host with Alice and Bob and grants panel role `role` to the host's own player.</summary>
-    static HostRun Granted(int role)
+    /// <summary>Starts the host with Alice and Bob, runs `before`, then grants panel role `role` to the host's own player.</summary>
+    static HostRun Granted(int role, params string[] before)
     {
         var run = new HostRun();
-        run.Run("players Alice Bob", "frames 5", "key F8");
+        run.Run("players Alice Bob");
+        run.Run(before);
+        run.Run("frames 5", "key F8");
         for (int i = 0; i < role; i++) run.Run("key RightArrow");
         run.Run("key Return", "key Escape", "frames 60");
         return run;
@@ -49,5 +51,41 @@ public class BladerEaterZombieMuscleTests
         using var run = Granted(9);
         run.Run("grab Host", "spawn Stock Item_Melee_Sword 0 1 8", "grab Host Stock", "enemy E Medium 0 1 3 100", "swing Host E");
         Assert.Contains("health 40/100", run.Run("enemy E"));
+    }
+
+    const string Joy = "expression Host 6", JoyOff = "expression Host off 6";
+
+    [Fact]
+    public void EaterEatsASmallValuableAndCashesItInAtTheExtractionPoint()
+    {
+        using var run = Granted(10);
+        Assert.Contains("[Speech] Host: $1,234", run.Run("valuable Vase Small 1234 0 1 1", "grab Host Vase", Joy, JoyOff, "frames 60"));
+        Assert.Contains("[Point] Complete; haul 1234; currency 1", run.Run("point 10 0 0 1000", "point press", "move Host 10 0 0", "frames 400", "point"));
+        Assert.Contains("[Speech] Host: $0", run.Run("grab Host", Joy, JoyOff, "frames 5"));
+    }
+
+    [Fact]
+    public void EaterLeavesLargeValuablesAndRefusesMoreThanItHolds()
+    {
+        using var run = Granted(10);
+        run.Run("valuable Piano Big 5000 0 1 1", "grab Host Piano", Joy, JoyOff, "frames 60", "grab Host");
+        Assert.Contains("[Speech] Host: $0", run.Run(Joy, JoyOff, "frames 5"));
+        run.Run("valuable Gold Tiny 29000 0 1 3", "grab Host Gold", Joy, JoyOff, "frames 60");
+        Assert.Contains("[Speech] Host: I'm stuffed", run.Run("valuable Vase Small 1234 0 1 1", "grab Host Vase", Joy, JoyOff, "frames 20"));
+    }
+
+    [Fact]
+    public void EaterDeathHalvesTheStoredValue()
+    {
+        using var run = Granted(10);
+        run.Run("valuable Vase Small 1234 0 1 1", "grab Host Vase", Joy, JoyOff, "frames 60");
+        Assert.Contains("Eater death: remaining stored value $617", run.Run("die Host", "frames 5"));
+    }
+
+    [Fact]
+    public void EaterHidesTwoStrengthLevelsWhileTheRoleLasts()
+    {
+        using var run = Granted(10, "upgrade Host GrabStrength 3");
+        Assert.Contains("upgrades Strength 1", run.Run("state Host"));
     }
 }

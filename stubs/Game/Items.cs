@@ -605,12 +605,15 @@ public partial class ItemValuableBox : MonoBehaviour
     List<PhysGrabObject> activeAbsorptions = new();
     List<GameObject> storedMeshes = new();
     Transform insidePoint;
-    float valueLimit = 10000f, extractionValue, currentValue;
-    bool inExtractionHaul;
+    float valueLimit = 10000f, currentValue;
+    internal float extractionValue;
+    internal bool inExtractionHaul;
     PhysGrabObjectComponentInsideBoxChecker boxChecker;
+    PhotonView photonView;
     void Awake()
     {
         insidePoint = transform;
+        photonView = GetComponent<PhotonView>();
         boxChecker = GetComponentInChildren<PhysGrabObjectComponentInsideBoxChecker>(true);
     }
     void Update()
@@ -661,11 +664,14 @@ public partial class ItemValuableBox : MonoBehaviour
         inExtractionHaul = false;
         extractionValue = 0f;
     }
+    [PunRPC] void AddToExtractionHaulRPC() => AddToExtractionHaul();
+    [PunRPC] void RemoveFromExtractionHaulRPC() => RemoveFromExtractionHaul();
+    // The point starts extracting the haul this box is in: its value is what the point takes.
     public void TriggerExtracting()
     {
-        if (inExtractionHaul) OnExtracted();
+        if (inExtractionHaul) extractionValue = currentValue;
     }
-    void OnExtracted()
+    internal void OnExtracted()
     {
         foreach (var mesh in storedMeshes) if (mesh) Destroy(mesh);
         storedMeshes.Clear();

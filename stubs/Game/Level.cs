@@ -397,7 +397,10 @@ public partial class ExtractionPoint : MonoBehaviour
     }
 
     /// <summary>The haul is the value of the valuables inside the room volume.</summary>
-    void HaulInternalStatsUpdate() => haulCurrent = (int)Inside().Sum(v => v.dollarValueCurrent);
+    void HaulInternalStatsUpdate() => haulCurrent = (int)(Inside().Sum(v => v.dollarValueCurrent) + Boxes().Sum(b => b.extractionValue));
+
+    /// <summary>Boxes (carts) that joined the haul of a point.</summary>
+    static List<ItemValuableBox> Boxes() => FindObjectsOfType<ItemValuableBox>().Where(b => b.inExtractionHaul).ToList();
 
     List<ValuableObject> Inside()
     {
@@ -414,11 +417,13 @@ public partial class ExtractionPoint : MonoBehaviour
     void StateExtracting()
     {
         if (hurtColliders) hurtColliders.SetActive(true);
+        if (stateTimer <= Time.deltaTime) foreach (var box in Boxes()) box.TriggerExtracting();
         tubeHit = stateTimer > 1f;
         HaulInternalStatsUpdate();
         if (haulCurrent < haulGoal) { CancelExtraction(); return; }
         if (stateTimer <= 2f) return;
         foreach (var v in Inside()) Destroy(v.gameObject);
+        foreach (var box in Boxes()) box.OnExtracted();
         SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + haulCurrent / 1000);
         if (hurtColliders) hurtColliders.SetActive(false);
         tubeHit = false;
