@@ -73,6 +73,29 @@ public sealed partial class Host
     /// <summary>`die NAME`: the player dies (killed by no enemy).</summary>
     [Command("die")] void DieCommand(string[] a) { Find(a[0]).PlayerDeath(-1); Frame(); }
 
+    /// <summary>`head NAME`: prints where the player's death head is and its jump charge.</summary>
+    [Command("head")] void HeadCommand(string[] a)
+    {
+        var head = Find(a[0]).playerDeathHead;
+        Console.WriteLine($"[Head] {a[0]}: {(head.gameObject.activeInHierarchy ? "at " + head.transform.position : "inactive")}; jump charge {head.spectatedJumpChargeAmount:0.00}");
+    }
+
+    /// <summary>`headhit NAME ENEMY SPEED`: the player's death head flies into the enemy at SPEED m/s and comes to rest against it.</summary>
+    [Command("headhit")] void HeadHitCommand(string[] a)
+    {
+        var body = Find(a[0]).playerDeathHead.GetComponent<Rigidbody>();
+        var target = enemies[a[1]].GetComponentInChildren<EnemyRigidbody>().transform.position;
+        float speed = F(a[2]);
+        body.position = target + Vector3.back * (0.98f + speed * Time.fixedDeltaTime);
+        body.isKinematic = false;
+        body.linearVelocity = Vector3.forward * speed;
+        Frame();
+        // The stand-in's physics has no floor: the head is laid to rest where it hit.
+        body.linearVelocity = Vector3.zero;
+        body.isKinematic = true;
+        Frame();
+    }
+
     /// <summary>`move NAME X Y Z`: the player walks there.</summary>
     [Command("move")] void MoveCommand(string[] a) { Find(a[0]).transform.position = At(a, 1); Frame(); }
 

@@ -85,7 +85,7 @@ public sealed partial class Host
         Child(root, "Room Check", typeof(RoomVolumeCheck));
         Child(root, "Stander", typeof(PlayerPhysObjectStander));
         Child(root, "Tumble", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PlayerTumble)).GetComponent<PhotonView>().OwnerActorNr = owner.ActorNumber;
-        Child(root, "Death Head", typeof(PhotonView), typeof(Rigidbody), typeof(SphereCollider), typeof(PhysGrabObject), typeof(PlayerDeathHead));
+        Child(root, "Death Head", typeof(PhotonView), typeof(Rigidbody), typeof(SphereCollider), typeof(PhysGrabObject), typeof(PhysGrabObjectImpactDetector), typeof(PlayerDeathHead));
         Child(root, name, typeof(TTSVoice));
         Child(root, "Voice", typeof(PlayerVoiceChat));
         Child(root, "Health Grab", typeof(StaticGrabObject), typeof(PlayerHealthGrab));

@@ -792,7 +792,7 @@ namespace GuestMedic
                 ZombieRules.ContactDamage(strong)),
                 Vector3.zero);
             // Stun is tried only if the enemy survived the hit, with CanStun told whether it has
-            // EnemyBeamer or EnemySlowWalker and whether it is already stunned.
+            // EnemyBeamer or EnemySlowWalker and whether it has an enabled stun state.
             if (ZombieEnemyAlive(health) && enemy && ZombieRules.CanStun(
                 strong,
                 enemy.GetComponent<EnemyBeamer>(),

@@ -80,9 +80,9 @@ internal sealed class ZombieRules
     internal static int ContactDamage(bool strong) => strong ? ContactDamageStrong : ContactDamageNormal;
 
     /// <summary>
-    /// Only a strong hit stuns, never a Clown (EnemyBeamer) or a Trudge (EnemySlowWalker), and not
-    /// an enemy that is already stunned.
+    /// Only a strong hit stuns, never a Clown (EnemyBeamer) or a Trudge (EnemySlowWalker), and only
+    /// an enemy with an enabled stun state.
     /// </summary>
-    internal static bool CanStun(bool strong, bool beamer, bool slowWalker, bool stunned) =>
-        strong && !beamer && !slowWalker && !stunned;
+    internal static bool CanStun(bool strong, bool beamer, bool slowWalker, bool stunState) =>
+        strong && !beamer && !slowWalker && stunState;
 }

@@ -88,4 +88,33 @@ public class BladerEaterZombieMuscleTests
         using var run = Granted(10, "upgrade Host GrabStrength 3");
         Assert.Contains("upgrades Strength 1", run.Run("state Host"));
     }
+
+    [Fact]
+    public void ZombieHeadBatteryLastsLongerAndItsJumpChargesTwiceAsFast()
+    {
+        using var run = Granted(11);
+        Assert.Contains("upgrades DeathHeadBattery 100", run.Run("state Host"));
+        Assert.Contains("jump charge 0.40", run.Run("die Host", "frames 10", "hold Space 1", "frames 10", "head Host"));
+    }
+
+    [Fact]
+    public void ZombieHeadHurtsEnemiesItTouchesAndStunsOnAStrongHit()
+    {
+        using var run = Granted(11);
+        run.Run("enemy E Medium 0 1 5 100", "enemy F Medium 8 1 5 100", "enemy C Medium 16 1 5 100 EnemyBeamer");
+        // Touching the head while alive does nothing.
+        Assert.Contains("health 100/100", run.Run("headhit Host E 1", "enemy E"));
+        Assert.Contains("health 80/100; state Roaming", run.Run("die Host", "frames 10", "headhit Host E 1", "enemy E"));
+        Assert.Contains("health 75/100", run.Run("wait 2.1", "enemy E"));
+        Assert.Contains("health 70/100; state Stunned", run.Run("headhit Host F 3", "enemy F"));
+        // A Clown is never stunned.
+        Assert.Contains("health 70/100; state Roaming", run.Run("headhit Host C 3", "enemy C"));
+    }
+
+    [Fact]
+    public void AlliesHoldingTheZombieHeadTakeSmallDamage()
+    {
+        using var run = Granted(11);
+        Assert.Contains("Alice: role none; health 98/100", run.Run("die Host", "frames 10", "grab Alice head:Host", "wait 4.1", "state Alice"));
+    }
 }
