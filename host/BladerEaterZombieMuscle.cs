@@ -99,6 +99,18 @@ public sealed partial class Host
     /// <summary>`move NAME X Y Z`: the player walks there.</summary>
     [Command("move")] void MoveCommand(string[] a) { Find(a[0]).transform.position = At(a, 1); Frame(); }
 
+    /// <summary>A gun the game has.</summary>
+    [World] void BuildGun() => AddItem("Item Gun Handgun", "Handgun", Item.ItemKind.gun, SemiFunc.itemVolume.medium, typeof(ItemGun), typeof(ItemBattery), typeof(ItemEquippable));
+
+    /// <summary>`overcharge NAME`: the enemy the player holds overcharges the grab and knocks the player back.</summary>
+    [Command("overcharge")] void OverchargeCommand(string[] a)
+    {
+        var avatar = Find(a[0]);
+        avatar.physGrabber.photonView.RPC("PhysGrabOverChargeImpactRPC", RpcTarget.All);
+        Frame();
+        Console.WriteLine($"[Tumble] {a[0]}: {(avatar.isTumbling ? "tumbling" : "on their feet")}");
+    }
+
     /// <summary>`expression NAME INDEX` (the player makes expression INDEX; 4 closes the eyes, 6 is joy) or `expression NAME off INDEX`.</summary>
     [Command("expression")] void ExpressionCommand(string[] a)
     {
@@ -147,7 +159,8 @@ public sealed partial class Host
         var grabber = avatar.physGrabber;
         if (a.Length == 1) { if (grabber.grabbedPhysGrabObject) grabber.grabbedPhysGrabObject.GrabEndedRPC(grabber.photonView.ViewID); grabber.ReleaseObject(-1); Frame(); return; }
         var target = GrabTarget(a[1]);
-        target.GrabLinkRPC(grabber.photonView.ViewID, 0, target.transform.position, Vector3.zero, Quaternion.identity, grabber.grabRevision + 1);
+        target.GrabLinkRPC(grabber.photonView.ViewID, 0, target.transform.position, Vector3.zero, Quaternion.identity, grabber.grabRevision + 1,
+            new PhotonMessageInfo(avatar.photonView.Owner, PhotonNetwork.ServerTimestamp, target.GetComponent<PhotonView>()));
         Frame();
     }
 
@@ -164,15 +177,11 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`holding NAME`: prints what the player holds, and where each sword is.</summary>
+    /// <summary>`holding NAME`: prints what the player holds.</summary>
     [Command("holding")] void HoldingCommand(string[] a)
     {
         var held = Find(a[0]).physGrabber.grabbedPhysGrabObject;
         Console.WriteLine($"[Holding] {a[0]}: {(held ? held.name : "nothing")}");
-        foreach (var melee in UnityEngine.Object.FindObjectsOfType<ItemMelee>(true))
-        {
-            Console.WriteLine($"[Melee] {melee.name} at {melee.transform.position} scale {melee.transform.localScale.x} held by {string.Join(",", melee.GetComponent<PhysGrabObject>().playerGrabbing.Select(g => g.playerAvatar.playerName))}");
-        }
     }
 
     /// <summary>`battery NAME PERCENT`: the battery of the item the player holds is at PERCENT (spent or charged).</summary>

@@ -117,4 +117,39 @@ public class BladerEaterZombieMuscleTests
         using var run = Granted(11);
         Assert.Contains("Alice: role none; health 98/100", run.Run("die Host", "frames 10", "grab Alice head:Host", "wait 4.1", "state Alice"));
     }
+
+    [Fact]
+    public void MuscleIsStrongCrushesTicksAndGnomesAndIsNotKnockedBackByOvercharge()
+    {
+        using var run = Granted(12);
+        Assert.Contains("upgrades Strength 20", run.Run("state Host"));
+        Assert.Contains("T: health 0/100 (dead)", run.Run("enemy T Tick 0 1 3 100 EnemyTick", "grab Host T", "frames 5", "enemy T"));
+        Assert.Contains("G: health 0/100 (dead)", run.Run("grab Host", "enemy G Light 0 1 6 100 EnemyGnome", "grab Host G", "frames 5", "enemy G"));
+        var overcharge = run.Run("grab Host", "enemy M Heavy 0 1 9 100", "grab Host M", "overcharge Host", "frames 100");
+        Assert.Contains("[Tumble] Host: on their feet", overcharge);
+        Assert.Contains("[Speech] Host: Mighty muscles never flinch!", overcharge);
+    }
+
+    [Fact]
+    public void HoldingHeavyObjectsTooLongTiresTheMuscleUntilItRests()
+    {
+        using var run = Granted(12);
+        // A small valuable is not heavy.
+        Assert.Contains("Fatigue 0%", run.Run("valuable Vase Small 100 0 1 4", "grab Host Vase", "wait 5", "chat Host /c", "frames 5"));
+        Assert.Contains("Fatigue 50%", run.Run("valuable Statue Big 3000 0 1 2", "grab Host Statue", "wait 15", "chat Host /c", "frames 5"));
+        var tired = run.Run("wait 27", "state Host");
+        Assert.Matches("My muscles are getting fatigued|I'm going catabolic|I'm tired", tired);
+        Assert.Contains("upgrades none", tired);
+        var rested = run.Run("grab Host", "wait 41", "state Host");
+        Assert.Matches("I'm feeling pumped!|POWERRRR!!!|Back to training.", rested);
+        Assert.Contains("upgrades Strength 20", rested);
+    }
+
+    [Fact]
+    public void MuscleCannotHoldRangedWeapons()
+    {
+        using var run = Granted(12);
+        Assert.Contains("[Speech] Host: I don't need weapons like this.", run.Run("spawn Gun Item_Gun_Handgun 0 1 2", "grab Host Gun", "frames 50"));
+        Assert.Contains("[Holding] Host: nothing", run.Run("holding Host"));
+    }
 }

@@ -136,7 +136,8 @@ public partial class PhysGrabber : MonoBehaviour
         var view = grabbedPhysGrabObject ? grabbedPhysGrabObject.GetComponent<PhotonView>() : null;
         if (photonViewID == -1 || view && view.ViewID == photonViewID) ReleaseObject(photonViewID, disableTimer);
     }
-    [PunRPC] public void PhysGrabOverChargeImpactRPC(PhotonMessageInfo _info = default) => ReleaseObject(-1, 0.5f);
+    // An overcharged grab throws the holder off: the object is let go and the player tumbles.
+    [PunRPC] public void PhysGrabOverChargeImpactRPC(PhotonMessageInfo _info = default) { ReleaseObject(-1, 0.5f); if (playerAvatar && playerAvatar.tumble) playerAvatar.tumble.TumbleRequest(true, false); }
     public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
     {
         if (stream.IsWriting) { stream.SendNext(isPushing); stream.SendNext(isPulling); }
