@@ -17,19 +17,9 @@ public sealed partial class Host
         return item;
     }
 
-    /// <summary>The stock sword (a melee item with a battery and a hitbox child), the Prodzap, the
-    /// Bolt Zap, a handgun and a health pack.</summary>
+    /// <summary>The Prodzap, the Bolt Zap and a health pack.</summary>
     [World] void BuildAssassinSparkyMimicItems()
     {
-        var sword = CatalogueItem("Item Melee Sword", "Sword", Item.ItemKind.melee, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable));
-        if (!sword.prefab.Prefab.GetComponentInChildren<HurtCollider>(true))
-        {
-            var hit = new GameObject("Hurt Collider", typeof(BoxCollider), typeof(HurtCollider));
-            hit.GetComponent<BoxCollider>().isTrigger = true;
-            hit.GetComponent<HurtCollider>().enemyDamage = 50;
-            hit.transform.SetParent(sword.prefab.Prefab.transform, false);
-            hit.SetActive(false);
-        }
         CatalogueItem("Item Melee Stun Baton", "Prodzap", Item.ItemKind.melee, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemStunBaton));
         CatalogueItem("Item Gun Bolt Zap", "Bolt Zap", Item.ItemKind.gun, typeof(ItemGun), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemToggle));
         CatalogueItem("Item Health Pack Small", "Health Pack", Item.ItemKind.item, typeof(ItemEquippable), typeof(ItemHealthPack));

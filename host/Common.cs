@@ -24,7 +24,12 @@ public sealed partial class Host
             ally.GetComponentInChildren<StaticGrabObject>(true).playerGrabbing.Add(grabber);
             grabber.grabbed = true;
         }
-        else GrabTarget(avatar, a[1]).GrabStarted(grabber);
+        else
+        {
+            var target = GrabTarget(avatar, a[1]);
+            target.GrabLinkRPC(grabber.photonView.ViewID, 0, target.transform.position, Vector3.zero, Quaternion.identity, grabber.grabRevision,
+                new PhotonMessageInfo(avatar.photonView.Owner, PhotonNetwork.ServerTimestamp, target.GetComponent<PhotonView>()));
+        }
         Frame();
     }
 
@@ -110,9 +115,12 @@ public sealed partial class Host
 
     /// <summary>`enemy NAME [HEALTH] [X Y Z] [KIND|-] [DIFFICULTY]`: an enemy spawns (health 100, 5 m ahead of the origin by
     /// default) with its body, health, vision, investigation and stun; KIND adds that enemy's own part (Beamer gives
-    /// EnemyBeamer); DIFFICULTY is 1 to 3.</summary>
+    /// EnemyBeamer); DIFFICULTY is 1 to 3. `enemy NAME TYPE X Y Z [HEALTH [KIND]]` spawns one of that type; `enemy NAME`
+    /// prints its health and state.</summary>
     [Command("enemy")] void SpawnEnemy(string[] a)
     {
+        bool named = UnityEngine.Object.FindObjectsOfType<EnemyParent>().Any(e => e.enemyName == a[0]);
+        if (a.Length == 1 && named || a.Length > 1 && !float.TryParse(a[1], out _) && Enum.TryParse<EnemyType>(a[1], true, out _)) { EnemyCommand(a); return; }
         var root = new GameObject("Enemy - " + a[0]);
         root.transform.position = a.Length >= 5 ? new Vector3(Number(a[2]), Number(a[3]), Number(a[4])) : new Vector3(0f, 0f, 5f);
         var parent = root.AddComponent<EnemyParent>();

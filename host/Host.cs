@@ -91,7 +91,7 @@ public sealed partial class Host
         Child(tumble, "Hurt Collider", typeof(HurtCollider)).SetActive(false);
         tumble.AddComponent<PlayerTumble>();
         Child(root, "Tumble Wings", typeof(ItemUpgradePlayerTumbleWingsLogic));
-        Child(root, "Death Head", typeof(PhotonView), typeof(Rigidbody), typeof(SphereCollider), typeof(PhysGrabObject), typeof(PlayerDeathHead));
+        Child(root, "Death Head", typeof(PhotonView), typeof(Rigidbody), typeof(SphereCollider), typeof(PhysGrabObject), typeof(PhysGrabObjectImpactDetector), typeof(PlayerDeathHead));
         Child(root, name, typeof(TTSVoice));
         Child(root, "Voice", typeof(PlayerVoiceChat));
         Child(root, "Health Grab", typeof(StaticGrabObject), typeof(PlayerHealthGrab));

@@ -29,7 +29,7 @@ public sealed partial class Host
     }
 
     /// <summary>The weapons and staffs that the jobs of several roles use: a sledge hammer and a baseball
-    /// bat (each striking for 20), a handgun, and the zero-gravity and torque staffs with their projectiles
+    /// bat (each striking for 20), the sword (50), a handgun, and the zero-gravity and torque staffs with their projectiles
     /// (the zero-gravity one's area effect holds the drift settings).</summary>
     [World]
     void BuildWeaponsAndStaffs()
@@ -43,6 +43,13 @@ public sealed partial class Host
             hitbox.transform.SetParent(prefab.transform, false);
             hitbox.SetActive(false);
         }
+        var sword = AddItem("Item Melee Sword", "Sword", Item.ItemKind.melee, SemiFunc.itemVolume.medium, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable), typeof(PhysGrabObjectCollider));
+        var blade = new GameObject("Hurt Collider", typeof(BoxCollider), typeof(HurtCollider));
+        blade.GetComponent<BoxCollider>().isTrigger = true;
+        blade.GetComponent<HurtCollider>().enemyDamage = 50;
+        blade.transform.SetParent(sword.prefab.Prefab.transform, false);
+        blade.transform.localPosition = new Vector3(0f, 0f, 0.5f);
+        blade.SetActive(false);
         AddItem("Item Gun Handgun", "Handgun", Item.ItemKind.gun, SemiFunc.itemVolume.medium, typeof(ItemToggle), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemGun));
         var zeroGravity = Projectile("Projectiles/Zero Gravity Orb");
         var affect = new GameObject("Semi Affect Zero Gravity", typeof(SemiAffectZeroGravity));

@@ -35,10 +35,12 @@ public sealed partial class Host
     [Command("move")]
     void Move(string[] a) => Find(a[0]).transform.position = new Vector3(Num(a[1]), Num(a[2]), Num(a[3]));
 
-    /// <summary>`valuable VALUE X Y Z`: a valuable worth VALUE lies at that point.</summary>
+    /// <summary>`valuable VALUE X Y Z`: a valuable worth VALUE lies at that point; `valuable NAME SIZE VALUE X Y Z`: a
+    /// named valuable of that size (Tiny, Small, Medium, Big, …).</summary>
     [Command("valuable")]
     void Valuable(string[] a)
     {
+        if (!float.TryParse(a[0], out _)) { ValuableCommand(a); return; }
         var go = new GameObject("Valuable " + a[0]);
         go.transform.position = new Vector3(Num(a[1]), Num(a[2]), Num(a[3]));
         go.AddComponent<PhotonView>();
@@ -55,14 +57,16 @@ public sealed partial class Host
     [Command("extract")]
     void Extract(string[] a) { foreach (var point in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>()) point.ButtonPress(); Frame(); }
 
-    /// <summary>`point`: prints the first extraction point's state, its haul, the values of the valuables and of the tower's pumpkins.</summary>
+    /// <summary>`point`: prints the first extraction point's state, its haul, the run's currency, the values of the valuables
+    /// and of the tower's pumpkins; `point X Y Z GOAL`: an extraction point (a 4 m room) with haul goal GOAL.</summary>
     [Command("point")]
     void Point(string[] a)
     {
+        if (a.Length > 0) { PointCommand(a); return; }
         var point = UnityEngine.Object.FindObjectOfType<ExtractionPoint>();
         var values = UnityEngine.Object.FindObjectsOfType<ValuableObject>().Select(v => v.dollarValueCurrent.ToString(Inv.InvariantCulture));
         var pumpkins = UnityEngine.Object.FindObjectsOfType<ExtractionHalloweenPumpkin>().Select(p => typeof(ExtractionHalloweenPumpkin).GetField("value", Engine.Flags).GetValue(p));
-        Console.WriteLine($"[Point] {point.CurrentState}; haul {point.haulCurrent}/{RoundDirector.instance.haulGoal}; valuables {string.Join(", ", values)}; pumpkins {string.Join(", ", pumpkins)}");
+        Console.WriteLine($"[Point] {point.CurrentState}; haul {point.haulCurrent}/{RoundDirector.instance.haulGoal}; currency {SemiFunc.StatGetRunCurrency()}; valuables {string.Join(", ", values)}; pumpkins {string.Join(", ", pumpkins)}");
     }
 
     /// <summary>`pos NAME`: prints where the player or the named object is.</summary>

@@ -174,8 +174,8 @@ public partial class ItemEquippable : MonoBehaviour
         if (currentState == ItemState.Idle) { ownerPlayer = null; inventorySpotIndex = -1; return; }
         var view = PhotonView.Find(physGrabberPhotonViewID);
         if (view) ownerPlayer = view.GetComponent<PlayerAvatar>();
-        // An item taken out of the inventory lands in its owner's hand; a forced unequip only drops it.
-        if (currentState == ItemState.Unequipping && !isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && GetComponent<PhysGrabObject>() is { } phys && phys) phys.GrabStarted(ownerPlayer.physGrabber);
+        // An item taken out of the inventory lands in its owner's free hand; a forced unequip only drops it.
+        if (currentState == ItemState.Unequipping && !isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && !ownerPlayer.physGrabber.grabbed && GetComponent<PhysGrabObject>() is { } phys && phys) phys.GrabStarted(ownerPlayer.physGrabber);
         if (currentState == ItemState.Unequipping) { inventorySpotIndex = -1; stateTimer = unequipTime; return; }
         inventorySpotIndex = spotIndex;
         // The host records an equipped item in the owner's inventory spot by its instance name.
@@ -345,6 +345,7 @@ public partial class ItemMelee : MonoBehaviour
     {
         if (hitTimer > 0f) hitTimer -= Time.fixedDeltaTime;
         if (IsSwinging()) ActivateHitbox();
+        else foreach (var hurt in GetComponentsInChildren<HurtCollider>()) hurt.gameObject.SetActive(false);
         BatteryCheckLogic();
     }
     void ActivateHitbox()
@@ -630,12 +631,15 @@ public partial class ItemValuableBox : MonoBehaviour
     List<PhysGrabObject> activeAbsorptions = new();
     List<GameObject> storedMeshes = new();
     Transform insidePoint;
-    float valueLimit = 10000f, extractionValue, currentValue;
-    bool inExtractionHaul;
+    float valueLimit = 10000f, currentValue;
+    internal float extractionValue;
+    internal bool inExtractionHaul;
     PhysGrabObjectComponentInsideBoxChecker boxChecker;
+    PhotonView photonView;
     void Awake()
     {
         insidePoint = transform;
+        photonView = GetComponent<PhotonView>();
         boxChecker = GetComponentInChildren<PhysGrabObjectComponentInsideBoxChecker>(true);
     }
     void Update()
@@ -686,11 +690,14 @@ public partial class ItemValuableBox : MonoBehaviour
         inExtractionHaul = false;
         extractionValue = 0f;
     }
+    [PunRPC] void AddToExtractionHaulRPC() => AddToExtractionHaul();
+    [PunRPC] void RemoveFromExtractionHaulRPC() => RemoveFromExtractionHaul();
+    // The point starts extracting the haul this box is in: its value is what the point takes.
     public void TriggerExtracting()
     {
-        if (inExtractionHaul) OnExtracted();
+        if (inExtractionHaul) extractionValue = currentValue;
     }
-    void OnExtracted()
+    internal void OnExtracted()
     {
         foreach (var mesh in storedMeshes) if (mesh) Destroy(mesh);
         storedMeshes.Clear();

@@ -59,6 +59,7 @@ public partial class PlayerAvatar : MonoBehaviour
         if (physGrabber) physGrabber.playerAvatar = this;
         if (playerDeathHead) { playerDeathHead.playerAvatar = this; playerDeathHead.setup = true; if (playerDeathHead.gameObject != gameObject) playerDeathHead.gameObject.SetActive(false); }
         if (tumble) tumble.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }
         if (healthGrab) healthGrab.playerAvatar = this;
         if (physGrabber) physGrabber.playerAvatar = this;

@@ -136,7 +136,8 @@ public partial class PhysGrabber : MonoBehaviour
         var view = grabbedPhysGrabObject ? grabbedPhysGrabObject.GetComponent<PhotonView>() : null;
         if (photonViewID == -1 || view && view.ViewID == photonViewID) ReleaseObject(photonViewID, disableTimer);
     }
-    [PunRPC] public void PhysGrabOverChargeImpactRPC(PhotonMessageInfo _info = default) => ReleaseObject(-1, 0.5f);
+    // An overcharged grab throws the holder off: the object is let go and the player tumbles.
+    [PunRPC] public void PhysGrabOverChargeImpactRPC(PhotonMessageInfo _info = default) { ReleaseObject(-1, 0.5f); if (playerAvatar && playerAvatar.tumble) playerAvatar.tumble.TumbleRequest(true, false); }
     public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
     {
         if (stream.IsWriting) { stream.SendNext(isPushing); stream.SendNext(isPulling); }
@@ -217,6 +218,7 @@ public partial class HurtCollider : MonoBehaviour
             var player = other.GetComponentInParent<PlayerAvatar>();
             if (player && playerLogic) { if (CanHit(player.gameObject, playerDamageCooldown, playerRayCast, player.transform.position, HitType.Player)) PlayerHurt(player); continue; }
             var enemy = other.GetComponentInParent<Enemy>();
+            if (!enemy && other.GetComponentInParent<EnemyRigidbody>() is { } body) enemy = body.enemy;
             if (enemy && enemyLogic) { if (CanHit(enemy.gameObject, 0.5f, false, enemy.transform.position, HitType.Enemy)) EnemyHurt(enemy); continue; }
             var phys = other.GetComponentInParent<PhysGrabObject>();
             if (phys && physLogic && CanHit(phys.gameObject, 0.5f, false, phys.transform.position, HitType.PhysObject)) PhysObjectHurt(phys);
@@ -241,7 +243,7 @@ public partial class HurtCollider : MonoBehaviour
         if (!enemy || enemy == enemyHost || detectionOnly) return false;
         var health = enemy.GetComponent<EnemyHealth>();
         if (health && (enemyDamage > 0 || enemyKill)) health.Hurt(enemyKill ? 9999 : enemyDamage, applyForce.normalized);
-        if (enemyStun && enemy.StateStunned) enemy.StateStunned.Set(enemyStunTime);
+        if (enemyStun && enemy.Type <= enemyStunType && enemy.StateStunned) enemy.StateStunned.Set(enemyStunTime);
         var body = enemy.GetComponentInChildren<Rigidbody>();
         if (body) { body.AddForce(applyForce + transform.forward * enemyHitForce, ForceMode.Impulse); body.AddTorque(applyTorque + Vector3.up * enemyHitTorque, ForceMode.Impulse); }
         return true;
