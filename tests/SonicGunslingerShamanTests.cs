@@ -1,0 +1,63 @@
+using Xunit;
+
+namespace GuestMedic.Tests;
+
+public class SonicGunslingerShamanTests
+{
+    const int Sonic = 20, Gunslinger = 21, Shaman = 22;
+
+    /// <summary>Grants the role at that place of the panel's list to the player on that row (Host, then the others).</summary>
+    static string Grant(HostRun run, int role, int row = 0)
+    {
+        var keys = new List<string> { "key F8" };
+        keys.AddRange(Enumerable.Repeat("key RightArrow", role));
+        keys.AddRange(Enumerable.Repeat("key DownArrow", row));
+        keys.AddRange(new[] { "key Return", "key Escape", "frames 20" });
+        return run.Run(keys.ToArray());
+    }
+
+    static int Health(HostRun run, int enemy = 0) => UnityEngine.Object.FindObjectsOfType<EnemyHealth>().OrderBy(h => h.transform.parent.name).ElementAt(enemy).healthCurrent;
+
+    [Fact]
+    public void SonicSprintsFasterFromTheStartButNotInTheSave()
+    {
+        using var run = new HostRun();
+        Assert.Contains("Granted Sonic to Host", Grant(run, Sonic));
+        Assert.Contains("upgrades Speed 2", run.Run("state Host"));
+        StatsManager.instance.SaveGame("sonic");
+        Assert.Contains("\"playerUpgradeSpeed\":{\"Host\":0}", File.ReadAllText(Directory.GetFiles(UnityEngine.Application.persistentDataPath, "sonic*", SearchOption.AllDirectories)[0]));
+    }
+
+    [Fact]
+    public void SonicSpeedModeSprintHitsEnemiesAndBuildsFatigue()
+    {
+        using var run = new HostRun();
+        Grant(run, Sonic);
+        run.Run("monster Host 3", "sprint Host 1");
+        Assert.Equal(100, Health(run));
+        Assert.Contains("Sonic Speed mode started for Host", run.Run("expr Host Angry", "monster Host 3", "sprint Host 1"));
+        Assert.Equal(80, Health(run, 1));
+        Assert.Matches(@"\[Speech\] Host: Fatigue [1-9]\d*%", run.Run("chat Host /c"));
+        Assert.Contains("Sonic Speed mode ended for Host", run.Run("expr Host Angry off"));
+    }
+
+    [Fact]
+    public void SonicSpinHitsOnlyWhenTheTumbleMoves()
+    {
+        using var run = new HostRun();
+        Grant(run, Sonic);
+        run.Run("monster Host 3", "tumble Host", "wait 1", "tumble Host off");
+        Assert.Equal(100, Health(run));
+        run.Run("tumble Host 5", "wait 1");
+        Assert.Equal(80, Health(run));
+    }
+
+    [Fact]
+    public void SonicTakesSlightlyMoreDamage()
+    {
+        using var run = new HostRun();
+        Grant(run, Sonic);
+        run.Run("harm Host 20");
+        Assert.Equal(78, run.Host.Local.playerHealth.health);
+    }
+}
