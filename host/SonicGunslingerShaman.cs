@@ -85,4 +85,94 @@ public sealed partial class Host
         Find(args[0]).playerHealth.Hurt(int.Parse(args[1]), false, 0);
         Frame();
     }
+
+    /// <summary>The valuable box item, which absorbs valuables put inside it.</summary>
+    [World]
+    void SgsBuildValuableBox() => AddItem("Item Valuable Box", "Valuable Box", Item.ItemKind.cart, SemiFunc.itemVolume.large, typeof(ItemValuableBox));
+
+    /// <summary>`enemyorb NAME DISTANCE [VALUE]`: an enemy's orb ($1000) that can explode lies DISTANCE m ahead (+z) of the player; 0 touches the player.</summary>
+    [Command("enemyorb")]
+    void SgsEnemyOrb(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var orb = new GameObject("Enemy Valuable", typeof(PhotonView), typeof(Rigidbody), typeof(SphereCollider), typeof(PhysGrabObject), typeof(ValuableObject), typeof(PhysGrabObjectImpactDetector));
+        orb.transform.position = avatar.transform.position + Vector3.forward * float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture);
+        orb.GetComponent<Rigidbody>().useGravity = false;
+        orb.GetComponent<SphereCollider>().radius = 0.2f;
+        var value = orb.GetComponent<ValuableObject>();
+        value.dollarValueOriginal = value.dollarValueCurrent = args.Length > 2 ? float.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture) : 1000f;
+        var explosion = new GameObject("Explosion", typeof(SphereCollider), typeof(HurtCollider));
+        explosion.transform.SetParent(orb.transform, false);
+        explosion.SetActive(false);
+        var valuable = orb.AddComponent<EnemyValuable>();
+        valuable.hasExplosion = true;
+        valuable.enemyValuableExplosion = explosion;
+        Frame();
+    }
+
+    PhysGrabObject SgsNearest(PlayerAvatar avatar) => UnityEngine.Object.FindObjectsOfType<PhysGrabObject>()
+        .Where(p => p.GetComponent<ValuableObject>() && p.gameObject.activeInHierarchy).OrderBy(p => Vector3.Distance(p.transform.position, avatar.transform.position)).FirstOrDefault();
+
+    /// <summary>`grasp NAME` / `letgo NAME`: the player grabs the nearest valuable, or lets go of what he holds.</summary>
+    [Command("grasp")]
+    void SgsGrasp(string[] args) { var avatar = Find(args[0]); SgsNearest(avatar).GrabStarted(avatar.physGrabber); Frame(); }
+
+    [Command("letgo")]
+    void SgsLetGo(string[] args) { Find(args[0]).physGrabber.ReleaseObject(-1); Frame(); }
+
+    /// <summary>`fling NAME SPEED`: the valuable nearest the player flies forward (+z) at SPEED m/s for a second, then stops.</summary>
+    [Command("fling")]
+    void SgsFling(string[] args)
+    {
+        var orb = SgsNearest(Find(args[0]));
+        orb.rb.linearVelocity = Vector3.forward * float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture);
+        Frames(50);
+        if (orb) orb.rb.linearVelocity = Vector3.zero;
+    }
+
+    /// <summary>`valuables`: prints each valuable's value.</summary>
+    [Command("valuables")]
+    void SgsValuables(string[] args)
+    {
+        foreach (var v in UnityEngine.Object.FindObjectsOfType<ValuableObject>()) Console.WriteLine($"[Valuable] {v.name}: ${v.dollarValueCurrent}");
+    }
+
+    /// <summary>`wall NAME DISTANCE`: a wall stands DISTANCE m ahead (+z) of the player.</summary>
+    [Command("wall")]
+    void SgsWall(string[] args)
+    {
+        var wall = new GameObject("Wall", typeof(BoxCollider));
+        wall.GetComponent<BoxCollider>().size = new Vector3(10f, 10f, 1f);
+        wall.transform.position = Find(args[0]).transform.position + Vector3.forward * float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture);
+        Frame();
+    }
+
+    /// <summary>`moon N`: the run has reached moon level N (4 from level 20).</summary>
+    [Command("moon")]
+    void SgsMoon(string[] args) { RunManager.instance.moonLevel = int.Parse(args[0]); Frame(); }
+
+    /// <summary>`slay NAME`: an enemy kills the player; the death head drops where he stood.</summary>
+    [Command("slay")]
+    void SgsSlay(string[] args)
+    {
+        var avatar = Find(args[0]);
+        avatar.PlayerDeath(0);
+        // No floor lies under the host's players, so the head stays where it fell.
+        avatar.playerDeathHead.GetComponent<Rigidbody>().useGravity = false;
+        Frame();
+    }
+
+    /// <summary>`goto NAME X Z`: the player (or his death head, once dead) moves to that point.</summary>
+    [Command("goto")]
+    void SgsGoto(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var point = new Vector3(float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture), 0f, float.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture));
+        (avatar.deadSet ? avatar.playerDeathHead.transform : avatar.transform).position = point;
+        Frame();
+    }
+
+    /// <summary>`stamina NAME N`: the player buys N Stamina upgrades.</summary>
+    [Command("stamina")]
+    void SgsStamina(string[] args) { PunManager.instance.UpgradePlayerEnergy(Find(args[0]).steamID, int.Parse(args[1])); Frame(); }
 }

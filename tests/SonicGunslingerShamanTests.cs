@@ -60,4 +60,71 @@ public class SonicGunslingerShamanTests
         run.Run("harm Host 20");
         Assert.Equal(78, run.Host.Local.playerHealth.health);
     }
+
+    [Fact]
+    public void ShamanIsToldOfAnAllysDeathAndOfTheHeadNearby()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        Grant(run, Shaman);
+        Assert.Contains("[Speech] Host: Alice's soul has left the body.", run.Run("goto Alice 0 50", "slay Alice", "wait 2"));
+        Assert.Contains("[Speech] Host: I sense Alice's soul nearby.", run.Run("goto Host 0 30", "wait 2"));
+        Assert.Contains("[Speech] Host: Alice's soul is right here.", run.Run("goto Host 0 47", "wait 2"));
+        Assert.Contains("[Speech] Host: Wandering souls: Alice", run.Run("chat Host /c"));
+    }
+
+    [Fact]
+    public void ShamanLendsDeathHeadBatteryToDeadAlliesInRange()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        Grant(run, Shaman);
+        Assert.Contains("upgrades none", run.Run("goto Alice 0 50", "slay Alice", "wait 1", "state Alice"));
+        Assert.Contains("upgrades DeathHeadBattery 50", run.Run("goto Host 0 30", "wait 1", "state Alice"));
+        Assert.Contains("upgrades none", run.Run("goto Host 0 -10", "wait 1", "state Alice"));
+    }
+
+    [Fact]
+    public void ShamanBindsTheOrbSheHeldSoOnlyAnEnemyBreaksIt()
+    {
+        using var run = new HostRun();
+        Grant(run, Shaman);
+        run.Run("enemyorb Host 1 5", "wall Host 3", "fling Host 20");
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
+        Assert.Contains("[Speech] Host: I have bound this orb.", run.Run("enemyorb Host 1 5", "grasp Host", "letgo Host", "wall Host 3", "fling Host 20"));
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
+        run.Run("monster Host 25", "fling Host 20");
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
+        Assert.Equal(60, Health(run));
+    }
+
+    [Fact]
+    public void ShamanAbsorbsATouchedOrbWithClosedEyesToHeal()
+    {
+        using var run = new HostRun();
+        Grant(run, Shaman);
+        run.Run("harm Host 50", "expr Host Closed", "wait 1");
+        Assert.Equal(50, run.Host.Local.playerHealth.health);
+        run.Run("enemyorb Host 0 3000", "wait 1");
+        Assert.Equal(80, run.Host.Local.playerHealth.health);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
+    }
+
+    [Fact]
+    public void ShamanSetsOffTouchedOrbsWithWideEyesFromMoonFour()
+    {
+        using var run = new HostRun();
+        Grant(run, Shaman);
+        Assert.DoesNotContain("Souls, burst!", run.Run("moon 3", "enemyorb Host 0", "expr Host Crazy", "wait 1", "expr Host Crazy off"));
+        Assert.Contains("[Speech] Host: Souls, burst!", run.Run("moon 4", "expr Host Crazy", "wait 1"));
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
+    }
+
+    [Fact]
+    public void ShamanHidesOneStaminaLevel()
+    {
+        using var run = new HostRun();
+        Grant(run, Shaman);
+        Assert.Contains("upgrades Stamina 1", run.Run("stamina Host 2", "wait 1", "state Host"));
+    }
 }
