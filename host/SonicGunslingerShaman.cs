@@ -175,4 +175,34 @@ public sealed partial class Host
     /// <summary>`stamina NAME N`: the player buys N Stamina upgrades.</summary>
     [Command("stamina")]
     void SgsStamina(string[] args) { PunManager.instance.UpgradePlayerEnergy(Find(args[0]).steamID, int.Parse(args[1])); Frame(); }
+
+    /// <summary>The Human Gun, a revolver that fires on its battery.</summary>
+    [World]
+    void SgsBuildHumanGun() => AddItem("Item Gun Handgun", "Human Gun", Item.ItemKind.gun, SemiFunc.itemVolume.medium,
+        typeof(ItemToggle), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemGun), typeof(ItemGunRevolver));
+
+    /// <summary>The truck's charging station.</summary>
+    [World]
+    void SgsBuildChargingStation()
+    {
+        var station = new GameObject("Charging Station", typeof(PhotonView), typeof(ChargingStation));
+        station.transform.position = new Vector3(0f, 0f, -20f);
+    }
+
+    /// <summary>`guns`: prints each gun: its name, battery, loaded rounds, state and who has it equipped.</summary>
+    [Command("guns")]
+    void SgsGuns(string[] args)
+    {
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        foreach (var gun in UnityEngine.Object.FindObjectsOfType<ItemGun>())
+        {
+            var equip = gun.GetComponent<ItemEquippable>();
+            var owner = equip ? equip.GetOwnerPlayerAvatar() : null;
+            var revolver = gun.GetComponent<ItemGunRevolver>();
+            int chambers = revolver ? (int)typeof(ItemGunRevolver).GetField("loadedChambers", flags).GetValue(revolver) : 0;
+            Console.WriteLine($"[Gun] {typeof(ItemAttributes).GetField("instanceName", flags).GetValue(gun.GetComponent<ItemAttributes>()) ?? gun.name}: battery {gun.GetComponent<ItemBattery>().batteryLife:0.#}%, rounds {System.Numerics.BitOperations.PopCount((uint)chambers)}, "
+                + $"{typeof(ItemGun).GetField("stateCurrent", flags).GetValue(gun)}" + (equip && equip.IsEquipped() ? $", equipped by {owner?.playerName}" : "")
+                + string.Concat(gun.GetComponent<PhysGrabObject>().playerGrabbing.Select(g => ", held by " + g.playerAvatar?.playerName)));
+        }
+    }
 }
