@@ -22,7 +22,7 @@ public partial class ItemAttributes : MonoBehaviour
 {
     public Item item;
     public bool shopItem;
-    string instanceName;
+    internal string instanceName;
     string cachedItemName;
     void Start()
     {
@@ -166,8 +166,14 @@ public partial class ItemEquippable : MonoBehaviour
         if (currentState == ItemState.Idle) { ownerPlayer = null; inventorySpotIndex = -1; return; }
         var view = PhotonView.Find(physGrabberPhotonViewID);
         if (view) ownerPlayer = view.GetComponent<PlayerAvatar>();
+        // An item taken out of the inventory lands in its owner's hand; a forced unequip only drops it.
+        if (currentState == ItemState.Unequipping && !isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && GetComponent<PhysGrabObject>() is { } phys && phys) phys.GrabStarted(ownerPlayer.physGrabber);
         if (currentState == ItemState.Unequipping) { inventorySpotIndex = -1; stateTimer = unequipTime; return; }
         inventorySpotIndex = spotIndex;
+        // The host records an equipped item in the owner's inventory spot by its instance name.
+        var attributes = GetComponent<ItemAttributes>();
+        if (currentState == ItemState.Equipped && spotIndex >= 0 && ownerPlayer && attributes && SemiFunc.IsMasterClientOrSingleplayer() && StatsManager.instance)
+            StatsManager.instance.PlayerInventoryUpdate(ownerPlayer.steamID, attributes.instanceName, spotIndex, true);
         if (spotIndex >= 0 && ownerPlayer && ownerPlayer == PlayerAvatar.instance && Inventory.instance)
         {
             equippedSpot = Inventory.instance.GetSpotByIndex(spotIndex);
@@ -325,6 +331,7 @@ public partial class ItemMelee : MonoBehaviour
     {
         currentState = (State)_state;
         if (IsSwinging()) newSwing = true;
+        else foreach (var hurt in GetComponentsInChildren<HurtCollider>(true)) hurt.gameObject.SetActive(false);
     }
     void FixedUpdate()
     {
@@ -418,24 +425,26 @@ public partial class ItemGun : MonoBehaviour
     }
     void UpdateMaster()
     {
-        var toggle = GetComponent<ItemToggle>();
-        bool pulled = toggle && toggle.toggleState != prevToggleState;
-        if (toggle) prevToggleState = toggle.toggleState;
         var battery = GetComponent<ItemBattery>();
         if (stateCurrent == State.OutOfAmmo)
         {
             if (battery && battery.batteryLife > 0f) stateCurrent = State.Idle;
             return;
         }
-        if (pulled && stateCurrent == State.Idle && stateTimer <= 0f) ShootLogic();
+        if (stateCurrent == State.Idle) ShootLogic();
     }
     void AimTargetUpdate()
     {
         if (stateCurrent == State.OutOfAmmo || !gunMuzzle) return;
         aimTarget = gunMuzzle.position + gunMuzzle.forward * gunRange;
     }
+    // Each idle frame: a pull of the trigger fires once the gun has cooled down.
     void ShootLogic()
     {
+        var toggle = GetComponent<ItemToggle>();
+        bool pulled = toggle && toggle.toggleState != prevToggleState;
+        if (toggle) prevToggleState = toggle.toggleState;
+        if (!pulled || stateTimer > 0f) return;
         var battery = GetComponent<ItemBattery>();
         if (battery && battery.batteryLife <= 0f) { stateCurrent = State.OutOfAmmo; return; }
         StateShooting();
@@ -443,14 +452,16 @@ public partial class ItemGun : MonoBehaviour
     void StateShooting()
     {
         stateCurrent = State.Shooting;
-        if (Shoot()) stateTimer = shootCooldown;
+        Shoot();
         stateCurrent = State.Idle;
     }
+    // A shot is taken only after the cooldown of the last one.
     bool Shoot()
     {
-        if (!gunMuzzle) return false;
+        if (!gunMuzzle || stateTimer > 0f) return false;
         if (SemiFunc.IsMultiplayer()) GetComponent<PhotonView>().RPC("ShootRPC", RpcTarget.All);
         else ShootRPC();
+        stateTimer = shootCooldown;
         return true;
     }
     [PunRPC]
@@ -461,7 +472,9 @@ public partial class ItemGun : MonoBehaviour
         var body = GetComponent<Rigidbody>();
         if (body) body.AddForce(-gunMuzzle.forward * gunRecoilForce, ForceMode.Impulse);
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-        bool hit = Physics.Raycast(gunMuzzle.position, gunMuzzle.forward, out RaycastHit info, gunRange);
+        // The shot passes through the gun's own colliders.
+        RaycastHit info = Physics.RaycastAll(gunMuzzle.position, gunMuzzle.forward, gunRange).FirstOrDefault(h => !h.collider.transform.IsChildOf(transform));
+        bool hit = info.collider;
         ShootBullet(hit ? info.point : gunMuzzle.position + gunMuzzle.forward * gunRange, hit, false);
     }
     public void ShootBullet(Vector3 _endPosition, bool _hit, bool _wildShot)
@@ -488,13 +501,19 @@ public partial class ItemGunBullet : MonoBehaviour
     public Vector3 hitPosition;
     public bool bulletHit;
     public HurtCollider hurtCollider;
+    // The bullet carries its hurt collider, off until a hit turns it on at the hit point.
+    void Awake()
+    {
+        hurtCollider = new GameObject("Bullet Hurt Collider", typeof(SphereCollider)).AddComponent<HurtCollider>();
+        hurtCollider.transform.SetParent(transform, false);
+        hurtCollider.gameObject.SetActive(false);
+    }
     public void ActivateAll()
     {
         if (bulletHit)
         {
-            hurtCollider = new GameObject("Bullet Hurt Collider").AddComponent<HurtCollider>();
-            hurtCollider.transform.SetParent(transform, false);
             hurtCollider.transform.position = hitPosition;
+            hurtCollider.gameObject.SetActive(true);
         }
         Destroy(gameObject, 0.5f);
     }
@@ -781,11 +800,15 @@ public partial class ItemDrone : MonoBehaviour
     }
 }
 
-public partial class ItemUpgrade : MonoBehaviour { }
-public partial class ItemUpgradePlayerHealth : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
-public partial class ItemUpgradePlayerSprintSpeed : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
-public partial class ItemUpgradePlayerGrabStrength : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
-public partial class ItemUpgradePlayerEnergy : MonoBehaviour { public int upgrades; public void Upgrade() => upgrades++; }
+public partial class ItemUpgrade : MonoBehaviour
+{
+    /// <summary>The steam id of the player who used (toggled) the upgrade item.</summary>
+    internal static string User(Component item) => SemiFunc.PlayerAvatarGetFromPhotonID(item.GetComponent<ItemToggle>().playerTogglePhotonID)?.steamID;
+}
+public partial class ItemUpgradePlayerHealth : MonoBehaviour { public int upgrades; public void Upgrade() { upgrades++; PunManager.instance.UpgradePlayerHealth(ItemUpgrade.User(this)); } }
+public partial class ItemUpgradePlayerSprintSpeed : MonoBehaviour { public int upgrades; public void Upgrade() { upgrades++; PunManager.instance.UpgradePlayerSprintSpeed(ItemUpgrade.User(this)); } }
+public partial class ItemUpgradePlayerGrabStrength : MonoBehaviour { public int upgrades; public void Upgrade() { upgrades++; PunManager.instance.UpgradePlayerGrabStrength(ItemUpgrade.User(this)); } }
+public partial class ItemUpgradePlayerEnergy : MonoBehaviour { public int upgrades; public void Upgrade() { upgrades++; PunManager.instance.UpgradePlayerEnergy(ItemUpgrade.User(this)); } }
 public partial class ItemUpgradePlayerGrabRange : MonoBehaviour { }
 public partial class ItemUpgradeDeathHeadBattery : MonoBehaviour { }
 public partial class ItemUpgradePlayerTumbleLaunch : MonoBehaviour { }

@@ -56,10 +56,12 @@ public partial class PlayerAvatar : MonoBehaviour
         healthGrab = GetComponentInChildren<PlayerHealthGrab>(true);
         voiceChatFetched = voiceChat;
         if (playerHealth) playerHealth.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         if (playerDeathHead) { playerDeathHead.playerAvatar = this; playerDeathHead.setup = true; if (playerDeathHead.gameObject != gameObject) playerDeathHead.gameObject.SetActive(false); }
         if (tumble) tumble.playerAvatar = this;
         if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }
         if (healthGrab) healthGrab.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         spawned = true;
     }
 
@@ -69,6 +71,10 @@ public partial class PlayerAvatar : MonoBehaviour
         fallDamageResetTimer -= Time.deltaTime;
         tumbleWingsOverrideTimer -= Time.deltaTime;
         overridePupilSizeTimer -= Time.deltaTime;
+        if (GetComponent<Rigidbody>() is { } body && body) rbVelocityRaw = body.linearVelocity;
+        // The local player's movement keys give the raw input direction (x right, z forward).
+        if (PlayerController.instance && PlayerController.instance.playerAvatarScript == this)
+            InputDirectionRaw = new Vector3((Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f), 0f, (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f));
     }
 
     // Enemies within range of a noise go to investigate where it was made.
@@ -316,9 +322,11 @@ public partial class PlayerController : MonoBehaviour
         EnergyCurrent = EnergyStart;
     }
 
+    // The controller moves the local player's body.
     public void ForceImpulse(Vector3 force)
     {
-        if (rb) rb.AddForce(force, ForceMode.Impulse);
+        var body = rb ? rb : playerAvatarScript ? playerAvatarScript.GetComponent<Rigidbody>() : null;
+        if (body) body.AddForce(force, ForceMode.Impulse);
     }
 }
 

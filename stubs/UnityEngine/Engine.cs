@@ -19,16 +19,20 @@ public static partial class Engine
 
     public const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
+    static readonly Dictionary<(Type, string, int), MethodInfo> methods = new();
+
     internal static object Call(Object target, string method, params object[] args)
     {
-        for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+        var key = (target.GetType(), method, args.Length);
+        if (!methods.TryGetValue(key, out var m))
         {
-            var m = type.GetMethods(Flags | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
-            if (m == null) continue;
-            try { return m.Invoke(target, args); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
+            for (var type = target.GetType(); m == null && type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+                m = type.GetMethods(Flags | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
+            methods[key] = m;
         }
-        return null;
+        if (m == null) return null;
+        try { return m.Invoke(target, args); }
+        catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
     }
 
     internal static void Created(Component c)
@@ -102,7 +106,8 @@ public static partial class Engine
         {
             var clone = (Component)Activator.CreateInstance(comp.GetType(), true);
             for (var t = comp.GetType(); t != null && t != typeof(Component); t = t.BaseType)
-                foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly)) f.SetValue(clone, f.GetValue(comp));
+                // A list is copied as Unity serializes it, so copies never share one (who grabs an item, …).
+                foreach (var f in t.GetFields(Flags | BindingFlags.DeclaredOnly)) f.SetValue(clone, f.GetValue(comp) is System.Collections.IList list && list.GetType().IsGenericType ? Activator.CreateInstance(list.GetType(), list) : f.GetValue(comp));
             clone.destroyed = false;
             copy.Attach(clone);
             map[comp] = clone;
