@@ -16,7 +16,7 @@ public class SonicGunslingerShamanTests
         return run.Run(keys.ToArray());
     }
 
-    static int Health(HostRun run, int enemy = 0) => UnityEngine.Object.FindObjectsOfType<EnemyHealth>().OrderBy(h => h.transform.parent.name).ElementAt(enemy).healthCurrent;
+    static int Health(string enemy) => UnityEngine.Object.FindObjectsOfType<EnemyParent>().First(e => e.enemyName == enemy).GetComponentInChildren<EnemyHealth>().healthCurrent;
 
     [Fact]
     public void SonicSprintsFasterFromTheStartButNotInTheSave()
@@ -33,12 +33,12 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         Grant(run, Sonic);
-        run.Run("monster Host 3", "sprint Host 1");
-        Assert.Equal(100, Health(run));
-        Assert.Contains("Sonic Speed mode started for Host", run.Run("expr Host Angry", "monster Host 3", "sprint Host 1"));
-        Assert.Equal(80, Health(run, 1));
+        run.Run("enemy A 100 0 0 3", "walk Host 1 sprint");
+        Assert.Equal(100, Health("A"));
+        Assert.Contains("Sonic Speed mode started for Host", run.Run("expression Host 0", "enemy B 100 0 0 8", "walk Host 1 sprint"));
+        Assert.Equal(80, Health("B"));
         Assert.Matches(@"\[Speech\] Host: Fatigue [1-9]\d*%", run.Run("chat Host /c"));
-        Assert.Contains("Sonic Speed mode ended for Host", run.Run("expr Host Angry off"));
+        Assert.Contains("Sonic Speed mode ended for Host", run.Run("expression Host off 0"));
     }
 
     [Fact]
@@ -46,10 +46,10 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         Grant(run, Sonic);
-        run.Run("monster Host 3", "tumble Host", "wait 1", "tumble Host off");
-        Assert.Equal(100, Health(run));
-        run.Run("tumble Host 5", "wait 1");
-        Assert.Equal(80, Health(run));
+        run.Run("enemy A 100 0 0 3", "roll Host", "wait 1", "roll Host off");
+        Assert.Equal(100, Health("A"));
+        run.Run("roll Host 5", "wait 1");
+        Assert.Equal(80, Health("A"));
     }
 
     [Fact]
@@ -57,7 +57,7 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         Grant(run, Sonic);
-        run.Run("harm Host 20");
+        run.Run("hurt Host 20");
         Assert.Equal(78, run.Host.Local.playerHealth.health);
     }
 
@@ -91,11 +91,11 @@ public class SonicGunslingerShamanTests
         Grant(run, Shaman);
         run.Run("enemyorb Host 1 5", "wall Host 3", "fling Host 20");
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
-        Assert.Contains("[Speech] Host: I have bound this orb.", run.Run("enemyorb Host 1 5", "grasp Host", "letgo Host", "wall Host 3", "fling Host 20"));
+        Assert.Contains("[Speech] Host: I have bound this orb.", run.Run("enemyorb Host 1 5", "grasp Host", "drop Host", "wall Host 3", "fling Host 20"));
         Assert.Single(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
-        run.Run("monster Host 25", "fling Host 20");
+        run.Run("enemy A 100 0 0 25", "fling Host 20");
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
-        Assert.Equal(60, Health(run));
+        Assert.Equal(60, Health("A"));
     }
 
     [Fact]
@@ -103,7 +103,7 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         Grant(run, Shaman);
-        run.Run("harm Host 50", "expr Host Closed", "wait 1");
+        run.Run("hurt Host 50", "expression Host 4", "wait 1");
         Assert.Equal(50, run.Host.Local.playerHealth.health);
         run.Run("enemyorb Host 0 3000", "wait 1");
         Assert.Equal(80, run.Host.Local.playerHealth.health);
@@ -115,8 +115,8 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         Grant(run, Shaman);
-        Assert.DoesNotContain("Souls, burst!", run.Run("moon 3", "enemyorb Host 0", "expr Host Crazy", "wait 1", "expr Host Crazy off"));
-        Assert.Contains("[Speech] Host: Souls, burst!", run.Run("moon 4", "expr Host Crazy", "wait 1"));
+        Assert.DoesNotContain("Souls, burst!", run.Run("moon 3", "enemyorb Host 0", "expression Host 6", "wait 1", "expression Host off 6"));
+        Assert.Contains("[Speech] Host: Souls, burst!", run.Run("moon 4", "expression Host 6", "wait 1"));
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
     }
 
@@ -125,6 +125,6 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         Grant(run, Shaman);
-        Assert.Contains("upgrades Stamina 1", run.Run("stamina Host 2", "wait 1", "state Host"));
+        Assert.Contains("upgrades Stamina 1", run.Run("upgrade Host Energy 2", "wait 1", "state Host"));
     }
 }
