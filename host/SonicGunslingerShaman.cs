@@ -120,7 +120,7 @@ public sealed partial class Host
         station.transform.position = new Vector3(0f, 0f, -20f);
     }
 
-    /// <summary>`guns`: prints each gun: its name, battery, loaded rounds, state and who has it equipped.</summary>
+    /// <summary>`guns`: prints each gun: its name, battery, loaded rounds, state, aim point and who has it equipped or holds it.</summary>
     [Command("guns")]
     void SgsGuns(string[] args)
     {
@@ -132,8 +132,66 @@ public sealed partial class Host
             var revolver = gun.GetComponent<ItemGunRevolver>();
             int chambers = revolver ? (int)typeof(ItemGunRevolver).GetField("loadedChambers", flags).GetValue(revolver) : 0;
             Console.WriteLine($"[Gun] {typeof(ItemAttributes).GetField("instanceName", flags).GetValue(gun.GetComponent<ItemAttributes>()) ?? gun.name}: battery {gun.GetComponent<ItemBattery>().batteryLife:0.#}%, rounds {System.Numerics.BitOperations.PopCount((uint)chambers)}, "
-                + $"{typeof(ItemGun).GetField("stateCurrent", flags).GetValue(gun)}" + (equip && equip.IsEquipped() ? $", equipped by {owner?.playerName}" : "")
+                + $"{typeof(ItemGun).GetField("stateCurrent", flags).GetValue(gun)}, aiming at {typeof(ItemGun).GetField("aimTarget", flags).GetValue(gun)}" + (equip && equip.IsEquipped() ? $", equipped by {owner?.playerName}" : "")
                 + string.Concat(gun.GetComponent<PhysGrabObject>().playerGrabbing.Select(g => ", held by " + g.playerAvatar?.playerName)));
         }
+    }
+
+    /// <summary>`fire NAME COUNT SECONDS`: the player holds the gun he carries up in front of him, along his view, and
+    /// pulls its trigger COUNT times, SECONDS apart; then half a second passes.</summary>
+    [Command("fire")]
+    void SgsFire(string[] args)
+    {
+        var avatar = Find(args[0]);
+        var gun = avatar.physGrabber.grabbedPhysGrabObject;
+        gun.rb.useGravity = false;
+        var toggle = gun.GetComponent<ItemToggle>();
+        int frames = Math.Max(1, (int)Math.Round(float.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture) / Time.fixedDeltaTime));
+        for (int i = 0; i < int.Parse(args[1]); i++)
+        {
+            gun.Teleport(avatar.transform.position + avatar.transform.forward * 0.6f, avatar.transform.rotation);
+            toggle.ToggleItem(!toggle.toggleState, avatar.photonView.ViewID);
+            Frames(frames);
+        }
+        Frames(25);
+    }
+
+    /// <summary>`spin NAME SECONDS [down]`: the player turns the gun he holds end over end (upward, or downward) for that long.</summary>
+    [Command("spin")]
+    void SgsSpin(string[] args)
+    {
+        var grabber = Find(args[0]).physGrabber;
+        grabber.isRotating = true;
+        grabber.mouseTurningVelocity = new Vector3(0f, args.Length > 2 && args[2] == "down" ? -5f : 5f, 0f);
+        Frames((int)Math.Ceiling(float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) / Time.fixedDeltaTime));
+        grabber.isRotating = false;
+        grabber.mouseTurningVelocity = Vector3.zero;
+        Frame();
+    }
+
+    /// <summary>`truck`: prints the charge left in the truck's charging station.</summary>
+    [Command("truck")]
+    void SgsTruck(string[] args)
+    {
+        var station = ChargingStation.instance;
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        Console.WriteLine($"[Truck] charge {(float)typeof(ChargingStation).GetField("chargeFloat", flags).GetValue(station) * 100f:0.##}%, segment {typeof(ChargingStation).GetField("chargeSegmentCurrent", flags).GetValue(station)}");
+    }
+
+    /// <summary>`complete [failed]`: the level is completed and the truck leaves for the shop; `failed`: the level is lost.</summary>
+    [Command("complete")]
+    void SgsComplete(string[] args)
+    {
+        bool failed = args.Length > 0 && args[0] == "failed";
+        RunManager.instance.ChangeLevel(!failed, failed, RunManager.ChangeLevelType.Normal);
+        Frame();
+    }
+
+    /// <summary>`money [N]`: the team's shared money becomes $N thousand (as hauls bring it in); prints it.</summary>
+    [Command("money")]
+    void SgsMoney(string[] args)
+    {
+        if (args.Length > 0) SemiFunc.StatSetRunCurrency(int.Parse(args[0]));
+        Console.WriteLine($"[Money] ${SemiFunc.StatGetRunCurrency()}k");
     }
 }

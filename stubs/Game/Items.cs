@@ -501,11 +501,12 @@ public partial class ItemGunBullet : MonoBehaviour
     public Vector3 hitPosition;
     public bool bulletHit;
     public HurtCollider hurtCollider;
-    // The bullet carries its hurt collider, off until a hit turns it on at the hit point.
+    // The bullet carries its hurt collider (a trigger), off until a hit turns it on at the hit point.
     void Awake()
     {
         hurtCollider = new GameObject("Bullet Hurt Collider", typeof(SphereCollider)).AddComponent<HurtCollider>();
         hurtCollider.transform.SetParent(transform, false);
+        hurtCollider.GetComponent<SphereCollider>().isTrigger = true;
         hurtCollider.gameObject.SetActive(false);
     }
     public void ActivateAll()
