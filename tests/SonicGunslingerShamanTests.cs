@@ -12,7 +12,7 @@ public class SonicGunslingerShamanTests
         var keys = new List<string> { "key F8" };
         keys.AddRange(Enumerable.Repeat("key RightArrow", role));
         keys.AddRange(Enumerable.Repeat("key DownArrow", row));
-        keys.AddRange(new[] { "key Return", "key Escape", "frames 20" });
+        keys.AddRange(new[] { "key Return", "key Escape", "wait 1" });
         return run.Run(keys.ToArray());
     }
 
@@ -126,5 +126,82 @@ public class SonicGunslingerShamanTests
         using var run = new HostRun();
         Grant(run, Shaman);
         Assert.Contains("upgrades Stamina 1", run.Run("upgrade Host Energy 2", "wait 1", "state Host"));
+    }
+
+    static string Guns(HostRun run) => run.Run("guns");
+
+    [Fact]
+    public void GunslingerGetsAGunOnlySheCanEquipAndClosedEyesCallItBack()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        Grant(run, Gunslinger);
+        Assert.Matches(@"\[Gun\] GuestRoleGunslinger-\w+/1: battery 100%, rounds 6, Idle, .*equipped by Host", Guns(run));
+        Assert.Contains("held by Host", run.Run("expression Host 4", "wait 1", "expression Host off 4", "guns"));
+        Assert.DoesNotContain("equipped by Alice", run.Run("drop Host", "goto Alice 0 10", "equip Alice Human_Gun 1", "wait 1", "guns"));
+        Assert.Contains("Gunslinger ordinary Human Gun recalled; battery retained for Host", run.Run("expression Host 4", "wait 1"));
+        Assert.Contains("held by Host", Guns(run));
+    }
+
+    [Fact]
+    public void GunslingerFiresAnyHumanGunFasterButNotOtherGuns()
+    {
+        using var run = new HostRun();
+        Grant(run, Gunslinger);
+        Assert.Contains("Human Gun/1: battery 25%", run.Run("give Host Human_Gun", "take Host Human_Gun", "fire Host 3 0.2", "guns"));
+        Assert.Matches(@"\[Item\] Handgun at .*, battery 75\n", run.Run("drop Host", "give Host Handgun", "take Host Handgun", "fire Host 3 0.2", "items"));
+    }
+
+    [Fact]
+    public void GunslingerStandingStillHitsTheEnemyOffTheMuzzleLine()
+    {
+        using var run = new HostRun();
+        Grant(run, Gunslinger);
+        run.Run("expression Host 4", "wait 1", "expression Host off 4", "enemy B 100 1.5 0 5", "hold W 0.5", "fire Host 1 0.2");
+        Assert.Equal(100, Health("B"));
+        run.Run("fire Host 1 0.2");
+        Assert.Equal(90, Health("B"));
+    }
+
+    [Fact]
+    public void GunslingerRapidShotsDealHalfDamageAndReloadCheaper()
+    {
+        using var run = new HostRun();
+        Grant(run, Gunslinger);
+        run.Run("expression Host 4", "wait 1", "expression Host off 4", "enemy A 100 0 0 5", "fire Host 2 0.18");
+        Assert.Equal(85, Health("A"));
+        Assert.Contains("[Truck] charge 75%", run.Run("spin Host 1", "truck"));
+    }
+
+    [Fact]
+    public void GunslingerSpinsTheGunToReloadFromTheTruck()
+    {
+        using var run = new HostRun();
+        Grant(run, Gunslinger);
+        run.Run("expression Host 4", "wait 1", "expression Host off 4", "fire Host 2 0.5");
+        Assert.Contains("battery 50%", run.Run("spin Host 0.2", "guns"));
+        Assert.Contains("battery 100%, rounds 6", run.Run("spin Host 1", "guns"));
+        Assert.Contains("[Truck] charge 62.5%, segment 7", run.Run("truck"));
+    }
+
+    [Fact]
+    public void GunslingersEmptyGunKeepsTheIdlePose()
+    {
+        using var run = new HostRun();
+        Grant(run, Gunslinger);
+        Assert.Contains("battery 0%, rounds 0, OutOfAmmo, aiming at (50.60, 0.00, 0.00)",
+            run.Run("expression Host 4", "wait 1", "expression Host off 4", "fire Host 5 0.5", "turn Host 90", "fire Host 1 0.1", "guns"));
+    }
+
+    [Fact]
+    public void GunslingerIsPaidFromTheSharedMoneyAfterACompletedStage()
+    {
+        using var run = new HostRun();
+        Grant(run, Gunslinger);
+        Assert.DoesNotContain("Gunslinger payment", run.Run("money 50", "complete failed", "wait 6"));
+        run.Run("complete");
+        Assert.Contains("Gunslinger payment: $1000 from shared currency.", run.Run("seed 3", "complete", "wait 6"));
+        Assert.Contains("[Speech] Host: I took $1,000 as my payment.", run.Log);
+        Assert.Contains("[Money] $49k", run.Run("money"));
     }
 }
