@@ -26,7 +26,7 @@ public sealed partial class Host
 
     /// <summary>The valuable box item, which absorbs valuables put inside it.</summary>
     [World]
-    void SgsBuildValuableBox() => AddItem("Item Valuable Box", "Valuable Box", Item.ItemKind.cart, SemiFunc.itemVolume.large, typeof(ItemValuableBox));
+    void SgsBuildValuableBox() => CatalogueItem("Item Valuable Box", "Valuable Box", Item.ItemKind.cart, typeof(ItemValuableBox));
 
     /// <summary>`enemyorb NAME DISTANCE [VALUE]`: an enemy's orb ($1000) that can explode lies DISTANCE m ahead (+z) of the player; 0 touches the player.</summary>
     [Command("enemyorb")]
@@ -82,7 +82,7 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`moon N`: the run has reached moon level N (4 from level 20).</summary>
+    /// <summary>`moon N`: the run has reached moon level N (the Shaman's detonation needs 4, the role text's level 20).</summary>
     [Command("moon")]
     void SgsMoon(string[] args) { RunManager.instance.moonLevel = int.Parse(args[0]); Frame(); }
 
@@ -109,7 +109,7 @@ public sealed partial class Host
 
     /// <summary>The Human Gun, a revolver that fires on its battery.</summary>
     [World]
-    void SgsBuildHumanGun() => AddItem("Item Gun Human", "Human Gun", Item.ItemKind.gun, SemiFunc.itemVolume.medium,
+    void SgsBuildHumanGun() => CatalogueItem("Item Gun Human", "Human Gun", Item.ItemKind.gun,
         typeof(ItemToggle), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemGun), typeof(ItemGunRevolver));
 
     /// <summary>The truck's charging station.</summary>
@@ -124,15 +124,14 @@ public sealed partial class Host
     [Command("guns")]
     void SgsGuns(string[] args)
     {
-        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
         foreach (var gun in UnityEngine.Object.FindObjectsOfType<ItemGun>())
         {
             var equip = gun.GetComponent<ItemEquippable>();
             var owner = equip ? equip.GetOwnerPlayerAvatar() : null;
             var revolver = gun.GetComponent<ItemGunRevolver>();
-            int chambers = revolver ? (int)typeof(ItemGunRevolver).GetField("loadedChambers", flags).GetValue(revolver) : 0;
-            Console.WriteLine($"[Gun] {typeof(ItemAttributes).GetField("instanceName", flags).GetValue(gun.GetComponent<ItemAttributes>()) ?? gun.name}: battery {gun.GetComponent<ItemBattery>().batteryLife:0.#}%, rounds {System.Numerics.BitOperations.PopCount((uint)chambers)}, "
-                + $"{typeof(ItemGun).GetField("stateCurrent", flags).GetValue(gun)}, aiming at {typeof(ItemGun).GetField("aimTarget", flags).GetValue(gun)}" + (equip && equip.IsEquipped() ? $", equipped by {owner?.playerName}" : "")
+            int chambers = revolver ? (int)typeof(ItemGunRevolver).GetField("loadedChambers", Engine.Flags).GetValue(revolver) : 0;
+            Console.WriteLine($"[Gun] {typeof(ItemAttributes).GetField("instanceName", Engine.Flags).GetValue(gun.GetComponent<ItemAttributes>()) ?? gun.name}: battery {gun.GetComponent<ItemBattery>().batteryLife:0.#}%, rounds {System.Numerics.BitOperations.PopCount((uint)chambers)}, "
+                + $"{typeof(ItemGun).GetField("stateCurrent", Engine.Flags).GetValue(gun)}, aiming at {typeof(ItemGun).GetField("aimTarget", Engine.Flags).GetValue(gun)}" + (equip && equip.IsEquipped() ? $", equipped by {owner?.playerName}" : "")
                 + string.Concat(gun.GetComponent<PhysGrabObject>().playerGrabbing.Select(g => ", held by " + g.playerAvatar?.playerName)));
         }
     }
@@ -174,8 +173,7 @@ public sealed partial class Host
     void SgsTruck(string[] args)
     {
         var station = ChargingStation.instance;
-        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-        Console.WriteLine($"[Truck] charge {(float)typeof(ChargingStation).GetField("chargeFloat", flags).GetValue(station) * 100f:0.##}%, segment {typeof(ChargingStation).GetField("chargeSegmentCurrent", flags).GetValue(station)}");
+        Console.WriteLine($"[Truck] charge {(float)typeof(ChargingStation).GetField("chargeFloat", Engine.Flags).GetValue(station) * 100f:0.##}%, segment {typeof(ChargingStation).GetField("chargeSegmentCurrent", Engine.Flags).GetValue(station)}");
     }
 
     /// <summary>`complete [failed]`: the level is completed and the truck leaves for the shop; `failed`: the level is lost.</summary>
