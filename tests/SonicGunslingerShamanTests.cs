@@ -39,6 +39,7 @@ public class SonicGunslingerShamanTests
         Assert.Equal(80, Health("B"));
         Assert.Matches(@"\[Speech\] Host: Fatigue [1-9]\d*%", run.Run("chat Host /c"));
         Assert.Contains("Sonic Speed mode ended for Host", run.Run("expression Host off 0"));
+        Assert.Contains("[Speech] Host: Fatigue 0%", run.Run("wait 3", "chat Host /c"));
     }
 
     [Fact]
