@@ -40,15 +40,6 @@ public sealed partial class Host
 
     PhotonMessageInfo InfoFrom(PlayerAvatar avatar) => new(avatar.photonView.Owner, PhotonNetwork.ServerTimestamp, avatar.photonView);
 
-    /// <summary>`expression NAME INDEX` (the player makes expression INDEX; 4 closes the eyes, 6 is joy) or `expression NAME off INDEX`.</summary>
-    [Command("expression")] void MakeExpression(string[] a)
-    {
-        var avatar = Find(a[0]);
-        if (a[1] == "off") avatar.PlayerExpressionStopRPC(int.Parse(a[2]), InfoFrom(avatar));
-        else avatar.PlayerExpressionSetRPC(int.Parse(a[1]), 100f, InfoFrom(avatar));
-        Frame();
-    }
-
     /// <summary>`turn NAME DEGREES`: a player or an enemy turns to face that yaw (0 looks along +z).</summary>
     [Command("turn")] void Turn(string[] a)
     {
@@ -93,41 +84,16 @@ public sealed partial class Host
 
     /// <summary>The item named (by its item name, spaces written as '_') nearest to the player.</summary>
     PhysGrabObject FindItem(PlayerAvatar near, string itemName) => UnityEngine.Object.FindObjectsOfType<ItemAttributes>()
-        .Where(i => i.item && i.item.itemName == itemName.Replace('_', ' ') && i.gameObject.scene.IsValid())
+        .Where(i => i.item && (i.item.itemName == itemName.Replace('_', ' ') || i.item.name == itemName) && i.gameObject.scene.IsValid())
         .OrderBy(i => Vector3.Distance(i.transform.position, near.transform.position)).Select(i => i.GetComponent<PhysGrabObject>()).FirstOrDefault()
         ?? throw new ArgumentException("no item " + itemName);
 
-    /// <summary>`take NAME TARGET`: the player grabs an item (item name, e.g. Sword, Prodzap, Bolt_Zap) or
-    /// another player's hand (player name: the health-sharing grab).</summary>
-    [Command("take")] void Take(string[] a)
-    {
-        var avatar = Find(a[0]);
-        var grabber = avatar.physGrabber;
-        grabber.grabRevision++;
-        if (players.TryGetValue(a[1], out var ally))
-        {
-            ally.GetComponentInChildren<StaticGrabObject>(true).playerGrabbing.Add(grabber);
-            grabber.grabbed = true;
-        }
-        else FindItem(avatar, a[1]).GrabStarted(grabber);
-        Frame();
-    }
-
-    /// <summary>`drop NAME`: the player lets go of what it holds.</summary>
-    [Command("drop")] void Drop(string[] a)
-    {
-        var grabber = Find(a[0]).physGrabber;
-        foreach (var socket in UnityEngine.Object.FindObjectsOfType<StaticGrabObject>()) socket.playerGrabbing.Remove(grabber);
-        grabber.ReleaseObject(-1);
-        Frame();
-    }
-
-    /// <summary>`give NAME ITEM [SLOT [BATTERY]]`: an item of the catalogue appears at the player (with its battery at BATTERY percent);
+    /// <summary>`give NAME ITEM [SLOT [BATTERY]]`: an item of the catalogue (item or asset name) appears at the player (with its battery at BATTERY percent);
     /// with SLOT (1-3) the player puts it in that inventory slot.</summary>
     [Command("give")] void Give(string[] a)
     {
         var avatar = Find(a[0]);
-        var item = REPOLib.Modules.Items.AllItems.First(i => i.itemName == a[1].Replace('_', ' '));
+        var item = REPOLib.Modules.Items.AllItems.First(i => i.itemName == a[1].Replace('_', ' ') || i.name == a[1]);
         var obj = REPOLib.Modules.NetworkPrefabs.SpawnNetworkPrefab(item.prefab, avatar.transform.position + Vector3.up, Quaternion.identity);
         obj.GetComponent<Rigidbody>().useGravity = false;
         Frames(2);
@@ -200,14 +166,6 @@ public sealed partial class Host
         var toggle = avatar.physGrabber.grabbedPhysGrabObject.GetComponent<ItemToggle>();
         toggle.ToggleItem(!toggle.toggleState, avatar.photonView.ViewID);
         Frames(50);
-    }
-
-    /// <summary>`upgrade NAME KIND [N]`: the player takes N upgrades of KIND (Health, Speed, Strength, …: PunManager's UpgradePlayerKIND or UpgradeKIND).</summary>
-    [Command("upgrade")] void Upgrade(string[] a)
-    {
-        var method = typeof(PunManager).GetMethod("UpgradePlayer" + a[1]) ?? typeof(PunManager).GetMethod("Upgrade" + a[1]) ?? throw new ArgumentException("no upgrade " + a[1]);
-        method.Invoke(PunManager.instance, new object[] { Find(a[0]).steamID, a.Length > 2 ? int.Parse(a[2]) : 1 });
-        Frame();
     }
 
     /// <summary>`elite ENEMY`: the optional mod VeteranEnemies is loaded (if not yet) and makes the enemy elite.</summary>

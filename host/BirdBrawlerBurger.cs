@@ -34,22 +34,6 @@ public sealed partial class Host
     static T Spawned<T>(string assetName) where T : Component =>
         UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Items/" + assetName)).GetComponent<T>();
 
-    /// <summary>`enemy NAME [HEALTH] [X Y Z] [KIND]`: an enemy with health (default 100) spawns, by default 5 m ahead of
-    /// the host; KIND names the enemy's own part (Beamer gives EnemyBeamer).</summary>
-    [Command("enemy")]
-    void SpawnEnemy(string[] args)
-    {
-        var root = new GameObject("Enemy " + args[0]);
-        root.transform.position = args.Length >= 5 ? new Vector3(float.Parse(args[2]), float.Parse(args[3]), float.Parse(args[4])) : new Vector3(0f, 0f, 5f);
-        var parent = root.AddComponent<EnemyParent>();
-        parent.enemyName = args[0];
-        var body = new GameObject("Enable", typeof(BoxCollider), typeof(EnemyHealth), typeof(EnemyStateStunned), typeof(Enemy));
-        body.transform.SetParent(root.transform, false);
-        body.GetComponent<EnemyHealth>().health = args.Length > 1 ? int.Parse(args[1]) : 100;
-        if (args.Length > 5) body.AddComponent(typeof(Enemy).Assembly.GetType("Enemy" + args[5], true));
-        Frame();
-    }
-
     /// <summary>`enemystate NAME`: prints the enemy's health and state.</summary>
     [Command("enemystate")]
     void PrintEnemy(string[] args)
@@ -65,6 +49,7 @@ public sealed partial class Host
     void Tumble(string[] args)
     {
         var avatar = Find(args[0]);
+        avatar.transform.position += Vector3.up * 2f;
         avatar.isGrounded = false;
         avatar.tumble.TumbleRequest(true, true);
         Frame();
@@ -75,6 +60,7 @@ public sealed partial class Host
     void Jump(string[] args)
     {
         var avatar = Find(args[0]);
+        avatar.transform.position += Vector3.up * 2f;
         avatar.isGrounded = false;
         avatar.GetComponent<Rigidbody>().linearVelocity = new Vector3(float.Parse(args[1]), float.Parse(args[2]), float.Parse(args[3]));
         Frame();
@@ -89,27 +75,12 @@ public sealed partial class Host
     void Land(string[] args)
     {
         var avatar = Find(args[0]);
+        avatar.transform.position = Vector3.Scale(avatar.transform.position, new Vector3(1f, 0f, 1f));
         avatar.isGrounded = true;
         if (avatar.isTumbling) avatar.tumble.TumbleSet(false, false, true);
         if (args.Length > 1 && avatar.fallDamageResetTimer <= 0f) avatar.playerHealth.Hurt(int.Parse(args[1]), false);
         Frame();
     }
-
-    /// <summary>`pit NAME`: the player falls into a death pit, whose hurt collider kills.</summary>
-    [Command("pit")]
-    void Pit(string[] args)
-    {
-        var avatar = Find(args[0]);
-        var pit = new GameObject("Death Pit").AddComponent<HurtCollider>();
-        pit.deathPit = pit.playerKill = true;
-        pit.PlayerHurt(avatar);
-        UnityEngine.Object.Destroy(pit.gameObject);
-        Frame();
-    }
-
-    /// <summary>`hurt NAME DAMAGE`: an enemy hits the player for DAMAGE.</summary>
-    [Command("hurt")]
-    void HurtPlayer(string[] args) { Find(args[0]).playerHealth.Hurt(int.Parse(args[1]), false, 0); Frame(); }
 
     /// <summary>`body NAME`: prints the player's tumble body (tumbling, grounded, gravity, velocity), wings gauge and own velocity.</summary>
     [Command("body")]
@@ -122,20 +93,6 @@ public sealed partial class Host
         float gauge = wings ? (float)typeof(ItemUpgradePlayerTumbleWingsLogic).GetField("tumbleWingTimer", Engine.Flags).GetValue(wings) : 0f;
         Console.WriteLine($"[Body] {avatar.playerName}: {(avatar.isTumbling ? "tumbling" : "standing")}, {(avatar.isGrounded ? "grounded" : "airborne")}, gravity {(rb.useGravity ? "on" : "off")}, velocity {rb.linearVelocity.x:0.00} {rb.linearVelocity.y:0.00} {rb.linearVelocity.z:0.00}, wings {gauge:0.00}; moving {move.x:0.00} {move.y:0.00} {move.z:0.00}");
     }
-
-    /// <summary>`grab NAME TARGET`: the player grabs TARGET's tumbling body, or TARGET's death head when TARGET is dead.</summary>
-    [Command("grab")]
-    void Grab(string[] args)
-    {
-        var target = Find(args[1]);
-        var grabbed = target.deadSet ? target.playerDeathHead.GetComponent<PhysGrabObject>() : target.tumble.GetComponent<PhysGrabObject>();
-        grabbed.GrabStarted(Find(args[0]).physGrabber);
-        Frame();
-    }
-
-    /// <summary>`release NAME`: the player lets go of what they hold.</summary>
-    [Command("release")]
-    void Release(string[] args) { Find(args[0]).physGrabber.ReleaseObject(-1); Frame(); }
 
     /// <summary>`wear NAME COSMETIC` / `unwear NAME COSMETIC`: the player puts a cosmetic on or takes it off.</summary>
     [Command("wear")]
@@ -151,20 +108,6 @@ public sealed partial class Host
         var worn = Find(args[0]).playerCosmetics.cosmeticEquippedRaw;
         if (on && !worn.Contains(index)) worn.Add(index);
         if (!on) worn.Remove(index);
-        Frame();
-    }
-
-    /// <summary>`swing NAME ENEMY`: the player swings a sledgehammer (spawned into their hands the first time) at the enemy 2 m ahead and its hitbox strikes it.</summary>
-    [Command("swing")]
-    void Swing(string[] args)
-    {
-        var avatar = Find(args[0]);
-        var melee = avatar.physGrabber.grabbedPhysGrabObject ? avatar.physGrabber.grabbedPhysGrabObject.GetComponent<ItemMelee>() : null;
-        if (!melee) { melee = Spawned<ItemMelee>("Item Melee Sledge Hammer"); melee.GetComponent<PhysGrabObject>().GrabStarted(avatar.physGrabber); }
-        melee.GetComponent<PhysGrabObject>().Teleport(FindEnemy(args[1]).Enemy.transform.position + Vector3.back * 2f, Quaternion.identity);
-        melee.StateSet(ItemMelee.State.Active);
-        Frames(15);
-        melee.StateSet(ItemMelee.State.Idle);
         Frame();
     }
 
