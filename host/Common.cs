@@ -116,7 +116,10 @@ public sealed partial class Host
         var enemy = new GameObject("Enemy", typeof(EnemyHealth), typeof(EnemyVision), typeof(EnemyStateInvestigate), typeof(EnemyStateStunned), typeof(Enemy));
         enemy.transform.SetParent(root.transform, false);
         enemy.GetComponent<EnemyHealth>().health = a.Length > 1 ? int.Parse(a[1]) : 100;
-        new GameObject("Rigidbody", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody)).transform.SetParent(enemy.transform, false);
+        var body = new GameObject("Rigidbody", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody));
+        body.transform.SetParent(enemy.transform, false);
+        // The host's physics holds nothing up, so the body keeps its height.
+        body.GetComponent<Rigidbody>().useGravity = false;
         if (a.Length > 5) enemy.AddComponent(typeof(Enemy).Assembly.GetType("Enemy" + a[5], true));
         Frame();
     }

@@ -14,8 +14,8 @@ public sealed partial class Host
         var avatar = Find(args[0]);
         var tumble = avatar.tumble;
         var body = tumble.GetComponent<Rigidbody>();
-        // The body tumbles from where the player stands; no floor lies under the host's players,
-        // so it keeps that height.
+        // The body tumbles from where the player stands; the host's physics holds nothing up, so
+        // it keeps that height.
         body.useGravity = false;
         tumble.transform.position = avatar.transform.position;
         bool off = args.Length > 1 && args[1] == "off";
@@ -92,7 +92,7 @@ public sealed partial class Host
     {
         var avatar = Find(args[0]);
         avatar.PlayerDeath(0);
-        // No floor lies under the host's players, so the head stays where it fell.
+        // The host's physics holds nothing up, so the head stays where it fell.
         avatar.playerDeathHead.GetComponent<Rigidbody>().useGravity = false;
         Frame();
     }
@@ -168,12 +168,12 @@ public sealed partial class Host
         Frame();
     }
 
-    /// <summary>`truck`: prints the charge left in the truck's charging station.</summary>
-    [Command("truck")]
-    void SgsTruck(string[] args)
+    /// <summary>`station`: prints the charge left in the truck's charging station.</summary>
+    [Command("station")]
+    void SgsStation(string[] args)
     {
         var station = ChargingStation.instance;
-        Console.WriteLine($"[Truck] charge {(float)typeof(ChargingStation).GetField("chargeFloat", Engine.Flags).GetValue(station) * 100f:0.##}%, segment {typeof(ChargingStation).GetField("chargeSegmentCurrent", Engine.Flags).GetValue(station)}");
+        Console.WriteLine($"[Station] charge {(float)typeof(ChargingStation).GetField("chargeFloat", Engine.Flags).GetValue(station) * 100f:0.##}%, segment {typeof(ChargingStation).GetField("chargeSegmentCurrent", Engine.Flags).GetValue(station)}");
     }
 
     /// <summary>`complete [failed]`: the level is completed and the truck leaves for the shop; `failed`: the level is lost.</summary>

@@ -92,7 +92,7 @@ public class SonicGunslingerShamanTests
         Grant(run, Shaman);
         run.Run("enemyorb Host 1 5", "wall Host 3", "fling Host 20");
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
-        Assert.Contains("[Speech] Host: I have bound this orb.", run.Run("enemyorb Host 1 5", "grasp Host", "drop Host", "wall Host 3", "fling Host 20"));
+        Assert.Contains("[Speech] Host: I have bound this orb.", run.Run("enemyorb Host 1 5", "grasp Host", "release Host", "wall Host 3", "fling Host 20"));
         Assert.Single(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
         run.Run("enemy A 100 0 0 25", "fling Host 20");
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
@@ -139,7 +139,7 @@ public class SonicGunslingerShamanTests
         Grant(run, Gunslinger);
         Assert.Matches(@"\[Gun\] GuestRoleGunslinger-\w+/1: battery 100%, rounds 6, Idle, .*equipped by Host", Guns(run));
         Assert.Contains("held by Host", run.Run("expression Host 4", "wait 1", "expression Host off 4", "guns"));
-        Assert.DoesNotContain("equipped by Alice", run.Run("drop Host", "goto Alice 0 10", "equip Alice Human_Gun 1", "wait 1", "guns"));
+        Assert.DoesNotContain("equipped by Alice", run.Run("release Host", "goto Alice 0 10", "equip Alice Human_Gun 1", "wait 1", "guns"));
         Assert.Contains("Gunslinger ordinary Human Gun recalled; battery retained for Host", run.Run("expression Host 4", "wait 1"));
         Assert.Contains("held by Host", Guns(run));
     }
@@ -149,8 +149,9 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         Grant(run, Gunslinger);
-        Assert.Contains("Human Gun/1: battery 25%", run.Run("give Host Human_Gun", "take Host Human_Gun", "fire Host 3 0.2", "guns"));
-        Assert.Matches(@"\[Item\] Handgun at .*, battery 75\n", run.Run("drop Host", "give Host Handgun", "take Host Handgun", "fire Host 3 0.2", "items"));
+        // Away from her own gun, she takes another Human Gun.
+        Assert.Matches(@"\[Gun\] (?!GuestRole)[^\n]*/1: battery 25%", run.Run("goto Host 0 10", "give Host Human_Gun", "grab Host Human_Gun", "fire Host 3 0.2", "guns"));
+        Assert.Matches(@"\[Item\] Handgun at .*, battery 75\n", run.Run("release Host", "give Host Handgun", "grab Host Handgun", "fire Host 3 0.2", "items"));
     }
 
     [Fact]
@@ -171,7 +172,7 @@ public class SonicGunslingerShamanTests
         Grant(run, Gunslinger);
         run.Run("expression Host 4", "wait 1", "expression Host off 4", "enemy A 100 0 0 5", "fire Host 2 0.18");
         Assert.Equal(85, Health("A"));
-        Assert.Contains("[Truck] charge 75%", run.Run("spin Host 1", "truck"));
+        Assert.Contains("[Station] charge 75%", run.Run("spin Host 1", "station"));
     }
 
     [Fact]
@@ -182,7 +183,7 @@ public class SonicGunslingerShamanTests
         run.Run("expression Host 4", "wait 1", "expression Host off 4", "fire Host 2 0.5");
         Assert.Contains("battery 50%", run.Run("spin Host 0.2", "guns"));
         Assert.Contains("battery 100%, rounds 6", run.Run("spin Host 1", "guns"));
-        Assert.Contains("[Truck] charge 62.5%, segment 7", run.Run("truck"));
+        Assert.Contains("[Station] charge 62.5%, segment 7", run.Run("station"));
     }
 
     [Fact]

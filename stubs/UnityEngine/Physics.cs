@@ -264,7 +264,9 @@ public static partial class Physics
             tmax = MathF.Min(tmax, t2);
             if (tmin > tmax) return false;
         }
-        var n = Vector3.zero; if (axis >= 0) n[axis] = sign;
+        // As in Unity, a cast does not detect a collider it starts inside.
+        if (axis < 0) return false;
+        var n = Vector3.zero; n[axis] = sign;
         hit = new RaycastHit { point = origin + dir * tmin, distance = tmin, normal = n, collider = c };
         return true;
     }
