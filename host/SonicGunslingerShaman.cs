@@ -28,13 +28,13 @@ public sealed partial class Host
     [World]
     void SgsBuildValuableBox() => CatalogueItem("Item Valuable Box", "Valuable Box", Item.ItemKind.cart, typeof(ItemValuableBox));
 
-    /// <summary>`enemyorb NAME DISTANCE [VALUE]`: an enemy's orb ($1000) that can explode lies DISTANCE m ahead (+z) of the player; 0 touches the player.</summary>
+    /// <summary>`enemyorb NAME DISTANCE [VALUE]`: an enemy's orb ($1000) that can explode floats at waist height DISTANCE m ahead (+z) of the player; 0 touches the player.</summary>
     [Command("enemyorb")]
     void SgsEnemyOrb(string[] args)
     {
         var avatar = Find(args[0]);
         var orb = new GameObject("Enemy Valuable", typeof(PhotonView), typeof(Rigidbody), typeof(SphereCollider), typeof(PhysGrabObject), typeof(ValuableObject), typeof(PhysGrabObjectImpactDetector));
-        orb.transform.position = avatar.transform.position + Vector3.forward * float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture);
+        orb.transform.position = avatar.transform.position + Vector3.up * 0.5f + Vector3.forward * float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture);
         orb.GetComponent<Rigidbody>().useGravity = false;
         orb.GetComponent<SphereCollider>().radius = 0.2f;
         var value = orb.GetComponent<ValuableObject>();
