@@ -150,7 +150,7 @@ public sealed partial class Host
         var hit = melee.GetComponentInChildren<HurtCollider>(true).transform;
         melee.GetComponent<PhysGrabObject>().Teleport(enemy.Enemy.transform.position + melee.transform.position - hit.position, melee.transform.rotation);
         melee.StateSet(ItemMelee.State.Active);
-        Frames(15);
+        Frames(10);
         melee.StateSet(ItemMelee.State.Idle);
         Frame();
         var health = enemy.Enemy.GetComponent<EnemyHealth>();

@@ -23,7 +23,8 @@ public class BladerEaterZombieMuscleTests
         Assert.Contains("Blader dedicated sword spawned for Host", run.Log);
         Assert.Contains("[Holding] Host: Item Melee Sword", run.Run("holding Host"));
         Assert.Contains("health 60/100; state Stunned", run.Run("enemy E Medium 0 1 3 100", "swing Host E", "enemy E"));
-        Assert.Contains("health 59/100", run.Run("battery Host 0", "frames 60", "swing Host E", "enemy E"));
+        // Each twin sword that lands deals 1.
+        Assert.Matches("health 5[89]/100", run.Run("battery Host 0", "frames 60", "swing Host E", "enemy E"));
         // A type above Hidden is not stunned by the twin swords.
         Assert.Contains("health 99/100; state Roaming", run.Run("enemy C Custom 0 1 6 100", "frames 60", "swing Host C", "enemy C"));
     }

@@ -62,21 +62,26 @@ public partial class Rigidbody : Component
         AddForce(d.normalized * force * (1f - d.magnitude / radius), mode);
     }
     public Vector3 GetPointVelocity(Vector3 p) => linearVelocity;
+    /// <summary>The velocity the body had when it last moved, before anything stopped it (for collision messages).</summary>
+    internal Vector3 collisionVelocity;
     internal void Step()
     {
+        collisionVelocity = linearVelocity;
         if (isKinematic) return;
         if (useGravity) linearVelocity += Physics.gravity * Time.fixedDeltaTime;
         // Solid static geometry (a collider with no rigidbody) carries a falling body that lands on it, and stops
-        // a body that runs into it from the side; the body stays touching it.
+        // a body that runs into it; the body stays touching it. What the body rests on does not stop it sliding.
         var own = GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger && c.attachedRigidbody == this).ToArray();
-        bool Blocked() => own.Length > 0 && Object.FindObjectsOfType<Collider>().Any(c => c.enabled && !c.isTrigger && !c.attachedRigidbody
-            && own.Any(o => { var b = o.bounds; b.center += Vector3.up * 0.01f; return b.Intersects(c.bounds); }));
-        bool before = Blocked();
+        var solid = Object.FindObjectsOfType<Collider>().Where(c => c.enabled && !c.isTrigger && !c.attachedRigidbody).ToArray();
+        Collider[] Touching() => solid.Where(c => own.Any(o => o.bounds.Intersects(c.bounds))).ToArray();
+        var before = Touching();
         var from = position;
+        var centre = own.Length > 0 ? own[0].bounds.center : from;
         position += linearVelocity * Time.fixedDeltaTime;
         if (linearVelocity.y < 0f) Physics.Land(this);
-        if (!Blocked()) return;
-        if (before) position = from;
+        var into = Touching().Where(c => !before.Contains(c) || Vector3.Dot(linearVelocity, c.bounds.ClosestPoint(centre) - centre) > 1e-4f).ToArray();
+        if (into.Length == 0) return;
+        if (into.Any(before.Contains)) position = from;
         linearVelocity = Vector3.zero;
     }
 }
@@ -204,7 +209,8 @@ public static partial class Physics
                 if (GetIgnoreCollision(a, b) || !a.bounds.Intersects(b.bounds)) continue;
                 now.Add((a, b));
             }
-        foreach (var pair in now) Send(pair, touching.Contains(pair) ? "Stay" : "Enter");
+        // A new contact gets its Enter, and like every contact its Stay, in the same step.
+        foreach (var pair in now) { if (!touching.Contains(pair)) Send(pair, "Enter"); Send(pair, "Stay"); }
         foreach (var pair in touching.Where(p => !now.Contains(p)).ToList()) Send(pair, "Exit");
         touching.Clear(); touching.UnionWith(now);
     }
@@ -231,7 +237,7 @@ public static partial class Physics
             var target = self.attachedRigidbody ? self.attachedRigidbody.gameObject : self.gameObject;
             if (self.isTrigger || other.isTrigger) { target.SendMessage("OnTrigger" + phase, other); continue; }
             var point = self.bounds.ClosestPoint(other.bounds.center);
-            var velocity = (other.attachedRigidbody ? other.attachedRigidbody.linearVelocity : Vector3.zero) - (self.attachedRigidbody ? self.attachedRigidbody.linearVelocity : Vector3.zero);
+            var velocity = (other.attachedRigidbody ? other.attachedRigidbody.collisionVelocity : Vector3.zero) - (self.attachedRigidbody ? self.attachedRigidbody.collisionVelocity : Vector3.zero);
             target.SendMessage("OnCollision" + phase, new Collision
             {
                 collider = other, relativeVelocity = velocity,
@@ -274,7 +280,9 @@ public static partial class Physics
             tmax = MathF.Min(tmax, t2);
             if (tmin > tmax) return false;
         }
-        var n = Vector3.zero; if (axis >= 0) n[axis] = sign;
+        // As in Unity, a cast does not detect a collider it starts inside.
+        if (axis < 0) return false;
+        var n = Vector3.zero; n[axis] = sign;
         hit = new RaycastHit { point = origin + dir * tmin, distance = tmin, normal = n, collider = c };
         return true;
     }
