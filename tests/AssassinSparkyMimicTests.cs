@@ -35,9 +35,9 @@ public class AssassinSparkyMimicTests
     {
         using var run = Granted(Assassin);
         run.Run("expression Alice 4", "frames 10");
-        Assert.Contains("[Item] Sword at (2, 0, 0.8), battery 100", run.Run("items"));
-        run.Run("take Alice Sword", "drop Alice", "wait 1");
-        Assert.Contains("[Item] Sword at (2, -3.7, 15.7)", run.Run("items"));
+        Assert.Contains("[Item] Sword at (2, 0.5, 0.8), battery 100", run.Run("items"));
+        run.Run("grab Alice Sword", "release Alice", "wait 1");
+        Assert.Contains("[Item] Sword at (2, 0.5, 4.7)", run.Run("items"));
         run.Run("wait 1.9");
         Assert.Contains("[Item] Sword", run.Run("items"));
         run.Run("wait 0.2");
@@ -116,7 +116,7 @@ public class AssassinSparkyMimicTests
     public void SparkyFiresBoltZapBurstsOfFiveOthersSingleShots()
     {
         using var run = Granted(Sparky);
-        run.Run("give Alice Bolt_Zap", "take Alice Bolt_Zap", "pull Alice", "give Bob Bolt_Zap", "take Bob Bolt_Zap", "pull Bob");
+        run.Run("give Alice Bolt_Zap", "grab Alice Bolt_Zap", "pull Alice", "give Bob Bolt_Zap", "grab Bob Bolt_Zap", "pull Bob");
         Assert.Contains("holds Bolt Zap (battery 37.5)", run.Run("inventory Alice"));
         Assert.Contains("holds Bolt Zap (battery 75)", run.Run("inventory Bob"));
     }
@@ -127,7 +127,7 @@ public class AssassinSparkyMimicTests
     public void MimicJoyfulGrabOfAnAllyCopiesLevelsAndWeaponsButNoHealingItems()
     {
         using var run = Mimicking();
-        run.Run("expression Alice 6", "take Alice Bob", "frames 100");
+        run.Run("expression Alice 6", "grab Alice Bob", "frames 100");
         Assert.Contains("[Speech] Alice: Copy", run.Log);
         Assert.Contains("upgrades Speed 2, Strength 1", run.Run("state Alice"));
         Assert.Contains("[Inventory] Alice: holds nothing; slot 1: Handgun (battery 60, unchargeable)\n", run.Run("inventory Alice"));
@@ -138,7 +138,7 @@ public class AssassinSparkyMimicTests
     public void MimicCopyEndsOnCrouchingAndStandingTwice()
     {
         using var run = Mimicking();
-        run.Run("expression Alice 6", "take Alice Bob", "frames 100", "drop Alice", "crouch Alice on", "crouch Alice off", "crouch Alice on");
+        run.Run("expression Alice 6", "grab Alice Bob", "frames 100", "release Alice", "crouch Alice on", "crouch Alice off", "crouch Alice on");
         Assert.DoesNotContain("Copy ended", run.Log);
         run.Run("crouch Alice off", "frames 60");
         Assert.Contains("[Speech] Alice: Copy ended", run.Log);
@@ -150,7 +150,7 @@ public class AssassinSparkyMimicTests
     public void MimicCopiesNothingWithoutJoyOrWithoutAnAlly()
     {
         using var run = Mimicking();
-        run.Run("take Alice Bob", "frames 20", "drop Alice", "give Alice Handgun", "expression Alice 6", "take Alice Handgun", "frames 20");
+        run.Run("grab Alice Bob", "frames 20", "release Alice", "give Alice Handgun", "expression Alice 6", "grab Alice Handgun", "frames 20");
         Assert.DoesNotContain("[Speech] Alice: Copy", run.Log);
         Assert.Contains("upgrades none", run.Run("state Alice"));
     }
@@ -159,7 +159,7 @@ public class AssassinSparkyMimicTests
     public void MimicCannotShareHealthWhileCopying()
     {
         using var run = Mimicking();
-        run.Run("expression Alice 6", "take Alice Bob", "frames 20", "drop Alice", "expression Alice off 6", "wait 10", "take Alice Bob", "frames 60");
+        run.Run("expression Alice 6", "grab Alice Bob", "frames 20", "release Alice", "expression Alice off 6", "wait 10", "grab Alice Bob", "frames 60");
         Assert.Contains("[Speech] Alice: Cannot share health while copying.", run.Log);
     }
 }

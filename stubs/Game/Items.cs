@@ -27,7 +27,7 @@ public partial class ItemAttributes : MonoBehaviour
     void Start()
     {
         var view = GetComponent<PhotonView>();
-        if (SemiFunc.IsMasterClientOrSingleplayer() && StatsManager.instance) StatsManager.instance.ItemFetchName(item ? item.itemName : name, this, view ? view.ViewID : -1);
+        if (SemiFunc.IsMasterClientOrSingleplayer() && StatsManager.instance) StatsManager.instance.ItemFetchName(item ? item.name : name, this, view ? view.ViewID : -1);
     }
     [PunRPC]
     public void GetItemNameRPC(string _name) => instanceName = _name;
@@ -158,16 +158,24 @@ public partial class ItemEquippable : MonoBehaviour
     [PunRPC]
     public void RPC_UpdateItemState(int state, int spotIndex, int physGrabberPhotonViewID)
     {
+        // The owner's inventory record (saved stats) follows the item in and out of its spot.
+        if (inventorySpotIndex >= 0 && ownerPlayer && StatsManager.instance) StatsManager.instance.PlayerInventoryUpdate(ownerPlayer.steamID, "", inventorySpotIndex, false);
         currentState = (ItemState)state;
         isEquipping = currentState == ItemState.Equipping;
         isUnequipping = currentState == ItemState.Unequipping;
         if (equippedSpot && equippedSpot.CurrentItem == this) equippedSpot.CurrentItem = null;
         equippedSpot = null;
+        // An item in an inventory is out of the world: no collisions, held still; it comes back at its owner's hands.
+        var body = GetComponent<Rigidbody>();
+        bool stored = currentState == ItemState.Equipped;
+        if (body && body.isKinematic != stored && ownerPlayer && !stored) transform.position = ownerPlayer.transform.position + Vector3.up + ownerPlayer.transform.forward * 0.5f;
+        if (body) body.isKinematic = stored;
+        foreach (var collider in GetComponentsInChildren<Collider>(true)) collider.enabled = !stored;
         if (currentState == ItemState.Idle) { ownerPlayer = null; inventorySpotIndex = -1; return; }
         var view = PhotonView.Find(physGrabberPhotonViewID);
         if (view) ownerPlayer = view.GetComponent<PlayerAvatar>();
-        // An item taken out of the inventory lands in its owner's hand; a forced unequip only drops it.
-        if (currentState == ItemState.Unequipping && !isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && GetComponent<PhysGrabObject>() is { } phys && phys) phys.GrabStarted(ownerPlayer.physGrabber);
+        // An item taken out of the inventory lands in its owner's free hand; a forced unequip only drops it.
+        if (currentState == ItemState.Unequipping && !isForceUnequipping && ownerPlayer && ownerPlayer.physGrabber && !ownerPlayer.physGrabber.grabbed && GetComponent<PhysGrabObject>() is { } phys && phys) phys.GrabStarted(ownerPlayer.physGrabber);
         if (currentState == ItemState.Unequipping) { inventorySpotIndex = -1; stateTimer = unequipTime; return; }
         inventorySpotIndex = spotIndex;
         // The host records an equipped item in the owner's inventory spot by its instance name.
@@ -331,11 +339,13 @@ public partial class ItemMelee : MonoBehaviour
     {
         currentState = (State)_state;
         if (IsSwinging()) newSwing = true;
+        else foreach (var hurt in GetComponentsInChildren<HurtCollider>(true)) hurt.gameObject.SetActive(false);
     }
     void FixedUpdate()
     {
         if (hitTimer > 0f) hitTimer -= Time.fixedDeltaTime;
         if (IsSwinging()) ActivateHitbox();
+        else foreach (var hurt in GetComponentsInChildren<HurtCollider>()) hurt.gameObject.SetActive(false);
         BatteryCheckLogic();
     }
     void ActivateHitbox()
@@ -471,7 +481,9 @@ public partial class ItemGun : MonoBehaviour
         var body = GetComponent<Rigidbody>();
         if (body) body.AddForce(-gunMuzzle.forward * gunRecoilForce, ForceMode.Impulse);
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-        bool hit = Physics.Raycast(gunMuzzle.position, gunMuzzle.forward, out RaycastHit info, gunRange);
+        // The shot passes through the gun's own colliders.
+        RaycastHit info = Physics.RaycastAll(gunMuzzle.position, gunMuzzle.forward, gunRange).FirstOrDefault(h => !h.collider.transform.IsChildOf(transform));
+        bool hit = info.collider;
         ShootBullet(hit ? info.point : gunMuzzle.position + gunMuzzle.forward * gunRange, hit, false);
     }
     public void ShootBullet(Vector3 _endPosition, bool _hit, bool _wildShot)
@@ -498,13 +510,20 @@ public partial class ItemGunBullet : MonoBehaviour
     public Vector3 hitPosition;
     public bool bulletHit;
     public HurtCollider hurtCollider;
+    // The bullet carries its hurt collider (a trigger), off until a hit turns it on at the hit point.
+    void Awake()
+    {
+        hurtCollider = new GameObject("Bullet Hurt Collider", typeof(SphereCollider)).AddComponent<HurtCollider>();
+        hurtCollider.transform.SetParent(transform, false);
+        hurtCollider.GetComponent<SphereCollider>().isTrigger = true;
+        hurtCollider.gameObject.SetActive(false);
+    }
     public void ActivateAll()
     {
         if (bulletHit)
         {
-            hurtCollider = new GameObject("Bullet Hurt Collider").AddComponent<HurtCollider>();
-            hurtCollider.transform.SetParent(transform, false);
             hurtCollider.transform.position = hitPosition;
+            hurtCollider.gameObject.SetActive(true);
         }
         Destroy(gameObject, 0.5f);
     }
@@ -613,12 +632,15 @@ public partial class ItemValuableBox : MonoBehaviour
     List<PhysGrabObject> activeAbsorptions = new();
     List<GameObject> storedMeshes = new();
     Transform insidePoint;
-    float valueLimit = 10000f, extractionValue, currentValue;
-    bool inExtractionHaul;
+    float valueLimit = 10000f, currentValue;
+    internal float extractionValue;
+    internal bool inExtractionHaul;
     PhysGrabObjectComponentInsideBoxChecker boxChecker;
+    PhotonView photonView;
     void Awake()
     {
         insidePoint = transform;
+        photonView = GetComponent<PhotonView>();
         boxChecker = GetComponentInChildren<PhysGrabObjectComponentInsideBoxChecker>(true);
     }
     void Update()
@@ -669,11 +691,14 @@ public partial class ItemValuableBox : MonoBehaviour
         inExtractionHaul = false;
         extractionValue = 0f;
     }
+    [PunRPC] void AddToExtractionHaulRPC() => AddToExtractionHaul();
+    [PunRPC] void RemoveFromExtractionHaulRPC() => RemoveFromExtractionHaul();
+    // The point starts extracting the haul this box is in: its value is what the point takes.
     public void TriggerExtracting()
     {
-        if (inExtractionHaul) OnExtracted();
+        if (inExtractionHaul) extractionValue = currentValue;
     }
-    void OnExtracted()
+    internal void OnExtracted()
     {
         foreach (var mesh in storedMeshes) if (mesh) Destroy(mesh);
         storedMeshes.Clear();
@@ -788,6 +813,25 @@ public partial class ItemDrone : MonoBehaviour
         if (!teleportParticles) return;
         Instantiate(teleportParticles, from, Quaternion.identity);
         Instantiate(teleportParticles, to, Quaternion.identity);
+    }
+}
+
+// The healing drone's part: while switched on and charged it drains its battery and heals the players near it once a second.
+public partial class ItemDroneHeal : MonoBehaviour
+{
+    public float healRadius = 4f, drainRate = 2f;
+    public int healAmount = 10;
+    float healTimer;
+    void Update()
+    {
+        var toggle = GetComponent<ItemToggle>();
+        var battery = GetComponent<ItemBattery>();
+        if (!toggle || !toggle.toggleState || !battery || battery.batteryLife <= 0f || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+        battery.DrainContinuous(drainRate);
+        if ((healTimer -= Time.deltaTime) > 0f) return;
+        healTimer = 1f;
+        foreach (var player in SemiFunc.PlayerGetList())
+            if (Vector3.Distance(player.transform.position, transform.position) <= healRadius) player.playerHealth.HealOther(healAmount, true);
     }
 }
 

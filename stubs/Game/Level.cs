@@ -232,13 +232,7 @@ public partial class PunManager : MonoBehaviour
         d[id] = (d.TryGetValue(id, out int n) ? n : 0) + value;
         return d[id];
     }
-    /// <summary>Each Health level raises the player's maximum and current health by 20.</summary>
-    public int UpgradePlayerHealth(string _steamID, int value = 1)
-    {
-        foreach (var health in FindObjectsOfType<PlayerHealth>())
-            if (health.playerAvatar && health.playerAvatar.steamID == _steamID) { health.maxHealth += 20 * value; health.health += 20 * value; }
-        return Upgrade("Health", _steamID, value);
-    }
+    public int UpgradePlayerHealth(string _steamID, int value = 1) { UpdateHealthRightAway(_steamID, value); return Upgrade("Health", _steamID, value); }
     public int UpgradePlayerEnergy(string _steamID, int value = 1) { UpdateEnergyRightAway(_steamID, value); return Upgrade("Stamina", _steamID, value); }
     public int UpgradePlayerExtraJump(string _steamID, int value = 1) { UpdateExtraJumpRightAway(_steamID, value); return Upgrade("ExtraJump", _steamID, value); }
     public int UpgradePlayerTumbleLaunch(string _steamID, int value = 1) => Upgrade("Launch", _steamID, value);
@@ -254,6 +248,12 @@ public partial class PunManager : MonoBehaviour
 
     /// <summary>The local player's controller takes an energy or extra-jump change at once.</summary>
     void UpdateEnergyRightAway(string _steamID, int value) => LocalController(_steamID, c => { Add(c, "EnergyStart", value * 10f); Add(c, "EnergyCurrent", value * 10f); });
+    /// <summary>Each Health level adds 20 to the player's maximum and current health.</summary>
+    void UpdateHealthRightAway(string _steamID, int value)
+    {
+        var health = SemiFunc.PlayerGetList().FirstOrDefault(p => p && p.steamID == _steamID)?.playerHealth;
+        if (health) { health.maxHealth += 20 * value; health.health += 20 * value; }
+    }
     void UpdateExtraJumpRightAway(string _steamID, int value) => LocalController(_steamID, c => Add(c, "JumpExtra", value));
     static void LocalController(string id, Action<PlayerController> apply)
     {
@@ -403,7 +403,10 @@ public partial class ExtractionPoint : MonoBehaviour
     }
 
     /// <summary>The haul is the value of the valuables inside the room volume.</summary>
-    void HaulInternalStatsUpdate() => haulCurrent = (int)Inside().Sum(v => v.dollarValueCurrent);
+    void HaulInternalStatsUpdate() => haulCurrent = (int)(Inside().Sum(v => v.dollarValueCurrent) + Boxes().Sum(b => b.extractionValue));
+
+    /// <summary>Boxes (carts) that joined the haul of a point.</summary>
+    static List<ItemValuableBox> Boxes() => FindObjectsOfType<ItemValuableBox>().Where(b => b.inExtractionHaul).ToList();
 
     List<ValuableObject> Inside()
     {
@@ -420,11 +423,13 @@ public partial class ExtractionPoint : MonoBehaviour
     void StateExtracting()
     {
         if (hurtColliders) hurtColliders.SetActive(true);
+        if (stateTimer <= Time.deltaTime) foreach (var box in Boxes()) box.TriggerExtracting();
         tubeHit = stateTimer > 1f;
         HaulInternalStatsUpdate();
         if (haulCurrent < haulGoal) { CancelExtraction(); return; }
         if (stateTimer <= 2f) return;
         foreach (var v in Inside()) Destroy(v.gameObject);
+        foreach (var box in Boxes()) box.OnExtracted();
         SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + haulCurrent / 1000);
         if (hurtColliders) hurtColliders.SetActive(false);
         tubeHit = false;

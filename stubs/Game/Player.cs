@@ -56,8 +56,10 @@ public partial class PlayerAvatar : MonoBehaviour
         healthGrab = GetComponentInChildren<PlayerHealthGrab>(true);
         voiceChatFetched = voiceChat;
         if (playerHealth) playerHealth.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         if (playerDeathHead) { playerDeathHead.playerAvatar = this; playerDeathHead.setup = true; if (playerDeathHead.gameObject != gameObject) playerDeathHead.gameObject.SetActive(false); }
         if (tumble) tumble.playerAvatar = this;
+        if (physGrabber) physGrabber.playerAvatar = this;
         if (voiceChat) { voiceChat.playerAvatar = this; voiceChat.ttsVoice = GetComponentInChildren<TTSVoice>(true); }
         if (healthGrab) healthGrab.playerAvatar = this;
         if (physGrabber) physGrabber.playerAvatar = this;
@@ -66,10 +68,16 @@ public partial class PlayerAvatar : MonoBehaviour
 
     void Update()
     {
+        // Standing on ground: something solid other than the avatar's own parts right under the feet.
+        isGrounded = Physics.RaycastAll(transform.position + Vector3.up * 0.1f, Vector3.down, 0.2f).Any(h => !h.collider.transform.IsChildOf(transform));
         investigateTimer -= Time.deltaTime;
         fallDamageResetTimer -= Time.deltaTime;
         tumbleWingsOverrideTimer -= Time.deltaTime;
         overridePupilSizeTimer -= Time.deltaTime;
+        if (GetComponent<Rigidbody>() is { } body && body) rbVelocityRaw = body.linearVelocity;
+        // The local player's movement keys give the raw input direction (x right, z forward).
+        if (PlayerController.instance && PlayerController.instance.playerAvatarScript == this)
+            InputDirectionRaw = new Vector3((Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f), 0f, (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f));
     }
 
     // Enemies within range of a noise go to investigate where it was made.
@@ -317,9 +325,11 @@ public partial class PlayerController : MonoBehaviour
         EnergyCurrent = EnergyStart;
     }
 
+    // The controller moves the local player's body.
     public void ForceImpulse(Vector3 force)
     {
-        if (rb) rb.AddForce(force, ForceMode.Impulse);
+        var body = rb ? rb : playerAvatarScript ? playerAvatarScript.GetComponent<Rigidbody>() : null;
+        if (body) body.AddForce(force, ForceMode.Impulse);
     }
 }
 
@@ -532,6 +542,7 @@ public partial class PlayerAvatarVisuals : MonoBehaviour
 public partial class FlashlightController : MonoBehaviour
 {
     public Transform FollowTransformClient;
+    void Awake() { if (!FollowTransformClient) FollowTransformClient = transform; }
 }
 
 public partial class PlayerPhysObjectStander : MonoBehaviour

@@ -136,7 +136,8 @@ public partial class PhysGrabber : MonoBehaviour
         var view = grabbedPhysGrabObject ? grabbedPhysGrabObject.GetComponent<PhotonView>() : null;
         if (photonViewID == -1 || view && view.ViewID == photonViewID) ReleaseObject(photonViewID, disableTimer);
     }
-    [PunRPC] public void PhysGrabOverChargeImpactRPC(PhotonMessageInfo _info = default) => ReleaseObject(-1, 0.5f);
+    // An overcharged grab throws the holder off: the object is let go and the player tumbles.
+    [PunRPC] public void PhysGrabOverChargeImpactRPC(PhotonMessageInfo _info = default) { ReleaseObject(-1, 0.5f); if (playerAvatar && playerAvatar.tumble) playerAvatar.tumble.TumbleRequest(true, false); }
     public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
     {
         if (stream.IsWriting) { stream.SendNext(isPushing); stream.SendNext(isPulling); }
@@ -169,7 +170,9 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
             if (damage > 0) enemy.Hurt(damage, direction);
             enemyInteractionTimer = 0.5f;
         }
-        if (force > breakForce && !isIndestructible && !(physGrabObject && physGrabObject.Indestructible)) Break(force - breakForce, collision.collider.transform.position);
+        // breakForce scales how hard an impact strikes the object (10 is normal); impacts above 10 take value.
+        float impact = force * breakForce / 10f;
+        if (impact > 10f && !isIndestructible && !(physGrabObject && physGrabObject.Indestructible)) Break(impact - 10f, collision.collider.transform.position);
     }
     public void Break(float valueLost, Vector3 contactPoint)
     {
@@ -207,7 +210,7 @@ public partial class HurtCollider : MonoBehaviour
     void OnEnable() { Collider = GetComponent<Collider>(); hitTimes.Clear(); }
     void Update()
     {
-        if (!Collider) return;
+        if (!Collider && !(Collider = GetComponent<Collider>())) return;
         var bounds = Collider.bounds;
         foreach (var other in Physics.OverlapBox(bounds.center, bounds.extents, transform.rotation))
         {
@@ -215,6 +218,7 @@ public partial class HurtCollider : MonoBehaviour
             var player = other.GetComponentInParent<PlayerAvatar>();
             if (player && playerLogic) { if (CanHit(player.gameObject, playerDamageCooldown, playerRayCast, player.transform.position, HitType.Player)) PlayerHurt(player); continue; }
             var enemy = other.GetComponentInParent<Enemy>();
+            if (!enemy && other.GetComponentInParent<EnemyRigidbody>() is { } body) enemy = body.enemy;
             if (enemy && enemyLogic) { if (CanHit(enemy.gameObject, 0.5f, false, enemy.transform.position, HitType.Enemy)) EnemyHurt(enemy); continue; }
             var phys = other.GetComponentInParent<PhysGrabObject>();
             if (phys && physLogic && CanHit(phys.gameObject, 0.5f, false, phys.transform.position, HitType.PhysObject)) PhysObjectHurt(phys);
@@ -231,13 +235,15 @@ public partial class HurtCollider : MonoBehaviour
     {
         if (!player || detectionOnly || ignorePlayers.Contains(player) || !player.playerHealth) return;
         playerCausingHurt = playerCausingHurtOverride;
-        if (playerKill || playerDamage > 0) player.playerHealth.Hurt(playerKill ? 999 : playerDamage, false);
+        int enemyIndex = enemyHost && EnemyDirector.instance ? EnemyDirector.instance.enemiesSpawned.IndexOf(enemyHost.EnemyParent) : -1;
+        if (playerKill || playerDamage > 0) player.playerHealth.Hurt(playerKill ? 999 : playerDamage, false, enemyIndex);
     }
     public bool EnemyHurt(Enemy enemy)
     {
         if (!enemy || enemy == enemyHost || detectionOnly) return false;
         var health = enemy.GetComponent<EnemyHealth>();
         if (health && (enemyDamage > 0 || enemyKill)) health.Hurt(enemyKill ? 9999 : enemyDamage, applyForce.normalized);
+        if (enemyStun && enemy.Type <= enemyStunType && enemy.StateStunned) enemy.StateStunned.Set(enemyStunTime);
         var body = enemy.GetComponentInChildren<Rigidbody>();
         if (body) { body.AddForce(applyForce + transform.forward * enemyHitForce, ForceMode.Impulse); body.AddTorque(applyTorque + Vector3.up * enemyHitTorque, ForceMode.Impulse); }
         return true;
@@ -274,7 +280,7 @@ public partial class RoomVolumeCheck : MonoBehaviour
 {
     public List<RoomVolume> CurrentRooms = new();
     internal bool inTruck;
-    internal LayerMask Mask;
+    internal LayerMask Mask = ~0;
     internal Vector3 currentSize, CheckPosition;
     void Start() { CheckSet(); }
     public void CheckSet()
@@ -299,6 +305,8 @@ public partial class ParticlePrefabExplosion : MonoBehaviour
 {
     public HurtCollider HurtCollider;
     internal PlayerAvatar playerCausingHurt;
+    // The blast lasts a moment, then the effect is gone.
+    void Start() => Destroy(gameObject, 0.5f);
 }
 
 public partial class ExplosionPreset
