@@ -2,7 +2,7 @@ using Xunit;
 
 namespace GuestMedic.Tests;
 
-public class DemonTraderRiderInfluencerTests
+public class DemonLordTests
 {
     /// <summary>Grants the role at that place of the panel's list to the highlighted player (rows: Host, then the others).</summary>
     static void Grant(HostRun run, int role, int row = 0)
@@ -30,7 +30,7 @@ public class DemonTraderRiderInfluencerTests
     {
         using var run = new HostRun();
         Grant(run, 23);
-        Assert.Contains("[Speech] Host: My power has not yet returned.", run.Run("orb Host", "face Host 6", "frames 100"));
+        Assert.Contains("[Speech] Host: My power has not yet returned.", run.Run("enemyorb Host 0.5 1000", "expression Host 6", "frames 100"));
         Assert.Equal(1020, run.Host.Local.playerHealth.maxHealth);
     }
 
@@ -50,7 +50,7 @@ public class DemonTraderRiderInfluencerTests
         using var run = new HostRun();
         run.Run("players Alice");
         Grant(run, 23);
-        Assert.Contains("[Speech] Host: I shall not die.", run.Run("grab Host Alice", "wait 4.5", "release Host", "kill Host", "wait 8"));
+        Assert.Contains("[Speech] Host: I shall not die.", run.Run("grab Host Alice", "wait 4.5", "release Host", "slay Host", "wait 8"));
         Assert.False(run.Host.Local.deadSet);
         Assert.InRange(run.Host.Local.playerHealth.health, 390, 400);
     }
@@ -61,7 +61,18 @@ public class DemonTraderRiderInfluencerTests
         using var run = new HostRun();
         run.Run("players Alice");
         Grant(run, 23);
-        run.Run("wait 5", "kill Host", "wait 8");
+        run.Run("wait 5", "slay Host", "wait 8");
         Assert.True(run.Host.Local.deadSet);
+    }
+
+    [Fact]
+    public void DemonLordsAuraHurtsTheEnemyInFrontAndNoWeaponStaysInItsHands()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        Grant(run, 23);
+        Assert.Contains("[Enemy] E: Roaming; health 85/100", run.Run("wait 3", "enemy E 100 0 0 3", "wait 3", "enemies"));
+        Assert.Contains("[Holding] Host: nothing", run.Run("item 0 1 1 Item Melee Sledge Hammer", "grab Host Item Melee Sledge", "wait 1", "holding Host"));
+        Assert.Contains("[Holding] Alice: Item Melee Sledge Hammer", run.Run("grab Alice Item Melee Sledge", "wait 1", "holding Alice"));
     }
 }
