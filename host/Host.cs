@@ -29,6 +29,7 @@ public sealed partial class Host
     public static int Main(string[] args)
     {
         var host = new Host();
+        if (args.Length > 1 && args[0] == "--mod") { host.Mods.Add(args[1]); args = args[2..]; }
         host.Start();
         var input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
         for (string line; (line = input.ReadLine()) != null;) host.Run(line);
@@ -45,7 +46,8 @@ public sealed partial class Host
         PhotonNetwork.LocalPlayer.NickName = localName;
         PhotonNetwork.CurrentRoom = new Room();
         PhotonNetwork.CurrentRoom.Players[PhotonNetwork.LocalPlayer.ActorNumber] = PhotonNetwork.LocalPlayer;
-        // BepInEx loads the plugin when the game starts; the level loads after.
+        // BepInEx loads the plugin when the game starts (after optional mods asked for); the level loads after.
+        LoadMods();
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         var game = new GameObject("Game");
         game.AddComponent<PhotonView>();
