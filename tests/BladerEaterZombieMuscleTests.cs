@@ -38,6 +38,14 @@ public class BladerEaterZombieMuscleTests
     }
 
     [Fact]
+    public void BladerGunshotsDealLess()
+    {
+        using var run = Granted(9);
+        Assert.Contains("health 92/100", run.Run("enemy Gnu 100", "shoot Host Gnu", "enemystate Gnu"));
+        Assert.Contains("health 90/100", run.Run("enemy Elk 100 10 0 5", "shoot Alice Elk", "enemystate Elk"));
+    }
+
+    [Fact]
     public void ClosingTheEyesRecallsTheDroppedSword()
     {
         using var run = Granted(9);
