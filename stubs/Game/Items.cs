@@ -761,8 +761,8 @@ public partial class ItemVehicle : MonoBehaviour
         public Transform firstMountTransform;
     }
     static List<ItemVehicle> allActiveVehicles = new();
-    VehicleSeat[] seats = { new VehicleSeat() };
-    HurtCollider hurtColliderSmall, hurtColliderMedium, hurtColliderBig;
+    internal VehicleSeat[] seats = { new VehicleSeat() };
+    internal HurtCollider hurtColliderSmall, hurtColliderMedium, hurtColliderBig;
     void OnEnable() => allActiveVehicles.Add(this);
     void OnDisable() => allActiveVehicles.Remove(this);
     void Update()

@@ -1,0 +1,51 @@
+// Host commands and world parts for the Trader, Rider and Influencer jobs.
+using System.Globalization;
+using UnityEngine;
+
+namespace GuestMedic.Host;
+
+public sealed partial class Host
+{
+    /// <summary>A scooter (a vehicle item) parked at (20, 0, 20): one seat and three hurt colliders that hit
+    /// enemies for 10, 20 and 30.</summary>
+    [World]
+    void TriBuildScooter()
+    {
+        var item = AddItem("Item Vehicle Scooter", "Scooter", Item.ItemKind.cart, SemiFunc.itemVolume.large, typeof(ItemVehicle));
+        var scooter = UnityEngine.Object.Instantiate(item.prefab.Prefab);
+        scooter.transform.position = new Vector3(20f, 0f, 20f);
+        var vehicle = scooter.GetComponent<ItemVehicle>();
+        var parts = new HurtCollider[3];
+        for (int i = 0; i < 3; i++)
+        {
+            var part = new GameObject("Hurt Collider " + i, typeof(BoxCollider), typeof(HurtCollider));
+            part.GetComponent<BoxCollider>().isTrigger = true;
+            parts[i] = part.GetComponent<HurtCollider>();
+            parts[i].enemyDamage = 10 * (i + 1);
+            parts[i].playerLogic = false;
+            part.transform.SetParent(scooter.transform, false);
+            part.transform.localPosition = Vector3.forward * (0.5f + 3f * i);
+        }
+        (vehicle.hurtColliderSmall, vehicle.hurtColliderMedium, vehicle.hurtColliderBig) = (parts[0], parts[1], parts[2]);
+    }
+
+    /// <summary>`ride NAME [ENEMY]`: the player mounts the scooter's seat (NAME `-` gets off); with ENEMY the
+    /// scooter drives into that enemy (its small hurt collider first) and the enemy's health is printed.</summary>
+    [Command("ride")]
+    void TriRide(string[] a)
+    {
+        var vehicle = UnityEngine.Object.FindObjectOfType<ItemVehicle>();
+        var seat = vehicle.seats[0];
+        seat.seatedPlayer = a[0] == "-" ? null : Find(a[0]);
+        seat.mountFinishTimer = 0f;
+        seat.reachedFirstMount = seat.seatedPlayer;
+        Frame();
+        if (a.Length < 2) return;
+        var enemy = FindEnemy(a[1]);
+        vehicle.transform.position = enemy.Enemy.transform.position - Vector3.forward * 0.5f;
+        Frames(2);
+        vehicle.transform.position = new Vector3(20f, 0f, 20f);
+        Frame();
+        Console.WriteLine("Enemy " + a[1] + " health " + enemy.GetComponentInChildren<EnemyHealth>().healthCurrent);
+    }
+}

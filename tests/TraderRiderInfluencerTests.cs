@@ -1,0 +1,38 @@
+using Xunit;
+
+namespace GuestMedic.Tests;
+
+public class TraderRiderInfluencerTests
+{
+    const int Trader = 24, Rider = 25, Influencer = 27;
+
+    /// <summary>Grants the role at that place of the panel's list to the player on that row (Host, then the others).</summary>
+    static string Grant(HostRun run, int role, int row = 0)
+    {
+        var keys = new List<string> { "key F8" };
+        keys.AddRange(Enumerable.Repeat("key RightArrow", role));
+        keys.AddRange(Enumerable.Repeat("key DownArrow", row));
+        keys.AddRange(new[] { "key Return", "key Escape", "wait 1" });
+        return run.Run(keys.ToArray());
+    }
+
+    [Fact]
+    public void RiderTriplesTheVehiclesEnemyDamageOnlyForTheRider()
+    {
+        using var run = new HostRun();
+        Assert.Contains("Enemy A health 90", run.Run("players Alice", "enemy A 100 0 0 5", "ride Alice A"));
+        Assert.Contains("Granted Rider to Host", Grant(run, Rider));
+        var log = run.Run("enemy B 100 0 0 -5", "ride Host B");
+        Assert.Contains("Rider vehicle baseline: Item Vehicle Scooter(Clone); enemy damage small/medium/big=10/20/30; Rider multiplier=3.", log);
+        Assert.Contains("Enemy B health 70", log);
+    }
+
+    [Fact]
+    public void RiderHidesOneStaminaUpgradeOnlyWhenThereIsOne()
+    {
+        using var run = new HostRun();
+        Grant(run, Rider);
+        Assert.Contains("upgrades none", run.Run("state Host"));
+        Assert.Contains("upgrades Stamina 1", run.Run("upgrade Host Stamina 2", "wait 1", "state Host"));
+    }
+}
