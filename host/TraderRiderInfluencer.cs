@@ -48,4 +48,23 @@ public sealed partial class Host
         Frame();
         Console.WriteLine("Enemy " + a[1] + " health " + enemy.GetComponentInChildren<EnemyHealth>().healthCurrent);
     }
+
+    /// <summary>`energy [N]`: the local player's stamina drops to N (as after sprinting), then is printed.</summary>
+    [Command("energy")]
+    void TriEnergy(string[] a)
+    {
+        var controller = PlayerController.instance;
+        if (a.Length > 0) controller.EnergyCurrent = float.Parse(a[0], CultureInfo.InvariantCulture);
+        Frame();
+        Console.WriteLine("Stamina " + controller.EnergyCurrent.ToString(CultureInfo.InvariantCulture) + "/" + controller.EnergyStart.ToString(CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>The Semibot Walkies box, which opens into a linked pair of walkie-talkies.</summary>
+    [World]
+    void TriBuildWalkies()
+    {
+        var walkie = AddItem("Item Walkie Talkie", "Walkie Talkie", Item.ItemKind.item, SemiFunc.itemVolume.small, typeof(ItemEquippable), typeof(ItemWalkieTalkie));
+        AddItem("Item Walkie Box", "Semibot Walkies", Item.ItemKind.item, SemiFunc.itemVolume.medium, typeof(ItemWalkieBox))
+            .prefab.Prefab.GetComponent<ItemWalkieBox>().walkieTalkiePrefab = walkie.prefab.Prefab;
+    }
 }

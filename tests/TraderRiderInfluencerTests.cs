@@ -4,7 +4,7 @@ namespace GuestMedic.Tests;
 
 public class TraderRiderInfluencerTests
 {
-    const int Trader = 24, Rider = 25, Influencer = 27;
+    const int Trader = 24, Rider = 25, Influencer = 26;
 
     /// <summary>Grants the role at that place of the panel's list to the player on that row (Host, then the others).</summary>
     static string Grant(HostRun run, int role, int row = 0)
@@ -34,5 +34,15 @@ public class TraderRiderInfluencerTests
         Grant(run, Rider);
         Assert.Contains("upgrades none", run.Run("state Host"));
         Assert.Contains("upgrades Stamina 1", run.Run("upgrade Host Stamina 2", "wait 1", "state Host"));
+    }
+
+    [Fact]
+    public void InfluencerChatRefillsNearbyAlliesStaminaButNotTheirOwnChat()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        Assert.Contains("Granted Influencer to Alice", Grant(run, Influencer, 1));
+        Assert.Contains("Stamina 5/40", run.Run("energy 5", "chat Host hi", "energy"));
+        Assert.Contains("Stamina 40/40", run.Run("chat Alice hello everyone", "energy"));
     }
 }

@@ -246,8 +246,8 @@ public partial class PunManager : MonoBehaviour
     public int UpgradePlayerCrouchRest(string _steamID, int value = 1) => Upgrade("CrouchRest", _steamID, value);
     public int UpgradeDeathHeadBattery(string _steamID, int value = 1) => Upgrade("DeathHeadBattery", _steamID, value);
 
-    /// <summary>The local player's controller takes an energy or extra-jump change at once.</summary>
-    void UpdateEnergyRightAway(string _steamID, int value) => LocalController(_steamID, c => { Add(c, "EnergyStart", value * 10f); Add(c, "EnergyCurrent", value * 10f); });
+    /// <summary>The local player's controller takes an energy (refilled to the new maximum) or extra-jump change at once.</summary>
+    void UpdateEnergyRightAway(string _steamID, int value) => LocalController(_steamID, c => { Add(c, "EnergyStart", value * 10f); c.EnergyCurrent = c.EnergyStart; });
     /// <summary>Each Health level adds 20 to the player's maximum and current health.</summary>
     void UpdateHealthRightAway(string _steamID, int value)
     {
