@@ -126,7 +126,7 @@ public sealed partial class Host
         var parent = root.AddComponent<EnemyParent>();
         parent.enemyName = a[0];
         if (a.Length > 6) parent.difficulty = (EnemyParent.Difficulty)(int.Parse(a[6]) - 1);
-        var enemy = new GameObject("Enemy", typeof(EnemyHealth), typeof(EnemyVision), typeof(EnemyStateInvestigate), typeof(EnemyStateStunned), typeof(Enemy));
+        var enemy = new GameObject("Enemy", typeof(PhotonView), typeof(EnemyHealth), typeof(EnemyVision), typeof(EnemyStateInvestigate), typeof(EnemyStateStunned), typeof(Enemy));
         enemy.transform.SetParent(root.transform, false);
         enemy.GetComponent<EnemyHealth>().health = a.Length > 1 ? int.Parse(a[1]) : 100;
         var body = new GameObject("Rigidbody", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(EnemyRigidbody));

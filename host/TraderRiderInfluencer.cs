@@ -67,4 +67,13 @@ public sealed partial class Host
         AddItem("Item Walkie Box", "Semibot Walkies", Item.ItemKind.item, SemiFunc.itemVolume.medium, typeof(ItemWalkieBox))
             .prefab.Prefab.GetComponent<ItemWalkieBox>().walkieTalkiePrefab = walkie.prefab.Prefab;
     }
+
+    /// <summary>`target ENEMY`: prints whom the enemy targets (its shared target, and its own part's).</summary>
+    [Command("target")]
+    void TriTarget(string[] a)
+    {
+        var enemy = FindEnemy(a[0]).Enemy;
+        var own = enemy.GetComponents<Component>().Select(c => (c.GetType().GetField("targetPlayer", Engine.Flags) ?? c.GetType().GetField("playerTarget", Engine.Flags))?.GetValue(c) as PlayerAvatar).FirstOrDefault(p => p);
+        Console.WriteLine("Enemy " + a[0] + " targets " + (enemy.TargetPlayerAvatar ? enemy.TargetPlayerAvatar.playerName : "nobody") + "; own target " + (own ? own.playerName : "nobody"));
+    }
 }

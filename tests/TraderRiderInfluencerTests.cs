@@ -45,4 +45,17 @@ public class TraderRiderInfluencerTests
         Assert.Contains("Stamina 5/40", run.Run("energy 5", "chat Host hi", "energy"));
         Assert.Contains("Stamina 40/40", run.Run("chat Alice hello everyone", "energy"));
     }
+
+    [Fact]
+    public void EnemiesThatSeeTheInfluencerPreferHer()
+    {
+        using var run = new HostRun();
+        Assert.Contains("Influencer AI: 1 enemy controllers bound.", run.Log);
+        run.Run("players Alice", "enemy R 100 0 0 5 Runner");
+        Assert.Contains("Enemy R targets Host; own target nobody", run.Run("see R Alice near", "see R Host near", "target R"));
+        Grant(run, Influencer, 1);
+        var log = run.Run("see R Alice near", "see R Host near", "target R");
+        Assert.Contains("Enemy R targets Alice; own target Alice", log);
+        Assert.DoesNotContain("Influencer target priority", log);
+    }
 }

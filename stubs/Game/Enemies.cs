@@ -79,7 +79,7 @@ public partial class Enemy : MonoBehaviour
         if (StateStunned) StateStunned.enemy = this;
         if (StateInvestigate) StateInvestigate.enemy = this;
         if (Rigidbody) Rigidbody.enemy = this;
-        if (Vision) { Vision.Enemy = this; Vision.onVisionTriggered.AddListener(OnVision); }
+        if (Vision) { Vision.Enemy = this; if (!Vision.VisionTransform) Vision.VisionTransform = transform; Vision.onVisionTriggered.AddListener(OnVision); }
     }
     void Update()
     {
@@ -481,6 +481,15 @@ public partial class EnemyHeadGrabber : MonoBehaviour { internal PlayerAvatar pl
 public partial class EnemyHidden : MonoBehaviour { internal PlayerAvatar playerTarget; [PunRPC] void UpdatePlayerTargetRPC(int _playerID, PhotonMessageInfo _info) => playerTarget = SemiFunc.PlayerAvatarGetFromPhotonID(_playerID); }
 public partial class EnemySpinny : MonoBehaviour { internal PlayerAvatar playerTarget; [PunRPC] void UpdatePlayerTargetRPC(int _playerID, PhotonMessageInfo _info) => playerTarget = SemiFunc.PlayerAvatarGetFromPhotonID(_playerID); }
 public partial class EnemyValuableThrower : MonoBehaviour { internal PlayerAvatar playerTarget; [PunRPC] void UpdatePlayerTargetRPC(int _playerID, PhotonMessageInfo _info) => playerTarget = SemiFunc.PlayerAvatarGetFromPhotonID(_playerID); }
+// The runner's own state machine: it idles, roams or investigates, and leaves its investigation when the enemy stops investigating.
+public partial class EnemyRunner
+{
+    public enum State { Idle, Roam, Investigate }
+    internal State currentState;
+    void Update() { var enemy = GetComponent<Enemy>(); if (currentState == State.Investigate && enemy && enemy.CurrentState != EnemyState.Investigate) UpdateState(State.Idle); }
+    void UpdateState(State _state) => currentState = _state;
+    [PunRPC] void UpdateStateRPC(State _state, PhotonMessageInfo _info) => UpdateState(_state);
+}
 public partial class EnemyCeilingEye : MonoBehaviour { internal PlayerAvatar targetPlayer; [PunRPC] void TargetPlayerRPC(int _playerID, PhotonMessageInfo _info) => targetPlayer = SemiFunc.PlayerAvatarGetFromPhotonID(_playerID); }
 public partial class EnemyFloater : MonoBehaviour { internal PlayerAvatar targetPlayer; [PunRPC] void TargetPlayerRPC(int _playerID, PhotonMessageInfo _info) => targetPlayer = SemiFunc.PlayerAvatarGetFromPhotonID(_playerID); }
 public partial class EnemyRobe : MonoBehaviour { internal PlayerAvatar targetPlayer; [PunRPC] void TargetPlayerRPC(int _playerID, PhotonMessageInfo _info) => targetPlayer = SemiFunc.PlayerAvatarGetFromPhotonID(_playerID); }
