@@ -4,21 +4,12 @@ namespace GuestMedic.Tests;
 
 public class DemonLordTests
 {
-    /// <summary>Grants the role at that place of the panel's list to the highlighted player (rows: Host, then the others).</summary>
-    static void Grant(HostRun run, int role, int row = 0)
-    {
-        run.Run("key F8");
-        for (int i = 0; i < role; i++) run.Run("key RightArrow");
-        for (int i = 0; i < row; i++) run.Run("key DownArrow");
-        run.Run("key Return", "key Escape", "frames 20");
-    }
-
     [Fact]
     public void DemonLordBodyIsHighAndDrains()
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Grant(run, 23);
+        run.Grant(23);
         Assert.Contains("Granted DemonLord to Host", run.Log);
         run.Run("wait 5");
         Assert.Equal(1000, run.Host.Local.playerHealth.maxHealth);
@@ -29,8 +20,8 @@ public class DemonLordTests
     public void DemonLordAbsorbsOrbsWithTheJoyfulExpression()
     {
         using var run = new HostRun();
-        Grant(run, 23);
-        Assert.Contains("[Speech] Host: My power has not yet returned.", run.Run("enemyorb Host 0.5 1000", "expression Host 6", "frames 100"));
+        run.Grant(23);
+        Assert.Contains("[Speech] Host: My power has not yet returned.", run.Run("enemyorb Host 0.5 1000", "expression Host 6", "wait 4"));
         Assert.Equal(1020, run.Host.Local.playerHealth.maxHealth);
     }
 
@@ -39,7 +30,7 @@ public class DemonLordTests
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Grant(run, 23);
+        run.Grant(23);
         Assert.Contains("[Speech] Host: I shall take your life force.", run.Run("grab Host Alice", "wait 4.5"));
         Assert.Equal(60, run.Host.Find("Alice").playerHealth.health);
     }
@@ -49,7 +40,7 @@ public class DemonLordTests
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Grant(run, 23);
+        run.Grant(23);
         Assert.Contains("[Speech] Host: I shall not die.", run.Run("grab Host Alice", "wait 4.5", "release Host", "slay Host", "wait 8"));
         Assert.False(run.Host.Local.deadSet);
         Assert.InRange(run.Host.Local.playerHealth.health, 390, 400);
@@ -60,7 +51,7 @@ public class DemonLordTests
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Grant(run, 23);
+        run.Grant(23);
         run.Run("wait 5", "slay Host", "wait 8");
         Assert.True(run.Host.Local.deadSet);
     }
@@ -70,7 +61,7 @@ public class DemonLordTests
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Grant(run, 23);
+        run.Grant(23);
         Assert.Contains("[Enemy] E: Roaming; health 85/100", run.Run("wait 3", "enemy E 100 0 0 3", "wait 3", "enemies"));
         Assert.Contains("[Holding] Host: nothing", run.Run("item 0 1 1 Item Melee Sledge Hammer", "grab Host Item Melee Sledge", "wait 1", "holding Host"));
         Assert.Contains("[Holding] Alice: Item Melee Sledge Hammer", run.Run("grab Alice Item Melee Sledge", "wait 1", "holding Alice"));

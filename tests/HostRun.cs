@@ -35,6 +35,12 @@ public sealed class HostRun : IDisposable
         return output.ToString()[start..];
     }
 
+    /// <summary>Grants the role at that place of the panel's list to the player on that row (Host, then the
+    /// others) with the panel's keys, as a user does; a second passes.</summary>
+    public string Grant(int role, int row = 0) =>
+        Run(new[] { "key F8" }.Concat(Enumerable.Repeat("key RightArrow", role)).Concat(Enumerable.Repeat("key DownArrow", row))
+            .Concat(new[] { "key Return", "key Escape", "wait 1" }).ToArray());
+
     public void Dispose()
     {
         Host.Stop();

@@ -6,23 +6,13 @@ public class SonicGunslingerShamanTests
 {
     const int Sonic = 20, Gunslinger = 21, Shaman = 22;
 
-    /// <summary>Grants the role at that place of the panel's list to the player on that row (Host, then the others).</summary>
-    static string Grant(HostRun run, int role, int row = 0)
-    {
-        var keys = new List<string> { "key F8" };
-        keys.AddRange(Enumerable.Repeat("key RightArrow", role));
-        keys.AddRange(Enumerable.Repeat("key DownArrow", row));
-        keys.AddRange(new[] { "key Return", "key Escape", "wait 1" });
-        return run.Run(keys.ToArray());
-    }
-
     static int Health(string enemy) => UnityEngine.Object.FindObjectsOfType<EnemyParent>().First(e => e.enemyName == enemy).GetComponentInChildren<EnemyHealth>().healthCurrent;
 
     [Fact]
     public void SonicSprintsFasterFromTheStartButNotInTheSave()
     {
         using var run = new HostRun();
-        Assert.Contains("Granted Sonic to Host", Grant(run, Sonic));
+        Assert.Contains("Granted Sonic to Host", run.Grant(Sonic));
         Assert.Contains("upgrades Speed 2", run.Run("state Host"));
         StatsManager.instance.SaveGame("sonic");
         Assert.Contains("\"playerUpgradeSpeed\":{\"Host\":0}", File.ReadAllText(Directory.GetFiles(UnityEngine.Application.persistentDataPath, "sonic*", SearchOption.AllDirectories)[0]));
@@ -32,7 +22,7 @@ public class SonicGunslingerShamanTests
     public void SonicSpeedModeSprintHitsEnemiesAndBuildsFatigue()
     {
         using var run = new HostRun();
-        Grant(run, Sonic);
+        run.Grant(Sonic);
         run.Run("enemy A 100 0 0 3", "walk Host 1 sprint");
         Assert.Equal(100, Health("A"));
         Assert.Contains("Sonic Speed mode started for Host", run.Run("expression Host 0", "enemy B 100 0 0 8", "walk Host 1 sprint"));
@@ -46,7 +36,7 @@ public class SonicGunslingerShamanTests
     public void SonicSpinHitsOnlyWhenTheTumbleMoves()
     {
         using var run = new HostRun();
-        Grant(run, Sonic);
+        run.Grant(Sonic);
         run.Run("enemy A 100 0 0 3", "roll Host", "wait 1", "roll Host off");
         Assert.Equal(100, Health("A"));
         run.Run("roll Host 5", "wait 1");
@@ -57,7 +47,7 @@ public class SonicGunslingerShamanTests
     public void SonicTakesSlightlyMoreDamage()
     {
         using var run = new HostRun();
-        Grant(run, Sonic);
+        run.Grant(Sonic);
         run.Run("hurt Host 20");
         Assert.Equal(78, run.Host.Local.playerHealth.health);
     }
@@ -67,7 +57,7 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Grant(run, Shaman);
+        run.Grant(Shaman);
         Assert.Contains("[Speech] Host: Alice's soul has left the body.", run.Run("goto Alice 0 50", "slay Alice", "wait 2"));
         Assert.Contains("[Speech] Host: I sense Alice's soul nearby.", run.Run("goto Host 0 30", "wait 2"));
         Assert.Contains("[Speech] Host: Alice's soul is right here.", run.Run("goto Host 0 47", "wait 2"));
@@ -79,7 +69,7 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Grant(run, Shaman);
+        run.Grant(Shaman);
         Assert.Contains("upgrades none", run.Run("goto Alice 0 50", "slay Alice", "wait 1", "state Alice"));
         Assert.Contains("upgrades DeathHeadBattery 50", run.Run("goto Host 0 30", "wait 1", "state Alice"));
         Assert.Contains("upgrades none", run.Run("goto Host 0 -10", "wait 1", "state Alice"));
@@ -89,7 +79,7 @@ public class SonicGunslingerShamanTests
     public void ShamanBindsTheOrbSheHeldSoItSurvivesAWall()
     {
         using var run = new HostRun();
-        Grant(run, Shaman);
+        run.Grant(Shaman);
         run.Run("enemyorb Host 1 5", "wall 0 0 3 10 10 1", "fling Host 20");
         // A broken orb has lost its value.
         static int Whole() => UnityEngine.Object.FindObjectsOfType<ValuableObject>().Count(v => v.dollarValueCurrent > 0f);
@@ -102,7 +92,7 @@ public class SonicGunslingerShamanTests
     public void ShamanAbsorbsATouchedOrbWithClosedEyesToHeal()
     {
         using var run = new HostRun();
-        Grant(run, Shaman);
+        run.Grant(Shaman);
         run.Run("hurt Host 50", "expression Host 4", "wait 1");
         Assert.Equal(50, run.Host.Local.playerHealth.health);
         run.Run("enemyorb Host 0 3000", "wait 1");
@@ -114,7 +104,7 @@ public class SonicGunslingerShamanTests
     public void ShamanSetsOffTouchedOrbsWithWideEyesFromMoonFour()
     {
         using var run = new HostRun();
-        Grant(run, Shaman);
+        run.Grant(Shaman);
         Assert.DoesNotContain("Souls, burst!", run.Run("moon 3", "enemyorb Host 0", "expression Host 6", "wait 1", "expression Host off 6"));
         Assert.Contains("[Speech] Host: Souls, burst!", run.Run("moon 4", "expression Host 6", "wait 1"));
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
@@ -124,7 +114,7 @@ public class SonicGunslingerShamanTests
     public void ShamanHidesOneStaminaLevel()
     {
         using var run = new HostRun();
-        Grant(run, Shaman);
+        run.Grant(Shaman);
         Assert.Contains("upgrades Stamina 1", run.Run("upgrade Host Energy 2", "wait 1", "state Host"));
     }
 
@@ -135,7 +125,7 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Grant(run, Gunslinger);
+        run.Grant(Gunslinger);
         Assert.Matches(@"\[Gun\] GuestRoleGunslinger-\w+/1: battery 100%, rounds 6, Idle, .*equipped by Host", Guns(run));
         Assert.Contains("held by Host", run.Run("expression Host 4", "wait 1", "expression Host off 4", "guns"));
         Assert.DoesNotContain("equipped by Alice", run.Run("release Host", "goto Alice 0 10", "equip Alice Human_Gun 1", "wait 1", "guns"));
@@ -147,7 +137,7 @@ public class SonicGunslingerShamanTests
     public void GunslingerFiresAnyHumanGunFasterButNotOtherGuns()
     {
         using var run = new HostRun();
-        Grant(run, Gunslinger);
+        run.Grant(Gunslinger);
         // Away from her own gun, she takes another Human Gun.
         Assert.Matches(@"\[Gun\] (?!GuestRole)[^\n]*/1: battery 25%", run.Run("goto Host 0 10", "give Host Human_Gun", "grab Host Human_Gun", "fire Host 3 0.2", "guns"));
         Assert.Matches(@"\[Item\] Handgun at .*, battery 75\n", run.Run("release Host", "give Host Handgun", "grab Host Handgun", "fire Host 3 0.2", "items"));
@@ -157,7 +147,7 @@ public class SonicGunslingerShamanTests
     public void GunslingerStandingStillHitsTheEnemyOffTheMuzzleLine()
     {
         using var run = new HostRun();
-        Grant(run, Gunslinger);
+        run.Grant(Gunslinger);
         run.Run("expression Host 4", "wait 1", "expression Host off 4", "enemy B 100 1.5 0 5", "hold W 0.5", "fire Host 1 0.2");
         Assert.Equal(100, Health("B"));
         run.Run("fire Host 1 0.2");
@@ -168,7 +158,7 @@ public class SonicGunslingerShamanTests
     public void GunslingerRapidShotsDealHalfDamageAndReloadCheaper()
     {
         using var run = new HostRun();
-        Grant(run, Gunslinger);
+        run.Grant(Gunslinger);
         run.Run("expression Host 4", "wait 1", "expression Host off 4", "enemy A 100 0 0 5", "fire Host 2 0.18");
         Assert.Equal(85, Health("A"));
         Assert.Contains("[Station] charge 75%", run.Run("spin Host 1", "station"));
@@ -178,7 +168,7 @@ public class SonicGunslingerShamanTests
     public void GunslingerSpinsTheGunToReloadFromTheTruck()
     {
         using var run = new HostRun();
-        Grant(run, Gunslinger);
+        run.Grant(Gunslinger);
         run.Run("expression Host 4", "wait 1", "expression Host off 4", "fire Host 2 0.5");
         Assert.Contains("battery 50%", run.Run("spin Host 0.2", "guns"));
         Assert.Contains("battery 100%, rounds 6", run.Run("spin Host 1", "guns"));
@@ -189,7 +179,7 @@ public class SonicGunslingerShamanTests
     public void GunslingersEmptyGunKeepsTheIdlePose()
     {
         using var run = new HostRun();
-        Grant(run, Gunslinger);
+        run.Grant(Gunslinger);
         Assert.Contains("battery 0%, rounds 0, OutOfAmmo, aiming at (50.60, 0.00, 0.00)",
             run.Run("expression Host 4", "wait 1", "expression Host off 4", "fire Host 5 0.5", "turn Host 90", "fire Host 1 0.1", "guns"));
     }
@@ -198,7 +188,7 @@ public class SonicGunslingerShamanTests
     public void GunslingerIsPaidFromTheSharedMoneyAfterACompletedStage()
     {
         using var run = new HostRun();
-        Grant(run, Gunslinger);
+        run.Grant(Gunslinger);
         Assert.DoesNotContain("Gunslinger payment", run.Run("money 50", "complete failed", "wait 6"));
         run.Run("complete");
         Assert.Contains("Gunslinger payment: $1000 from shared currency.", run.Run("seed 3", "complete", "wait 6"));

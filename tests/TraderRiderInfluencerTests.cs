@@ -6,22 +6,12 @@ public class TraderRiderInfluencerTests
 {
     const int Trader = 24, Rider = 25, Influencer = 26;
 
-    /// <summary>Grants the role at that place of the panel's list to the player on that row (Host, then the others).</summary>
-    static string Grant(HostRun run, int role, int row = 0)
-    {
-        var keys = new List<string> { "key F8" };
-        keys.AddRange(Enumerable.Repeat("key RightArrow", role));
-        keys.AddRange(Enumerable.Repeat("key DownArrow", row));
-        keys.AddRange(new[] { "key Return", "key Escape", "wait 1" });
-        return run.Run(keys.ToArray());
-    }
-
     [Fact]
     public void RiderTriplesTheVehiclesEnemyDamageOnlyForTheRider()
     {
         using var run = new HostRun();
         Assert.Contains("Enemy A health 90", run.Run("players Alice", "enemy A 100 0 0 5", "ride Alice A"));
-        Assert.Contains("Granted Rider to Host", Grant(run, Rider));
+        Assert.Contains("Granted Rider to Host", run.Grant(Rider));
         var log = run.Run("enemy B 100 0 0 -5", "ride Host B");
         Assert.Contains("Rider vehicle baseline: Item Vehicle Scooter(Clone); enemy damage small/medium/big=10/20/30; Rider multiplier=3.", log);
         Assert.Contains("Enemy B health 70", log);
@@ -31,7 +21,7 @@ public class TraderRiderInfluencerTests
     public void RiderHidesOneStaminaUpgradeOnlyWhenThereIsOne()
     {
         using var run = new HostRun();
-        Grant(run, Rider);
+        run.Grant(Rider);
         Assert.Contains("upgrades none", run.Run("state Host"));
         Assert.Contains("upgrades Stamina 1", run.Run("upgrade Host Stamina 2", "wait 1", "state Host"));
     }
@@ -41,7 +31,7 @@ public class TraderRiderInfluencerTests
     {
         using var run = new HostRun();
         run.Run("players Alice");
-        Assert.Contains("Granted Influencer to Alice", Grant(run, Influencer, 1));
+        Assert.Contains("Granted Influencer to Alice", run.Grant(Influencer, 1));
         Assert.Contains("Stamina 5/40", run.Run("energy 5", "chat Host hi", "energy"));
         Assert.Contains("Stamina 40/40", run.Run("chat Alice hello everyone", "energy"));
     }
@@ -53,7 +43,7 @@ public class TraderRiderInfluencerTests
         Assert.Contains("Influencer AI: 1 enemy controllers bound.", run.Log);
         run.Run("players Alice", "enemy R 100 0 0 5 Runner");
         Assert.Contains("Enemy R targets Host; own target nobody", run.Run("see R Alice near", "see R Host near", "target R"));
-        Grant(run, Influencer, 1);
+        run.Grant(Influencer, 1);
         var log = run.Run("see R Alice near", "see R Host near", "target R");
         Assert.Contains("Enemy R targets Alice; own target Alice", log);
         Assert.DoesNotContain("Influencer target priority", log);
