@@ -31,6 +31,9 @@ public partial class ItemAttributes : MonoBehaviour
     }
     [PunRPC]
     public void GetItemNameRPC(string _name) => instanceName = _name;
+    internal int value;
+    [PunRPC]
+    public void GetValueRPC(int _value) => value = _value;
     void ShowingInfo() => cachedItemName = item ? item.itemName : name;
 }
 

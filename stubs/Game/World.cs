@@ -128,7 +128,9 @@ public partial class PhysGrabber : MonoBehaviour
     public void ReleaseObject(int photonViewID, float disableTimer = 0.1f)
     {
         releaseTimer = disableTimer;
-        if (grabbedPhysGrabObject) grabbedPhysGrabObject.GrabEnded(this);
+        var view = grabbedPhysGrabObject ? grabbedPhysGrabObject.GetComponent<PhotonView>() : null;
+        if (view && photonView && SemiFunc.IsMultiplayer()) view.RPC("GrabEndedRPC", RpcTarget.MasterClient, photonView.ViewID);
+        else if (grabbedPhysGrabObject) grabbedPhysGrabObject.GrabEnded(this);
         grabbed = false; grabbedPhysGrabObject = null; grabbedObjectTransform = null;
     }
     public void OverrideGrabRelease(int photonViewID, float disableTimer = 0.1f)
