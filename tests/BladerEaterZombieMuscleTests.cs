@@ -128,6 +128,15 @@ public class BladerEaterZombieMuscleTests
     }
 
     [Fact]
+    public void MuscleHoldsAHeavyEnemyThatShakesOthersOff()
+    {
+        using var run = Granted(12);
+        var held = run.Run("enemy H Heavy 0 1 3 100", "enemy K Heavy 4 1 3 100", "grab Host H", "grab Alice K", "wait 5", "holding Host", "holding Alice");
+        Assert.Contains("[Holding] Host: Rigidbody", held);
+        Assert.Contains("[Holding] Alice: nothing", held);
+    }
+
+    [Fact]
     public void MuscleIsStrongCrushesTicksAndGnomesAndIsNotKnockedBackByOvercharge()
     {
         using var run = Granted(12);
