@@ -26,6 +26,16 @@ public class DemonLordTests
     }
 
     [Fact]
+    public void DemonLordRegainsAPowerFromAnOrbFiftySecondsAfterItsFirst()
+    {
+        using var run = new HostRun();
+        run.Grant(23);
+        string[] Absorb() => new[] { "enemyorb Host 0.5 1000", "expression Host 6", "wait 3", "expression Host off", "wait 1" };
+        Assert.DoesNotContain("I have regained the power", run.Run(Absorb().Concat(Absorb()).ToArray()));
+        Assert.Contains("[Speech] Host: I have regained the power of ", run.Run(new[] { "wait 50" }.Concat(Absorb()).ToArray()));
+    }
+
+    [Fact]
     public void DemonLordDrainsTheAllyItHolds()
     {
         using var run = new HostRun();
