@@ -49,6 +49,49 @@ public sealed partial class Host
         Console.WriteLine("Enemy " + a[1] + " health " + enemy.GetComponentInChildren<EnemyHealth>().healthCurrent);
     }
 
+    /// <summary>A cart at (0, 0, -20) facing +z: a solid box with its "inCart" compartment (a trigger box).</summary>
+    [World]
+    void TriBuildCart()
+    {
+        var cart = new GameObject("Cart", typeof(BoxCollider), typeof(Rigidbody), typeof(PhysGrabObject), typeof(PhysGrabObjectImpactDetector), typeof(PhysGrabCart));
+        cart.transform.position = new Vector3(0f, 0f, -20f);
+        cart.GetComponent<Rigidbody>().useGravity = false;
+        var inside = new GameObject("In Cart", typeof(BoxCollider));
+        inside.GetComponent<BoxCollider>().isTrigger = true;
+        inside.transform.SetParent(cart.transform, false);
+        cart.GetComponent<PhysGrabCart>().inCart = inside.transform;
+    }
+
+    /// <summary>`cart NAME DX DZ [SECONDS]`: the player climbs into the cart, grabs it and, riding in it, pulls
+    /// (DX, DZ) metres ahead of the grab point for SECONDS (1); then lets go and the cart's speed and place print.</summary>
+    [Command("cart")]
+    void TriCart(string[] a)
+    {
+        var avatar = Find(a[0]);
+        var cart = GameObject.Find("Cart");
+        var rb = cart.GetComponent<Rigidbody>();
+        var pull = new Vector3(float.Parse(a[1], CultureInfo.InvariantCulture), 0f, float.Parse(a[2], CultureInfo.InvariantCulture));
+        avatar.transform.position = cart.transform.position;
+        Grab(new[] { a[0], "Cart" });
+        var grabber = avatar.physGrabber;
+        // The stand-in grabber keeps no grab point of its own: the cart's middle, where the player holds it, serves.
+        grabber.physGrabPoint = cart.transform;
+        float end = Time.time + (a.Length > 3 ? float.Parse(a[3], CultureInfo.InvariantCulture) : 1f);
+        Vector3 speed = Vector3.zero;
+        while (Time.time < end)
+        {
+            grabber.physGrabPointPullerPosition = grabber.physGrabPoint.position + pull;
+            Frame();
+            speed = rb.linearVelocity;
+            avatar.transform.position = cart.transform.position;
+        }
+        LetGo(grabber);
+        grabber.physGrabPoint = null;
+        rb.linearVelocity = Vector3.zero;
+        Frame();
+        Console.WriteLine("Cart speed " + speed.magnitude.ToString("0.0", CultureInfo.InvariantCulture) + " m/s; at z " + cart.transform.position.z.ToString("0.0", CultureInfo.InvariantCulture));
+    }
+
     /// <summary>`energy [N]`: the local player's stamina drops to N (as after sprinting), then is printed.</summary>
     [Command("energy")]
     void TriEnergy(string[] a)

@@ -27,6 +27,26 @@ public class TraderRiderInfluencerTests
     }
 
     [Fact]
+    public void RiderDrivesTheCartSheRidesFaster()
+    {
+        using var run = new HostRun();
+        Assert.Contains("Cart speed 4.0 m/s", run.Run("players Alice", "cart Alice 0 1"));
+        run.Grant(Rider);
+        var log = run.Run("cart Host 0 1");
+        Assert.Contains("Rider cart drive active: Cart; max=6m/s; acceleration=30m/s2; owner=Host", log);
+        Assert.Contains("Cart speed 6.0 m/s", log);
+    }
+
+    [Fact]
+    public void RiderCartRamHurtsAndStunsOnlyWhenFast()
+    {
+        using var run = new HostRun();
+        run.Grant(Rider);
+        Assert.Contains("[Enemy] S: health 100/100; state Roaming", run.Run("enemy S 100 0 0 -19", "cart Host 0 0.1 0.5", "enemy S"));
+        Assert.Contains("[Enemy] F: health 70/100; state Stunned", run.Run("enemy F 100 0 0 -12", "cart Host 0 1 2", "enemy F"));
+    }
+
+    [Fact]
     public void InfluencerChatRefillsNearbyAlliesStaminaButNotTheirOwnChat()
     {
         using var run = new HostRun();
