@@ -31,8 +31,9 @@ public class DemonLordTests
         using var run = new HostRun();
         run.Grant(23);
         string[] Absorb() => new[] { "enemyorb Host 0.5 1000", "expression Host 6", "wait 3", "expression Host off", "wait 1" };
-        Assert.DoesNotContain("I have regained the power", run.Run(Absorb().Concat(Absorb()).ToArray()));
-        Assert.Contains("[Speech] Host: I have regained the power of ", run.Run(new[] { "wait 50" }.Concat(Absorb()).ToArray()));
+        Assert.DoesNotContain("I have regained", run.Run(Absorb().Concat(Absorb()).ToArray()));
+        // The power is drawn at random: "I have regained telekinesis.", "… the power of jumping.", …
+        Assert.Contains("[Speech] Host: I have regained ", run.Run(new[] { "wait 50" }.Concat(Absorb()).Append("wait 8").ToArray()));
     }
 
     [Fact]
