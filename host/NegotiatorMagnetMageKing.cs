@@ -18,8 +18,15 @@ public sealed partial class Host
     void BuildExtractionPoint()
     {
         RoundDirector.instance.haulGoal = 1000;
-        var point = new GameObject("Extraction Point");
-        point.transform.position = new Vector3(20f, 0f, 0f);
+        ExtractionPointAt("Extraction Point", new Vector3(20f, 0f, 0f), true);
+    }
+
+    /// <summary>An extraction point with its 4×2×4 room volume; an inactive one wakes when the caller activates it.</summary>
+    ExtractionPoint ExtractionPointAt(string name, Vector3 position, bool active)
+    {
+        var point = new GameObject(name);
+        point.SetActive(active);
+        point.transform.position = position;
         var extraction = point.AddComponent<ExtractionPoint>();
         var room = new GameObject("Room Volume");
         room.transform.SetParent(point.transform, false);
@@ -29,6 +36,7 @@ public sealed partial class Host
         box.size = new Vector3(4f, 2f, 4f);
         box.isTrigger = true;
         SetField(extraction, "roomVolume", room);
+        return extraction;
     }
 
     /// <summary>`move NAME X Y Z`: the player walks to that point.</summary>
@@ -196,18 +204,8 @@ public sealed partial class Host
     [Command("tower")]
     void Tower(string[] a)
     {
-        var point = new GameObject("Tower Point");
-        point.SetActive(false);
-        point.transform.position = new Vector3(40f, 0f, 0f);
-        var extraction = point.AddComponent<ExtractionPoint>();
-        var room = new GameObject("Room Volume");
-        room.transform.SetParent(point.transform, false);
-        room.transform.localPosition = Vector3.up;
-        room.AddComponent<RoomVolume>().Extraction = true;
-        var box = room.AddComponent<BoxCollider>();
-        box.size = new Vector3(4f, 2f, 4f);
-        box.isTrigger = true;
-        SetField(extraction, "roomVolume", room);
+        var extraction = ExtractionPointAt("Tower Point", new Vector3(40f, 0f, 0f), false);
+        var point = extraction.gameObject;
         var floor = new GameObject("Extraction Floor");
         floor.transform.SetParent(point.transform, false);
         var floorBox = floor.AddComponent<BoxCollider>();
