@@ -77,4 +77,47 @@ public class DemonLordTests
         Assert.Contains("[Holding] Host: nothing", run.Run("item 0 1 1 Item Melee Sledge Hammer", "grab Host Item Melee Sledge", "wait 1", "holding Host"));
         Assert.Contains("[Holding] Alice: Item Melee Sledge Hammer", run.Run("grab Alice Item Melee Sledge", "wait 1", "holding Alice"));
     }
+    /// <summary>The Demon absorbs an orb, then one more after each wait, drawing the regained power with that seed.</summary>
+    static HostRun Powered(params (float Wait, int Seed)[] orbs)
+    {
+        var run = new HostRun();
+        run.Grant(23);
+        string[] Absorb(int seed) => new[] { "enemyorb Host 0.5 1000", $"seed {seed}", "expression Host 6", "wait 3", "expression Host off", "wait 1" };
+        run.Run(Absorb(0).Concat(orbs.SelectMany(o => Absorb(o.Seed).Prepend($"wait {o.Wait}"))).ToArray());
+        return run;
+    }
+
+    [Fact]
+    public void DemonLordsTelekinesisPullsAndStunsAnEnemyForTwoHealthEveryThreeSeconds()
+    {
+        using var run = Powered((46, 1));
+        run.Run("enemy E 100 0 1 4");
+        int health = run.Host.Local.playerHealth.health;
+        Assert.Contains("[Enemy] E: Stunned; health 80/100; stun 4.0; at 0.00 0.50 2.00", run.Run("expression Host 3", "wait 4", "enemies"));
+        Assert.Contains("[Speech] Host: I have regained telekinesis.", run.Log);
+        Assert.Equal(health - 4 - 2, run.Host.Local.playerHealth.health); // decay 1/s, hold 2 per 3 s
+    }
+
+    [Fact]
+    public void DemonLordsBeamStrikesAndFreezesTheEnemyInFrontForTwoHealthASecond()
+    {
+        using var run = Powered((46, 5), (96, 2));
+        run.Run("enemy E 1000 0 1 6");
+        int health = run.Host.Local.playerHealth.health;
+        Assert.Contains("[Enemy] E: Stunned; health 90/1000; stun 1.0", run.Run("expression Host Angry", "wait 2", "enemies"));
+        Assert.Contains("[Speech] Host: I have regained the power of destruction.", run.Log);
+        Assert.Equal(health - 2 - 2, run.Host.Local.playerHealth.health); // decay 1/s, beam 2/s after its first second
+    }
+
+    [Fact]
+    public void DemonLordsVoidCostsTenHealthAndHitsTheEnemyEveryHalfSecond()
+    {
+        using var run = Powered((46, 2), (96, 2));
+        run.Run("enemy E 1000 0 1 6");
+        int health = run.Host.Local.playerHealth.health;
+        run.Run("expression Host Crazy", "frames 5");
+        Assert.Equal(health - 10, run.Host.Local.playerHealth.health);
+        Assert.Contains("[Enemy] E: Investigate (0.00, 1.00, 5.31); health 870/1000", run.Run("wait 2", "enemies"));
+        Assert.Contains("[Speech] Host: I have regained the power of the Void.", run.Log);
+    }
 }
