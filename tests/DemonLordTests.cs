@@ -93,7 +93,7 @@ public class DemonLordTests
         using var run = Powered((46, 1));
         run.Run("enemy E 100 0 1 4");
         int health = run.Host.Local.playerHealth.health;
-        Assert.Contains("[Enemy] E: Stunned; health 80/100; stun 4.0; at 0.00 0.50 2.00", run.Run("expression Host 3", "wait 4", "enemies"));
+        Assert.Contains("[Enemy] E: Stunned; health 80/100; stun 4.0; at 0.00 0.50 2.00", run.Run("expression Host 3", "wait 4", "enemies")); // 2 m ahead; only the aura hurts
         Assert.Contains("[Speech] Host: I have regained telekinesis.", run.Log);
         Assert.Equal(health - 4 - 2, run.Host.Local.playerHealth.health); // decay 1/s, hold 2 per 3 s
     }
@@ -104,20 +104,23 @@ public class DemonLordTests
         using var run = Powered((46, 5), (96, 2));
         run.Run("enemy E 1000 0 1 6");
         int health = run.Host.Local.playerHealth.health;
-        Assert.Contains("[Enemy] E: Stunned; health 90/1000; stun 1.0", run.Run("expression Host Angry", "wait 2", "enemies"));
+        Assert.Contains("[Enemy] E: Stunned; health 90/1000; stun 1.0", run.Run("expression Host Angry", "wait 2", "enemies")); // nine beam hits of 100, two aura strikes
         Assert.Contains("[Speech] Host: I have regained the power of destruction.", run.Log);
         Assert.Equal(health - 2 - 2, run.Host.Local.playerHealth.health); // decay 1/s, beam 2/s after its first second
     }
 
     [Fact]
-    public void DemonLordsVoidCostsTenHealthAndHitsTheEnemyEveryHalfSecond()
+    public void DemonLordsVoidCostsTenHealthSparesTheDemonAndHitsTheEnemyEveryHalfSecond()
     {
         using var run = Powered((46, 2), (96, 2));
-        run.Run("enemy E 1000 0 1 6");
+        run.Run("players Alice", "enemy E 1000 0 1 6", "move Host 0 0 2", "move Alice 1 0 2.5");
         int health = run.Host.Local.playerHealth.health;
         run.Run("expression Host Crazy", "frames 5");
         Assert.Equal(health - 10, run.Host.Local.playerHealth.health);
-        Assert.Contains("[Enemy] E: Investigate (0.00, 1.00, 5.31); health 870/1000", run.Run("wait 2", "enemies"));
+        string log = run.Run("wait 2", "enemies", "body Host", "body Alice");
+        Assert.Contains("health 870/1000", log); // three hits of 40, two aura strikes of 5
+        Assert.Contains("[Body] Host: standing", log); // both are within the void's 4 m; it pulls in only Alice
+        Assert.Contains("[Body] Alice: tumbling", log);
         Assert.Contains("[Speech] Host: I have regained the power of the Void.", run.Log);
     }
 }
