@@ -81,7 +81,8 @@ public sealed partial class Host
         Child(root, "Camera", typeof(PlayerLocalCamera));
         Child(root, "Vision", typeof(PlayerVisionTarget));
         var expression = Child(root, "Expression", typeof(PlayerExpression)).GetComponent<PlayerExpression>();
-        foreach (var n in new[] { "Angry", "Narrowed", "Sad", "Happy", "Closed", "Tongue", "Crazy" }) expression.expressions.Add(new PlayerExpression.Expression { expressionName = n });
+        // The plugin reads slot 3 as narrowed eyes, 4 as closed eyes and 6 as joy; wide eyes ("Crazy") and Angry by name.
+        foreach (var n in new[] { "Angry", "Sad", "Crazy", "Narrowed", "Closed", "Tongue", "Happy" }) expression.expressions.Add(new PlayerExpression.Expression { expressionName = n });
         Child(root, "Cosmetics", typeof(PlayerCosmetics));
         Child(root, "Visuals", typeof(PlayerAvatarVisuals));
         // The flashlight (the hand that fires) is at chest height.

@@ -105,8 +105,8 @@ public class SonicGunslingerShamanTests
     {
         using var run = new HostRun();
         run.Grant(Shaman);
-        Assert.DoesNotContain("Souls, burst!", run.Run("moon 3", "enemyorb Host 0", "expression Host 6", "wait 1", "expression Host off 6"));
-        Assert.Contains("[Speech] Host: Souls, burst!", run.Run("moon 4", "expression Host 6", "wait 1"));
+        Assert.DoesNotContain("Souls, burst!", run.Run("moon 3", "enemyorb Host 0", "expression Host Crazy", "wait 1", "expression Host off Crazy"));
+        Assert.Contains("[Speech] Host: Souls, burst!", run.Run("moon 4", "expression Host Crazy", "wait 1"));
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<ValuableObject>());
     }
 
