@@ -79,7 +79,7 @@ public sealed partial class Host
         root.AddComponent<PlayerHealth>();
         Child(root, "Grabber", typeof(PhotonView), typeof(PhysGrabber)).GetComponent<PhotonView>().OwnerActorNr = owner.ActorNumber;
         Child(root, "Camera", typeof(PlayerLocalCamera));
-        Child(root, "Vision", typeof(PlayerVisionTarget));
+        Child(root, "Vision", typeof(PlayerVisionTarget)).transform.localPosition = Vector3.up * 1.5f; // the eyes
         var expression = Child(root, "Expression", typeof(PlayerExpression)).GetComponent<PlayerExpression>();
         foreach (var n in new[] { "Angry", "Narrowed", "Sad", "Happy", "Closed", "Tongue", "Crazy" }) expression.expressions.Add(new PlayerExpression.Expression { expressionName = n });
         Child(root, "Cosmetics", typeof(PlayerCosmetics));

@@ -68,4 +68,53 @@ public class TraderRiderInfluencerTests
         Assert.Contains("Enemy R targets Alice; own target Alice", log);
         Assert.DoesNotContain("Influencer target priority", log);
     }
+
+    [Fact]
+    public void InfluencersWalkieThrownUpFollowsHerAndTeleportsWhenFar()
+    {
+        using var run = new HostRun();
+        run.Grant(Influencer);
+        Assert.DoesNotContain("Walkie floating follow started", run.Run("wait 1", "draw Host 1", "toss Host", "wait 1"));
+        Assert.Contains("Walkie floating follow started for Host", run.Run("draw Host 2", "toss Host up", "wait 1"));
+        var log = run.Run("move Host 4 0 0", "wait 3", "move Host 40 0 0", "wait 1", "items");
+        Assert.Contains("Walkie follow teleport: target=Host", log);
+        Assert.Contains("Walkie Talkie at (40, 1.3, 1.7)", log); // below her eyes (1.5 m)
+    }
+
+    /// <summary>The Influencer holds walkie 1, so she is in walkie 2, left on the floor (or on a shelf) 20 m ahead.</summary>
+    static HostRun InWalkie(string shelf)
+    {
+        var run = new HostRun();
+        run.Grant(Influencer);
+        run.Run("wait 1", shelf, "move Host 0 " + (shelf == "" ? 0 : 2) + " 19.5", "draw Host 2", "release Host", "wait 1", "move Host 0 0 0", "draw Host 1", "walker W 0 0.5 28");
+        return run;
+    }
+
+    [Fact]
+    public void InfluencersVoiceDrawsEnemiesHerRemoteWalkieSeesToIt()
+    {
+        using var run = InWalkie("");
+        var log = run.Run("speak Host 2", "enemies");
+        Assert.Matches(@"Influencer target: Enemy - W \[\d+\] acquired", log);
+        Assert.Contains("W: Investigate (0.00, 0.00, 0.00); health 100/100; stun 0.0; at 0.00 0.50 21.", log);
+        Assert.Contains("W: Roaming", run.Run("wait 8", "enemies"));
+    }
+
+    [Fact]
+    public void EnemiesCannotBeDrawnToAWalkieOnAShelf()
+    {
+        using var run = InWalkie("wall 0 1 20 2 2 2");
+        var log = run.Run("speak Host 2", "enemies");
+        Assert.Matches(@"Enemy - W \[\d+\] walkie above or outside reachable ground", log);
+        Assert.Matches(@"Enemy - W \[\d+\] no reachable destination", log);
+        Assert.Contains("at 0.00 0.50 28.00", log);
+    }
+
+    [Fact]
+    public void ALuredEnemyHitTwiceIsFreedAndStaysImmune()
+    {
+        using var run = InWalkie("");
+        Assert.Contains("W: Investigate", run.Run("speak Host 1", "strike Host W 10", "enemies"));
+        Assert.Contains("W: Roaming; health 80/100; stun 0.0; at 0.00 0.50 24.", run.Run("strike Host W 10", "speak Host 1", "enemies"));
+    }
 }

@@ -604,9 +604,10 @@ public partial class ItemWalkieTalkie : MonoBehaviour
     }
     void FixedUpdate()
     {
-        if (!physGrabObject || disabled) return;
+        if (!physGrabObject || disabled || !otherWalkie) return;
+        // The player holding this walkie is in the other one: he sees through its camera and speaks out of it.
         var holder = physGrabObject.playerGrabbing.Count > 0 ? physGrabObject.playerGrabbing[0].playerAvatar : null;
-        if (holder != inThisWalkie) UpdateInThisWalkiePlayer(holder);
+        if (holder != otherWalkie.inThisWalkie) otherWalkie.UpdateInThisWalkiePlayer(holder);
     }
     void UpdateInThisWalkiePlayer(PlayerAvatar player) => inThisWalkie = player;
     internal void Link(ItemWalkieTalkie other) => otherWalkie = other;
