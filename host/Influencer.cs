@@ -1,5 +1,4 @@
-// Host commands for the Influencer's walkie-talkie jobs: a player throws what he holds, a player speaks aloud.
-using System.Globalization;
+// Host commands for the Influencer's walkie-talkie jobs: a player throws what he holds, a player speaks aloud, an enemy that walks by NavMesh.
 using UnityEngine;
 
 namespace GuestMedic.Host;

@@ -71,7 +71,8 @@ public partial class PhysGrabObject : MonoBehaviour
     }
     public void GrabStarted(PhysGrabber player)
     {
-        if (!player || grabDisableTimer > 0f || dead) return;
+        // An item stored in an inventory slot is out of the world: nobody can take hold of it.
+        if (!player || grabDisableTimer > 0f || dead || GetComponent<ItemEquippable>() is { } stored && stored && stored.IsEquipped()) return;
         if (!playerGrabbing.Contains(player)) playerGrabbing.Add(player);
         grabbed = true; lastPlayerGrabbing = player.playerAvatar;
         player.grabbed = true; player.grabbedPhysGrabObject = this; player.grabbedObjectTransform = transform;
