@@ -21,6 +21,7 @@ public class DemonLordTests
     {
         using var run = new HostRun();
         run.Grant(23);
+        Assert.Contains("[Speech] Host: My power has not yet returned.", run.Run("expression Host Crazy", "wait 4", "expression Host off")); // the Void is still locked
         Assert.Contains("[Speech] Host: I shall take your soul.", run.Run("enemyorb Host 0.5 1000", "expression Host 6", "wait 4"));
         Assert.Equal(1020, run.Host.Local.playerHealth.maxHealth);
     }
