@@ -42,13 +42,7 @@ public sealed partial class Host
     /// <summary>`foe NAME X Y Z [HEALTH]`: an enemy that sees spawns there, facing +z; `foe NAME` prints its health and state.</summary>
     [Command("foe")] void Foe(string[] a)
     {
-        if (a.Length == 1)
-        {
-            var e = FindEnemy(a[0]).Enemy;
-            var h = e.GetComponent<EnemyHealth>();
-            Console.WriteLine($"[Enemy] {a[0]}: health {h.healthCurrent}/{h.health}{(h.dead ? " (dead)" : "")}; state {e.CurrentState}");
-            return;
-        }
+        if (a.Length == 1) { EnemyCommand(a); return; }
         var root = new GameObject("Enemy " + a[0]);
         root.transform.position = new Vector3(Number(a[1]), Number(a[2]), Number(a[3]));
         root.AddComponent<EnemyParent>().enemyName = a[0];

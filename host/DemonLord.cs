@@ -13,9 +13,7 @@ public sealed partial class Host
     {
         var staff = new GameObject("Valuable Wizard Staff", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(ValuableObject), typeof(PhysGrabObjectImpactDetector), typeof(ValuableWizardStaff));
         new GameObject("Laser Hurt Collider", typeof(HurtCollider)).transform.SetParent(staff.transform, false);
-        Engine.MakeAsset(staff);
-        Resources.Assets["Valuables/Valuable Wizard Staff"] = staff;
-        REPOLib.Modules.Valuables.AllValuables.Add(new PrefabRef { ResourcePath = "Valuables/Valuable Wizard Staff" });
+        AddValuable(staff);
     }
 
     /// <summary>The void staff: its projectile (contact sphere r0.2) bursts into a void that pulls in what is within 4 m for 3 s.</summary>

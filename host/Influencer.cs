@@ -15,7 +15,7 @@ public sealed partial class Host
         for (int i = 0; i < 50; i++) { grabber.physGrabPointPullerPosition = held.centerPoint + grabber.transform.forward * 0.5f; Frame(); }
         grabber.physGrabPointPullerPosition = held.centerPoint + grabber.transform.forward * 0.5f + Vector3.up * (a.Length < 2 ? 0f : a[1] == "up" ? 1f : -1f);
         held.Throw(grabber);
-        grabber.ReleaseObject(-1);
+        LetGo(grabber);
         Frame();
     }
 

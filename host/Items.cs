@@ -28,6 +28,15 @@ public sealed partial class Host
         return item;
     }
 
+    /// <summary>A valuable the level can spawn: its prefab, an asset that Resources.Load finds and REPOLib lists.</summary>
+    internal void AddValuable(GameObject prefab)
+    {
+        Engine.MakeAsset(prefab);
+        string path = "Valuables/" + prefab.name;
+        Resources.Assets[path] = prefab;
+        REPOLib.Modules.Valuables.AllValuables.Add(new PrefabRef { ResourcePath = path });
+    }
+
     /// <summary>The weapons and staffs that the jobs of several roles use: a sledge hammer and a baseball
     /// bat (each striking for 20), the sword (50), a handgun, and the zero-gravity and torque staffs with their projectiles
     /// (the zero-gravity one's area effect holds the drift settings).</summary>

@@ -117,10 +117,8 @@ public sealed partial class Host
     void BuildStaffs()
     {
         var wand = new GameObject("Valuable Star Wand", typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(ValuableObject), typeof(ValuableStarWand));
-        Engine.MakeAsset(wand);
         wand.GetComponent<ValuableStarWand>().bulletPrefab = Projectile("Projectiles/Star");
-        Resources.Assets["Valuables/Valuable Star Wand"] = wand;
-        REPOLib.Modules.Valuables.AllValuables.Add(new PrefabRef { ResourcePath = "Valuables/Valuable Star Wand" });
+        AddValuable(wand);
     }
 
     /// <summary>The scene object whose name starts with the given words (an item's prefab name, an enemy's name).</summary>

@@ -35,9 +35,7 @@ public sealed partial class Host
         clown.GetComponent<ParticleScriptExplosion>().explosionPreset = new ExplosionPreset();
         clown.GetComponent<ClownTrap>().Center = clown.transform;
         clown.GetComponent<SyncedEventTimer>().onTimerEnd.AddPersistentListener(clown.GetComponent<ClownTrap>(), "TrapStop");
-        Engine.MakeAsset(clown);
-        Resources.Assets["Valuables/Valuable Clown"] = clown;
-        REPOLib.Modules.Valuables.AllValuables.Add(new PrefabRef { ResourcePath = "Valuables/Valuable Clown" });
+        AddValuable(clown);
         var explosion = new GameObject("Part Prefab Explosion", typeof(ParticlePrefabExplosion));
         Engine.MakeAsset(explosion);
         Resources.Assets["Effects/Part Prefab Explosion"] = explosion;
