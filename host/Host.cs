@@ -118,13 +118,13 @@ public sealed partial class Host
 
     public PlayerAvatar Find(string name) => players.TryGetValue(name, out var p) ? p : throw new ArgumentException("no player " + name);
 
-    /// <summary>One frame of the game: the keys held now, then the engine's frame.</summary>
+    /// <summary>One frame of the game: the keys held now, then the engine's frame, on the host's own client.</summary>
     public void Frame()
     {
         timed.RemoveAll(t => t.until < Time.frameCount + 1);
         Input.SetHeld(held.Concat(timed.Select(t => t.key)));
         held.Clear();
-        Engine.Frame();
+        PhotonNetwork.As(PhotonNetwork.LocalPlayer, Engine.Frame);
     }
 
     public void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
@@ -154,7 +154,9 @@ public sealed partial class Host
             default:
                 var command = Parts<CommandAttribute>().FirstOrDefault(p => p.Attribute.Name == words[0]).Method;
                 if (command == null) Console.WriteLine("Unknown command: " + words[0]);
-                else command.Invoke(this, new object[] { words.Skip(1).ToArray() });
+                // What a guest does runs on his own client: its RPCs reach the host as sent by him.
+                else PhotonNetwork.As(words.Length > 1 && players.TryGetValue(words[1], out var actor) ? actor.photonView.Owner : PhotonNetwork.LocalPlayer,
+                    () => command.Invoke(this, new object[] { words.Skip(1).ToArray() }));
                 break;
         }
     }

@@ -149,6 +149,17 @@ public class BladerEaterZombieMuscleTests
     }
 
     [Fact]
+    public void AGuestMuscleIsNotKnockedBackByHerOwnOvercharge()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice Bob", "frames 5");
+        run.Grant(12, row: 2);
+        var overcharge = run.Run("overcharge Bob", "frames 100");
+        Assert.Contains("[Tumble] Bob: on their feet", overcharge);
+        Assert.Contains("[Speech] Bob: Mighty muscles never flinch!", overcharge);
+    }
+
+    [Fact]
     public void HoldingHeavyObjectsTooLongTiresTheMuscleUntilItRests()
     {
         using var run = Granted(12);

@@ -60,6 +60,14 @@ public class MedicMechanicTankTests
     }
 
     [Fact]
+    public void AGuestMedicSwitchesHerDroneOnAndItHealsAllies()
+    {
+        using var run = Granted(0, row: 1);
+        run.Run("wait 1", "expression Alice 4", "frames 20", "expression Alice off", "hurt Host 40", "use Alice", "wait 3");
+        Assert.Contains("Host: role none; health 90/100", run.Run("state Host"));
+    }
+
+    [Fact]
     public void OnlyTheMedicCanHoldTheDrone()
     {
         using var run = Granted(0);
@@ -118,6 +126,9 @@ public class MedicMechanicTankTests
         using var run = Granted(1);
         Assert.Contains("Host: role [Mechanic]; health 78/100", run.Run("hurt Host 20 enemy", "state Host"));
         Assert.Contains("Alice: role none; health 80/100", run.Run("hurt Alice 20 enemy", "state Alice"));
+        // A guest's own client reports the hit; the host adds the extra damage.
+        using var guest = Granted(1, row: 1);
+        Assert.Contains("Alice: role [Mechanic]; health 78/100", guest.Run("hurt Alice 20 enemy", "state Alice"));
     }
 
     [Fact]
@@ -137,6 +148,16 @@ public class MedicMechanicTankTests
         Assert.Contains("[State] Alice: role [Tank]; health 279/300", covered);
         // A fall is no enemy damage: the ally keeps the loss.
         Assert.Contains("[State] Host: role none; health 70/100", run.Run("hurt Host 30", "state Host"));
+    }
+
+    [Fact]
+    public void AGuestTankLearnsHitsFromTheGuestsHealthReports()
+    {
+        using var run = Granted(2, row: 1);
+        var covered = run.Run("hurt Bob 40 enemy", "state Bob", "state Alice");
+        Assert.Contains("[State] Bob: role none; health 100/100", covered);
+        Assert.Contains("[State] Alice: role [Tank]; health 280/300", covered);
+        Assert.Contains("health 280/300", run.Run("expression Alice Angry", "wait 1", "hurt Alice 50 enemy", "state Alice"));
     }
 
     [Fact]

@@ -185,8 +185,12 @@ public partial class PlayerHealth : MonoBehaviour
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false)
     {
         if (damage <= 0 || godMode || invincibleTimer > 0f || !playerAvatar || playerAvatar.deadSet) return;
-        health = Mathf.Max(savingGrace && health > 1 ? 1 : 0, health - damage);
-        if (health <= 0) playerAvatar.PlayerDeath(enemyIndex);
+        int now = Mathf.Max(savingGrace && health > 1 ? 1 : 0, health - damage);
+        var view = GetComponent<PhotonView>();
+        // A guest's own client applies his damage and reports it: the host's copy learns it from UpdateHealthRPC.
+        if (SemiFunc.IsMultiplayer() && !view.IsMine)
+            PhotonNetwork.As(view.Owner, () => { view.RPC("UpdateHealthRPC", RpcTarget.Others, now, maxHealth, true, hurtByHeal); if (now <= 0) playerAvatar.PlayerDeath(enemyIndex); });
+        else if ((health = now) <= 0) playerAvatar.PlayerDeath(enemyIndex);
     }
 
     public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex, bool hurtByHeal = false) =>

@@ -2,6 +2,8 @@
 // the host example is the master client; an RPC to All, AllBuffered, MasterClient or the local
 // player runs the [PunRPC] method of that name on the PhotonView's components; an RPC to Others
 // or to another player is written to the log. Room and player custom properties are real hashtables.
+// The host example also plays each guest's own client (PhotonNetwork.As): what that client sends
+// carries the guest as its sender and reaches the host, whatever its target but another guest.
 using System.Reflection;
 using UnityEngine;
 
@@ -107,7 +109,7 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target is RpcTarget.Others or RpcTarget.OthersBuffered) Debug.Log($"[Photon] RPC {methodName} to {target} on view {ViewID}: {string.Join(", ", parameters ?? [])}");
+            if (target is RpcTarget.Others or RpcTarget.OthersBuffered && PhotonNetwork.Sender.IsLocal) Debug.Log($"[Photon] RPC {methodName} to {target} on view {ViewID}: {string.Join(", ", parameters ?? [])}");
             else Execute(methodName, parameters ?? []);
         }
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)
@@ -125,8 +127,9 @@ namespace Photon.Pun
                         .FirstOrDefault(x => x.Name == name && x.IsDefined(typeof(PunRPC)) && Fits(x.GetParameters(), args));
                     if (m == null) continue;
                     var ps = m.GetParameters();
-                    var call = args.Length == ps.Length ? args : [.. args, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, PhotonNetwork.ServerTimestamp, this)];
-                    try { m.Invoke(c, call); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                    var call = args.Length == ps.Length ? args : [.. args, new PhotonMessageInfo(PhotonNetwork.Sender, PhotonNetwork.ServerTimestamp, this)];
+                    // The host's own copy runs it: what it sends in turn comes from the host.
+                    PhotonNetwork.As(PhotonNetwork.LocalPlayer, () => { try { m.Invoke(c, call); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); } });
                     return;
                 }
             Debug.LogError($"[Photon] RPC method '{name}' not found on view {ViewID}.");
@@ -141,6 +144,10 @@ namespace Photon.Pun
     public static partial class PhotonNetwork
     {
         internal static (object[] data, int owner)? instantiating;
+        static Player sender;
+        internal static Player Sender => sender ?? LocalPlayer;
+        /// <summary>Host: runs what that player's own client does; the RPCs it sends come from him.</summary>
+        public static void As(Player client, Action action) { var was = sender; sender = client; try { action(); } finally { sender = was; } }
         public static Player LocalPlayer { get; } = new() { ActorNumber = 1, NickName = "Host", UserId = "Host", IsLocal = true, IsMasterClient = true };
         /// <summary>Host: the room the host is in (set to null to be out of a room).</summary>
         public static Room CurrentRoom { get; set; } = NewRoom();
