@@ -848,6 +848,12 @@ namespace GuestMedic
             // an error. Clearing it means no stale notice survives into the next valid frame.
             if (!hostReady || !mapReady || !modEnabled.Value || menuOpen || Time.timeScale <= 0f ||
                 repairError != null) { ResetMechanicRepairNotice(); return; }
+            // The notice is spoken once per held valuable the repair runs on (repair expression,
+            // damaged value, budget left); any other frame clears it for the next valuable.
+            var player = SemiFunc.PlayerGetList().FirstOrDefault(p => p && native.Id(p) == repairRules.Selected);
+            var value = native.CanUse(player) ? repair.Valuable(repair.DirectHeld(player), out _) : null;
+            if (repairStartNotice.Observe(session, noticeBudgetStage, player, value, value && native.ExpressionActive(player, RepairExpressionIndex) &&
+                repair.Current(value) < repair.Original(value) && repairRules.Remaining > 0)) SpeakAbility(player, AbilityNotice.Repairing);
         }
     }
 }

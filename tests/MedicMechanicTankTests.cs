@@ -89,6 +89,15 @@ public class MedicMechanicTankTests
     }
 
     [Fact]
+    public void MechanicSaysRepairingOnceForEachHeldValuableSheRepairs()
+    {
+        using var run = Granted(1);
+        var first = run.Run("loot vase 1000", "loot jar 1000", "bump vase 100", "bump jar 100", "grab Host vase", "expression Host 3", "wait 3");
+        Assert.Single(first.Split('\n'), l => l.Contains("[Speech] Host: Repairing."));
+        Assert.Contains("[Speech] Host: Repairing.", run.Run("release Host", "grab Host jar", "wait 1"));
+    }
+
+    [Fact]
     public void RepairStopsAtHalfTheValuePerStageThenCoolsDown()
     {
         using var run = Granted(1);
