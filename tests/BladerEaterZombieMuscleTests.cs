@@ -149,6 +149,18 @@ public class BladerEaterZombieMuscleTests
     }
 
     [Fact]
+    public void AMuscleAloneOnAnEnemyOverchargesItAsFourGrabbersFromMoonTwo()
+    {
+        using var run = Granted(12);
+        var moon1 = run.Run("moon 1", "enemy M Heavy 0 1 3 100", "grab Host M", "frames 10", "holding Host");
+        Assert.DoesNotContain("IMPACT received", moon1);
+        Assert.Contains("[Holding] Host: Rigidbody", moon1);
+        var moon2 = run.Run("grab Host", "moon 2", "grab Host M", "frames 10", "holding Host");
+        Assert.Contains("IMPACT received", moon2);
+        Assert.Contains("[Holding] Host: nothing", moon2);
+    }
+
+    [Fact]
     public void HoldingHeavyObjectsTooLongTiresTheMuscleUntilItRests()
     {
         using var run = Granted(12);

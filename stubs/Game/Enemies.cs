@@ -138,6 +138,8 @@ public partial class EnemyRigidbody : MonoBehaviour
     {
         bool held = physGrabObject && physGrabObject.grabbed;
         grabbedTimer = held ? grabbedTimer + Time.fixedDeltaTime : 0f;
+        // Held by enough players, the enemy overcharges their grabs: each holder is thrown off.
+        if (held && SemiFunc.EnemyOvercharge(physGrabObject)) foreach (var g in physGrabObject.playerGrabbing.ToArray()) if (g && g.photonView) g.photonView.RPC("PhysGrabOverChargeImpactRPC", RpcTarget.All);
         if (held && grabbedTimer >= grabTimeNeeded)
         {
             if (hasShakeRelease) GrabReleaseShake();
