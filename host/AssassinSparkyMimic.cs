@@ -22,7 +22,7 @@ public sealed partial class Host
     {
         CatalogueItem("Item Melee Stun Baton", "Prodzap", Item.ItemKind.melee, typeof(ItemMelee), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemStunBaton));
         CatalogueItem("Item Gun Bolt Zap", "Bolt Zap", Item.ItemKind.gun, typeof(ItemGun), typeof(ItemBattery), typeof(ItemEquippable), typeof(ItemToggle));
-        CatalogueItem("Item Health Pack Small", "Health Pack", Item.ItemKind.item, typeof(ItemEquippable), typeof(ItemHealthPack));
+        CatalogueItem("Item Health Pack Small", "Health Pack", Item.ItemKind.item, typeof(ItemToggle), typeof(ItemEquippable), typeof(ItemHealthPack));
     }
 
     static float Number(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);

@@ -5,7 +5,7 @@ namespace GuestMedic.Host;
 
 public sealed partial class Host
 {
-    /// <summary>The Phase Bridge, a ladder item that extends when switched on; the game keeps it among its removed
+    /// <summary>The Phase Bridge, a ladder item that extends when switched on (its 2 m deck, room for three upgrades); the game keeps it among its removed
     /// items (not in the item list, so not in the shop). And the upgrade items the Trader's bridge hands out.</summary>
     [World]
     void TraderBuildItems()
@@ -14,6 +14,11 @@ public sealed partial class Host
         REPOLib.Modules.Items.AllItems.Remove(bridge);
         StatsManager.instance.itemDictionary.Remove(bridge.name);
         var prefab = bridge.prefab.Prefab;
+        var deck = new GameObject("Deck", typeof(BoxCollider));
+        deck.GetComponent<BoxCollider>().size = new Vector3(1f, 0.2f, 2f);
+        deck.GetComponent<BoxCollider>().enabled = false;
+        deck.transform.SetParent(prefab.transform, false);
+        deck.transform.localPosition = new Vector3(0f, 0.4f, 0f);
         Resources.Assets.Remove(bridge.prefab.ResourcePath);
         bridge.prefab.ResourcePath = "Items/Removed Items/Item Phase Bridge";
         Resources.Assets[bridge.prefab.ResourcePath] = prefab;

@@ -215,7 +215,7 @@ namespace GuestMedic
             // the goods on the bridge.
             traderOfferValue = TraderCredit + traderInputs.Sum(v => (double)EV<float>(v, "dollarValueCurrent"));
             int chance = traderHealthPity.ChancePercent;
-            TraderUpgrade[] kinds = TraderRules.Draw(traderOfferValue, SemiFunc.StatGetRunStat, chance);
+            TraderUpgrade[] kinds = TraderRules.Draw(traderOfferValue, n => UnityEngine.Random.Range(0, n), chance);
             // An empty draw means the offer cannot buy anything, and the goods stay untouched.
             if (kinds.Length == 0)
             {

@@ -78,6 +78,21 @@ public class DemonLordTests
         Assert.Contains("[Holding] Host: nothing", run.Run("item 0 1 1 Item Melee Sledge Hammer", "grab Host Item Melee Sledge", "wait 1", "holding Host"));
         Assert.Contains("[Holding] Alice: Item Melee Sledge Hammer", run.Run("grab Alice Item Melee Sledge", "wait 1", "holding Alice"));
     }
+    [Fact]
+    public void DemonLordsHealthPackIsSwitchedOffAndHealsNothingWhileAnAllysHeals()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice");
+        run.Grant(23, 1);
+        var demon = run.Host.Find("Alice").playerHealth;
+        run.Run("wait 5", "give Alice Health_Pack", "grab Alice Health_Pack");
+        int health = demon.health;
+        Assert.Contains(": False, -1", run.Run("interact Alice", "wait 1")); // switched back off for the others
+        Assert.True(demon.health <= health);
+        run.Run("hurt Host 30", "give Host Health_Pack", "grab Host Health_Pack", "interact Host", "wait 1");
+        Assert.Equal(95, run.Host.Local.playerHealth.health);
+    }
+
     /// <summary>The Demon absorbs an orb, then one more after each wait, drawing the regained power with that seed.</summary>
     static HostRun Powered(params (float Wait, int Seed)[] orbs)
     {

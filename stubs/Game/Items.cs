@@ -790,6 +790,7 @@ public partial class ItemLadder : MonoBehaviour
         int wanted = toggle && toggle.toggleState ? 1 : 0;
         animate = wanted != extensionIndex;
         extensionIndex = wanted;
+        foreach (var part in colliderPivot.GetComponentsInChildren<Collider>()) if (part.transform != colliderPivot) part.enabled = wanted == 1; // the extension's deck
         if (staticResetTimer > 0f) staticResetTimer -= Time.fixedDeltaTime;
     }
 }

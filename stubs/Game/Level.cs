@@ -628,8 +628,6 @@ public partial class SemiFunc : MonoBehaviour
     public static int StatGetRunCurrency() => StatsManager.instance.runStats["currency"];
     public static void StatSetRunCurrency(int value) => StatsManager.instance.runStats["currency"] = value;
     public static int RunGetLevelsCompleted() => StatsManager.instance.runStats["level"];
-    /// <summary>The run stat at a position in the run stats.</summary>
-    public static int StatGetRunStat(int index) => StatsManager.instance.runStats.Values.ElementAtOrDefault(index);
 
     /// <summary>The torque that turns a body towards a rotation.</summary>
     public static Vector3 PhysFollowRotation(Transform transform, Quaternion targetRotation, Rigidbody rb, float strength)
