@@ -145,7 +145,7 @@ public sealed partial class Host
         Frames(25);
     }
 
-    /// <summary>`spin NAME SECONDS [down]`: the player turns the gun he holds end over end (upward, or downward) for that long.</summary>
+    /// <summary>`spin NAME SECONDS [down]`: the player turns the gun he holds end over end for that long: its muzzle turns downward, or with `down` upward.</summary>
     [Command("spin")]
     void SgsSpin(string[] args)
     {

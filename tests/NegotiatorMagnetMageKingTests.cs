@@ -113,6 +113,13 @@ public class NegotiatorMagnetMageKingTests
     }
 
     [Fact]
+    public void MagnetNarrowedEyesPullAStandingAlly()
+    {
+        using var run = Start(Magnet);
+        Assert.Matches(@"\[Body\] Alice: tumbling, .*velocity -[1-9]", run.Run("expression Host 3", "wait 0.1", "body Alice"));
+    }
+
+    [Fact]
     public void MagnetWideEyesPushObjectsAwayAndStunEnemies()
     {
         using var run = Start(Magnet, "enemy Duck 100 2 0.3 0", "valuable 100 0 0.3 2");

@@ -133,9 +133,11 @@ public class ScoutTrapperBomberTests
     {
         using var run = new HostRun();
         run.Run(Grant(8));
-        run.Run("enemy Gnome 100 1 0 0");
+        run.Run("enemy Gnome 100 1 0 0", "enemy Ox 1000 -1 0 0");
         var blast = run.Run("expression Host Angry", "wait 4", "enemies");
         Assert.Contains("[Speech] Host: Self-destruct in 3", blast);
+        // One blast of 410 (full health) hits each enemy once.
+        Assert.Contains("Ox: Roaming; health 590/1000", blast);
         Assert.Contains("Bomber explosion killed an enemy; revival scheduled in 2 seconds.", blast);
         Assert.Contains("Gnome: Despawn; health 0/100 (dead)", blast);
         Assert.Contains("Bomber automatic revival: Host; count=1; hp=100", run.Run("wait 3"));

@@ -111,6 +111,17 @@ public class SonicGunslingerShamanTests
     }
 
     [Fact]
+    public void ShamanDetonationHurtsAnEnemyBesideTheOrbTwiceAsMuchAsAPlainBreak()
+    {
+        using var run = new HostRun();
+        run.Grant(Shaman);
+        run.Run("enemyorb Host 1 5", "enemy A 100 0.9 0 2", "wall 0 0 3 10 10 1", "fling Host 20");
+        Assert.Equal(90, Health("A"));
+        run.Run("moon 4", "enemyorb Host 0", "enemy B 100 0.9 0 0", "expression Host Crazy", "wait 1");
+        Assert.Equal(80, Health("B"));
+    }
+
+    [Fact]
     public void ShamanHidesOneStaminaLevel()
     {
         using var run = new HostRun();

@@ -183,7 +183,13 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
         valuableObject.dollarValueCurrent = Mathf.Max(0f, valuableObject.dollarValueCurrent - valueLost);
         if (valuableObject.dollarValueCurrent <= 0f) DestroyObject(true, true);
     }
-    public void DestroyObject(bool effects = true, bool unclaimed = true) { if (physGrabObject) physGrabObject.DestroyPhysGrabObject(); else Destroy(gameObject); }
+    public void DestroyObject(bool effects = true, bool unclaimed = true)
+    {
+        // An enemy orb that has an explosion sets it off where it breaks; the blast outlasts the orb for a moment.
+        var orb = GetComponentInChildren<EnemyValuable>(true);
+        if (orb && orb.hasExplosion && orb.enemyValuableExplosion) { var blast = orb.enemyValuableExplosion; blast.transform.SetParent(null, true); blast.SetActive(true); Destroy(blast, 0.2f); }
+        if (physGrabObject) physGrabObject.DestroyPhysGrabObject(); else Destroy(gameObject);
+    }
     void HealLogic(float healAmount, Vector3 healingPoint)
     {
         if (!valuableObject) return;
@@ -308,8 +314,8 @@ public partial class ParticlePrefabExplosion : MonoBehaviour
 {
     public HurtCollider HurtCollider;
     internal PlayerAvatar playerCausingHurt;
-    // The blast lasts a moment, then the effect is gone.
-    void Start() => Destroy(gameObject, 0.5f);
+    // The blast lasts a moment, shorter than a hurt collider's cooldown (it hits each one once), then the effect is gone.
+    void Start() => Destroy(gameObject, 0.2f);
 }
 
 public partial class ExplosionPreset

@@ -215,7 +215,8 @@ public static partial class Physics
         touching.Clear(); touching.UnionWith(now);
     }
 
-    /// <summary>A falling body comes to rest on top of solid ground it reaches: an enabled, non-trigger collider without a rigidbody.</summary>
+    /// <summary>A falling body comes to rest on top of solid ground it reaches (an enabled, non-trigger collider without a
+    /// rigidbody): its downward motion stops, its sideways motion goes on.</summary>
     internal static void Land(Rigidbody rb)
     {
         var own = rb.GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger && c.attachedRigidbody == rb).ToArray();
@@ -224,7 +225,8 @@ public static partial class Physics
                 if (c.bounds.Intersects(ground.bounds))
                 {
                     rb.position += Vector3.up * (ground.bounds.max.y - c.bounds.min.y);
-                    rb.linearVelocity = rb.angularVelocity = Vector3.zero;
+                    rb.linearVelocity = new Vector3(rb.linearVelocity.x, 0f, rb.linearVelocity.z);
+                    rb.angularVelocity = Vector3.zero;
                     return;
                 }
     }
