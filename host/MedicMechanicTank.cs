@@ -47,11 +47,11 @@ public sealed partial class Host
         }
     }
 
-    /// <summary>A baseball bat lying in the level as "bat".</summary>
+    /// <summary>A baseball bat lying in the level as "bat", behind the players, touching none of them.</summary>
     [World]
     void BuildBaseballBat()
     {
-        var bat = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Items/Item Melee Baseball Bat"), new Vector3(1f, 0f, 1f), Quaternion.identity);
+        var bat = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Items/Item Melee Baseball Bat"), new Vector3(1f, 0f, -1.2f), Quaternion.identity);
         bat.name = "bat";
         bat.GetComponent<Rigidbody>().useGravity = false;
     }
