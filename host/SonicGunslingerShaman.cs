@@ -145,13 +145,13 @@ public sealed partial class Host
         Frames(25);
     }
 
-    /// <summary>`spin NAME SECONDS [down]`: the player turns the gun he holds end over end for that long: its muzzle turns downward, or with `down` upward.</summary>
+    /// <summary>`spin NAME SECONDS [up]`: the player turns the gun he holds end over end for that long: its muzzle turns downward, or with `up` upward.</summary>
     [Command("spin")]
     void SgsSpin(string[] args)
     {
         var grabber = Find(args[0]).physGrabber;
         grabber.isRotating = true;
-        grabber.mouseTurningVelocity = new Vector3(0f, args.Length > 2 && args[2] == "down" ? -5f : 5f, 0f);
+        grabber.mouseTurningVelocity = new Vector3(0f, args.Length > 2 && args[2] == "up" ? -5f : 5f, 0f);
         Frames((int)Math.Ceiling(float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) / Time.fixedDeltaTime));
         grabber.isRotating = false;
         grabber.mouseTurningVelocity = Vector3.zero;
