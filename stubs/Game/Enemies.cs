@@ -138,8 +138,8 @@ public partial class EnemyRigidbody : MonoBehaviour
     {
         bool held = physGrabObject && physGrabObject.grabbed;
         grabbedTimer = held ? grabbedTimer + Time.fixedDeltaTime : 0f;
-        // Held by enough players, the enemy overcharges their grabs: each holder is thrown off.
-        if (held && SemiFunc.EnemyOvercharge(physGrabObject)) foreach (var g in physGrabObject.playerGrabbing.ToArray()) if (g && g.photonView) g.photonView.RPC("PhysGrabOverChargeImpactRPC", RpcTarget.All);
+        // Held by enough players, the enemy overcharges their grabs: each holder's own client throws him off.
+        if (held && SemiFunc.EnemyOvercharge(physGrabObject)) foreach (var g in physGrabObject.playerGrabbing.ToArray()) if (g && g.photonView) PhotonNetwork.As(g.photonView.Owner, () => g.photonView.RPC("PhysGrabOverChargeImpactRPC", RpcTarget.All));
         if (held && grabbedTimer >= grabTimeNeeded)
         {
             if (hasShakeRelease) GrabReleaseShake();
