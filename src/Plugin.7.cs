@@ -298,10 +298,10 @@ public sealed partial class Plugin : BaseUnityPlugin
         SetBladerFollowerPose(primaryTransform.position, primaryTransform.rotation);
         item.Presented = true;
         ConfigureBladerSecondaryPhysics();
-        // Sent buffered with the local player's view id, which is why a local avatar is required
-        // above.
+        // Sent buffered with the owner's view id so players who join later bind the copy to the
+        // owner.
         NativeRoleRpc.Send(item.Object, "RPC_UpdateItemState", RpcTarget.AllBuffered,
-            3, -1, PlayerAvatar.instance.photonView.ViewID);
+            3, -1, bladerOwner.photonView.ViewID);
     }
 
     private void LateUpdate()

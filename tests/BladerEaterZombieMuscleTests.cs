@@ -38,6 +38,18 @@ public class BladerEaterZombieMuscleTests
     }
 
     [Fact]
+    public void AGuestBladersTwinSwordIsNotHandedToTheHost()
+    {
+        using var run = new HostRun();
+        run.Run("players Alice Bob", "frames 5");
+        run.Grant(9, row: 1);
+        var twins = run.Run("frames 120", "holding Host", "holding Alice");
+        Assert.DoesNotContain("[Speech] Host: Only the Blader can hold this.", run.Log);
+        Assert.Contains("[Holding] Host: nothing", twins);
+        Assert.Contains("[Holding] Alice: Item Melee Sword", twins);
+    }
+
+    [Fact]
     public void BladerGunshotsDealLess()
     {
         using var run = Granted(9);
