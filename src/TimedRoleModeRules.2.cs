@@ -35,10 +35,10 @@ internal sealed class TimedRoleModeRules {
 		// The active mode ends, with an announcement, when another player is observed, keepActive
 		// goes false, or time runs out.
 		if (active != null && (active != id || !keepActive || now >= until)) Cancel(true);
-		// Notices for other players are dropped; any of them that were Ready get re-notified
+		// Notices for other players, except Ended ones, are dropped; any of them that were Ready get re-notified
 		// later.
 		foreach (var n in notices) if (n.Player != id && n.Kind == NoticeKind.Ready && entries.TryGetValue(n.Player, out var o)) o.ReadyNotified = false;
-		notices.RemoveAll(n => n.Player != id || (n.Kind == NoticeKind.Started && !IsActive(n.Player, now)));
+		notices.RemoveAll(n => (n.Player != id && n.Kind != NoticeKind.Ended) || (n.Kind == NoticeKind.Started && !IsActive(n.Player, now)));
 		if (room == null || stage == null || string.IsNullOrEmpty(id)) { observed = null; return false; }
 		if (!entries.TryGetValue(id, out var entry)) entries[id] = entry = new Entry();
 		// When the observed player changes, they start armed only if not already angry, so anger
