@@ -106,8 +106,8 @@ internal sealed class TimedRoleModeRules
         {
             Cancel(true);
         }
-        // Other players' notices are dropped. Their Ready flags reset, so the notice is issued
-        // again once they are observed.
+        // Other players' notices, except Ended ones, are dropped. Their Ready flags reset, so the
+        // notice is issued again once they are observed.
         foreach (Notice notice in notices)
         {
             if (notice.Player != id && notice.Kind == NoticeKind.Ready
@@ -116,7 +116,7 @@ internal sealed class TimedRoleModeRules
                 value.ReadyNotified = false;
             }
         }
-        notices.RemoveAll(n => n.Player != id
+        notices.RemoveAll(n => (n.Player != id && n.Kind != NoticeKind.Ended)
             || ((n.Kind == NoticeKind.Started) && !IsActive(n.Player, now)));
         if (room == null || stage == null || string.IsNullOrEmpty(id))
         {

@@ -185,6 +185,16 @@ public class MedicMechanicTankTests
     }
 
     [Fact]
+    public void InvincibilityEndsWithItsNoticeWhenTheTankRoleMovesToAnAlly()
+    {
+        using var run = Granted(2);
+        Assert.Contains("[Speech] Host: Invincible", run.Run("expression Host Angry", "wait 1"));
+        var moved = run.Run("key F8", "key DownArrow", "key Return", "key Escape", "wait 3");
+        Assert.Contains("Granted Tank to Alice", moved);
+        Assert.Contains("[Speech] Host: Invincible ended", moved);
+    }
+
+    [Fact]
     public void RevivalRepairAndInvincibilityAreBackAfterTenMinutes()
     {
         using var run = Granted(0);
