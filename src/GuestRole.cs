@@ -15,7 +15,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 /// <summary>
 /// A null prefix or postfix name means that part is not patched.
 /// </summary>
-private void Hook(Type type,string method,string prefix=null,string postfix=null){eaterPatches.Patch(EM(type,method),prefix==null?null:new HarmonyMethod(typeof(EaterHooks),prefix),postfix==null?null:new HarmonyMethod(typeof(EaterHooks),postfix));}
+private void Hook(Type type,string method,string prefix=null,string postfix=null){eaterPatches.Patch(RequiredMethod(type,method),prefix==null?null:new HarmonyMethod(typeof(EaterHooks),prefix),postfix==null?null:new HarmonyMethod(typeof(EaterHooks),postfix));}
 
 private void Transpile(Type type,string method,string prefix){mimicPatches.Patch(AccessTools.Method(type,method),prefix:new HarmonyMethod(typeof(Plugin),prefix));}
 
@@ -31,17 +31,17 @@ roleVulnerability.Reset(current);
 old=current;
 }
 
-private void ka(Type type,string method,string prefix=null,string postfix=null)
-{shamanPatches.Patch(EM(type,method),prefix==null?null:new HarmonyMethod(typeof(ShamanHooks),prefix),postfix==null?null:new HarmonyMethod(typeof(ShamanHooks),postfix));}
+private void PatchShaman(Type type,string method,string prefix=null,string postfix=null)
+{shamanPatches.Patch(RequiredMethod(type,method),prefix==null?null:new HarmonyMethod(typeof(ShamanHooks),prefix),postfix==null?null:new HarmonyMethod(typeof(ShamanHooks),postfix));}
 
 /// <summary>
 /// Unlike the other helpers, this one finds the method with AccessTools.Method and can also attach
 /// a finalizer.
 /// </summary>
 private void PatchTank(Type type,string method,string prefix=null,string postfix=null,string finalizer=null)
-{tankPatches.Patch(AccessTools.Method(type,method),kg(prefix),kg(postfix),null,kg(finalizer));}
+{tankPatches.Patch(AccessTools.Method(type,method),PluginHook(prefix),PluginHook(postfix),null,PluginHook(finalizer));}
 
-internal static HarmonyMethod kg(string name){return name==null?null:new HarmonyMethod(typeof(Plugin),name);}
+internal static HarmonyMethod PluginHook(string name){return name==null?null:new HarmonyMethod(typeof(Plugin),name);}
 
 private sealed class AgentEnergyScope
 {

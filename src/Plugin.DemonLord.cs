@@ -34,7 +34,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         demonProgress.Free || RequireAbilityHealth(owner, cost, true);
 
     private void InitializeDemonSpeech() {
-        demonPatches.Patch(EM(typeof(PlayerAvatar), "ReviveRPC"),
+        demonPatches.Patch(RequiredMethod(typeof(PlayerAvatar), "ReviveRPC"),
             prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonSpeechReviveBefore)),
             postfix: new HarmonyMethod(typeof(Plugin), nameof(DemonSpeechReviveAfter)));
     }
@@ -68,10 +68,10 @@ public sealed partial class Plugin : BaseUnityPlugin {
     }
 
     private void InitializeDemonTumble() {
-        demonPatches.Patch(EM(typeof(PlayerTumble), "TumbleSet"),
+        demonPatches.Patch(RequiredMethod(typeof(PlayerTumble), "TumbleSet"),
             prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonTumbleSetBefore)) { priority = 800 });
         foreach (string method in new[] { "TumbleOverrideTimeRPC", "TumbleStunTimeRPC" })
-            demonPatches.Patch(EM(typeof(PlayerTumble), method),
+            demonPatches.Patch(RequiredMethod(typeof(PlayerTumble), method),
                 prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonTumbleTimerBefore)) { priority = 800 });
     }
 
@@ -84,7 +84,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     private void TickDemonTumble(PlayerAvatar owner) {
         if (!IsDemon(owner)) return;
         PlayerTumble tumble = birdTumble.GetValue(owner) as PlayerTumble;
-        if (!DemonTumbleProtected(tumble) || !EV<bool>(tumble, "isTumbling") || EV<bool>(tumble, "isPlayerInputTriggered")) return;
+        if (!DemonTumbleProtected(tumble) || !FieldValue<bool>(tumble, "isTumbling") || FieldValue<bool>(tumble, "isPlayerInputTriggered")) return;
         // The override time is zeroed before the tumble is cleared. Player-triggered tumbles are
         // left alone.
         tumble.TumbleOverrideTime(0f);
@@ -154,7 +154,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     private static void DemonControllerAwakeBefore(PlayerController __instance) {
         Plugin plugin = Current;
         if (!plugin || !__instance) return;
-        plugin.demonBaseStamina = EV<float>(__instance, "EnergyStart");
+        plugin.demonBaseStamina = FieldValue<float>(__instance, "EnergyStart");
         plugin.demonStaminaBaseWarning = false;
     }
 
@@ -179,8 +179,8 @@ public sealed partial class Plugin : BaseUnityPlugin {
         }
         if (NativeContext.IsLocal(owner) && PlayerController.instance) {
             PlayerController controller = PlayerController.instance;
-            float start = EV<float>(controller, "EnergyStart");
-            float current = EV<float>(controller, "EnergyCurrent");
+            float start = FieldValue<float>(controller, "EnergyStart");
+            float current = FieldValue<float>(controller, "EnergyCurrent");
             int correction = DemonVitalRules.StaminaCorrection(start, demonProgress.MaximumStamina);
             if (correction != 0) {
                 // A local correction is added to both totals, so the next tick's delta does not
@@ -188,7 +188,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
                 demonStaminaCorrection += correction;
                 demonStaminaOverlay += correction;
                 SendDemonStamina(owner, correction, levels);
-                EF(typeof(PlayerController), "EnergyCurrent").SetValue(controller,
+                RequiredField(typeof(PlayerController), "EnergyCurrent").SetValue(controller,
                     first ? demonProgress.MaximumStamina : Mathf.Clamp(current, 0f, demonProgress.MaximumStamina));
             }
         }
@@ -203,7 +203,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     private void SendDemonStamina(PlayerAvatar owner, int delta, int purchased) {
         if (delta == 0 || !owner || !PunManager.instance) return;
         string id = native.Id(owner);
-        EM(typeof(PunManager), "UpdateEnergyRightAway").Invoke(PunManager.instance, new object[] { id, delta });
+        RequiredMethod(typeof(PunManager), "UpdateEnergyRightAway").Invoke(PunManager.instance, new object[] { id, delta });
         if (!SemiFunc.IsMultiplayer()) return;
         PhotonView view = PunManager.instance.GetComponent<PhotonView>();
         // Other clients first get the stamina stat raised to at least the size of a negative
@@ -267,12 +267,12 @@ public sealed partial class Plugin : BaseUnityPlugin {
 
     private void InitializeDemonVoid() {
         InitializeDemonTumble();
-        EF(typeof(SlowWalkerAttack), "playerTumbles");
-        EF(typeof(SlowWalkerAttack), "enemiesInRange");
-        demonPatches.Patch(EM(typeof(SlowWalkerAttack), "SuckInListPlayerUpdate"),
+        RequiredField(typeof(SlowWalkerAttack), "playerTumbles");
+        RequiredField(typeof(SlowWalkerAttack), "enemiesInRange");
+        demonPatches.Patch(RequiredMethod(typeof(SlowWalkerAttack), "SuckInListPlayerUpdate"),
             postfix: new HarmonyMethod(typeof(Plugin), nameof(DemonVoidPlayersAfter)),
             transpiler: new HarmonyMethod(typeof(Plugin), nameof(DemonVoidTumbleTranspiler)));
-        demonPatches.Patch(EM(typeof(SlowWalkerAttack), "StateImplosion"),
+        demonPatches.Patch(RequiredMethod(typeof(SlowWalkerAttack), "StateImplosion"),
             prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonVoidPhysicsBefore)),
             postfix: new HarmonyMethod(typeof(Plugin), nameof(DemonVoidPhysicsAfter)));
     }
@@ -355,9 +355,9 @@ public sealed partial class Plugin : BaseUnityPlugin {
     private static IEnumerable<CodeInstruction> DemonVoidTumbleTranspiler(IEnumerable<CodeInstruction> instructions) {
         int count = 0;
         foreach (CodeInstruction instruction in instructions) {
-            string name = instruction.Calls(EM(typeof(PlayerTumble), "TumbleRequest")) ? nameof(DemonVoidTumbleRequest)
-                : instruction.Calls(EM(typeof(PlayerTumble), "TumbleOverrideTime")) ? nameof(DemonVoidTumbleTime)
-                : instruction.Calls(EM(typeof(PlayerTumble), "OverrideEnemyHurt")) ? nameof(DemonVoidEnemyHurt)
+            string name = instruction.Calls(RequiredMethod(typeof(PlayerTumble), "TumbleRequest")) ? nameof(DemonVoidTumbleRequest)
+                : instruction.Calls(RequiredMethod(typeof(PlayerTumble), "TumbleOverrideTime")) ? nameof(DemonVoidTumbleTime)
+                : instruction.Calls(RequiredMethod(typeof(PlayerTumble), "OverrideEnemyHurt")) ? nameof(DemonVoidEnemyHurt)
                 : null;
             if (name != null) {
                 // The call instruction itself is reused as the Ldarg_0, so any labels or exception
@@ -381,21 +381,21 @@ public sealed partial class Plugin : BaseUnityPlugin {
         if (!plugin || !plugin.DemonAuthority || !plugin.demonVoids.TryGetValue(__instance, out DemonVoidState state)) return;
         // The caster's tumble is taken out of the pulled list, so the void never drags its own
         // caster.
-        EV<List<PlayerTumble>>(__instance, "playerTumbles")?.RemoveAll(t => t && (muscleTumblePlayer.GetValue(t) as PlayerAvatar) == state.Owner);
+        FieldValue<List<PlayerTumble>>(__instance, "playerTumbles")?.RemoveAll(t => t && (muscleTumblePlayer.GetValue(t) as PlayerAvatar) == state.Owner);
     }
 
     private static void DemonVoidPhysicsBefore(SlowWalkerAttack __instance, bool ___stateFixed) {
         Plugin plugin = Current;
         // The caster is removed again before the fixed-update implosion physics runs.
         if (!plugin || !plugin.DemonAuthority || !___stateFixed || !plugin.demonVoids.TryGetValue(__instance, out DemonVoidState state)) return;
-        EV<List<PlayerTumble>>(__instance, "playerTumbles")?.RemoveAll(t => t && (muscleTumblePlayer.GetValue(t) as PlayerAvatar) == state.Owner);
+        FieldValue<List<PlayerTumble>>(__instance, "playerTumbles")?.RemoveAll(t => t && (muscleTumblePlayer.GetValue(t) as PlayerAvatar) == state.Owner);
     }
 
     private static void DemonVoidPhysicsAfter(SlowWalkerAttack __instance, bool ___stateFixed) {
         Plugin plugin = Current;
         if (!plugin || !plugin.DemonReady || !___stateFixed || !plugin.demonVoids.TryGetValue(__instance, out DemonVoidState state)) return;
         double now = Time.timeAsDouble;
-        List<Enemy> inRange = EV<List<Enemy>>(__instance, "enemiesInRange");
+        List<Enemy> inRange = FieldValue<List<Enemy>>(__instance, "enemiesInRange");
         if (inRange == null) return;
         var alive = new HashSet<Enemy>(inRange.Where(e => e && plugin.MagnetEnemyAlive(e)));
         // Enemies that left range or died lose their timer, so re-entering waits the full delay

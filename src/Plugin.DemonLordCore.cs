@@ -198,17 +198,17 @@ namespace GuestMedic
                 if (tankError != null || mageError != null || mimicError != null || shamanError != null)
                     throw new InvalidOperationException("DemonLord requires the health, projectile and donation hooks.");
                 demonPatches = new Harmony("Guest-Role.DemonLord");
-                demonPatches.Patch(EM(typeof(PlayerAvatar), "PlayerDeathRPC"),
+                demonPatches.Patch(RequiredMethod(typeof(PlayerAvatar), "PlayerDeathRPC"),
                     prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonDeathBefore)),
                     postfix: new HarmonyMethod(typeof(Plugin), nameof(DemonDeathAfter)));
                 // A finalizer rather than a postfix, so the flag set in DemonRunBefore is cleared
                 // even when Update throws.
-                demonPatches.Patch(EM(typeof(RunManager), "Update"),
+                demonPatches.Patch(RequiredMethod(typeof(RunManager), "Update"),
                     prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonRunBefore)),
                     finalizer: new HarmonyMethod(typeof(Plugin), nameof(DemonRunAfter)));
                 foreach (var name in new[] { "ChangeLevel", "RestartScene", "ResetProgress" })
-                    demonPatches.Patch(EM(typeof(RunManager), name), prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonLeaving)));
-                demonPatches.Patch(EM(typeof(SemiFunc), "OnSceneSwitch"), prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonLeaving)));
+                    demonPatches.Patch(RequiredMethod(typeof(RunManager), name), prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonLeaving)));
+                demonPatches.Patch(RequiredMethod(typeof(SemiFunc), "OnSceneSwitch"), prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonLeaving)));
                 InitializeDemonVoid();
                 InitializeDemonLaser();
                 InitializeDemonHold();
@@ -352,7 +352,7 @@ namespace GuestMedic
             foreach (var candidate in SemiFunc.PlayerGetList())
             {
                 if (!candidate || candidate == owner || !native.CanUse(candidate)) continue;
-                var grab = EV<PlayerHealthGrab>(candidate, "healthGrab");
+                var grab = FieldValue<PlayerHealthGrab>(candidate, "healthGrab");
                 var anchor = grab ? grab.GetComponent<StaticGrabObject>() : null;
                 // The target is the first other player whose health grab the demon is holding.
                 if (!anchor || !anchor.playerGrabbing.Contains(owner.physGrabber)) continue;
@@ -493,12 +493,12 @@ namespace GuestMedic
         {
             if (!demonCarrier) CreateDemonCarrier();
             // Waits until the carrier has spawned.
-            if (!demonCarrier || Time.time < demonCarrierReady || !EV<bool>(demonCarrierPhys, "spawned")) return;
+            if (!demonCarrier || Time.time < demonCarrierReady || !FieldValue<bool>(demonCarrierPhys, "spawned")) return;
             DisableOrbCarrierCollisions(demonCarrier); demonCarrierPhys.OverrideKinematic(.5f); demonCarrierPhys.OverrideIndestructible(.5f);
             // With no active absorptions and the absorb window over, stored meshes are cleared and
             // the carrier is deactivated.
-            if (EV<System.Collections.IList>(demonBox, "activeAbsorptions").Count == 0 && Time.time >= demonAbsorbUntil)
-            { EV<System.Collections.IList>(demonBox, "storedMeshes").Clear(); demonCarrierPhys.OverrideDeactivate(.5f); return; }
+            if (FieldValue<System.Collections.IList>(demonBox, "activeAbsorptions").Count == 0 && Time.time >= demonAbsorbUntil)
+            { FieldValue<System.Collections.IList>(demonBox, "storedMeshes").Clear(); demonCarrierPhys.OverrideDeactivate(.5f); return; }
             PositionDemonCarrier(owner);
         }
     }

@@ -361,7 +361,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     // ----- Finite native extra-jump allowance -----
     void InitializeDemonJump()
     {
-        EM(typeof(PunManager), "UpdateExtraJumpRightAway");
+        RequiredMethod(typeof(PunManager), "UpdateExtraJumpRightAway");
     }
 
     void TickDemonJump(PlayerAvatar owner)
@@ -396,7 +396,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (delta == 0 || !owner || !PunManager.instance)
             return;
         string id = native.Id(owner);
-        EM(typeof(PunManager), "UpdateExtraJumpRightAway").Invoke(
+        RequiredMethod(typeof(PunManager), "UpdateExtraJumpRightAway").Invoke(
             PunManager.instance, new object[] { id, delta });
         if (!SemiFunc.IsMultiplayer())
             return;
@@ -439,16 +439,16 @@ public sealed partial class Plugin : BaseUnityPlugin
     // ----- Spawned native-mounted laser valuable -----
     void InitializeDemonLaser()
     {
-        EF(typeof(ValuableWizardStaff), "laserTransform");
-        EF(typeof(ValuableWizardStaff), "semiLaser");
+        RequiredField(typeof(ValuableWizardStaff), "laserTransform");
+        RequiredField(typeof(ValuableWizardStaff), "semiLaser");
         // Enemy hurt from the staff's own colliders is skipped, because damage comes from
         // DemonStrike.
-        demonPatches.Patch(EM(typeof(HurtCollider), "EnemyHurt"),
+        demonPatches.Patch(RequiredMethod(typeof(HurtCollider), "EnemyHurt"),
             prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonLaserEnemyBefore)));
         // The mounted staff's recoil step is skipped.
-        demonPatches.Patch(EM(typeof(ValuableWizardStaff), "FixedUpdate"),
+        demonPatches.Patch(RequiredMethod(typeof(ValuableWizardStaff), "FixedUpdate"),
             prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonLaserRecoilBefore)));
-        demonPatches.Patch(EM(typeof(ValuableWizardStaff), "Update"),
+        demonPatches.Patch(RequiredMethod(typeof(ValuableWizardStaff), "Update"),
             prefix: new HarmonyMethod(typeof(Plugin), nameof(DemonLaserUpdateBefore)));
     }
 
@@ -565,7 +565,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 demonLaserObject.transform.localScale = Vector3.one * 5E-05f;
             demonLaserPhys = demonLaserObject.GetComponent<PhysGrabObject>();
             demonLaserStaff = demonLaserObject.GetComponent<ValuableWizardStaff>();
-            demonLaserMuzzle = EV<Transform>(demonLaserStaff, "laserTransform");
+            demonLaserMuzzle = FieldValue<Transform>(demonLaserStaff, "laserTransform");
             if (!demonLaserPhys || !demonLaserStaff || !demonLaserMuzzle)
                 throw new MissingComponentException("DemonLord native laser components missing.");
             Transform root = demonLaserObject.transform;
@@ -662,7 +662,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             muscleDuckStunTimer.SetValue(elsaStun, Mathf.Max(current, 1f));
         }
         enemy.Freeze(Mathf.Max(1f,
-            (float)EV<float>(enemy, "FreezeTimer")));
+            (float)FieldValue<float>(enemy, "FreezeTimer")));
     }
 
     void StopDemonLaser()

@@ -39,8 +39,8 @@ public sealed partial class Plugin : BaseUnityPlugin
         demonCarrierPhys = demonCarrier.GetComponent<PhysGrabObject>();
         demonCarrierPhys.OverrideDeactivate(2f);
         // The value limit is raised to the maximum so absorbed value is never capped.
-        ES(demonBox, "valueLimit", (float)int.MaxValue);
-        var checker = EV<PhysGrabObjectComponentInsideBoxChecker>(demonBox, "boxChecker");
+        SetFieldValue(demonBox, "valueLimit", (float)int.MaxValue);
+        var checker = FieldValue<PhysGrabObjectComponentInsideBoxChecker>(demonBox, "boxChecker");
         if (checker) checker.enabled = false;
         DisableOrbCarrierCollisions(demonCarrier);
         foreach (var vehicle in demonCarrier.GetComponentsInChildren<ItemVehicle>(true))
@@ -82,8 +82,8 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         // demonAbsorbing blocks re-entry while an absorption is in progress.
         if (demonAbsorbing || !DemonOrbReady(owner) || !phys || !phys.GetComponentInChildren<EnemyValuable>(true)
-            || EV<bool>(phys, "dead") || !demonCarrier || !demonBox || Time.time < demonCarrierReady ||
-            !EV<bool>(demonCarrierPhys, "spawned")) return;
+            || FieldValue<bool>(phys, "dead") || !demonCarrier || !demonBox || Time.time < demonCarrierReady ||
+            !FieldValue<bool>(demonCarrierPhys, "spawned")) return;
         AbsorbRoleOrb(owner, phys, demonCarrier, demonCarrierPhys, demonBox,
             ref demonAbsorbing, ref demonAbsorbUntil, PositionDemonCarrier, OnDemonOrbAbsorbed);
     }
@@ -241,7 +241,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         foreach (var parent in EnemyDirector.instance.enemiesSpawned.ToArray())
         {
             if (!parent || !parent.gameObject.activeInHierarchy || !(bool)agentEnemySpawned.GetValue(parent)) continue;
-            var enemy = EV<Enemy>(parent, "Enemy"); if (!enemy || !hit.Add(enemy) || !MagnetEnemyAlive(enemy)) continue;
+            var enemy = FieldValue<Enemy>(parent, "Enemy"); if (!enemy || !hit.Add(enemy) || !MagnetEnemyAlive(enemy)) continue;
             Vector3 point = enemy.CenterTransform ? enemy.CenterTransform.position : enemy.transform.position;
             if (!Finite(point) || !DemonAuraRules.InCone((point - origin).sqrMagnitude,
                 Vector3.Dot(forward, point - origin), demonProgress.AuraRange) ||
@@ -276,7 +276,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (body && bladerEnemyBody.GetValue(body) is Enemy owned && owned) return owned;
         var enemy = collider.GetComponentInParent<Enemy>(); if (enemy) return enemy;
         var parent = collider.GetComponentInParent<EnemyParent>();
-        return parent ? EV<Enemy>(parent, "Enemy") : null;
+        return parent ? FieldValue<Enemy>(parent, "Enemy") : null;
     }
 
     bool DemonInTruck(PlayerAvatar owner)
@@ -286,7 +286,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (demonTruckCheckedOwner == owner && demonTruckCheckedFrame == Time.frameCount) return demonTruckCurrent;
         demonTruckCheckedOwner = owner; demonTruckCheckedFrame = Time.frameCount;
         var check = owner ? owner.RoomVolumeCheck : null;
-        demonTruckCached = check && EV<bool>(check, "inTruck");
+        demonTruckCached = check && FieldValue<bool>(check, "inTruck");
         return demonTruckCurrent = DemonTruckPresence.Read(check, demonTruckCached, out demonTruckSource);
     }
 
@@ -311,7 +311,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 reason, DemonAuthority, mapReady, demonLeaving, player, demonHealthInitialized, demonTruckCached,
                 truck, demonTruckSource, expressions, held && held.GetComponentInChildren<EnemyValuable>(true),
                 (bool)demonCarrier, demonCarrier && Time.time >= demonCarrierReady && demonCarrierPhys &&
-                EV<bool>(demonCarrierPhys, "spawned"), demonProgress.Orbs, demonError ?? "none");
+                FieldValue<bool>(demonCarrierPhys, "spawned"), demonProgress.Orbs, demonError ?? "none");
             // A line is logged only when the state text changes, and checks run at most once per
             // second.
             if (state != demonDiagnosticState)
@@ -391,7 +391,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         var mod = Current;
         var toggle = __instance.GetComponent<ItemToggle>();
         if (!mod || !toggle || !toggle.toggleState ||
-            !mod.DemonUseBlocked(toggle, EV<int>(toggle, "playerTogglePhotonID"))) return true;
+            !mod.DemonUseBlocked(toggle, FieldValue<int>(toggle, "playerTogglePhotonID"))) return true;
         // The pack is switched back off before its Update can proceed.
         toggle.ToggleItem(false, -1);
         return false;
@@ -399,26 +399,26 @@ public sealed partial class Plugin : BaseUnityPlugin
 
     void InitializeDemonAdditions()
     {
-        EM(typeof(PunManager), "UpdateEnergyRightAway");
-        EF(typeof(PlayerController), "EnergyStart");
-        demonPatches.Patch(EM(typeof(PlayerController), "Awake"),
+        RequiredMethod(typeof(PunManager), "UpdateEnergyRightAway");
+        RequiredField(typeof(PlayerController), "EnergyStart");
+        demonPatches.Patch(RequiredMethod(typeof(PlayerController), "Awake"),
             new HarmonyMethod(typeof(Plugin), "DemonControllerAwakeBefore") { priority = Priority.First });
-        EF(typeof(RoomVolumeCheck), "inTruck");
-        EF(typeof(ItemToggle), "playerTogglePhotonID");
+        RequiredField(typeof(RoomVolumeCheck), "inTruck");
+        RequiredField(typeof(ItemToggle), "playerTogglePhotonID");
         foreach (var name in new[] { "ToggleItem", "ToggleItemRPC" })
-            demonPatches.Patch(EM(typeof(ItemToggle), name),
+            demonPatches.Patch(RequiredMethod(typeof(ItemToggle), name),
                 new HarmonyMethod(typeof(Plugin), "DemonToggleBefore") { priority = Priority.First });
-        demonPatches.Patch(EM(typeof(ItemEquippable), "RPC_RequestEquip"),
+        demonPatches.Patch(RequiredMethod(typeof(ItemEquippable), "RPC_RequestEquip"),
             new HarmonyMethod(typeof(Plugin), "DemonEquipBefore") { priority = Priority.First });
-        demonPatches.Patch(EM(typeof(ItemHealthPack), "Update"),
+        demonPatches.Patch(RequiredMethod(typeof(ItemHealthPack), "Update"),
             new HarmonyMethod(typeof(Plugin), "DemonHealthPackBefore") { priority = Priority.First });
     }
 
     void InitializeDemonHold()
     {
-        demonPatches.Patch(EM(typeof(EnemyRigidbody), "FixedUpdate"), postfix:
+        demonPatches.Patch(RequiredMethod(typeof(EnemyRigidbody), "FixedUpdate"), postfix:
             new HarmonyMethod(typeof(Plugin), "DemonEnemyPhysicsAfter"));
-        demonPatches.Patch(EM(typeof(EnemyStateStunned), "Update"),
+        demonPatches.Patch(RequiredMethod(typeof(EnemyStateStunned), "Update"),
             new HarmonyMethod(typeof(Plugin), "DemonStunBefore"),
             new HarmonyMethod(typeof(Plugin), "DemonStunAfter"));
     }

@@ -67,31 +67,31 @@ namespace GuestMedic
             dragonCarrierRadius = radius;
         }
 
-        private static FieldInfo EF(Type type, string name)
+        private static FieldInfo RequiredField(Type type, string name)
         {
             // A missing member throws instead of returning null.
             return AccessTools.Field(type, name) ?? throw new MissingFieldException(type.Name, name);
         }
 
-        private static MethodInfo EM(Type type, string name)
+        private static MethodInfo RequiredMethod(Type type, string name)
         {
             return AccessTools.Method(type, name) ?? throw new MissingMethodException(type.Name, name);
         }
 
-        private static T EV<T>(object obj, string name)
+        private static T FieldValue<T>(object obj, string name)
         {
             // The field is resolved on the runtime type of obj, so obj must not be null.
-            return (T)EF(obj.GetType(), name).GetValue(obj);
+            return (T)RequiredField(obj.GetType(), name).GetValue(obj);
         }
 
-        private static void ES(object obj, string name, object value)
+        private static void SetFieldValue(object obj, string name, object value)
         {
-            EF(obj.GetType(), name).SetValue(obj, value);
+            RequiredField(obj.GetType(), name).SetValue(obj, value);
         }
 
-        private static object EC(object obj, string name, params object[] args)
+        private static object CallMethod(object obj, string name, params object[] args)
         {
-            return EM(obj.GetType(), name).Invoke(obj, args);
+            return RequiredMethod(obj.GetType(), name).Invoke(obj, args);
         }
 
         /// <summary>
@@ -115,11 +115,11 @@ namespace GuestMedic
                 // Every reflected member is resolved before the Harmony instance exists, so a
                 // missing one throws before any patch is applied.
                 foreach (var name in new[] { "StartAbsorb", "UpdateValue", "ExtractionPointCheck", "OnObjectsFound", "OnExtracted", "TriggerExtracting" })
-                    EM(typeof(ItemValuableBox), name);
+                    RequiredMethod(typeof(ItemValuableBox), name);
                 foreach (var name in new[] { "activeAbsorptions", "insidePoint", "valueLimit", "extractionValue" })
-                    EF(typeof(ItemValuableBox), name);
+                    RequiredField(typeof(ItemValuableBox), name);
                 foreach (var name in new[] { "currentState", "hurtColliders", "hurtColliderMain", "extractionArea", "roomVolume", "isShop", "tubeHit", "extractionTube", "tubeStartPosition" })
-                    EF(typeof(ExtractionPoint), name);
+                    RequiredField(typeof(ExtractionPoint), name);
                 ValidateEaterExtractionPoints();
                 eaterPatches = new Harmony("Guest-Role.Eater");
                 Hook(typeof(ItemValuableBox), "ExtractionPointCheck", "AllowBox", null);
@@ -178,7 +178,7 @@ namespace GuestMedic
                 // value stops counting. A failure here only warns, so destruction still happens.
                 try
                 {
-                    EC(eaterBox, "RemoveFromExtractionHaul");
+                    CallMethod(eaterBox, "RemoveFromExtractionHaul");
                     SetEaterValue(0);
                 }
                 catch (Exception error)
@@ -266,7 +266,7 @@ namespace GuestMedic
             if (!eaterCarrier && !eaterExtracting) CreateEaterCarrier();
             // The carrier is not touched until 0.6 s after spawn and until its PhysGrabObject
             // reports spawned.
-            if (!eaterCarrier || Time.time < eaterReadyAt || !EV<bool>(eaterPhys, "spawned")) return;
+            if (!eaterCarrier || Time.time < eaterReadyAt || !FieldValue<bool>(eaterPhys, "spawned")) return;
             // The overrides last 0.5 s, so they are renewed every tick. Colliders and vehicles are
             // disabled again each tick so the hidden carrier never collides or drives.
             eaterPhys.OverrideKinematic(.5f);
@@ -275,7 +275,7 @@ namespace GuestMedic
                 collider.enabled = false;
             foreach (var vehicle in eaterCarrier.GetComponentsInChildren<ItemVehicle>(true))
                 vehicle.enabled = false;
-            var active = EV<IList>(eaterBox, "activeAbsorptions");
+            var active = FieldValue<IList>(eaterBox, "activeAbsorptions");
             // Once the absorb window has passed and no absorption is active, the eating player is
             // released, and MoveEaterCarrier then parks the carrier.
             if (active.Count == 0 && eaterAbsorbUntil > 0f && Time.time >= eaterAbsorbUntil)
@@ -304,7 +304,7 @@ namespace GuestMedic
             get
             {
                 return AssetManager.instance
-                    ? EV<Vector3>(AssetManager.instance, "physDisabledPosition")
+                    ? FieldValue<Vector3>(AssetManager.instance, "physDisabledPosition")
                     : new Vector3(0f, -1000f, 0f);
             }
         }
@@ -327,8 +327,8 @@ namespace GuestMedic
             eaterPhys.OverrideDeactivate(2f);
             // Raising the native limit to int.MaxValue keeps it from capping the stored balance,
             // which is an int.
-            ES(eaterBox, "valueLimit", (float)int.MaxValue);
-            var checker = EV<PhysGrabObjectComponentInsideBoxChecker>(eaterBox, "boxChecker");
+            SetFieldValue(eaterBox, "valueLimit", (float)int.MaxValue);
+            var checker = FieldValue<PhysGrabObjectComponentInsideBoxChecker>(eaterBox, "boxChecker");
             if (checker) checker.enabled = false;
             foreach (var vehicle in eaterCarrier.GetComponentsInChildren<ItemVehicle>(true))
                 vehicle.enabled = false;
@@ -347,13 +347,13 @@ namespace GuestMedic
             // This flag marks writes made here, so the UpdateValue hook can tell them apart from
             // native updates. Finally clears it even if the invoke throws.
             eaterValueWrite = true;
-            try { EC(eaterBox, "UpdateValue", (float)value); }
+            try { CallMethod(eaterBox, "UpdateValue", (float)value); }
             finally { eaterValueWrite = false; }
         }
 
         private void EaterBoxRpc(string name)
         {
-            var view = EV<PhotonView>(eaterBox, "photonView");
+            var view = FieldValue<PhotonView>(eaterBox, "photonView");
             if (!view) throw new InvalidOperationException("Eater storage view is not ready.");
             // This invokes the RPC by name on the box's view for all clients, with no arguments.
             bomberRpc.Invoke(view, new object[] { name, RpcTarget.All, Array.Empty<object>() });
@@ -390,10 +390,10 @@ namespace GuestMedic
             if (!held) return;
             var physObject = held ? held.GetComponentInParent<PhysGrabObject>() : null;
             var value = physObject ? physObject.GetComponent<ValuableObject>() : null;
-            if (!value || physObject == eaterPhys || EV<bool>(physObject, "dead") || !EaterRules.Fits((int)value.volumeType)) return;
+            if (!value || physObject == eaterPhys || FieldValue<bool>(physObject, "dead") || !EaterRules.Fits((int)value.volumeType)) return;
             var view = physObject.GetComponent<PhotonView>();
             if (SemiFunc.IsMultiplayer() && (!view || view.ViewID <= 0)) return;
-            float cost = EV<float>(value, "dollarValueCurrent");
+            float cost = FieldValue<float>(value, "dollarValueCurrent");
             // The value must be finite, non-negative and below int.MaxValue so the cast cannot
             // overflow. The cast truncates: 1234.9 becomes 1234.
             if (float.IsNaN(cost) || float.IsInfinity(cost) || cost < 0f || cost >= int.MaxValue) return;
@@ -401,7 +401,7 @@ namespace GuestMedic
             // The instance id is the claim key passed to CanCredit and Credit.
             int claimed = physObject.GetInstanceID();
             // Nothing is eaten while another player's grabber also holds the object.
-            if (EV<List<PhysGrabber>>(physObject, "playerGrabbing")
+            if (FieldValue<List<PhysGrabber>>(physObject, "playerGrabbing")
                     .Any(g => g && g != player.physGrabber))
                 return;
             if (eaterRules.ExceedsCapacity(eaterSelected, amount))
@@ -417,10 +417,10 @@ namespace GuestMedic
             eaterAbsorbUntil = Time.time + .8f;
             MoveEaterCarrier();
             NativeRoleRpc.Send(eaterCarrier, "SetPositionRPC", RpcTarget.All, eaterPhys.transform.position, Quaternion.identity);
-            EC(eaterBox, "StartAbsorb", physObject);
+            CallMethod(eaterBox, "StartAbsorb", physObject);
             // Credit is applied only after the native box accepted the absorption. The throw stops
             // the eater through EaterSafely without crediting.
-            if (EV<IList>(eaterBox, "activeAbsorptions").Count == 0)
+            if (FieldValue<IList>(eaterBox, "activeAbsorptions").Count == 0)
                 throw new InvalidOperationException("Native absorption was not accepted.");
             eaterRules.Credit(eaterSelected, claimed, amount);
             SetEaterValue(eaterRules.Balance(eaterSelected));
@@ -436,9 +436,9 @@ namespace GuestMedic
         {
             // Shop points never count as inside. roomVolume is preferred, with extractionArea as
             // the fallback.
-            if (!point || !player || EV<bool>(point, "isShop")) return false;
-            var room = EV<GameObject>(point, "roomVolume");
-            if (!room) room = EV<GameObject>(point, "extractionArea");
+            if (!point || !player || FieldValue<bool>(point, "isShop")) return false;
+            var room = FieldValue<GameObject>(point, "roomVolume");
+            if (!room) room = FieldValue<GameObject>(point, "extractionArea");
             if (!room) return false;
             var playerPosition = player.transform.position + Vector3.up * .1f;
             foreach (var volume in room.GetComponentsInChildren<BoxCollider>(true))
@@ -457,13 +457,13 @@ namespace GuestMedic
         private static bool EaterDanger(ExtractionPoint point)
         {
             return point
-                && ((EV<GameObject>(point, "hurtColliderMain")?.activeInHierarchy ?? false)
-                    || (EV<GameObject>(point, "hurtColliders")?.activeInHierarchy ?? false));
+                && ((FieldValue<GameObject>(point, "hurtColliderMain")?.activeInHierarchy ?? false)
+                    || (FieldValue<GameObject>(point, "hurtColliders")?.activeInHierarchy ?? false));
         }
 
         private static int EaterPointState(ExtractionPoint point)
         {
-            return Convert.ToInt32(EF(typeof(ExtractionPoint), "currentState").GetValue(point));
+            return Convert.ToInt32(RequiredField(typeof(ExtractionPoint), "currentState").GetValue(point));
         }
 
         private void SyncEaterHaul(PlayerAvatar player)
@@ -477,7 +477,7 @@ namespace GuestMedic
                 desired = EaterInsideActiveExtraction(player);
             // The native add or remove is called only on a change of link state.
             if (desired == eaterLinked) return;
-            EC(eaterBox, desired ? "AddToExtractionHaul" : "RemoveFromExtractionHaul");
+            CallMethod(eaterBox, desired ? "AddToExtractionHaul" : "RemoveFromExtractionHaul");
             eaterLinked = desired;
         }
         private bool EaterRevivalPending(PlayerAvatar player) { return eaterRecovery?.Died == true && eaterRecovery.Player == player; }
@@ -496,7 +496,7 @@ namespace GuestMedic
             if (eaterExtracting)
             {
                 eaterLockedValue = value;
-                if (eaterBox) ES(eaterBox, "extractionValue", (float)value);
+                if (eaterBox) SetFieldValue(eaterBox, "extractionValue", (float)value);
             }
             SetEaterValue(value);
             Logger.LogInfo("Eater death: remaining stored value $" + value);
@@ -524,7 +524,7 @@ namespace GuestMedic
                 if (!go || !go.activeInHierarchy) continue;
                 var point = go.GetComponent<ExtractionPoint>();
                 if (!point || !EaterRules.HaulState(EaterPointState(point))) continue;
-                var room = EV<GameObject>(point, "roomVolume");
+                var room = FieldValue<GameObject>(point, "roomVolume");
                 if (room && room.activeInHierarchy && EaterInside(point, player)) return true;
             }
             return false;
@@ -532,7 +532,7 @@ namespace GuestMedic
 
         private void ObserveEaterPoint(ExtractionPoint point)
         {
-            if (!EaterActive || !point || EaterPointState(point) != 6 || EV<bool>(point, "isShop")) return;
+            if (!EaterActive || !point || EaterPointState(point) != 6 || FieldValue<bool>(point, "isShop")) return;
             var player = EaterPlayer();
             if (!player) return;
             // Recovery starts the first time the usable player is seen inside a point in state 6.
@@ -544,7 +544,7 @@ namespace GuestMedic
             if (native.CanUse(player))
             {
                 // Leaving the point without a tube hit abandons recovery.
-                if (!EaterInside(point, player) && !EV<bool>(point, "tubeHit")) { eaterRecovery = null; SyncEaterHaul(player); return; }
+                if (!EaterInside(point, player) && !FieldValue<bool>(point, "tubeHit")) { eaterRecovery = null; SyncEaterHaul(player); return; }
                 recovery.Position = player.transform.position;
             }
             if (EaterDanger(point)) recovery.LastDanger = Time.timeAsDouble;

@@ -563,7 +563,7 @@ namespace GuestMedic
             try
             {
                 foreach (string name in new[] { "inThisWalkie", "cameraPosition", "disabled", "otherWalkie" })
-                    EF(typeof(ItemWalkieTalkie), name);
+                    RequiredField(typeof(ItemWalkieTalkie), name);
                 influencerPatches = new Harmony("Guest-Role.influencer");
                 InitializeInfluencerEquipment();
                 InitializeInfluencerAI();

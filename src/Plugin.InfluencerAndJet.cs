@@ -26,11 +26,11 @@ namespace GuestMedic
                 ResetInfluencerStamina();
                 return;
             }
-            var voice = EV<bool>(influencerOwner, "voiceChatFetched")
-                ? EV<PlayerVoiceChat>(influencerOwner, "voiceChat") : null;
+            var voice = FieldValue<bool>(influencerOwner, "voiceChatFetched")
+                ? FieldValue<PlayerVoiceChat>(influencerOwner, "voiceChat") : null;
             // With no fetched voice chat the loudness is 0, so Take sees silence and no pulse
             // fires.
-            var loudness = voice ? EV<float>(voice, "clipLoudnessNoTTS") : 0f;
+            var loudness = voice ? FieldValue<float>(voice, "clipLoudnessNoTTS") : 0f;
             if (influencerStaminaVoice.Take(Time.timeAsDouble, loudness))
                 RefillInfluencerAllies(influencerOwner);
         }
@@ -43,12 +43,12 @@ namespace GuestMedic
             foreach (var item in influencerWalkies)
             {
                 var walkie = item?.Object ? item.Object.GetComponent<ItemWalkieTalkie>() : null;
-                if (!walkie || !walkie.gameObject.activeInHierarchy || EV<bool>(walkie, "disabled"))
+                if (!walkie || !walkie.gameObject.activeInHierarchy || FieldValue<bool>(walkie, "disabled"))
                     continue;
-                if (EV<PlayerAvatar>(walkie, "inThisWalkie") != owner ||
-                    !EV<ItemWalkieTalkie>(walkie, "otherWalkie"))
+                if (FieldValue<PlayerAvatar>(walkie, "inThisWalkie") != owner ||
+                    !FieldValue<ItemWalkieTalkie>(walkie, "otherWalkie"))
                     continue;
-                var phys = EV<PhysGrabObject>(walkie, "physGrabObject");
+                var phys = FieldValue<PhysGrabObject>(walkie, "physGrabObject");
                 return phys ? phys.centerPoint : walkie.transform.position;
             }
             return null;
@@ -118,7 +118,7 @@ namespace GuestMedic
                             i.prefab.IsValid() && i.prefab.Prefab && i.prefab.Prefab.GetComponent<ItemDrone>());
                     if (!item) throw new InvalidOperationException("Native drone effect prefab missing.");
                     // The carrier is parked at the physics-disabled position, away from play.
-                    var emitter = NetworkPrefabs.SpawnNetworkPrefab(item.prefab, EV<Vector3>(AssetManager.instance,
+                    var emitter = NetworkPrefabs.SpawnNetworkPrefab(item.prefab, FieldValue<Vector3>(AssetManager.instance,
                         "physDisabledPosition"), Quaternion.identity);
                     if (!emitter) throw new InvalidOperationException("Native drone effect carrier failed to spawn.");
                     influencerTeleportEmitter = MakeInfluencerItem(emitter);
@@ -139,7 +139,7 @@ namespace GuestMedic
                 // Not ready yet is not a failure; the caller just tries again later.
                 if (Time.timeAsDouble < current.ReadyAt)
                     return false;
-                if (!current.Phys || !current.Phys.rb || !EV<GameObject>(influencerTeleportDrone, "teleportParticles"))
+                if (!current.Phys || !current.Phys.rb || !FieldValue<GameObject>(influencerTeleportDrone, "teleportParticles"))
                 {
                     // Components still missing 3 s after ReadyAt count as a failure and latch the
                     // effect off.
@@ -169,7 +169,7 @@ namespace GuestMedic
             if (influencerTeleportFailed || !influencerTeleportDrone) return;
             try
             {
-                EM(typeof(ItemDrone), "TeleportEffect").Invoke(influencerTeleportDrone, new object[] { from, to });
+                RequiredMethod(typeof(ItemDrone), "TeleportEffect").Invoke(influencerTeleportDrone, new object[] { from, to });
             }
             catch (Exception e)
             {
@@ -189,11 +189,11 @@ namespace GuestMedic
         }
         void UpdateInfluencerVoice()
         {
-            if (!influencerOwner || !EV<bool>(influencerOwner, "voiceChatFetched")) return;
-            var voice = EV<PlayerVoiceChat>(influencerOwner, "voiceChat");
+            if (!influencerOwner || !FieldValue<bool>(influencerOwner, "voiceChatFetched")) return;
+            var voice = FieldValue<PlayerVoiceChat>(influencerOwner, "voiceChat");
             if (voice)
-                influencerVoice.Observe(Time.timeAsDouble, EV<float>(voice, "clipLoudnessNoTTS"),
-                    EV<float>(voice, "clipLoudnessTTS"));
+                influencerVoice.Observe(Time.timeAsDouble, FieldValue<float>(voice, "clipLoudnessNoTTS"),
+                    FieldValue<float>(voice, "clipLoudnessTTS"));
         }
         bool IsJetBlower(PlayerAvatar p) =>
             DragonAuthority && p && dragonSelected != null && native.Id(p) == dragonSelected;
@@ -461,9 +461,9 @@ namespace GuestMedic
         void InitializeJetCooldown()
         {
             foreach (var method in new[] { "ChangeLevel", "RestartScene", "ResetProgress" })
-                dragonPatches.Patch(EM(typeof(RunManager), method),
+                dragonPatches.Patch(RequiredMethod(typeof(RunManager), method),
                     new HarmonyMethod(typeof(Plugin), "JetLeaving"));
-            dragonPatches.Patch(EM(typeof(SemiFunc), "OnSceneSwitch"),
+            dragonPatches.Patch(RequiredMethod(typeof(SemiFunc), "OnSceneSwitch"),
                 new HarmonyMethod(typeof(Plugin), "JetLeaving"));
         }
         static void JetLeaving()
@@ -481,15 +481,15 @@ namespace GuestMedic
         void InitializeJetFlight()
         {
             foreach (var name in new[] { "tumbleOverrideTimer", "tumbleStunTimer", "isTumbling" })
-                EF(typeof(PlayerTumble), name);
-            EF(typeof(PlayerTumble), "playerAvatar");
-            EF(typeof(PlayerAvatar), "isGrounded");
-            EF(typeof(PlayerAvatar), "rbVelocityRaw");
-            dragonPatches.Patch(EM(typeof(PlayerTumble), "TumbleSet"),
+                RequiredField(typeof(PlayerTumble), name);
+            RequiredField(typeof(PlayerTumble), "playerAvatar");
+            RequiredField(typeof(PlayerAvatar), "isGrounded");
+            RequiredField(typeof(PlayerAvatar), "rbVelocityRaw");
+            dragonPatches.Patch(RequiredMethod(typeof(PlayerTumble), "TumbleSet"),
                 new HarmonyMethod(typeof(Plugin), "JetTumbleEntryBefore"));
-            dragonPatches.Patch(EM(typeof(PlayerTumble), "FixedUpdate"),
+            dragonPatches.Patch(RequiredMethod(typeof(PlayerTumble), "FixedUpdate"),
                 postfix: new HarmonyMethod(typeof(Plugin), "JetTumbleFixedAfter"));
-            dragonPatches.Patch(EM(typeof(HurtCollider), "EnemyHurt"),
+            dragonPatches.Patch(RequiredMethod(typeof(HurtCollider), "EnemyHurt"),
                 new HarmonyMethod(typeof(Plugin), "JetNativeTumbleHitBefore"));
         }
         static bool JetEntryEligible(PlayerAvatar owner)
@@ -503,13 +503,13 @@ namespace GuestMedic
             if (!p || !p.DragonAuthority || p.dragonSelected == null) return;
             try
             {
-                var owner = EV<PlayerAvatar>(__instance, "playerAvatar");
+                var owner = FieldValue<PlayerAvatar>(__instance, "playerAvatar");
                 if (!owner || p.native.Id(owner) != p.dragonSelected) return;
                 // A false argument ends the burst. A true one only starts a burst when not already
                 // tumbling, and counts as eligible only with an angry expression and passing entry
                 // rules.
                 if (!__0) p.jetBurst.Observe(false, Time.timeAsDouble, true);
-                else if (!EV<bool>(__instance, "isTumbling"))
+                else if (!FieldValue<bool>(__instance, "isTumbling"))
                     p.jetBurst.Observe(true, Time.timeAsDouble,
                         p.AngryExpression(owner) && JetEntryEligible(owner));
             }
@@ -522,14 +522,14 @@ namespace GuestMedic
         }
         bool EnsureJetBody(PlayerAvatar owner)
         {
-            var tumble = EV<PlayerTumble>(owner, "tumble");
+            var tumble = FieldValue<PlayerTumble>(owner, "tumble");
             var body = tumble ? tumble.GetComponent<PhysGrabObject>() : null;
             // No flight while the body is grabbed, stunned or under an override longer than 0.21
             // s.
             if (!tumble || !body || !body.rb || body.playerGrabbing.Count > 0 ||
-                EV<float>(tumble, "tumbleStunTimer") > 0f || EV<float>(tumble, "tumbleOverrideTimer") > .21f)
+                FieldValue<float>(tumble, "tumbleStunTimer") > 0f || FieldValue<float>(tumble, "tumbleOverrideTimer") > .21f)
                 return false;
-            if (!EV<bool>(owner, "isTumbling") || !EV<bool>(tumble, "isTumbling")) return false;
+            if (!FieldValue<bool>(owner, "isTumbling") || !FieldValue<bool>(tumble, "isTumbling")) return false;
             // A different tumble means a new body: the old flight is stopped before switching.
             if (jetTumble != tumble)
             {

@@ -52,7 +52,7 @@ namespace GuestMedic
                 foreach (KataItem item in influencerWalkies)
                 {
                     var walkie = item?.Object ? item.Object.GetComponent<ItemWalkieTalkie>() : null;
-                    if (!walkie || EV<bool>(walkie, "disabled") || !ReferenceEquals(EV<PlayerAvatar>(walkie, "inThisWalkie"), influencerOwner) || !EV<ItemWalkieTalkie>(walkie, "otherWalkie")) continue;
+                    if (!walkie || FieldValue<bool>(walkie, "disabled") || !ReferenceEquals(FieldValue<PlayerAvatar>(walkie, "inThisWalkie"), influencerOwner) || !FieldValue<ItemWalkieTalkie>(walkie, "otherWalkie")) continue;
                     remote = walkie;
                     break;
                 }
@@ -144,7 +144,7 @@ namespace GuestMedic
                 return false;
             var parent = enemy.GetComponentInParent<EnemyParent>();
             return parent && (bool)agentEnemySpawned.GetValue(parent) &&
-                (!EV<bool>(enemy, "HasHealth") || ZombieEnemyAlive(EV<EnemyHealth>(enemy, "Health")));
+                (!FieldValue<bool>(enemy, "HasHealth") || ZombieEnemyAlive(FieldValue<EnemyHealth>(enemy, "Health")));
         }
         private void ClearInfluencerConnection()
         {
@@ -154,8 +154,8 @@ namespace GuestMedic
         }
         private InfluencerTarget CreateInfluencerTarget(Enemy enemy)
         {
-            var nav = EV<EnemyNavMeshAgent>(enemy, "NavMeshAgent");
-            var agent = nav ? EV<NavMeshAgent>(nav, "Agent") : null;
+            var nav = FieldValue<EnemyNavMeshAgent>(enemy, "NavMeshAgent");
+            var agent = nav ? FieldValue<NavMeshAgent>(nav, "Agent") : null;
             if (!agent) return null;
             Component controller = null;
             InfluencerController adapter = null;
@@ -180,7 +180,7 @@ namespace GuestMedic
         private bool InfluencerLureActive(Enemy enemy) =>
             InfluencerAuthority && mapReady && Time.timeScale > 0f &&
             influencerRemote && influencerOwner && native.CanUse(influencerOwner) && influencerVoice.Active(Time.timeAsDouble) &&
-            !EV<bool>(influencerRemote, "disabled") && ReferenceEquals(EV<PlayerAvatar>(influencerRemote, "inThisWalkie"), influencerOwner) &&
+            !FieldValue<bool>(influencerRemote, "disabled") && ReferenceEquals(FieldValue<PlayerAvatar>(influencerRemote, "inThisWalkie"), influencerOwner) &&
             enemy && influencerTargets.ContainsKey(enemy) && InfluencerEnemyAlive(enemy) &&
             !InfluencerDamageImmune(enemy);
         private bool InfluencerControls(Enemy enemy) => InfluencerLureActive(enemy) && !enemy.IsStunned();
@@ -246,7 +246,7 @@ namespace GuestMedic
             if (!agent) return;
             // The game's agent disable timer is zeroed on every drive so the agent stays enabled
             // while lured.
-            EF(typeof(EnemyNavMeshAgent), "DisableTimer").SetValue(target.Nav, 0f);
+            RequiredField(typeof(EnemyNavMeshAgent), "DisableTimer").SetValue(target.Nav, 0f);
             if (!agent.enabled) agent.enabled = true;
             if (!agent.isOnNavMesh) return;
             var distance = Vector3.Distance(agent.transform.position, target.Destination);
@@ -266,11 +266,11 @@ namespace GuestMedic
                 InfluencerSetState(target, walk);
             }
             enemy.CurrentState = EnemyState.Investigate;
-            EF(typeof(EnemyNavMeshAgent), "StopTimer").SetValue(target.Nav, 0f);
+            RequiredField(typeof(EnemyNavMeshAgent), "StopTimer").SetValue(target.Nav, 0f);
             agent.stoppingDistance = 0.1f;
             // Floors keep a lured enemy moving: at least 0.8 speed and 4 acceleration.
-            agent.speed = Mathf.Max(0.8f, EV<float>(target.Nav, "DefaultSpeed"));
-            agent.acceleration = Mathf.Max(4f, EV<float>(target.Nav, "DefaultAcceleration"));
+            agent.speed = Mathf.Max(0.8f, FieldValue<float>(target.Nav, "DefaultSpeed"));
+            agent.acceleration = Mathf.Max(4f, FieldValue<float>(target.Nav, "DefaultAcceleration"));
             agent.isStopped = target.Arrived;
             if (target.Arrived) { agent.velocity = Vector3.zero; return; }
             // Re-path only when the goal moved more than 0.1 units (squared 0.01) or the path was
@@ -307,7 +307,7 @@ namespace GuestMedic
         }
         private void InitializeInfluencerDamage()
         {
-            EF(typeof(EnemyHealth), "healthCurrent"); EF(typeof(EnemyHealth), "enemy");
+            RequiredField(typeof(EnemyHealth), "healthCurrent"); RequiredField(typeof(EnemyHealth), "enemy");
             influencerPatches.Patch(AccessTools.Method(typeof(EnemyHealth), "Hurt", new[] { typeof(int), typeof(Vector3) }),
                 prefix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerDamageBefore)),
                 finalizer: new HarmonyMethod(typeof(Plugin), nameof(InfluencerDamageAfter)));
@@ -329,13 +329,13 @@ namespace GuestMedic
             __state = null;
             var plugin = Current;
             if (!plugin || !plugin.InfluencerAuthority || !__instance) return;
-            var enemy = EV<Enemy>(__instance, "enemy");
+            var enemy = FieldValue<Enemy>(__instance, "enemy");
             if (!enemy || !plugin.InfluencerLureActive(enemy) || !plugin.influencerTargets.TryGetValue(enemy, out var target))
                 return;
             __state = new InfluencerDamageFrame
             {
                 Plugin = plugin, Enemy = enemy, Target = target,
-                Health = plugin.influencerDamageWindows.Begin(__instance, EV<int>(__instance, "healthCurrent"))
+                Health = plugin.influencerDamageWindows.Begin(__instance, FieldValue<int>(__instance, "healthCurrent"))
             };
         }
         /// <summary>
@@ -351,7 +351,7 @@ namespace GuestMedic
                 // A hit counts only when End reports a positive value for the window opened in the
                 // prefix. It also needs the enemy to still be held by the same target object. An
                 // enemy released and re-acquired during Hurt must not inherit this hit.
-                if (plugin.influencerDamageWindows.End(__state.Health, __instance ? EV<int>(__instance, "healthCurrent") : 0) <= 0
+                if (plugin.influencerDamageWindows.End(__state.Health, __instance ? FieldValue<int>(__instance, "healthCurrent") : 0) <= 0
                     || !plugin.InfluencerAuthority || !__state.Enemy ||
                     !plugin.influencerTargets.TryGetValue(__state.Enemy, out var current) || !ReferenceEquals(current, __state.Target))
                     return __exception;
@@ -375,12 +375,12 @@ namespace GuestMedic
         private void InitializeInfluencerEquipment()
         {
             InitializeInfluencerPitReturn();
-            influencerPatches.Patch(EM(typeof(ItemWalkieBox), "OutOfStore"),
+            influencerPatches.Patch(RequiredMethod(typeof(ItemWalkieBox), "OutOfStore"),
                 new HarmonyMethod(typeof(Plugin), nameof(InfluencerBoxBefore)),
                 new HarmonyMethod(typeof(Plugin), nameof(InfluencerBoxAfter)));
-            influencerPatches.Patch(EM(typeof(StatsManager), "ItemFetchName"), new HarmonyMethod(typeof(Plugin), nameof(InfluencerFetchName)));
-            influencerPatches.Patch(EM(typeof(StatsManager), "ItemRemove"), new HarmonyMethod(typeof(Plugin), nameof(InfluencerRemoveName)));
-            influencerPatches.Patch(EM(typeof(ItemWalkieTalkie), "UpdateInThisWalkiePlayer"), postfix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerConnectionAfter)));
+            influencerPatches.Patch(RequiredMethod(typeof(StatsManager), "ItemFetchName"), new HarmonyMethod(typeof(Plugin), nameof(InfluencerFetchName)));
+            influencerPatches.Patch(RequiredMethod(typeof(StatsManager), "ItemRemove"), new HarmonyMethod(typeof(Plugin), nameof(InfluencerRemoveName)));
+            influencerPatches.Patch(RequiredMethod(typeof(ItemWalkieTalkie), "UpdateInThisWalkiePlayer"), postfix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerConnectionAfter)));
         }
         private static void InfluencerConnectionAfter(ItemWalkieTalkie __instance, PlayerAvatar __0)
         {
@@ -426,7 +426,7 @@ namespace GuestMedic
             {
                 var packaged = influencerBox?.Object ? influencerBox.Object.GetComponent<ItemWalkieBox>() : null;
                 if (!packaged) throw new InvalidOperationException("Dedicated Walkies box disappeared before pair creation; automatic retries disabled.");
-                EM(typeof(ItemWalkieBox), "OutOfStore").Invoke(packaged, null);
+                RequiredMethod(typeof(ItemWalkieBox), "OutOfStore").Invoke(packaged, null);
             }
             // Floor delivery is re-checked only until the first walkie is presented. After that it
             // can only switch on, never off.

@@ -59,9 +59,9 @@ public sealed partial class Plugin : BaseUnityPlugin
         foreach (KataItem item in influencerWalkies)
         {
             ItemWalkieTalkie walkie = item?.Object == null ? null : item.Object.GetComponent<ItemWalkieTalkie>();
-            if (walkie != null && EV<PlayerAvatar>(walkie, "inThisWalkie") != null && SemiFunc.IsMasterClientOrSingleplayer())
+            if (walkie != null && FieldValue<PlayerAvatar>(walkie, "inThisWalkie") != null && SemiFunc.IsMasterClientOrSingleplayer())
             {
-                try { EM(typeof(ItemWalkieTalkie), "UpdateInThisWalkiePlayer").Invoke(walkie, new object[] { null }); }
+                try { RequiredMethod(typeof(ItemWalkieTalkie), "UpdateInThisWalkiePlayer").Invoke(walkie, new object[] { null }); }
                 catch (Exception e) { Logger.LogWarning("Influencer disconnect cleanup: " + e.GetBaseException().Message); }
             }
         }
@@ -76,7 +76,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     /// game state.
     /// </summary>
     private bool InfluencerFollowReady => InfluencerAuthority && influencerSelected != null && mapReady && Time.timeScale > 0f && GameDirector.instance && GameDirector.instance.currentState == GameDirector.gameState.Main;
-    private void InitializeInfluencerFollow() { InitializeInfluencerFollowImpact(); influencerPatches.Patch(EM(typeof(PhysGrabObject), "Throw"), prefix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerFollowThrowBefore))); influencerPatches.Patch(EM(typeof(PhysGrabObject), "GrabLinkRPC"), postfix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerFollowGrabRpc))); influencerPatches.Patch(EM(typeof(PhysGrabObject), "GrabStarted"), postfix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerFollowSoloGrab))); influencerPatches.Patch(EM(typeof(ItemWalkieTalkie), "FixedUpdate"), prefix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerFollowFixedBefore))); }
+    private void InitializeInfluencerFollow() { InitializeInfluencerFollowImpact(); influencerPatches.Patch(RequiredMethod(typeof(PhysGrabObject), "Throw"), prefix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerFollowThrowBefore))); influencerPatches.Patch(RequiredMethod(typeof(PhysGrabObject), "GrabLinkRPC"), postfix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerFollowGrabRpc))); influencerPatches.Patch(RequiredMethod(typeof(PhysGrabObject), "GrabStarted"), postfix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerFollowSoloGrab))); influencerPatches.Patch(RequiredMethod(typeof(ItemWalkieTalkie), "FixedUpdate"), prefix: new HarmonyMethod(typeof(Plugin), nameof(InfluencerFollowFixedBefore))); }
 
     /// <summary>
     /// Only ready, presented walkies with a live object can follow.
@@ -102,9 +102,9 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (!InfluencerFollowReady || InfluencerFollowItem(phys) == null || grab == null || grab.playerAvatar == null || !native.CanUse(grab.playerAvatar)) return;
         InfluencerFollower state = FollowState(phys);
         ItemWalkieTalkie walkie = phys.GetComponent<ItemWalkieTalkie>();
-        ItemWalkieTalkie other = walkie == null ? null : EV<ItemWalkieTalkie>(walkie, "otherWalkie");
+        ItemWalkieTalkie other = walkie == null ? null : FieldValue<ItemWalkieTalkie>(walkie, "otherWalkie");
         // A player who is in the linked walkie can't start a follow by grabbing this one.
-        if (other != null && EV<PlayerAvatar>(other, "inThisWalkie") == grab.playerAvatar) { StopInfluencerFollower(state); state.Gesture.Reset(); return; }
+        if (other != null && FieldValue<PlayerAvatar>(other, "inThisWalkie") == grab.playerAvatar) { StopInfluencerFollower(state); state.Gesture.Reset(); return; }
         if (!state.Gesture.Begin(grab.GetInstanceID(), revision, Time.timeAsDouble)) return;
         StopInfluencerFollower(state); state.InputGrabber = grab;
         // Two players holding the same walkie cancel the gesture.
@@ -115,7 +115,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         if (grab == null || grab.playerAvatar == null || state.InputGrabber != grab) return;
         float playerY = grab.playerAvatar.transform.position.y;
-        Vector3 pullerPosition = EV<Vector3>(grab, "physGrabPointPullerPosition");
+        Vector3 pullerPosition = FieldValue<Vector3>(grab, "physGrabPointPullerPosition");
         state.Gesture.Observe(grab.GetInstanceID(), pullerPosition.y - playerY, phys.centerPoint.y - playerY, Time.timeAsDouble);
     }
     private void ObserveInfluencerFollowRelease(PhysGrabObject phys, PhysGrabber grab)
@@ -124,13 +124,13 @@ public sealed partial class Plugin : BaseUnityPlugin
         InfluencerFollower state = FollowState(phys);
         // A throw can arrive before any grab was observed, so the grab is recorded here with the
         // current revision first.
-        if (state.InputGrabber != grab) ObserveInfluencerFollowGrab(phys, grab, EV<int>(grab, "grabRevision"));
+        if (state.InputGrabber != grab) ObserveInfluencerFollowGrab(phys, grab, FieldValue<int>(grab, "grabRevision"));
         if (state.InputGrabber != grab) return;
         if (phys.playerGrabbing.Any(g => g != null && g != grab && g.grabbed && InfluencerHeldObject(g) == phys)) { StopInfluencerFollower(state); state.Gesture.Reset(); return; }
         SampleInfluencerFollowMotion(phys, state, grab);
         UpdateInfluencerFollowContact(phys, state, grab, true);
         Transform point = grab.physGrabPoint;
-        Vector3 local = EV<Vector3>(grab, "physGrabPointPullerPosition") - (point == null ? phys.centerPoint : point.position);
+        Vector3 local = FieldValue<Vector3>(grab, "physGrabPointPullerPosition") - (point == null ? phys.centerPoint : point.position);
         if (!state.Gesture.Release(grab.GetInstanceID(), local.y, local.magnitude, Time.timeAsDouble)) return;
         // A recent contact with a usable player makes that player the target; otherwise the
         // thrower becomes it. Following starts no sooner than .10 s later.
@@ -148,7 +148,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private static PhysGrabObject InfluencerHeldObject(PhysGrabber grab)
     {
         if (grab == null) return null;
-        PhysGrabObject value = EV<PhysGrabObject>(grab, "grabbedPhysGrabObject");
+        PhysGrabObject value = FieldValue<PhysGrabObject>(grab, "grabbedPhysGrabObject");
         return value == null && grab.grabbedObjectTransform != null ? grab.grabbedObjectTransform.GetComponentInParent<PhysGrabObject>() : value;
     }
     private static void InfluencerFollowGrabRpc(PhysGrabObject __instance, int __0, int __5, PhotonMessageInfo __6)
@@ -161,7 +161,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // The grab is accepted only if the RPC came from the grabber view's owner, the grabber
             // still holds this object, and its grabRevision matches the RPC's, so stale or forged
             // links are ignored.
-            if (grab == null || !SemiFunc.OwnerOnlyRPC(__6, view) || !grab.grabbed || InfluencerHeldObject(grab) != __instance || EV<int>(grab, "grabRevision") != __5) return;
+            if (grab == null || !SemiFunc.OwnerOnlyRPC(__6, view) || !grab.grabbed || InfluencerHeldObject(grab) != __instance || FieldValue<int>(grab, "grabRevision") != __5) return;
             plugin.ObserveInfluencerFollowGrab(__instance, grab, __5);
         }
         catch (Exception e) { plugin.Logger.LogWarning("Walkie follow grab: " + e.GetBaseException().Message); }
@@ -183,7 +183,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         Plugin plugin = Current;
         if (plugin == null || !SemiFunc.IsMasterClientOrSingleplayer()) return true;
-        PhysGrabObject phys = EV<PhysGrabObject>(__instance, "physGrabObject");
+        PhysGrabObject phys = FieldValue<PhysGrabObject>(__instance, "physGrabObject");
         if (phys == null || !plugin.InfluencerFollowReady || plugin.InfluencerFollowItem(phys) == null) return true;
         InfluencerFollower state = plugin.FollowState(phys);
         try { return !plugin.MoveInfluencerFollower(__instance, phys, state); }
@@ -193,7 +193,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         KataItem item = InfluencerFollowItem(phys);
         // A dead, inactive or equipped walkie stops following.
-        if (!InfluencerFollowReady || item == null || phys.rb == null || EV<bool>(phys, "dead") || !phys.gameObject.activeInHierarchy || (item.Equip != null && item.Equip.IsEquipped()))
+        if (!InfluencerFollowReady || item == null || phys.rb == null || FieldValue<bool>(phys, "dead") || !phys.gameObject.activeInHierarchy || (item.Equip != null && item.Equip.IsEquipped()))
         { StopInfluencerFollower(state); state.Gesture.Reset(); return false; }
         bool grabbed = phys.playerGrabbing.Any(g => g != null && g.grabbed && InfluencerHeldObject(g) == phys);
         if (grabbed)
@@ -202,7 +202,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // More than one holder cancels following outright.
             if (grabbers.Length != 1) { StopInfluencerFollower(state); state.Gesture.Reset(); return false; }
             PhysGrabber grab = grabbers[0];
-            if (state.InputGrabber != grab) ObserveInfluencerFollowGrab(phys, grab, EV<int>(grab, "grabRevision"));
+            if (state.InputGrabber != grab) ObserveInfluencerFollowGrab(phys, grab, FieldValue<int>(grab, "grabRevision"));
             if (state.InputGrabber == grab)
             {
                 SampleInfluencerFollowMotion(phys, state, grab);
@@ -283,7 +283,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // like a drone, weakened to .15 while the target is idle.
             if (distance > 1.8f) { Vector3 plane = UnityEngine.Random.value < .5f ? Vector3.up : Vector3.right; Vector3 arc = Vector3.Cross(-toTarget, plane).normalized; phys.rb.AddForce(arc * (idle ? .15f : 1f), ForceMode.Impulse); }
         }
-        PlayerAvatar holder = EV<PlayerAvatar>(walkie, "inThisWalkie");
+        PlayerAvatar holder = FieldValue<PlayerAvatar>(walkie, "inThisWalkie");
         // A player inside this walkie sets its facing to their camera; otherwise it faces the
         // target.
         Quaternion rotation = holder != null && holder.localCamera != null ? holder.localCamera.transform.rotation : toTarget.sqrMagnitude > .001f ? Quaternion.LookRotation(toTarget.normalized, Vector3.up) : phys.rb.rotation;

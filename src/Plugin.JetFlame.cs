@@ -24,8 +24,8 @@ public sealed partial class Plugin : BaseUnityPlugin
             Transform hand=BatteryHandOrigin(owner);if(!hand)return false;
 
             SlowProjectile script=prefab.Prefab.GetComponent<SlowProjectile>();
-            GameObject hitCarrier=script?EV<GameObject>(script,"hurtCollider"):null;
-            SphereCollider contact=script?EV<SphereCollider>(script,"hurtColliderSphereCollider"):null;
+            GameObject hitCarrier=script?FieldValue<GameObject>(script,"hurtCollider"):null;
+            SphereCollider contact=script?FieldValue<SphereCollider>(script,"hurtColliderSphereCollider"):null;
             if(!contact&&hitCarrier)contact=hitCarrier.GetComponent<SphereCollider>();
             if(!contact){Logger.LogWarning("DemonLord: no known projectile contact sphere; Void launch withheld.");return false;}
 
@@ -77,15 +77,15 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             try
             {
-                foreach(string name in new[]{"fireParticleSystem","hurtCollider"})EF(typeof(PropaneTankTrap),name);
-                EM(typeof(Trap),"TrapActivateSync");
+                foreach(string name in new[]{"fireParticleSystem","hurtCollider"})RequiredField(typeof(PropaneTankTrap),name);
+                RequiredMethod(typeof(Trap),"TrapActivateSync");
                 dragonPatches=new Harmony("Guest-Role.dragon");
                 InitializeJetFlight();
                 InitializeJetCooldown();InitializeJetBlowerEquipment();
-                dragonPatches.Patch(EM(typeof(HurtCollider),"EnemyHurt"),prefix:new HarmonyMethod(typeof(Plugin),nameof(DragonNativeHitBefore)));
-                dragonPatches.Patch(EM(typeof(PropaneTankTrap),"FixedUpdate"),prefix:new HarmonyMethod(typeof(Plugin),nameof(DragonNativeTankBefore)));
-                dragonPatches.Patch(EM(typeof(PropaneTankTrap),"Explode"),prefix:new HarmonyMethod(typeof(Plugin),nameof(DragonNativeTankBefore)));
-                dragonPatches.Patch(EM(typeof(EnemyStateStunned),"Update"),prefix:new HarmonyMethod(typeof(Plugin),nameof(DragonStunBefore)),postfix:new HarmonyMethod(typeof(Plugin),nameof(DragonStunAfter)));
+                dragonPatches.Patch(RequiredMethod(typeof(HurtCollider),"EnemyHurt"),prefix:new HarmonyMethod(typeof(Plugin),nameof(DragonNativeHitBefore)));
+                dragonPatches.Patch(RequiredMethod(typeof(PropaneTankTrap),"FixedUpdate"),prefix:new HarmonyMethod(typeof(Plugin),nameof(DragonNativeTankBefore)));
+                dragonPatches.Patch(RequiredMethod(typeof(PropaneTankTrap),"Explode"),prefix:new HarmonyMethod(typeof(Plugin),nameof(DragonNativeTankBefore)));
+                dragonPatches.Patch(RequiredMethod(typeof(EnemyStateStunned),"Update"),prefix:new HarmonyMethod(typeof(Plugin),nameof(DragonStunBefore)),postfix:new HarmonyMethod(typeof(Plugin),nameof(DragonStunAfter)));
             }
             catch(Exception ex)
             {
@@ -122,7 +122,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 double now=Time.timeAsDouble;
                 bool angry=AngryExpression(dragonOwner);
                 if(jetMode.Observe(angry))SendRoleSpeech(dragonOwner,ExplanationJapanese?"ジェットモード":"Jet mode",ExplanationJapanese?"ja-JP":"en-US");
-                bool tumbling=EV<bool>(dragonOwner,"isTumbling");
+                bool tumbling=FieldValue<bool>(dragonOwner,"isTumbling");
                 jetBurst.Observe(tumbling,now,angry&&JetEntryEligible(dragonOwner));
                 if(!angry){jetBurst.Deny();StopDragonBreath();return;}
                 bool canPropel=tumbling;
@@ -139,7 +139,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 if(!dragonActivated)
                 {
                     if(!jetBurst.Begin(now)){StopDragonExhaust();return;}
-                    EM(typeof(Trap),"TrapActivateSync").Invoke(dragonTank,null);
+                    RequiredMethod(typeof(Trap),"TrapActivateSync").Invoke(dragonTank,null);
                     dragonActivated=true;
                     if(dragonBreath.Begin(now))Logger.LogInfo($"Jet propulsion: shared carrier scale={0.0001f}; flame/range multiplier={2f}; physical clearance radius={dragonCarrierRadius}");
                 }
@@ -156,9 +156,9 @@ public sealed partial class Plugin : BaseUnityPlugin
             origin=default;facing=Quaternion.identity;
             Transform camera=owner.localCamera?owner.localCamera.GetOverrideTransform():null;
             if(!camera||!Finite(camera.forward)||camera.forward.sqrMagnitude<.01f)return false;
-            PlayerTumble tumble=EV<PlayerTumble>(owner,"tumble");
+            PlayerTumble tumble=FieldValue<PlayerTumble>(owner,"tumble");
             PhysGrabObject body=tumble?tumble.GetComponent<PhysGrabObject>():null;
-            Vector3 hips=body?body.transform.TransformPoint(EV<Vector3>(body,"midPointOffset")):BatteryBodyCenter(owner);
+            Vector3 hips=body?body.transform.TransformPoint(FieldValue<Vector3>(body,"midPointOffset")):BatteryBodyCenter(owner);
             origin=hips-camera.forward*.30f;facing=Quaternion.LookRotation(-camera.forward,camera.up);return Finite(origin);
         }
         private void SpawnDragonCarrier(Vector3 mouth,Quaternion facing)
@@ -168,8 +168,8 @@ public sealed partial class Plugin : BaseUnityPlugin
                 dragonPrefab=Valuables.AllValuables.FirstOrDefault(v=>v!=null&&v.IsValid()&&v.Prefab&&v.Prefab.GetComponent<PropaneTankTrap>());
                 if(dragonPrefab==null)throw new InvalidOperationException("Native PropaneTankTrap prefab not available.");
                 PropaneTankTrap definition=dragonPrefab.Prefab.GetComponent<PropaneTankTrap>();
-                ParticleSystem particles=EV<ParticleSystem>(definition,"fireParticleSystem");
-                HurtCollider hit=EV<HurtCollider>(definition,"hurtCollider");
+                ParticleSystem particles=FieldValue<ParticleSystem>(definition,"fireParticleSystem");
+                HurtCollider hit=FieldValue<HurtCollider>(definition,"hurtCollider");
                 if(!particles||!hit)throw new MissingComponentException("Propane flame components missing.");
                 dragonBoxes.Clear();
                 foreach(BoxCollider box in hit.GetComponentsInChildren<BoxCollider>(true))
@@ -181,7 +181,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 Logger.LogInfo($"Dragon native flame: {dragonPrefab.Prefab.name}; particle scaling={particles.main.scalingMode}; authored hitboxes={dragonBoxes.Count}. Guest visual verification required.");
             }
             Transform prefabTransform=dragonPrefab.Prefab.transform;
-            Transform flame=EV<ParticleSystem>(dragonPrefab.Prefab.GetComponent<PropaneTankTrap>(),"fireParticleSystem").transform;
+            Transform flame=FieldValue<ParticleSystem>(dragonPrefab.Prefab.GetComponent<PropaneTankTrap>(),"fireParticleSystem").transform;
             Quaternion authoredFlameRotation=Quaternion.Inverse(prefabTransform.rotation)*flame.rotation;
             Vector3 authoredFlameOffset=Vector3.Scale(prefabTransform.InverseTransformPoint(flame.position),Vector3.one*0.0001f);
             DragonPlacementRules.CarrierPose(mouth,facing,authoredFlameOffset,authoredFlameRotation,out Vector3 position,out Quaternion rotation);
@@ -189,7 +189,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             if(!dragonObject)throw new InvalidOperationException("Dragon propane carrier failed to spawn.");
             if(!SemiFunc.IsMultiplayer())dragonObject.transform.localScale=Vector3.one*0.0001f;
             dragonPhys=dragonObject.GetComponent<PhysGrabObject>();dragonTank=dragonObject.GetComponent<PropaneTankTrap>();
-            ParticleSystem fire=EV<ParticleSystem>(dragonTank,"fireParticleSystem");
+            ParticleSystem fire=FieldValue<ParticleSystem>(dragonTank,"fireParticleSystem");
             if(!dragonPhys||!dragonPhys.rb||!dragonTank||!fire)throw new MissingComponentException("Dragon carrier components missing.");
             dragonFlame=fire.transform;dragonFlameRelative=Quaternion.Inverse(dragonObject.transform.rotation)*dragonFlame.rotation;dragonFlameOffset=Quaternion.Inverse(dragonObject.transform.rotation)*(dragonFlame.position-dragonObject.transform.position);
             foreach(HurtCollider hit in dragonObject.GetComponentsInChildren<HurtCollider>(true))dragonHurts.Add(hit);
@@ -240,7 +240,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         private void ApplyDragonStun(Enemy enemy,float seconds)
         {
             if(muscleElsaStun.GetValue(enemy)is EnemyStateStunned stun&&stun){dragonStuns[enemy]=Time.timeAsDouble+seconds;muscleDuckStunTimer.SetValue(stun,Mathf.Max(seconds,(float)muscleDuckStunTimer.GetValue(stun)));}
-            enemy.Freeze(Mathf.Max(seconds,EV<float>(enemy,"FreezeTimer")));
+            enemy.Freeze(Mathf.Max(seconds,FieldValue<float>(enemy,"FreezeTimer")));
         }
         private static bool DragonNativeHitBefore(HurtCollider __instance){Plugin plugin=Current;return !plugin || !plugin.dragonHurts.Contains(__instance);}
         private static bool DragonNativeTankBefore(PropaneTankTrap __instance){Plugin plugin=Current;return !plugin || __instance!=plugin.dragonTank;}
@@ -261,8 +261,8 @@ public sealed partial class Plugin : BaseUnityPlugin
         private bool TryDragonClearMount(PlayerAvatar owner,Vector3 mouth,Quaternion facing,out Vector3 origin)
         {
             List<Bounds> bodies=new();
-            PlayerTumble tumble=EV<PlayerTumble>(owner,"tumble");
-            if(EV<bool>(owner,"isTumbling")&&tumble)foreach(Collider collider in tumble.GetComponentsInChildren<Collider>(true))AddDragonBodyBox(bodies,collider);
+            PlayerTumble tumble=FieldValue<PlayerTumble>(owner,"tumble");
+            if(FieldValue<bool>(owner,"isTumbling")&&tumble)foreach(Collider collider in tumble.GetComponentsInChildren<Collider>(true))AddDragonBodyBox(bodies,collider);
             else{foreach(Collider collider in owner.GetComponentsInChildren<Collider>(true))AddDragonBodyBox(bodies,collider);AddDragonBodyBox(bodies,magnetPlayerCollider.GetValue(owner) as Collider);}
             if(bodies.Count==0)bodies.Add(new Bounds(BatteryBodyCenter(owner),new Vector3(1.2f,2.4f,1.2f)));
             origin=DragonPlacementRules.OutsideBody(mouth,facing*Vector3.forward,bodies,dragonCarrierRadius);

@@ -29,7 +29,7 @@ namespace GuestMedic
                 if ((bool)plugin.jetContact) plugin.jetContact.BeforeCollision = plugin.jetBody.rb.linearVelocity;
                 PlayerAvatar owner = plugin.dragonOwner;
                 if (owner && !plugin.AngryExpression(owner)) { plugin.jetBurst.Deny(); plugin.StopDragonBreath(); return; }
-                if (!owner || !plugin.mapReady || Time.timeScale <= 0f || !plugin.native.CanUse(owner) || !EV<bool>(owner, "isTumbling") || plugin.jetBody.playerGrabbing.Count > 0 || EV<float>(__instance, "tumbleStunTimer") > 0f || EV<float>(__instance, "tumbleOverrideTimer") > 0.21f) { plugin.StopDragonBreath(); return; }
+                if (!owner || !plugin.mapReady || Time.timeScale <= 0f || !plugin.native.CanUse(owner) || !FieldValue<bool>(owner, "isTumbling") || plugin.jetBody.playerGrabbing.Count > 0 || FieldValue<float>(__instance, "tumbleStunTimer") > 0f || FieldValue<float>(__instance, "tumbleOverrideTimer") > 0.21f) { plugin.StopDragonBreath(); return; }
                 Transform camera = (bool)owner.localCamera ? owner.localCamera.GetOverrideTransform() : null;
                 if (!camera || !Finite(camera.forward)) { plugin.StopDragonBreath(); return; }
                 // Until a burst starts, breath is left alone rather than stopped. Only the checks
@@ -72,7 +72,7 @@ namespace GuestMedic
         {
             try
             {
-                if (!DragonAuthority || sensor != jetContact || !jetBurst.Started || !dragonOwner || !AngryExpression(dragonOwner) || !EV<bool>(dragonOwner, "isTumbling") || !native.CanUse(dragonOwner) || collision == null || !collision.collider || collision.collider.isTrigger) return;
+                if (!DragonAuthority || sensor != jetContact || !jetBurst.Started || !dragonOwner || !AngryExpression(dragonOwner) || !FieldValue<bool>(dragonOwner, "isTumbling") || !native.CanUse(dragonOwner) || collision == null || !collision.collider || collision.collider.isTrigger) return;
                 Enemy enemy = DemonAuraColliderEnemy(collision.collider);
                 if (!enemy || !MagnetEnemyAlive(enemy)) return;
                 if (!(bomberEnemyHealth.GetValue(enemy) as EnemyHealth) || !Finite(sensor.BeforeCollision)) return;
@@ -126,7 +126,7 @@ namespace GuestMedic
             try
             {
                 JetFlightContact contact = plugin.jetContact;
-                if (!contact || !contact.enabled || !contact.Body || !contact.Body.rb || !plugin.dragonOwner || !EV<bool>(plugin.dragonOwner, "isTumbling") || !plugin.native.CanUse(plugin.dragonOwner) || !EV<bool>(__instance, "enemyLogic") || !__0) return false;
+                if (!contact || !contact.enabled || !contact.Body || !contact.Body.rb || !plugin.dragonOwner || !FieldValue<bool>(plugin.dragonOwner, "isTumbling") || !plugin.native.CanUse(plugin.dragonOwner) || !FieldValue<bool>(__instance, "enemyLogic") || !__0) return false;
                 Vector3 enemy = __0.CenterTransform ? __0.CenterTransform.position : __0.transform.position;
                 float closing = JetImpactGeometry.NativeClosing(contact.BeforeCollision, enemy - contact.Body.rb.worldCenterOfMass);
                 __result = plugin.JetApplyImpact(contact, __0, closing, "native tumble");
@@ -304,15 +304,15 @@ namespace GuestMedic
 
         private void InitializeJetWindPressure()
         {
-            dragonPatches.Patch(EM(typeof(HurtCollider), "HitForceGet"), postfix: new HarmonyMethod(typeof(Plugin), "JetWindForceAfter"));
-            dragonPatches.Patch(EM(typeof(HurtCollider), "PlayerHurt"), prefix: new HarmonyMethod(typeof(Plugin), "JetWindRemoteBefore"));
+            dragonPatches.Patch(RequiredMethod(typeof(HurtCollider), "HitForceGet"), postfix: new HarmonyMethod(typeof(Plugin), "JetWindForceAfter"));
+            dragonPatches.Patch(RequiredMethod(typeof(HurtCollider), "PlayerHurt"), prefix: new HarmonyMethod(typeof(Plugin), "JetWindRemoteBefore"));
         }
 
         private bool IsDedicatedJetWind(HurtCollider hurt)
         {
             if (!DragonAuthority || jetBlowerLeaving || !hurt || jetBlowerSupply == null || !jetBlowerSupply.Object || !jetBlowerSupply.Ready) return false;
             ItemLeafBlower blower = jetBlowerSupply.Object.GetComponent<ItemLeafBlower>();
-            return blower && EV<bool>(blower, "blowing") && EV<HurtCollider>(blower, "hurtCollider") == hurt;
+            return blower && FieldValue<bool>(blower, "blowing") && FieldValue<HurtCollider>(blower, "hurtCollider") == hurt;
         }
 
         private static void JetWindForceAfter(HurtCollider __instance, ref Vector3 __result)
@@ -330,30 +330,30 @@ namespace GuestMedic
             // target instead of merely applying an unreplicated body force to its proxy.
             if (!plugin || !plugin.IsDedicatedJetWind(__instance) || !SemiFunc.IsMultiplayer() || !__0
                 || NativeContext.IsLocal(__0) || !plugin.native.CanUse(__0)
-                || !__0.PlayerVisionTarget || !__0.PlayerVisionTarget.VisionTransform || EV<bool>(__instance, "detectionOnly")) return;
+                || !__0.PlayerVisionTarget || !__0.PlayerVisionTarget.VisionTransform || FieldValue<bool>(__instance, "detectionOnly")) return;
             try
             {
-                List<PlayerAvatar> ignored = EV<List<PlayerAvatar>>(__instance, "ignorePlayers");
+                List<PlayerAvatar> ignored = FieldValue<List<PlayerAvatar>>(__instance, "ignorePlayers");
                 if (ignored != null && ignored.Contains(__0)) return;
-                MethodInfo canHit = EM(typeof(HurtCollider), "CanHit");
+                MethodInfo canHit = RequiredMethod(typeof(HurtCollider), "CanHit");
                 Vector3 head = __0.PlayerVisionTarget.VisionTransform.position;
-                if (!(bool)canHit.Invoke(__instance, new object[] { __0.gameObject, EV<float>(__instance, "playerDamageCooldown"),
-                        EV<bool>(__instance, "playerRayCast"), head, Enum.ToObject(canHit.GetParameters()[4].ParameterType, 0) })) return;
-                Collider collider = EV<Collider>(__instance, "Collider");
+                if (!(bool)canHit.Invoke(__instance, new object[] { __0.gameObject, FieldValue<float>(__instance, "playerDamageCooldown"),
+                        FieldValue<bool>(__instance, "playerRayCast"), head, Enum.ToObject(canHit.GetParameters()[4].ParameterType, 0) })) return;
+                Collider collider = FieldValue<Collider>(__instance, "Collider");
                 if (!collider) return;
                 Vector3 direction = SemiFunc.ClampDirection((head - collider.bounds.center).normalized,
-                    __instance.transform.forward, EV<float>(__instance, "hitSpread"));
-                PlayerTumble tumble = EV<PlayerTumble>(__0, "tumble");
-                bool tumbling = tumble && EV<bool>(tumble, "isTumbling");
+                    __instance.transform.forward, FieldValue<float>(__instance, "hitSpread"));
+                PlayerTumble tumble = FieldValue<PlayerTumble>(__0, "tumble");
+                bool tumbling = tumble && FieldValue<bool>(tumble, "isTumbling");
                 // A hurt collider with tumble or stun time forces the target into a tumble, and
                 // the tumble force is then used.
-                if (tumble && (EV<float>(__instance, "playerTumbleTime") > 0f || EV<float>(__instance, "playerStunTime") > 0f)) { tumble.TumbleRequest(true, false); tumbling = true; }
-                float speed = EV<float>(__instance, tumbling ? "playerTumbleForce" : "playerHitForce");
+                if (tumble && (FieldValue<float>(__instance, "playerTumbleTime") > 0f || FieldValue<float>(__instance, "playerStunTime") > 0f)) { tumble.TumbleRequest(true, false); tumbling = true; }
+                float speed = FieldValue<float>(__instance, tumbling ? "playerTumbleForce" : "playerHitForce");
                 if (speed <= 0f) return;
                 // HitForceGet is patched, so this call already includes the ×3 from
                 // JetWindForceAfter. Scaling by 2/3 gives the remote target about twice the native
                 // force (3 × 0.6666667 ≈ 2).
-                Vector3 force = (Vector3)EM(typeof(HurtCollider), "HitForceGet").Invoke(__instance, new object[] { direction, speed }) * 0.6666667f;
+                Vector3 force = (Vector3)RequiredMethod(typeof(HurtCollider), "HitForceGet").Invoke(__instance, new object[] { direction, speed }) * 0.6666667f;
                 if (tumbling) tumble.TumbleForce(force); else __0.ForceImpulse(force);
             }
             catch (Exception ex)

@@ -360,7 +360,7 @@ public sealed partial class Plugin
         foreach (PlayerAvatar ally in SemiFunc.PlayerGetList())
         {
             if (!ally || ally == player) continue;
-            PlayerHealthGrab health = EV<PlayerHealthGrab>(ally, "healthGrab");
+            PlayerHealthGrab health = FieldValue<PlayerHealthGrab>(ally, "healthGrab");
             StaticGrabObject socket = health ? health.GetComponent<StaticGrabObject>() : null;
             if (socket && socket.playerGrabbing.Contains(grabber)) return ally;
         }
@@ -503,7 +503,7 @@ public sealed partial class Plugin
         foreach (PlayerAvatar ally in SemiFunc.PlayerGetList())
         {
             if (!ally || ally == player) continue;
-            PlayerHealthGrab health = EV<PlayerHealthGrab>(ally, "healthGrab");
+            PlayerHealthGrab health = FieldValue<PlayerHealthGrab>(ally, "healthGrab");
             StaticGrabObject socket = health ? health.GetComponent<StaticGrabObject>() : null;
             if (socket && socket.playerGrabbing.Contains(player.physGrabber))
                 RejectMimicHealthShare(player.physGrabber, socket);
@@ -513,7 +513,7 @@ public sealed partial class Plugin
     {
         // Bit 1 of the result asks for a grab release and bit 2 for the spoken notice. They are
         // decided per socket and grab revision.
-        int flags = mimicShareAttempts.Observe(socket.GetInstanceID(), EV<int>(grabber, "grabRevision"), Time.timeAsDouble, true);
+        int flags = mimicShareAttempts.Observe(socket.GetInstanceID(), FieldValue<int>(grabber, "grabRevision"), Time.timeAsDouble, true);
         if ((flags & 1) != 0) try
         {
             PhotonView view = socket.GetComponent<PhotonView>();

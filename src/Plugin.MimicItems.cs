@@ -76,7 +76,7 @@ namespace GuestMedic
                 if (!MimicRules.Allowed(attributes.item.itemType.ToString().ToLowerInvariant(), combatEffect, MimicDedicated(obj), healing, charge) ||
                     attributes.item.prefab == null || !attributes.item.prefab.IsValid()) continue;
                 ItemBattery battery = obj.GetComponent<ItemBattery>();
-                weapons.Add(new MimicWeapon { Item = attributes.item, Energy = battery ? EV<float>(battery, "batteryLife") : 0f });
+                weapons.Add(new MimicWeapon { Item = attributes.item, Energy = battery ? FieldValue<float>(battery, "batteryLife") : 0f });
             }
             return weapons;
         }
@@ -112,16 +112,16 @@ namespace GuestMedic
                 ItemBattery battery = item.Object.GetComponent<ItemBattery>();
                 if (battery)
                 {
-                    float value = EV<float>(battery, "batteryLife");
+                    float value = FieldValue<float>(battery, "batteryLife");
                     // A copy's charge may only fall: a reading above the stored energy by more
                     // than 0.0001 is overwritten and the bar count rebroadcast, while a lower
                     // reading becomes the new stored energy. The first pass always writes the
                     // stored value.
-                    if (!item.EnergySet || value > item.Energy + 0.0001f) { ES(battery, "batteryLife", item.Energy); EC(battery, "BatteryFullPercentChange",
-                        (int)EC(battery, "BatteryBarsGet"), false, false); }
+                    if (!item.EnergySet || value > item.Energy + 0.0001f) { SetFieldValue(battery, "batteryLife", item.Energy); CallMethod(battery, "BatteryFullPercentChange",
+                        (int)CallMethod(battery, "BatteryBarsGet"), false, false); }
                     else item.Energy = value;
                     item.EnergySet = true;
-                    ES(battery, "isUnchargable", true);
+                    SetFieldValue(battery, "isUnchargable", true);
                 }
                 if (!item.Delivered)
                 {
@@ -146,16 +146,16 @@ namespace GuestMedic
             MimicOriginalItem original = instance.MimicOriginalFor(__instance.gameObject);
             // Stashed originals are pinned to the energy recorded at stash time, so a battery sync
             // cannot change them while they are out of use.
-            if (original != null) { ES(__instance, "batteryLife", original.Energy); __0 = (int)EC(__instance, "BatteryBarsGet"); return; }
+            if (original != null) { SetFieldValue(__instance, "batteryLife", original.Energy); __0 = (int)CallMethod(__instance, "BatteryBarsGet"); return; }
             MimicItem item = instance.MimicFor(__instance.gameObject);
             if (item == null) return;
-            float value = EV<float>(__instance, "batteryLife");
+            float value = FieldValue<float>(__instance, "batteryLife");
             // Min keeps copy energy non-increasing. The first sync takes the stored energy as it
             // is, and the bar count passed on is recomputed from it.
             if (item.EnergySet) item.Energy = Mathf.Min(item.Energy, value);
-            ES(__instance, "batteryLife", item.Energy);
+            SetFieldValue(__instance, "batteryLife", item.Energy);
             item.EnergySet = true;
-            __0 = (int)EC(__instance, "BatteryBarsGet");
+            __0 = (int)CallMethod(__instance, "BatteryBarsGet");
         }
         /// <summary>
         /// Returning false skips the game's charging for copies and stashed originals. Without a
@@ -302,7 +302,7 @@ namespace GuestMedic
                 stash.Add(new MimicOriginalItem {
                     Equip = e, Phys = phys, Battery = battery, Name = name, Owner = native.Id(player),
                     Slot = e.IsEquipped() ? (int)bladerInventorySlot.GetValue(e) : -1,
-                    Energy = battery ? EV<float>(battery, "batteryLife") : 0,
+                    Energy = battery ? FieldValue<float>(battery, "batteryLife") : 0,
                     Position = player.transform.position
                 });
             }
@@ -341,7 +341,7 @@ namespace GuestMedic
                 // is kept as the fallback drop point.
                 item.Phys.OverrideDeactivate(1f);
                 if (mimicOwner) item.Position = mimicOwner.transform.position;
-                if (item.Battery) ES(item.Battery, "batteryLife", item.Energy);
+                if (item.Battery) SetFieldValue(item.Battery, "batteryLife", item.Energy);
             }
         }
         private void DropMimicStoredItem(ItemEquippable eq, PlayerAvatar owner, Vector3 position)
@@ -369,7 +369,7 @@ namespace GuestMedic
                 try
                 {
                     PlayerAvatar owner = GameDirector.instance ? SemiFunc.PlayerGetList().FirstOrDefault(p => p && native.Id(p) == item.Owner) : null;
-                    if (item.Battery) { ES(item.Battery, "batteryLife", item.Energy); EC(item.Battery, "BatteryFullPercentChange", (int)EC(item.Battery, "BatteryBarsGet"), false, false); }
+                    if (item.Battery) { SetFieldValue(item.Battery, "batteryLife", item.Energy); CallMethod(item.Battery, "BatteryFullPercentChange", (int)CallMethod(item.Battery, "BatteryBarsGet"), false, false); }
                     // Restore in the item's exact original native slot.
                     if (owner && !native.IsDead(owner) && item.Slot >= 0 && item.Slot < 3)
                     {

@@ -37,7 +37,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // calls.
             var collider = negotiatorHeightHits[i]; negotiatorHeightHits[i] = null;
             var phys = collider ? collider.GetComponentInParent<PhysGrabObject>() : null;
-            if (phys && phys.gameObject.activeInHierarchy && phys.rb && !EV<bool>(phys, "dead") && EV<bool>(phys, "spawned")) objects.Add(phys);
+            if (phys && phys.gameObject.activeInHierarchy && phys.rb && !FieldValue<bool>(phys, "dead") && FieldValue<bool>(phys, "spawned")) objects.Add(phys);
         }
         return objects.ToList();
     }
@@ -59,13 +59,13 @@ public sealed partial class Plugin : BaseUnityPlugin
         negotiatorHeightRewardFailure = null;
         double value = valuables.Sum(valuable => valuable.dollarValueCurrent);
         if (double.IsNaN(value) || double.IsInfinity(value) || value <= 0) return NegotiatorHeightRewardDeferred("eligible stack value is not positive/finite");
-        int bonus = (int)EM(typeof(ExtractionHalloweenReward), "BonusRound").Invoke(null, [value * .35]);
-        var split = EM(typeof(ExtractionHalloweenReward), "PumpkinsSplit");
+        int bonus = (int)RequiredMethod(typeof(ExtractionHalloweenReward), "BonusRound").Invoke(null, [value * .35]);
+        var split = RequiredMethod(typeof(ExtractionHalloweenReward), "PumpkinsSplit");
         var pumpkins = (IList)Activator.CreateInstance(split.GetParameters()[2].ParameterType);
         split.Invoke(null, [bonus, UnityEngine.Random.Range(0, int.MaxValue), pumpkins]);
         if (pumpkins.Count == 0) return NegotiatorHeightRewardDeferred("native bonus split produced no pumpkins");
         var plans = new List<NegotiatorPumpkinPlan>();
-        var placementField = EF(typeof(ExtractionHalloweenTower), "rewardPlacements");
+        var placementField = RequiredField(typeof(ExtractionHalloweenTower), "rewardPlacements");
         // The tower's rewardPlacements list is swapped for an empty one so that each successful
         // RewardPosition call adds exactly one entry for this plan. The finally block puts the
         // original back, even on an early return.
@@ -76,16 +76,16 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             foreach (var entry in pumpkins)
             {
-                int size = (int)EF(entry.GetType(), "size").GetValue(entry), value2 = (int)EF(entry.GetType(), "value").GetValue(entry);
-                var prefab = EV<PrefabRef>(tower, size == 2 ? "bigPumpkin" : size == 1 ? "mediumPumpkin" : "smallPumpkin");
+                int size = (int)RequiredField(entry.GetType(), "size").GetValue(entry), value2 = (int)RequiredField(entry.GetType(), "value").GetValue(entry);
+                var prefab = FieldValue<PrefabRef>(tower, size == 2 ? "bigPumpkin" : size == 1 ? "mediumPumpkin" : "smallPumpkin");
                 if (prefab == null || !prefab.IsValid() || !prefab.Prefab || !prefab.Prefab.GetComponent<ExtractionHalloweenPumpkin>() || !prefab.Prefab.GetComponent<ValuableObject>()) return NegotiatorHeightRewardDeferred("native pumpkin prefab unavailable; size=" + size);
                 var rotation = UnityEngine.Random.rotationUniform;
-                var bounds = (UnityEngine.Bounds)EM(typeof(ExtractionHalloweenTower), "RewardBounds").Invoke(tower, [prefab.Prefab, rotation]);
-                if (!(bool)EM(typeof(ExtractionHalloweenTower), "RewardPosition").Invoke(tower, [prefab.Prefab, bounds, rotation])) return NegotiatorHeightRewardDeferred("native reward placement blocked; size=" + size + ", planned=" + plans.Count + ", count=" + pumpkins.Count);
+                var bounds = (UnityEngine.Bounds)RequiredMethod(typeof(ExtractionHalloweenTower), "RewardBounds").Invoke(tower, [prefab.Prefab, rotation]);
+                if (!(bool)RequiredMethod(typeof(ExtractionHalloweenTower), "RewardPosition").Invoke(tower, [prefab.Prefab, bounds, rotation])) return NegotiatorHeightRewardDeferred("native reward placement blocked; size=" + size + ", planned=" + plans.Count + ", count=" + pumpkins.Count);
                 // RewardPosition appended this placement on success, so the last entry holds its
                 // position.
                 var placement = fresh[fresh.Count - 1];
-                plans.Add(new() { Prefab = prefab, Value = value2, Rotation = rotation, Position = (UnityEngine.Vector3)EF(placement.GetType(), "position").GetValue(placement) });
+                plans.Add(new() { Prefab = prefab, Value = value2, Rotation = rotation, Position = (UnityEngine.Vector3)RequiredField(placement.GetType(), "position").GetValue(placement) });
             }
         }
         finally { placementField.SetValue(tower, originalPlacements); }
@@ -93,7 +93,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // the stack is already marked as rewarded.
         rules.Commit();
         negotiatorMoonUsed.SetValue(tower, true);
-        foreach (var valuable in valuables) EF(typeof(ValuableObject), "halloweenTowerRewarded").SetValue(valuable, true);
+        foreach (var valuable in valuables) RequiredField(typeof(ValuableObject), "halloweenTowerRewarded").SetValue(valuable, true);
         foreach (var plan in plans)
         {
             var prefab = plan.Prefab.Prefab;
@@ -109,8 +109,8 @@ public sealed partial class Plugin : BaseUnityPlugin
             var pumpkin = spawned.GetComponent<ExtractionHalloweenPumpkin>();
             // In multiplayer the value travels in the instantiation data. In single player it has
             // to be set directly.
-            if (!SemiFunc.IsMultiplayer()) EM(typeof(ExtractionHalloweenPumpkin), "ValueSet").Invoke(pumpkin, [plan.Value]);
-            EF(typeof(ExtractionHalloweenPumpkin), "spawnUpVelocity").SetValue(pumpkin, UnityEngine.Random.Range(2f, 5f));
+            if (!SemiFunc.IsMultiplayer()) RequiredMethod(typeof(ExtractionHalloweenPumpkin), "ValueSet").Invoke(pumpkin, [plan.Value]);
+            RequiredField(typeof(ExtractionHalloweenPumpkin), "spawnUpVelocity").SetValue(pumpkin, UnityEngine.Random.Range(2f, 5f));
         }
         return true;
     }

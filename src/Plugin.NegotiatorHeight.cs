@@ -70,13 +70,13 @@ namespace GuestMedic
         {
             // The results are discarded; these calls only resolve each reflected member ahead of
             // the tick.
-            foreach (string field in new[] { "extractionFloor", "beams", "smallPumpkin", "mediumPumpkin", "bigPumpkin" }) _ = EF(typeof(ExtractionHalloweenTower), field);
-            foreach (string field in new[] { "firstLevelHeight", "fifteenthLevelHeight" }) _ = EF(typeof(ExtractionHalloweenBeams), field);
-            foreach (string field in new[] { "supports", "contacts", "interactionVersion" }) _ = EF(typeof(ExtractionHalloweenContact), field);
-            _ = EM(typeof(ExtractionHalloweenContact), "SupportIsCurrent");
-            _ = EM(typeof(ExtractionHalloweenContact), "IsSettled");
-            _ = EM(typeof(ExtractionHalloweenTower), "RewardBounds");
-            _ = EM(typeof(ExtractionHalloweenReward), "PumpkinsSplit");
+            foreach (string field in new[] { "extractionFloor", "beams", "smallPumpkin", "mediumPumpkin", "bigPumpkin" }) _ = RequiredField(typeof(ExtractionHalloweenTower), field);
+            foreach (string field in new[] { "firstLevelHeight", "fifteenthLevelHeight" }) _ = RequiredField(typeof(ExtractionHalloweenBeams), field);
+            foreach (string field in new[] { "supports", "contacts", "interactionVersion" }) _ = RequiredField(typeof(ExtractionHalloweenContact), field);
+            _ = RequiredMethod(typeof(ExtractionHalloweenContact), "SupportIsCurrent");
+            _ = RequiredMethod(typeof(ExtractionHalloweenContact), "IsSettled");
+            _ = RequiredMethod(typeof(ExtractionHalloweenTower), "RewardBounds");
+            _ = RequiredMethod(typeof(ExtractionHalloweenReward), "PumpkinsSplit");
             foreach (string name in new[] { "SupportUpdate", "InteractionRegister" })
                 negotiatorPatches.Patch(AccessTools.Method(typeof(ExtractionHalloweenContact), name),
                     transpiler: new HarmonyMethod(typeof(Plugin), nameof(NegotiatorHeightContactTranspiler)));
@@ -212,8 +212,8 @@ namespace GuestMedic
                 state.UnresolvedNotice.Reset(); state.Stationary.Clear(); state.Departure.Reset();
                 return;
             }
-            BoxCollider floor = EV<BoxCollider>(tower, "extractionFloor");
-            ExtractionHalloweenBeams beams = EV<ExtractionHalloweenBeams>(tower, "beams");
+            BoxCollider floor = FieldValue<BoxCollider>(tower, "extractionFloor");
+            ExtractionHalloweenBeams beams = FieldValue<ExtractionHalloweenBeams>(tower, "beams");
             if (!floor || !beams)
             {
                 LogNegotiatorHeightState(point, state, "missing-floor-or-beams");
@@ -221,12 +221,12 @@ namespace GuestMedic
                 state.UnresolvedNotice.Reset(); state.Stationary.Clear(); state.Departure.Reset();
                 return;
             }
-            float required = NegotiatorHeightRules.RequiredHeight(EV<float>(beams, "firstLevelHeight"),
-                EV<float>(beams, "fifteenthLevelHeight"), SemiFunc.RunGetLevelsCompleted());
+            float required = NegotiatorHeightRules.RequiredHeight(FieldValue<float>(beams, "firstLevelHeight"),
+                FieldValue<float>(beams, "fifteenthLevelHeight"), SemiFunc.RunGetLevelsCompleted());
             // Searches up to max(required, fifteenth level) + 2 above the floor; e.g. required 3.5
             // with fifteenth level 6 gives 8.
             List<PhysGrabObject> seeds = NegotiatorHeightObjects(floor,
-                Mathf.Max(required, EV<float>(beams, "fifteenthLevelHeight")) + 2);
+                Mathf.Max(required, FieldValue<float>(beams, "fifteenthLevelHeight")) + 2);
             // Exploration stops at 512 objects. When that leaves complete false, the stack can
             // neither qualify nor be ready.
             List<PhysGrabObject> objects = NegotiatorHeightDiscoveryRules.Connected(seeds,
@@ -255,7 +255,7 @@ namespace GuestMedic
                     watch = new NegotiatorHeightStationary();
                     state.Stationary.Add(contact, watch);
                 }
-                bool settled = (bool)EM(typeof(ExtractionHalloweenContact), "IsSettled").Invoke(contact, null);
+                bool settled = (bool)RequiredMethod(typeof(ExtractionHalloweenContact), "IsSettled").Invoke(contact, null);
                 bool grabbed = phys.grabbed || phys.playerGrabbing.Count > 0;
                 Vector3 after = phys.transform.position;
                 // Thresholds compare squares: linear speed up to 0.1, angular speed up to 0.2.
@@ -277,21 +277,21 @@ namespace GuestMedic
             foreach (ExtractionHalloweenContact contact in state.Stationary.Keys.Where(c => !c || !objects.Any(p => p.gameObject == c.gameObject)).ToArray())
                 state.Stationary.Remove(contact);
             for (int i = 0; i < contacts.Count; i++)
-                foreach (object support in ((IDictionary)EF(typeof(ExtractionHalloweenContact), "supports").GetValue(contacts[i])).Values)
+                foreach (object support in ((IDictionary)RequiredField(typeof(ExtractionHalloweenContact), "supports").GetValue(contacts[i])).Values)
                 {
-                    if (!(bool)EM(typeof(ExtractionHalloweenContact), "SupportIsCurrent").Invoke(contacts[i], new object[] { support })) continue;
+                    if (!(bool)RequiredMethod(typeof(ExtractionHalloweenContact), "SupportIsCurrent").Invoke(contacts[i], new object[] { support })) continue;
                     System.Type type = support.GetType();
-                    Collider raised = EF(type, "collider").GetValue(support) as Collider;
-                    if (!raised || (bool)EF(type, "player").GetValue(support)) continue;
+                    Collider raised = RequiredField(type, "collider").GetValue(support) as Collider;
+                    if (!raised || (bool)RequiredField(type, "player").GetValue(support)) continue;
                     PhysGrabObject lower = raised.GetComponentInParent<PhysGrabObject>();
-                    Vector3 contactPoint = (Vector3)EF(type, "point").GetValue(support);
+                    Vector3 contactPoint = (Vector3)RequiredField(type, "point").GetValue(support);
                     Vector3 local = floor.transform.InverseTransformPoint(contactPoint) - floor.center;
                     // Footprint test in the floor's local space with a 0.01 margin on each side.
                     bool onFloor = Mathf.Abs(local.x) <= floor.size.x * 0.5f + 0.01f && Mathf.Abs(local.z) <= floor.size.z * 0.5f + 0.01f;
                     // Touching the floor collider always counts as grounded. Other static geometry
                     // counts only inside the footprint and within padding + 0.04 of the floor top.
                     if (raised == floor || (!raised.attachedRigidbody && !lower) && onFloor &&
-                        contactPoint.y <= floor.bounds.max.y + EV<float>(tower, "floorDetectionPadding") + 0.04f)
+                        contactPoint.y <= floor.bounds.max.y + FieldValue<float>(tower, "floorDetectionPadding") + 0.04f)
                         nodes[i].Floor = true;
                     else if (lower)
                     {
@@ -316,10 +316,10 @@ namespace GuestMedic
             }
             // Only stacked valuables not yet rewarded and worth more than zero are rewardable.
             ValuableObject[] valuables = stackIndices.Select(i => contacts[i].GetComponent<ValuableObject>())
-                .Where(v => v && !EV<bool>(v, "halloweenTowerRewarded") && EV<float>(v, "dollarValueCurrent") > 0).ToArray();
+                .Where(v => v && !FieldValue<bool>(v, "halloweenTowerRewarded") && FieldValue<float>(v, "dollarValueCurrent") > 0).ToArray();
             // Any change in stack membership or interaction version changes the identity Departure
             // tracks.
-            string identity = string.Join(",", stackIndices.Select(i => nodes[i].Id + ":" + EV<uint>(contacts[i], "interactionVersion")));
+            string identity = string.Join(",", stackIndices.Select(i => nodes[i].Id + ":" + FieldValue<uint>(contacts[i], "interactionVersion")));
             // Requires full discovery, at least two stacked objects, one rewardable valuable, and
             // height at least the requirement.
             bool qualified = complete && stackIndices.Length >= 2 && valuables.Length > 0 && height >= required;
@@ -378,8 +378,8 @@ namespace GuestMedic
         }
         bool NegotiatorHeightCandidate(PhysGrabObject phys)
         {
-            return phys && phys.gameObject.activeInHierarchy && phys.rb && !EV<bool>(phys, "dead") &&
-                EV<bool>(phys, "spawned") && phys.GetComponent<ValuableObject>() &&
+            return phys && phys.gameObject.activeInHierarchy && phys.rb && !FieldValue<bool>(phys, "dead") &&
+                FieldValue<bool>(phys, "spawned") && phys.GetComponent<ValuableObject>() &&
                 !phys.GetComponent<ExtractionHalloweenPumpkin>() && !phys.GetComponent<ItemAttributes>();
         }
         void LogNegotiatorHeightState(ExtractionPoint point, NegotiatorHeightPoint state, string reason, string detail = "")
@@ -407,12 +407,12 @@ namespace GuestMedic
         /// </summary>
         bool NegotiatorHeightSupports(ExtractionHalloweenContact upper, PhysGrabObject lower)
         {
-            foreach (object support in ((IDictionary)EF(typeof(ExtractionHalloweenContact), "supports").GetValue(upper)).Values)
+            foreach (object support in ((IDictionary)RequiredField(typeof(ExtractionHalloweenContact), "supports").GetValue(upper)).Values)
             {
-                if (!(bool)EM(typeof(ExtractionHalloweenContact), "SupportIsCurrent").Invoke(upper, new object[] { support })) continue;
+                if (!(bool)RequiredMethod(typeof(ExtractionHalloweenContact), "SupportIsCurrent").Invoke(upper, new object[] { support })) continue;
                 System.Type type = support.GetType();
-                if ((bool)EF(type, "player").GetValue(support)) continue;
-                if (EF(type, "collider").GetValue(support) is Collider collider && collider &&
+                if ((bool)RequiredField(type, "player").GetValue(support)) continue;
+                if (RequiredField(type, "collider").GetValue(support) is Collider collider && collider &&
                     collider.GetComponentInParent<PhysGrabObject>() == lower) return true;
             }
             return false;
@@ -424,12 +424,12 @@ namespace GuestMedic
         IEnumerable<PhysGrabObject> NegotiatorHeightNeighbors(PhysGrabObject phys)
         {
             ExtractionHalloweenContact contact = TrackNegotiatorHeightContact(phys);
-            foreach (object support in ((IDictionary)EF(typeof(ExtractionHalloweenContact), "contacts").GetValue(contact)).Values)
+            foreach (object support in ((IDictionary)RequiredField(typeof(ExtractionHalloweenContact), "contacts").GetValue(contact)).Values)
             {
-                if (!(bool)EM(typeof(ExtractionHalloweenContact), "SupportIsCurrent").Invoke(contact, new object[] { support })) continue;
+                if (!(bool)RequiredMethod(typeof(ExtractionHalloweenContact), "SupportIsCurrent").Invoke(contact, new object[] { support })) continue;
                 System.Type type = support.GetType();
-                if ((bool)EF(type, "player").GetValue(support)) continue;
-                Collider collider = EF(type, "collider").GetValue(support) as Collider;
+                if ((bool)RequiredField(type, "player").GetValue(support)) continue;
+                Collider collider = RequiredField(type, "collider").GetValue(support) as Collider;
                 PhysGrabObject other = collider ? collider.GetComponentInParent<PhysGrabObject>() : null;
                 if (!NegotiatorHeightCandidate(other)) continue;
                 ExtractionHalloweenContact otherContact = TrackNegotiatorHeightContact(other);

@@ -406,13 +406,13 @@ public sealed partial class Plugin : BaseUnityPlugin
                 member.playerHealth.HealOther(amount, true);
         if (!selfDead && native.Health(player) <= 0) { burgerRules.Reset(); burgerGrabs.Reset(); player.PlayerDeath(-1); }
     }
-    private static FieldInfo EF(Type type, string name) => AccessTools.Field(type, name)
+    private static FieldInfo RequiredField(Type type, string name) => AccessTools.Field(type, name)
         ?? throw new MissingFieldException(type.Name, name);
-    private static MethodInfo EM(Type type, string name) => AccessTools.Method(type, name)
+    private static MethodInfo RequiredMethod(Type type, string name) => AccessTools.Method(type, name)
         ?? throw new MissingMethodException(type.Name, name);
-    private static T EV<T>(object obj, string name) => (T)EF(obj.GetType(), name).GetValue(obj);
-    private static void ES(object obj, string name, object value) => EF(obj.GetType(), name).SetValue(obj, value);
-    private static object EC(object obj, string name, params object[] args) => EM(obj.GetType(), name).Invoke(obj, args);
+    private static T FieldValue<T>(object obj, string name) => (T)RequiredField(obj.GetType(), name).GetValue(obj);
+    private static void SetFieldValue(object obj, string name, object value) => RequiredField(obj.GetType(), name).SetValue(obj, value);
+    private static object CallMethod(object obj, string name, params object[] args) => RequiredMethod(obj.GetType(), name).Invoke(obj, args);
     private bool EaterActive =>
         enabled && hostReady && modEnabled.Value && eaterError == null && eaterSelected != null &&
         GameManager.instance && SemiFunc.IsMasterClientOrSingleplayer() &&
@@ -426,19 +426,19 @@ public sealed partial class Plugin : BaseUnityPlugin
         try
         {
             // Fail before any native prefix can change an unsupported game build.
-            EM(typeof(ItemValuableBox), "StartAbsorb");
-            EM(typeof(ItemValuableBox), "UpdateValue");
-            EM(typeof(ItemValuableBox), "ExtractionPointCheck");
-            EM(typeof(ItemValuableBox), "OnObjectsFound");
-            EM(typeof(ItemValuableBox), "OnExtracted");
-            EM(typeof(ItemValuableBox), "TriggerExtracting");
-            EF(typeof(ItemValuableBox), "activeAbsorptions"); EF(typeof(ItemValuableBox), "insidePoint");
-            EF(typeof(ItemValuableBox), "valueLimit"); EF(typeof(ItemValuableBox), "extractionValue");
-            EF(typeof(ExtractionPoint), "currentState"); EF(typeof(ExtractionPoint), "hurtColliders");
-            EF(typeof(ExtractionPoint), "hurtColliderMain"); EF(typeof(ExtractionPoint), "extractionArea");
-            EF(typeof(ExtractionPoint), "roomVolume"); EF(typeof(ExtractionPoint), "isShop");
-            EF(typeof(ExtractionPoint), "tubeHit"); EF(typeof(ExtractionPoint), "extractionTube");
-            EF(typeof(ExtractionPoint), "tubeStartPosition");
+            RequiredMethod(typeof(ItemValuableBox), "StartAbsorb");
+            RequiredMethod(typeof(ItemValuableBox), "UpdateValue");
+            RequiredMethod(typeof(ItemValuableBox), "ExtractionPointCheck");
+            RequiredMethod(typeof(ItemValuableBox), "OnObjectsFound");
+            RequiredMethod(typeof(ItemValuableBox), "OnExtracted");
+            RequiredMethod(typeof(ItemValuableBox), "TriggerExtracting");
+            RequiredField(typeof(ItemValuableBox), "activeAbsorptions"); RequiredField(typeof(ItemValuableBox), "insidePoint");
+            RequiredField(typeof(ItemValuableBox), "valueLimit"); RequiredField(typeof(ItemValuableBox), "extractionValue");
+            RequiredField(typeof(ExtractionPoint), "currentState"); RequiredField(typeof(ExtractionPoint), "hurtColliders");
+            RequiredField(typeof(ExtractionPoint), "hurtColliderMain"); RequiredField(typeof(ExtractionPoint), "extractionArea");
+            RequiredField(typeof(ExtractionPoint), "roomVolume"); RequiredField(typeof(ExtractionPoint), "isShop");
+            RequiredField(typeof(ExtractionPoint), "tubeHit"); RequiredField(typeof(ExtractionPoint), "extractionTube");
+            RequiredField(typeof(ExtractionPoint), "tubeStartPosition");
             eaterPatches = new Harmony("Guest-Role.Eater");
             Conditional(typeof(ItemValuableBox), "ExtractionPointCheck", nameof(AllowBox), null);
             Conditional(typeof(ItemValuableBox), "OnObjectsFound", nameof(AllowBox), null);
@@ -484,7 +484,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             // The carrier is removed from the haul and set to zero value before it is destroyed,
             // so it cannot leave a phantom value behind.
-            try { EC(eaterBox, "RemoveFromExtractionHaul"); SetEaterValue(0); }
+            try { CallMethod(eaterBox, "RemoveFromExtractionHaul"); SetEaterValue(0); }
             catch (Exception error) { Logger.LogWarning("Eater carrier unlink: " + error.GetBaseException().Message); }
         }
         var old = eaterCarrier; eaterCarrier = null; eaterBox = null; eaterPhys = null;
@@ -525,13 +525,13 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (!player) { CleanupEater(); return; }
         TickEaterRecovery();
         if (!eaterCarrier && !eaterExtracting) CreateEaterCarrier();
-        if (!eaterCarrier || Time.time < eaterReadyAt || !EV<bool>(eaterPhys, "spawned")) return;
+        if (!eaterCarrier || Time.time < eaterReadyAt || !FieldValue<bool>(eaterPhys, "spawned")) return;
         eaterPhys.OverrideKinematic(.5f); eaterPhys.OverrideIndestructible(.5f);
         // The carrier stays kinematic, indestructible and without colliders, so players and the
         // world cannot touch the hidden box.
         foreach (var c in eaterCarrier.GetComponentsInChildren<Collider>(true)) c.enabled = false;
         foreach (var v in eaterCarrier.GetComponentsInChildren<ItemVehicle>(true)) v.enabled = false;
-        var absorbing = EV<IList>(eaterBox, "activeAbsorptions");
+        var absorbing = FieldValue<IList>(eaterBox, "activeAbsorptions");
         // Eating ends only when no absorption is running and the deadline has passed.
         if (absorbing.Count == 0 && eaterAbsorbUntil > 0 && Time.time >= eaterAbsorbUntil)
         {
@@ -554,5 +554,5 @@ public sealed partial class Plugin : BaseUnityPlugin
         MoveEaterCarrier();
     }
     private Vector3 EaterParking => AssetManager.instance
-        ? EV<Vector3>(AssetManager.instance, "physDisabledPosition") : new Vector3(0, -1000, 0);
+        ? FieldValue<Vector3>(AssetManager.instance, "physDisabledPosition") : new Vector3(0, -1000, 0);
 }

@@ -38,10 +38,10 @@ namespace GuestMedic
             eaterPhys.OverrideDeactivate(2f);
             // Raising the box's value limit to int.MaxValue keeps stored value from being capped;
             // balances are ints, so the float limit is never the binding bound.
-            ES(eaterBox, "valueLimit", (float)int.MaxValue);
+            SetFieldValue(eaterBox, "valueLimit", (float)int.MaxValue);
             // The inside-box checker is disabled so the carrier does not evaluate or react to
             // objects around it while parked or moving.
-            var checker = EV<PhysGrabObjectComponentInsideBoxChecker>(eaterBox, "boxChecker"); if (checker) checker.enabled = false;
+            var checker = FieldValue<PhysGrabObjectComponentInsideBoxChecker>(eaterBox, "boxChecker"); if (checker) checker.enabled = false;
             foreach (var v in eaterCarrier.GetComponentsInChildren<ItemVehicle>(true)) v.enabled = false;
             // Colliders are disabled so the tiny hidden carrier never collides with players or
             // loot; MoveEaterCarrier disables them again before each teleport.
@@ -60,13 +60,13 @@ namespace GuestMedic
             // if UpdateValue throws, so code checking it can tell this write apart from other
             // value changes.
             eaterValueWrite = true;
-            try { EC(eaterBox, "UpdateValue", (float)value); }
+            try { CallMethod(eaterBox, "UpdateValue", (float)value); }
             finally { eaterValueWrite = false; }
         }
 
         private void EaterBoxRpc(string name)
         {
-            var view = EV<PhotonView>(eaterBox, "photonView");
+            var view = FieldValue<PhotonView>(eaterBox, "photonView");
             if (!view) throw new InvalidOperationException("Eater storage view is not ready.");
             bomberRpc.Invoke(view, new object[] { name, RpcTarget.All, Array.Empty<object>() });
         }
@@ -114,16 +114,16 @@ namespace GuestMedic
             }
             var held = grabbed ? grabbed.GetComponentInParent<PhysGrabObject>() : null;
             var value = held ? held.GetComponent<ValuableObject>() : null;
-            if (!value || held == eaterPhys || EV<bool>(held, "dead") || !EaterRules.Fits((int)value.volumeType)) return;
+            if (!value || held == eaterPhys || FieldValue<bool>(held, "dead") || !EaterRules.Fits((int)value.volumeType)) return;
             var view = held.GetComponent<PhotonView>();
             if (SemiFunc.IsMultiplayer() && (!view || view.ViewID <= 0)) return;
-            float raw = EV<float>(value, "dollarValueCurrent");
+            float raw = FieldValue<float>(value, "dollarValueCurrent");
             // NaN, infinite, negative and out-of-int-range values are rejected before the cast,
             // since casting them to int gives no meaningful amount.
             if (float.IsNaN(raw) || float.IsInfinity(raw) || raw < 0f || raw >= int.MaxValue) return;
             int amount = (int)raw;
             int id = held.GetInstanceID();
-            var grabbers = EV<System.Collections.Generic.List<PhysGrabber>>(held, "playerGrabbing");
+            var grabbers = FieldValue<System.Collections.Generic.List<PhysGrabber>>(held, "playerGrabbing");
             // Refuses loot that any other player is also grabbing.
             if (grabbers.Any(g => g && g != player.physGrabber)) return;
             if (eaterRules.ExceedsCapacity(eaterSelected, amount)) { player.ChatMessageSend("I'm stuffed", null); return; }
@@ -133,10 +133,10 @@ namespace GuestMedic
             // The carrier position is broadcast before StartAbsorb so every client absorbs from
             // the same place.
             NativeRoleRpc.Send(eaterCarrier, "SetPositionRPC", RpcTarget.All, eaterPhys.transform.position, Quaternion.identity);
-            EC(eaterBox, "StartAbsorb", held);
+            CallMethod(eaterBox, "StartAbsorb", held);
             // Credit happens only after the native box shows an active absorption, so the balance
             // never grows for loot that was not taken.
-            if (EV<System.Collections.IList>(eaterBox, "activeAbsorptions").Count == 0)
+            if (FieldValue<System.Collections.IList>(eaterBox, "activeAbsorptions").Count == 0)
                 throw new InvalidOperationException("Native absorption was not accepted.");
             eaterRules.Credit(eaterSelected, id, amount); SetEaterValue(eaterRules.Balance(eaterSelected));
             player.ChatMessageSend("$" + eaterRules.Balance(eaterSelected).ToString("N0", CultureInfo.InvariantCulture), null);
@@ -148,9 +148,9 @@ namespace GuestMedic
         /// </summary>
         private static bool EaterInside(ExtractionPoint point, PlayerAvatar player)
         {
-            if (!point || !player || EV<bool>(point, "isShop")) return false;
-            var volume = EV<GameObject>(point, "roomVolume");
-            if (!volume) volume = EV<GameObject>(point, "extractionArea");
+            if (!point || !player || FieldValue<bool>(point, "isShop")) return false;
+            var volume = FieldValue<GameObject>(point, "roomVolume");
+            if (!volume) volume = FieldValue<GameObject>(point, "extractionArea");
             if (!volume) return false;
             Vector3 p = player.transform.position + Vector3.up * 0.1f;
             foreach (var box in volume.GetComponentsInChildren<BoxCollider>(true))
@@ -163,10 +163,10 @@ namespace GuestMedic
         }
 
         private static bool EaterDanger(ExtractionPoint point)
-            => point && ((EV<GameObject>(point, "hurtColliderMain")?.activeInHierarchy ?? false) || (EV<GameObject>(point, "hurtColliders")?.activeInHierarchy ?? false));
+            => point && ((FieldValue<GameObject>(point, "hurtColliderMain")?.activeInHierarchy ?? false) || (FieldValue<GameObject>(point, "hurtColliders")?.activeInHierarchy ?? false));
 
         private static int EaterPointState(ExtractionPoint point)
-            => Convert.ToInt32(EF(typeof(ExtractionPoint), "currentState").GetValue(point));
+            => Convert.ToInt32(RequiredField(typeof(ExtractionPoint), "currentState").GetValue(point));
 
         private void SyncEaterHaul(PlayerAvatar player)
         {
@@ -175,18 +175,18 @@ namespace GuestMedic
             // awaits revival, even if the player is no longer inside.
             bool wanted = eaterExtracting || eaterRecovery?.Died == true;
             if (!wanted && native.CanUse(player) && eaterRules.Balance(eaterSelected) > 0 && eaterAbsorbUntil <= 0f)
-                wanted = UnityEngine.Object.FindObjectsOfType<ExtractionPoint>().Any(point => EaterRules.HaulState(EaterPointState(point)) && EV<GameObject>(point, "roomVolume") && EV<GameObject>(point, "roomVolume").activeInHierarchy && EaterInside(point, player));
+                wanted = UnityEngine.Object.FindObjectsOfType<ExtractionPoint>().Any(point => EaterRules.HaulState(EaterPointState(point)) && FieldValue<GameObject>(point, "roomVolume") && FieldValue<GameObject>(point, "roomVolume").activeInHierarchy && EaterInside(point, player));
             // AddToExtractionHaul/RemoveFromExtractionHaul are sent only on a change, so each is
             // called once per transition.
             if (wanted == eaterLinked) return;
-            EC(eaterBox, wanted ? "AddToExtractionHaul" : "RemoveFromExtractionHaul");
+            CallMethod(eaterBox, wanted ? "AddToExtractionHaul" : "RemoveFromExtractionHaul");
             eaterLinked = wanted;
         }
 
         private void ObserveEaterPoint(ExtractionPoint point)
         {
             // Recovery is tracked only for a non-shop point that is currently extracting.
-            if (!EaterActive || !point || EaterPointState(point) != (int)ExtractionPoint.State.Extracting || EV<bool>(point, "isShop")) return;
+            if (!EaterActive || !point || EaterPointState(point) != (int)ExtractionPoint.State.Extracting || FieldValue<bool>(point, "isShop")) return;
             var player = EaterPlayer();
             if (!player) return;
             if (eaterRecovery == null && native.CanUse(player) && EaterInside(point, player))
@@ -197,7 +197,7 @@ namespace GuestMedic
             {
                 // Leaving the area before the tube hits drops recovery; the tube-hit exception
                 // keeps tracking when the player is moved or killed by the strike.
-                if (!EaterInside(point, player) && !EV<bool>(point, "tubeHit")) { eaterRecovery = null; SyncEaterHaul(player); return; }
+                if (!EaterInside(point, player) && !FieldValue<bool>(point, "tubeHit")) { eaterRecovery = null; SyncEaterHaul(player); return; }
                 r.Health = native.Health(player);
                 r.Position = player.transform.position;
             }
@@ -212,8 +212,8 @@ namespace GuestMedic
             if (!r.Player || !r.Point || Time.timeAsDouble > r.Deadline) { eaterRecovery = null; return; }
             if (EaterDanger(r.Point)) r.LastDanger = Time.timeAsDouble;
             int state = EaterPointState(r.Point);
-            var tube = EV<Transform>(r.Point, "extractionTube");
-            Vector3 start = EV<Vector3>(r.Point, "tubeStartPosition");
+            var tube = FieldValue<Transform>(r.Point, "extractionTube");
+            Vector3 start = FieldValue<Vector3>(r.Point, "tubeStartPosition");
             // Raised means the tube is back within 0.05 of its start height, the point left
             // Extracting and no hurt collider is active.
             r.Raised = state != (int)ExtractionPoint.State.Extracting && !EaterDanger(r.Point) && tube && Mathf.Abs(tube.localPosition.y - start.y) <= 0.05f;
@@ -252,7 +252,7 @@ namespace GuestMedic
             int value = eaterRules.Balance(eaterSelected);
             // During extraction the locked value and the box's extractionValue are lowered too, so
             // the haul pays out the reduced balance.
-            if (eaterExtracting) { eaterLockedValue = value; if (eaterBox) ES(eaterBox, "extractionValue", (float)value); }
+            if (eaterExtracting) { eaterLockedValue = value; if (eaterBox) SetFieldValue(eaterBox, "extractionValue", (float)value); }
             SetEaterValue(value);
             Logger.LogInfo("Eater death: remaining stored value $" + value);
         }

@@ -21,7 +21,7 @@ namespace GuestMedic
         /// Patches through eaterPatches with hook methods looked up by name on EaterHooks. A null
         /// prefix or postfix name means that hook is not applied.
         /// </summary>
-        private void cu(Type type, string method, string prefix = null, string postfix = null) { eaterPatches.Patch(EM(type, method), prefix == null ? null : new HarmonyMethod(typeof(EaterHooks), prefix), postfix == null ? null : new HarmonyMethod(typeof(EaterHooks), postfix)); }
+        private void cu(Type type, string method, string prefix = null, string postfix = null) { eaterPatches.Patch(RequiredMethod(type, method), prefix == null ? null : new HarmonyMethod(typeof(EaterHooks), prefix), postfix == null ? null : new HarmonyMethod(typeof(EaterHooks), postfix)); }
         /// <summary>
         /// Does nothing when the role string is unchanged. Otherwise both the outgoing and incoming
         /// roles are reset in roleVulnerability before the stored value is replaced, so neither

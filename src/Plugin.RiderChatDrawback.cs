@@ -20,8 +20,8 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         delta = Vector3.zero;
         // delta is zeroed first so the out value is defined on every early return.
-        if (!RiderGrabEligible(phys, grab) || !grab.physGrabPoint || EV<bool>(phys, "frozen") || EV<float>(phys, "frozenTimer") > 0f) return false;
-        delta = EV<Vector3>(grab, "physGrabPointPullerPosition") - grab.physGrabPoint.position;
+        if (!RiderGrabEligible(phys, grab) || !grab.physGrabPoint || FieldValue<bool>(phys, "frozen") || FieldValue<float>(phys, "frozenTimer") > 0f) return false;
+        delta = FieldValue<Vector3>(grab, "physGrabPointPullerPosition") - grab.physGrabPoint.position;
         // Rejects infinite or NaN input so it never reaches the rigidbody.
         return Finite(delta) && Finite(phys.rb.linearVelocity);
     }
@@ -37,10 +37,10 @@ public sealed partial class Plugin : BaseUnityPlugin
                 // currentGrabForce; horizontal motion comes only from the cart drive step.
                 force.x = 0f;
                 force.z = 0f;
-                Vector3 current = EV<Vector3>(grab, "currentGrabForce");
+                Vector3 current = FieldValue<Vector3>(grab, "currentGrabForce");
                 current.x = 0f;
                 current.z = 0f;
-                EF(typeof(PhysGrabber), "currentGrabForce").SetValue(grab, current);
+                RequiredField(typeof(PhysGrabber), "currentGrabForce").SetValue(grab, current);
             }
         }
         catch (Exception exception) { if (owner) owner.FailRider(exception); }
@@ -97,7 +97,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             EnemyHealth health = enemy.GetComponent<EnemyHealth>();
             if (!ZombieEnemyAlive(health)) return;
             EnemyParent parent = enemy.GetComponentInParent<EnemyParent>();
-            if (parent && !EV<bool>(parent, "Spawned")) return;
+            if (parent && !FieldValue<bool>(parent, "Spawned")) return;
             Vector3 before = Vector3.ProjectOnPlane(contact.BeforeCollision, Vector3.up);
             Vector3 after = Vector3.ProjectOnPlane(collision.relativeVelocity, Vector3.up);
             if (!Finite(before) || !Finite(after) || collision.contactCount == 0) return;

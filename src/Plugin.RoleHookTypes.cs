@@ -475,13 +475,13 @@ namespace GuestMedic
                 var equippable =
                     gnome.GetComponent<ItemEquippable>();
                 if (equippable != null && (equippable.IsEquipped() ||
-                        EV<bool>(equippable, "isEquipping") ||
-                        EV<bool>(equippable, "isUnequipping")))
+                        FieldValue<bool>(equippable, "isEquipping") ||
+                        FieldValue<bool>(equippable, "isUnequipping")))
                     return;
                 var health = __0.GetComponent<EnemyHealth>();
-                if (health == null || EV<int>(health, "healthCurrent") <= 0 ||
-                    EV<bool>(health, "dead") ||
-                    EV<bool>(health, "deadImpulse"))
+                if (health == null || FieldValue<int>(health, "healthCurrent") <= 0 ||
+                    FieldValue<bool>(health, "dead") ||
+                    FieldValue<bool>(health, "deadImpulse"))
                     return;
                 __state = new MuscleMeleeHit
                 {
@@ -512,7 +512,7 @@ namespace GuestMedic
                 if (gnome == null || enemy == null) return;
                 try
                 {
-                    var rigidbody = EV<EnemyRigidbody>(enemy, "Rigidbody");
+                    var rigidbody = FieldValue<EnemyRigidbody>(enemy, "Rigidbody");
                     var target = rigidbody == null ? null :
                         rigidbody.GetComponent<PhysGrabObject>();
                     var body = target == null ? null : target.rb;
@@ -668,11 +668,11 @@ namespace GuestMedic
                     if (!plugin.RiderDrivesVehicle(vehicle))
                         return;
                     var small =
-                        EV<HurtCollider>(vehicle, "hurtColliderSmall");
+                        FieldValue<HurtCollider>(vehicle, "hurtColliderSmall");
                     var medium =
-                        EV<HurtCollider>(vehicle, "hurtColliderMedium");
+                        FieldValue<HurtCollider>(vehicle, "hurtColliderMedium");
                     var big =
-                        EV<HurtCollider>(vehicle, "hurtColliderBig");
+                        FieldValue<HurtCollider>(vehicle, "hurtColliderBig");
                     if (__instance != small && __instance != medium &&
                         __instance != big)
                         return;

@@ -269,9 +269,9 @@ public sealed partial class Plugin : BaseUnityPlugin {
     private void InitializeRider() {
         try {
             foreach (var field in new[] { "seats", "hurtColliderSmall", "hurtColliderMedium", "hurtColliderBig" })
-                EF(typeof(ItemVehicle), field);
-            EF(typeof(PhysGrabCart), "inCart");
-            EF(typeof(PhysGrabber), "physGrabPointPullerPosition");
+                RequiredField(typeof(ItemVehicle), field);
+            RequiredField(typeof(PhysGrabCart), "inCart");
+            RequiredField(typeof(PhysGrabber), "physGrabPointPullerPosition");
             riderPatches = new HarmonyLib.Harmony("Guest-Role.rider");
             riderPatches.Patch(AccessTools.Method(typeof(HurtCollider), "EnemyHurt"), prefix: new HarmonyMethod(typeof(RiderVehicleHitHooks), "Prefix"),
                 finalizer: new HarmonyMethod(typeof(RiderVehicleHitHooks), "Finalizer"));
@@ -325,7 +325,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
             // is cleared on a level change.
             if (RiderGameplay && Time.timeAsDouble >= riderVehicleLogAt) {
                 riderVehicleLogAt = Time.timeAsDouble + 1d;
-                if (EF(typeof(ItemVehicle), "allActiveVehicles").GetValue(null) is List<ItemVehicle> vehicles)
+                if (RequiredField(typeof(ItemVehicle), "allActiveVehicles").GetValue(null) is List<ItemVehicle> vehicles)
                     foreach (var vehicle in vehicles) if (RiderDrivesVehicle(vehicle)) LogRiderVehicle(vehicle);
             }
         } catch (Exception e) { FailRider(e); }
@@ -335,20 +335,20 @@ public sealed partial class Plugin : BaseUnityPlugin {
         // equip state.
         if (!RiderGameplay || !cart || !cart.isActiveAndEnabled || cart.GetComponent<ItemVehicle>()) return false;
         var phys = cart.GetComponent<PhysGrabObject>();
-        if (!phys || !phys.rb || phys.rb.isKinematic || EV<bool>(phys, "dead")) return false;
+        if (!phys || !phys.rb || phys.rb.isKinematic || FieldValue<bool>(phys, "dead")) return false;
         var equip = phys.GetComponent<ItemEquippable>();
-        if (equip && (equip.IsEquipped() || EV<bool>(equip, "isEquipping") || EV<bool>(equip, "isUnequipping"))) return false;
-        var stander = EV<PlayerPhysObjectStander>(riderOwner!, "physObjectStander");
+        if (equip && (equip.IsEquipped() || FieldValue<bool>(equip, "isEquipping") || FieldValue<bool>(equip, "isUnequipping"))) return false;
+        var stander = FieldValue<PlayerPhysObjectStander>(riderOwner!, "physObjectStander");
         // Standing on the cart counts as inside, whatever the compartment bounds say.
-        if (stander && EV<List<PhysGrabObject>>(stander, "physGrabObjects") is { } support && support.Contains(phys)) return true;
+        if (stander && FieldValue<List<PhysGrabObject>>(stander, "physGrabObjects") is { } support && support.Contains(phys)) return true;
 
-        var compartment = EV<Transform>(cart, "inCart");
+        var compartment = FieldValue<Transform>(cart, "inCart");
         var bounds = compartment ? compartment.GetComponent<BoxCollider>() : null;
         if (!bounds || !bounds.enabled) return false;
         var point = riderOwner!.transform.position + Vector3.up * 0.25f;
-        var tumble = EV<PlayerTumble>(riderOwner!, "tumble");
+        var tumble = FieldValue<PlayerTumble>(riderOwner!, "tumble");
         // While tumbling, the tumble body's centre replaces the point 0.25 above the feet.
-        if (EV<bool>(riderOwner!, "isTumbling") && tumble && tumble.GetComponent<PhysGrabObject>() is { } body && body) point = body.centerPoint;
+        if (FieldValue<bool>(riderOwner!, "isTumbling") && tumble && tumble.GetComponent<PhysGrabObject>() is { } body && body) point = body.centerPoint;
         // ClosestPoint returns the point itself when it is inside, so a squared distance below
         // 0.0001 (0.01 units) means inside. Non-finite points are rejected.
         return Finite(point) && (bounds.ClosestPoint(point) - point).sqrMagnitude < 0.0001f;
@@ -358,7 +358,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         var attributes = vehicle.GetComponent<ItemAttributes>();
         if (!attributes || !attributes.item || (!RiderRules.VehicleName(vehicle.name) && !RiderRules.VehicleName(attributes.item.name) &&
             !RiderRules.VehicleName(attributes.item.itemName))) return false;
-        if (EV<ItemVehicle.VehicleSeat[]>(vehicle, "seats") is not { } seats) return false;
+        if (FieldValue<ItemVehicle.VehicleSeat[]>(vehicle, "seats") is not { } seats) return false;
         // Counts only a completed mount. A seat without a first-mount transform does not need
         // reachedFirstMount.
         return seats.Any(seat => seat != null && seat.seatedPlayer == riderOwner && seat.mountFinishTimer <= 0f &&
@@ -367,7 +367,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     private void LogRiderVehicle(ItemVehicle vehicle) {
         if (!riderLoggedVehicles.Add(vehicle.GetInstanceID())) return;
         string damage = string.Join("/", new[] { "hurtColliderSmall", "hurtColliderMedium", "hurtColliderBig" }.Select(n =>
-            EV<HurtCollider>(vehicle, n) is { } part && part ? part.enemyDamage.ToString() : "none"));
+            FieldValue<HurtCollider>(vehicle, n) is { } part && part ? part.enemyDamage.ToString() : "none"));
         Logger.LogInfo("Rider vehicle baseline: " + vehicle.name + "; enemy damage small/medium/big=" + damage + "; Rider multiplier=3.");
     }
     /// <summary>

@@ -215,7 +215,7 @@ namespace GuestMedic
                     "OnObjectsFound"
                 })
                 {
-                    EM(typeof(ItemValuableBox), name);
+                    RequiredMethod(typeof(ItemValuableBox), name);
                 }
                 foreach (string name2 in new string[]
                 {
@@ -225,7 +225,7 @@ namespace GuestMedic
                     "boxChecker"
                 })
                 {
-                    EF(typeof(ItemValuableBox), name2);
+                    RequiredField(typeof(ItemValuableBox), name2);
                 }
                 foreach (string name3 in new string[]
                 {
@@ -234,20 +234,20 @@ namespace GuestMedic
                     "impactDetector"
                 })
                 {
-                    EF(typeof(EnemyValuable), name3);
+                    RequiredField(typeof(EnemyValuable), name3);
                 }
                 this.shamanPatches = new Harmony("Guest-Role.Shaman");
-                this.ka(typeof(EnemyValuable), "Start", null, "OrbStart");
-                this.ka(typeof(PhysGrabObject), "GrabPlayerAddRPC", null, "Grab");
-                this.ka(typeof(PhysGrabObjectImpactDetector), "DestroyObject", "Destroy", null);
-                this.ka(typeof(PhysGrabObjectImpactDetector), "Break", "Break", null);
+                this.PatchShaman(typeof(EnemyValuable), "Start", null, "OrbStart");
+                this.PatchShaman(typeof(PhysGrabObject), "GrabPlayerAddRPC", null, "Grab");
+                this.PatchShaman(typeof(PhysGrabObjectImpactDetector), "DestroyObject", "Destroy", null);
+                this.PatchShaman(typeof(PhysGrabObjectImpactDetector), "Break", "Break", null);
                 this.InitializeShamanImpactBreak();
-                this.ka(typeof(HurtCollider), "CanHit", null, "PitHit");
-                this.ka(typeof(PlayerAvatar), "PlayerDeathRPC", "DeathBefore", "Death");
-                this.ka(typeof(PlayerAvatar), "ReviveRPC", null, "Revived");
-                this.ka(typeof(ItemValuableBox), "ExtractionPointCheck", "Carrier", null);
-                this.ka(typeof(ItemValuableBox), "OnObjectsFound", "Carrier", null);
-                this.ka(typeof(ItemValuableBox), "UpdateValue", "Carrier", null);
+                this.PatchShaman(typeof(HurtCollider), "CanHit", null, "PitHit");
+                this.PatchShaman(typeof(PlayerAvatar), "PlayerDeathRPC", "DeathBefore", "Death");
+                this.PatchShaman(typeof(PlayerAvatar), "ReviveRPC", null, "Revived");
+                this.PatchShaman(typeof(ItemValuableBox), "ExtractionPointCheck", "Carrier", null);
+                this.PatchShaman(typeof(ItemValuableBox), "OnObjectsFound", "Carrier", null);
+                this.PatchShaman(typeof(ItemValuableBox), "UpdateValue", "Carrier", null);
             }
             catch (Exception ex)
             {
@@ -551,7 +551,7 @@ namespace GuestMedic
                 this.CreateShamanCarrier();
             }
             // Nothing happens until 0.6 s after spawn and until the carrier reports spawned.
-            if (!this.shamanCarrier || Time.time < this.shamanCarrierReady || !EV<bool>(this.shamanCarrierPhys, "spawned"))
+            if (!this.shamanCarrier || Time.time < this.shamanCarrierReady || !FieldValue<bool>(this.shamanCarrierPhys, "spawned"))
             {
                 return;
             }
@@ -561,9 +561,9 @@ namespace GuestMedic
             this.shamanCarrierPhys.OverrideIndestructible(0.5f);
             // With no absorption running and the window passed, stored meshes are cleared and the
             // carrier is parked.
-            if (EV<IList>(this.shamanBox, "activeAbsorptions").Count == 0 && Time.time >= this.shamanAbsorbUntil)
+            if (FieldValue<IList>(this.shamanBox, "activeAbsorptions").Count == 0 && Time.time >= this.shamanAbsorbUntil)
             {
-                EV<IList>(this.shamanBox, "storedMeshes").Clear();
+                FieldValue<IList>(this.shamanBox, "storedMeshes").Clear();
                 this.shamanCarrierPhys.OverrideDeactivate(0.5f);
                 return;
             }
@@ -600,8 +600,8 @@ namespace GuestMedic
             this.shamanCarrierPhys = this.shamanCarrier.GetComponent<PhysGrabObject>();
             this.shamanCarrierPhys.OverrideDeactivate(2f);
             // The value limit is raised to about int.MaxValue (2147483648 as a float).
-            ES(this.shamanBox, "valueLimit", 2.1474836E+09f);
-            PhysGrabObjectComponentInsideBoxChecker physGrabObjectComponentInsideBoxChecker = EV<PhysGrabObjectComponentInsideBoxChecker>(this.shamanBox, "boxChecker");
+            SetFieldValue(this.shamanBox, "valueLimit", 2.1474836E+09f);
+            PhysGrabObjectComponentInsideBoxChecker physGrabObjectComponentInsideBoxChecker = FieldValue<PhysGrabObjectComponentInsideBoxChecker>(this.shamanBox, "boxChecker");
             if (physGrabObjectComponentInsideBoxChecker)
             {
                 physGrabObjectComponentInsideBoxChecker.enabled = false;
@@ -624,7 +624,7 @@ namespace GuestMedic
             // Absorbing is not re-entrant. It needs the selected shaman with expression 4 active,
             // an unpaused game, the local menu closed, a live enemy orb, and a spawned, ready
             // carrier.
-            if (this.shamanAbsorbing || !this.ShamanReady || !this.native.CanUse(owner) || this.native.Id(owner) != this.shamanSelected || !this.native.ExpressionActive(owner, 4) || Time.timeScale <= 0f || this.menuOpen && NativeContext.IsLocal(owner) || !phys || !phys.GetComponentInChildren<EnemyValuable>(true) || EV<bool>(phys, "dead") || !this.shamanCarrier || !this.shamanBox || Time.time < this.shamanCarrierReady || !EV<bool>(this.shamanCarrierPhys, "spawned"))
+            if (this.shamanAbsorbing || !this.ShamanReady || !this.native.CanUse(owner) || this.native.Id(owner) != this.shamanSelected || !this.native.ExpressionActive(owner, 4) || Time.timeScale <= 0f || this.menuOpen && NativeContext.IsLocal(owner) || !phys || !phys.GetComponentInChildren<EnemyValuable>(true) || FieldValue<bool>(phys, "dead") || !this.shamanCarrier || !this.shamanBox || Time.time < this.shamanCarrierReady || !FieldValue<bool>(this.shamanCarrierPhys, "spawned"))
             {
                 return;
             }
@@ -643,7 +643,7 @@ namespace GuestMedic
             {
                 return false;
             }
-            float num = EV<float>(component, "dollarValueCurrent");
+            float num = FieldValue<float>(component, "dollarValueCurrent");
             // NaN, infinite or negative orb values are refused before anything is changed.
             if (float.IsNaN(num) || float.IsInfinity(num) || num < 0f)
             {
@@ -685,15 +685,15 @@ namespace GuestMedic
                     carrierPhys.transform.position,
                     Quaternion.identity
                 });
-                int count = EV<IList>(box, "activeAbsorptions").Count;
-                EC(box, "StartAbsorb", new object[]
+                int count = FieldValue<IList>(box, "activeAbsorptions").Count;
+                CallMethod(box, "StartAbsorb", new object[]
                 {
                     phys
                 });
                 // Acceptance is detected only by the activeAbsorptions count growing. If it does
                 // not grow, this throws before any heal, and the finally below still clears the
                 // absorbing flag.
-                if (EV<IList>(box, "activeAbsorptions").Count <= count)
+                if (FieldValue<IList>(box, "activeAbsorptions").Count <= count)
                 {
                     throw new InvalidOperationException("Shaman native absorption was not accepted.");
                 }

@@ -321,11 +321,11 @@ namespace GuestMedic
             {
                 // Missing reflected members stop only this role, through FailBattery.
                 if (batterySprint == null || birdInput == null || birdVelocity == null || birdGrounded == null || birdTumbling == null || healthReady == null || upgradeRecipientSpawned == null || agentUpgradeRestarting == null) throw new MissingMemberException("Sparky movement/health API changed.");
-                EF(typeof(PhysGrabber), nameof(PhysGrabber.grabbedPhysGrabObject));
-                EF(typeof(ItemBattery), "itemAttributes");
-                EM(typeof(ItemBattery), "ReceiveCharge");
-                EM(typeof(ItemBattery), "BatteryBarsGet");
-                EM(typeof(ItemBattery), "BatteryFullPercentChange");
+                RequiredField(typeof(PhysGrabber), nameof(PhysGrabber.grabbedPhysGrabObject));
+                RequiredField(typeof(ItemBattery), "itemAttributes");
+                RequiredMethod(typeof(ItemBattery), "ReceiveCharge");
+                RequiredMethod(typeof(ItemBattery), "BatteryBarsGet");
+                RequiredMethod(typeof(ItemBattery), "BatteryFullPercentChange");
                 batteryPatches = new Harmony("Guest-Role.Battery");
                 // Scene changes clear battery state before the game switches.
                 foreach (string method in new[] { nameof(RunManager.ChangeLevel), nameof(RunManager.RestartScene), nameof(RunManager.ResetProgress) })

@@ -43,7 +43,7 @@ namespace GuestMedic
         void MarkShamanOrb(PlayerAvatar owner, PhysGrabObject phys)
         {
             if (!ShamanReady || !native.CanUse(owner) || native.Id(owner) != shamanSelected ||
-                !phys || !phys.GetComponentInChildren<EnemyValuable>(true) || EV<bool>(phys, "dead") ||
+                !phys || !phys.GetComponentInChildren<EnemyValuable>(true) || FieldValue<bool>(phys, "dead") ||
                 shamanConsumed.Contains(phys.GetInstanceID())) return;
             shamanDetonation.Touch(phys, Time.timeAsDouble);
         }
@@ -67,18 +67,18 @@ namespace GuestMedic
             var victims = new List<PhysGrabObject>();
             foreach (var target in ready)
             {
-                if (!target || EV<bool>(target, "dead") || shamanConsumed.Contains(target.GetInstanceID())) continue;
+                if (!target || FieldValue<bool>(target, "dead") || shamanConsumed.Contains(target.GetInstanceID())) continue;
                 var valuable = target.GetComponentInChildren<EnemyValuable>(true);
-                var effect = valuable ? EV<GameObject>(valuable, "enemyValuableExplosion") : null;
-                var impact = valuable ? EV<PhysGrabObjectImpactDetector>(valuable, "impactDetector") : null;
-                if (!valuable || !EV<bool>(valuable, "hasExplosion") || !effect || !impact) continue;
+                var effect = valuable ? FieldValue<GameObject>(valuable, "enemyValuableExplosion") : null;
+                var impact = valuable ? FieldValue<PhysGrabObjectImpactDetector>(valuable, "impactDetector") : null;
+                if (!valuable || !FieldValue<bool>(valuable, "hasExplosion") || !effect || !impact) continue;
                 var hurts = effect.GetComponentsInChildren<HurtCollider>(true);
                 if (hurts.Length == 0) continue;
                 foreach (var hurt in hurts)
                 {
                     hurt.enemyDamage = ShamanDetonationRules<PhysGrabObject>.Damage(hurt.enemyDamage);
                     StampDrawbackSource(hurt, owner, DrawbackAttackKind.Explosive, false);
-                    ES(hurt, "playerCausingHurtOverride", owner);
+                    SetFieldValue(hurt, "playerCausingHurtOverride", owner);
                 }
                 shamanConsumed.Add(target.GetInstanceID());
                 shamanDetonating.Add(target);
@@ -92,14 +92,14 @@ namespace GuestMedic
                 {
                     if (!target) continue;
                     // An orb already dead at this point still counts toward the speech.
-                    if (EV<bool>(target, "dead")) { exploded++; continue; }
+                    if (FieldValue<bool>(target, "dead")) { exploded++; continue; }
                     var valuable = target.GetComponentInChildren<EnemyValuable>(true);
-                    var impact = valuable ? EV<PhysGrabObjectImpactDetector>(valuable, "impactDetector") : null;
+                    var impact = valuable ? FieldValue<PhysGrabObjectImpactDetector>(valuable, "impactDetector") : null;
                     if (!impact) continue;
-                    EC(impact, "DestroyObject", true, true);
+                    CallMethod(impact, "DestroyObject", true, true);
                     // DestroyObject may destroy the Unity object itself, so a destroyed target
                     // also counts as exploded.
-                    if (!target || EV<bool>(target, "dead")) exploded++;
+                    if (!target || FieldValue<bool>(target, "dead")) exploded++;
                 }
             }
             finally
@@ -118,9 +118,9 @@ namespace GuestMedic
 
         void InitializeShamanImpactBreak()
         {
-            EF(typeof(EnemyHealth), "healthCurrent");
-            EF(typeof(PhysGrabObjectImpactDetector), "isIndestructible");
-            shamanPatches.Patch(EM(typeof(PhysGrabObjectImpactDetector), "OnCollisionStay"),
+            RequiredField(typeof(EnemyHealth), "healthCurrent");
+            RequiredField(typeof(PhysGrabObjectImpactDetector), "isIndestructible");
+            shamanPatches.Patch(RequiredMethod(typeof(PhysGrabObjectImpactDetector), "OnCollisionStay"),
                 transpiler: new HarmonyMethod(typeof(Plugin), nameof(ShamanImpactTranspiler)),
                 finalizer: new HarmonyMethod(typeof(Plugin), nameof(ShamanImpactFinished)));
         }
@@ -176,7 +176,7 @@ namespace GuestMedic
         static bool ShamanEnemyImpactIndestructible(PhysGrabObjectImpactDetector source)
         {
             var plugin = Current;
-            return EV<bool>(source, "isIndestructible") && (!plugin || !plugin.ShamanAuthority || !plugin.ShamanProtected(source));
+            return FieldValue<bool>(source, "isIndestructible") && (!plugin || !plugin.ShamanAuthority || !plugin.ShamanProtected(source));
         }
 
         static void ShamanOrbImpactHurt(EnemyHealth enemy, int damage, Vector3 direction,
@@ -187,9 +187,9 @@ namespace GuestMedic
             // Health is read before and after Hurt so that only an actual loss queues a break. The
             // break runs in the finalizer after OnCollisionStay returns, not in the middle of the
             // collision code.
-            int before = protectedSource && enemy ? EV<int>(enemy, "healthCurrent") : 0;
+            int before = protectedSource && enemy ? FieldValue<int>(enemy, "healthCurrent") : 0;
             enemy.Hurt(damage, direction);
-            if (protectedSource && ShamanImpactRules.Damaged(before, enemy ? EV<int>(enemy, "healthCurrent") : 0))
+            if (protectedSource && ShamanImpactRules.Damaged(before, enemy ? FieldValue<int>(enemy, "healthCurrent") : 0))
                 plugin.shamanImpactBreakPending.Add(source);
         }
 
@@ -211,8 +211,8 @@ namespace GuestMedic
             if (!phys || !shamanProtectedOrbs.Remove(phys)) return;
             shamanDetonation.Remove(phys);
             phys.ResetIndestructible();
-            if (EV<bool>(phys, "dead")) return;
-            EC(impact, "DestroyObject", true, true);
+            if (FieldValue<bool>(phys, "dead")) return;
+            CallMethod(impact, "DestroyObject", true, true);
         }
 
         void RegisterExistingShamanOrbs()
@@ -253,7 +253,7 @@ namespace GuestMedic
         void ShamanGrab(PlayerAvatar owner, PhysGrabObject phys, bool grabEvent = false)
         {
             if (!ShamanReady || !native.CanUse(owner) || native.Id(owner) != shamanSelected ||
-                !phys || (bool)EF(typeof(PhysGrabObject), "dead").GetValue(phys)) return;
+                !phys || (bool)RequiredField(typeof(PhysGrabObject), "dead").GetValue(phys)) return;
             var ev = phys.GetComponentInChildren<EnemyValuable>(true);
             if (!ev) return;
             RegisterShamanOrb(ev);

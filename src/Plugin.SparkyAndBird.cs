@@ -258,10 +258,10 @@ public sealed partial class Plugin : BaseUnityPlugin
     private ItemBattery BatteryChargeable(PhysGrabObject phys, bool allowFull = false)
     {
         if (!phys || !phys.gameObject.scene.IsValid()
-            || EV<bool>(phys, "dead") || !EV<bool>(phys, "spawned")) return null;
+            || FieldValue<bool>(phys, "dead") || !FieldValue<bool>(phys, "spawned")) return null;
         var battery = phys.GetComponent<ItemBattery>();
         var attributes = phys.GetComponent<ItemAttributes>();
-        if (!battery || !attributes || !ReferenceEquals(EV<ItemAttributes>(battery, "itemAttributes"), attributes)
+        if (!battery || !attributes || !ReferenceEquals(FieldValue<ItemAttributes>(battery, "itemAttributes"), attributes)
             || battery.isUnchargable
             || !(allowFull ? SparkyChargeRules.Valid(battery.batteryLife)
                 : BatteryMovementRules.CanCharge(battery.batteryLife))
@@ -283,11 +283,11 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         var grabber = owner ? owner.physGrabber : null;
         if (!grabber || !grabber.grabbed) return null;
-        var phys = EV<PhysGrabObject>(grabber, "grabbedPhysGrabObject");
+        var phys = FieldValue<PhysGrabObject>(grabber, "grabbedPhysGrabObject");
         if (!phys || !phys.gameObject.activeInHierarchy
             || !ReferenceEquals(grabber.grabbedObjectTransform, phys.transform)
             || phys.playerGrabbing == null || !phys.playerGrabbing.Contains(grabber)
-            || EV<bool>(phys, "dead") || !EV<bool>(phys, "spawned")) return null;
+            || FieldValue<bool>(phys, "dead") || !FieldValue<bool>(phys, "spawned")) return null;
         var equip = phys.GetComponent<ItemEquippable>();
         // Equipped items and items mid-equip or mid-unequip are left to the stored-inventory path.
         if (equip && (equip.IsEquipped()

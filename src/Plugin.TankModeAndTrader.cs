@@ -189,7 +189,7 @@ namespace GuestMedic {
                     ((SemiFunc.RunIsLevel() || SemiFunc.RunIsShop() || SemiFunc.RunIsLobby())) && traderItem != null &&
                     traderItem.Ready && traderItem.Presented && traderItem.Object && traderItem.Equip &&
                     !traderItem.Equip.IsEquipped() && !(bool)bladerEquipping.GetValue(traderItem.Equip) &&
-                    !(bool)bladerUnequipping.GetValue(traderItem.Equip) && !EV<bool>(traderItem.Phys, "dead");
+                    !(bool)bladerUnequipping.GetValue(traderItem.Equip) && !FieldValue<bool>(traderItem.Phys, "dead");
             }
         }
 
@@ -200,9 +200,9 @@ namespace GuestMedic {
         void InitializeTrader() {
             try {
                 foreach (var f in new[] { "colliderPivot", "extensionIndex", "animate", "flickering", "justGrabbed",
-                    "staticPosition", "staticRotation", "staticLerp", "staticResetTimer" }) EF(typeof(ItemLadder), f);
-                foreach (var f in new[] { "dollarValueCurrent" }) EF(typeof(ValuableObject), f);
-                foreach (var m in new[] { "StartAbsorb", "UpdateValue", "OnObjectsFound", "ExtractionPointCheck", "TriggerExtracting" }) EM(typeof(ItemValuableBox), m);
+                    "staticPosition", "staticRotation", "staticLerp", "staticResetTimer" }) RequiredField(typeof(ItemLadder), f);
+                foreach (var f in new[] { "dollarValueCurrent" }) RequiredField(typeof(ValuableObject), f);
+                foreach (var m in new[] { "StartAbsorb", "UpdateValue", "OnObjectsFound", "ExtractionPointCheck", "TriggerExtracting" }) RequiredMethod(typeof(ItemValuableBox), m);
                 traderPatches = new HarmonyLib.Harmony("Guest-Role.trader");
                 TraderPatch(typeof(ItemLadder), "FixedUpdate", prefix: nameof(TraderLadderFixedPrefix));
                 TraderPatch(typeof(StatsManager), nameof(StatsManager.ItemFetchName), prefix: nameof(TraderFetchNamePrefix));
@@ -391,7 +391,7 @@ namespace GuestMedic {
                 // Accepted only from the trader's own owner-sent RPC, while the grabber holds this
                 // object and the grab revision matches.
                 if (!grabber || !SemiFunc.OwnerOnlyRPC(__6, view) || !p.IsTrader(grabber.playerAvatar) || !grabber.grabbed ||
-                    grabber.grabbedObjectTransform != __instance.transform || EV<int>(grabber, "grabRevision") != __5) return;
+                    grabber.grabbedObjectTransform != __instance.transform || FieldValue<int>(grabber, "grabRevision") != __5) return;
                 p.TraderBridgeGrab(__5);
             } catch (Exception e) { p.FailTrader(e); }
         }

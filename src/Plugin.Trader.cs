@@ -31,7 +31,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             ValuableObject valuable = collider ? collider.GetComponentInParent<ValuableObject>() : null;
             if (!valuable || found.Contains(valuable) || TraderIsOrb(valuable) != orbs) continue;
             PhysGrabObject phys = valuable.GetComponent<PhysGrabObject>();
-            if (!phys || EV<bool>(phys, "dead") || !EV<bool>(phys, "spawned") || phys.playerGrabbing.Any(g => g && g.grabbed) ||
+            if (!phys || FieldValue<bool>(phys, "dead") || !FieldValue<bool>(phys, "spawned") || phys.playerGrabbing.Any(g => g && g.grabbed) ||
                 !TraderBodies(phys).Contains(collider)) continue;
             found.Add(valuable);
         }
@@ -185,10 +185,10 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         Plugin p = Current;
         if (!p || !__instance || p.traderSupportedLadder != __instance || !p.traderSupport.Active) return;
-        ES(__instance, "justGrabbed", false);
-        ES(__instance, "staticPosition", __instance.transform.position);
-        ES(__instance, "staticRotation", __instance.transform.rotation);
-        ES(__instance, "staticLerp", 1f);
-        ES(__instance, "staticResetTimer", 0f);
+        SetFieldValue(__instance, "justGrabbed", false);
+        SetFieldValue(__instance, "staticPosition", __instance.transform.position);
+        SetFieldValue(__instance, "staticRotation", __instance.transform.rotation);
+        SetFieldValue(__instance, "staticLerp", 1f);
+        SetFieldValue(__instance, "staticResetTimer", 0f);
     }
 }

@@ -139,13 +139,13 @@ namespace GuestMedic
                 traderCarrierPhys = traderCarrier.GetComponent<PhysGrabObject>();
                 if (!traderBox || !traderCarrierPhys)
                     throw new MissingComponentException("Trader carrier lacks native components.");
-                var insideChecker = EV<PhysGrabObjectComponentInsideBoxChecker>(traderBox, "boxChecker");
+                var insideChecker = FieldValue<PhysGrabObjectComponentInsideBoxChecker>(traderBox, "boxChecker");
                 if (insideChecker) insideChecker.enabled = false;
                 foreach (ItemVehicle vehicle in traderCarrier.GetComponentsInChildren<ItemVehicle>(true))
                     vehicle.enabled = false;
                 // The value limit is the largest int as a float, so absorbed totals are never
                 // capped.
-                ES(traderBox, "valueLimit", 2147483647f);
+                SetFieldValue(traderBox, "valueLimit", 2147483647f);
                 traderCarrierReady = Time.timeAsDouble + .7d;
             }
             // These overrides last 0.5 s, so this method must run at least that often to keep the
@@ -156,12 +156,12 @@ namespace GuestMedic
             if (Time.timeAsDouble < traderCarrierReady) return;
             // When nothing is being absorbed, the stored meshes and both values are reset to zero,
             // so absorbed goods never add up as value in the carrier.
-            if (EV<System.Collections.IList>(traderBox, "activeAbsorptions").Count == 0)
+            if (FieldValue<System.Collections.IList>(traderBox, "activeAbsorptions").Count == 0)
             {
-                EV<System.Collections.IList>(traderBox, "storedMeshes").Clear();
+                FieldValue<System.Collections.IList>(traderBox, "storedMeshes").Clear();
                 traderCarrierPhys.OverrideDeactivate(.5f);
-                ES(traderBox, "currentValue", 0f);
-                ES(traderBox, "extractionValue", 0f);
+                SetFieldValue(traderBox, "currentValue", 0f);
+                SetFieldValue(traderBox, "extractionValue", 0f);
             }
         }
 
@@ -213,7 +213,7 @@ namespace GuestMedic
             traderInputs.AddRange(TraderGoods());
             // Credit that carries over from an interrupted trade is added to the current value of
             // the goods on the bridge.
-            traderOfferValue = TraderCredit + traderInputs.Sum(v => (double)EV<float>(v, "dollarValueCurrent"));
+            traderOfferValue = TraderCredit + traderInputs.Sum(v => (double)FieldValue<float>(v, "dollarValueCurrent"));
             int chance = traderHealthPity.ChancePercent;
             TraderUpgrade[] kinds = TraderRules.Draw(traderOfferValue, n => UnityEngine.Random.Range(0, n), chance);
             // An empty draw means the offer cannot buy anything, and the goods stay untouched.
@@ -224,7 +224,7 @@ namespace GuestMedic
                 return;
             }
             // The carrier must be spawned and past its 0.7 s warm-up before anything is prepared.
-            if (!traderCarrier || !traderBox || Time.timeAsDouble < traderCarrierReady || !EV<bool>(traderCarrierPhys, "spawned"))
+            if (!traderCarrier || !traderBox || Time.timeAsDouble < traderCarrierReady || !FieldValue<bool>(traderCarrierPhys, "spawned"))
             {
                 TraderSay(ExplanationJapanese ? "交換準備中です" : "The trading bridge is getting ready.", false);
                 traderInputs.Clear();
@@ -240,7 +240,7 @@ namespace GuestMedic
                 // This snapshot of values is checked again at delivery and later becomes the basis
                 // for any partial credit.
                 foreach (ValuableObject valuable in traderInputs)
-                    traderInputValues.Add(EV<float>(valuable, "dollarValueCurrent"));
+                    traderInputValues.Add(FieldValue<float>(valuable, "dollarValueCurrent"));
                 foreach (Item item in prefabs)
                 {
                     // Rewards wait at the parking spot 2 units apart along x: the first at +2, the
@@ -300,14 +300,14 @@ namespace GuestMedic
                 if (traderConsumed == 0)
                 {
                     bool ready = TraderCanTrade && landing;
-                    ready = ready && traderDelivery.All(go => go && EV<bool>(go.GetComponent<PhysGrabObject>(), "spawned") && TraderRewardIdentity(go));
+                    ready = ready && traderDelivery.All(go => go && FieldValue<bool>(go.GetComponent<PhysGrabObject>(), "spawned") && TraderRewardIdentity(go));
                     var now = ready ? TraderGoods() : new List<ValuableObject>();
                     ready = ready && traderInputs.All(v => v && now.Contains(v));
                     ready = ready && now.Count == traderInputs.Count;
                     // Each value must still match its snapshot from preparation within 0.01; a
                     // valuable that was damaged or swapped after the offer was priced cancels the
                     // trade.
-                    ready = ready && traderInputs.Select((v, i) => Math.Abs(EV<float>(v, "dollarValueCurrent") - traderInputValues[i]) < .01).All(b => b);
+                    ready = ready && traderInputs.Select((v, i) => Math.Abs(FieldValue<float>(v, "dollarValueCurrent") - traderInputValues[i]) < .01).All(b => b);
                     if (!ready)
                     {
                         CancelTraderPreparation();
@@ -336,12 +336,12 @@ namespace GuestMedic
                     ValuableObject valuable = traderInputs[traderConsumed];
                     if (!valuable || TraderIsOrb(valuable))
                         throw new InvalidOperationException("An input disappeared or became ineligible during absorption.");
-                    int before = EV<System.Collections.IList>(traderBox, "activeAbsorptions").Count;
+                    int before = FieldValue<System.Collections.IList>(traderBox, "activeAbsorptions").Count;
                     PhysGrabObject phys = valuable.GetComponent<PhysGrabObject>();
                     try
                     {
-                        EC(traderBox, "StartAbsorb", phys);
-                        if (EV<System.Collections.IList>(traderBox, "activeAbsorptions").Count <= before)
+                        CallMethod(traderBox, "StartAbsorb", phys);
+                        if (FieldValue<System.Collections.IList>(traderBox, "activeAbsorptions").Count <= before)
                             throw new InvalidOperationException("Native absorption not acknowledged locally.");
                     }
                     catch (Exception absorb)
@@ -476,8 +476,8 @@ namespace GuestMedic
             if (traderItem?.Object == null) return null;
             ItemLadder ladder = traderItem.Object.GetComponent<ItemLadder>();
             // Returns null unless the bridge is extended and is neither animating nor flickering.
-            if (!ladder || EV<int>(ladder, "extensionIndex") <= 0 || EV<bool>(ladder, "animate") || EV<bool>(ladder, "flickering")) return null;
-            Transform pivot = EV<Transform>(ladder, "colliderPivot");
+            if (!ladder || FieldValue<int>(ladder, "extensionIndex") <= 0 || FieldValue<bool>(ladder, "animate") || FieldValue<bool>(ladder, "flickering")) return null;
+            Transform pivot = FieldValue<Transform>(ladder, "colliderPivot");
             // The enabled solid box with the largest horizontal footprint is taken as the deck.
             var collider = pivot ? pivot.GetComponentsInChildren<BoxCollider>().Where(c => c.enabled && !c.isTrigger)
                 .OrderByDescending(c => c.bounds.size.x * c.bounds.size.z).FirstOrDefault() : null;

@@ -44,7 +44,7 @@ namespace GuestMedic
             if (!mine || !mine.isActiveAndEnabled || !mine.gameObject.activeInHierarchy || (ItemMine.States)trapperMineState.GetValue(mine) != ItemMine.States.Armed) return false;
             PhysGrabObject physics = mine.GetComponent<PhysGrabObject>();
             ItemEquippable equippable = mine.GetComponent<ItemEquippable>();
-            if (!physics || EV<bool>(physics, "dead") || physics.grabbed || (physics.playerGrabbing != null && physics.playerGrabbing.Count > 0) || (equippable && equippable.IsEquipped())) return false;
+            if (!physics || FieldValue<bool>(physics, "dead") || physics.grabbed || (physics.playerGrabbing != null && physics.playerGrabbing.Count > 0) || (equippable && equippable.IsEquipped())) return false;
             point = mine.transform.position;
             return Finite(point);
         }
@@ -74,16 +74,16 @@ namespace GuestMedic
             foreach (EnemyParent parent in EnemyDirector.instance.enemiesSpawned.ToArray())
             {
                 if (!parent || !parent.gameObject.activeInHierarchy || !(bool)agentEnemySpawned.GetValue(parent)) continue;
-                Enemy enemy = EV<Enemy>(parent, "Enemy");
-                if (!enemy || !enemy.gameObject.activeInHierarchy || !EV<bool>(enemy, "HasStateInvestigate")) continue;
-                EnemyStateInvestigate investigation = EV<EnemyStateInvestigate>(enemy, "StateInvestigate");
+                Enemy enemy = FieldValue<Enemy>(parent, "Enemy");
+                if (!enemy || !enemy.gameObject.activeInHierarchy || !FieldValue<bool>(enemy, "HasStateInvestigate")) continue;
+                EnemyStateInvestigate investigation = FieldValue<EnemyStateInvestigate>(enemy, "StateInvestigate");
                 if (!investigation) continue;
-                if (EV<bool>(enemy, "HasHealth") && !ZombieEnemyAlive(EV<EnemyHealth>(enemy, "Health"))) continue;
+                if (FieldValue<bool>(enemy, "HasHealth") && !ZombieEnemyAlive(FieldValue<EnemyHealth>(enemy, "Health"))) continue;
                 if (!TrapperLureEnemyReady(enemy)) continue;
                 TrapperLureWalker walker = TrapperWalker(enemy);
                 // A walker that cannot redirect right now is left alone.
                 if (walker != null && !walker.CanRedirect) continue;
-                bool continueInvestigation = !EV<bool>(investigation, "OnlyEvent");
+                bool continueInvestigation = !FieldValue<bool>(investigation, "OnlyEvent");
                 Vector3 origin = enemy.transform.position;
                 // Picks the nearest mine by squared distance among those Prefer accepts. If Prefer
                 // accepts none, the index stays -1.
@@ -128,7 +128,7 @@ namespace GuestMedic
                     // Written after investigation.Set, so the walk point is the last value put in
                     // the destination field this pass.
                     if (walker != null) walker.Destination.SetValue(walker.Body, walkPoint);
-                    EnemyNavMeshAgent agent = EV<EnemyNavMeshAgent>(enemy, "NavMeshAgent");
+                    EnemyNavMeshAgent agent = FieldValue<EnemyNavMeshAgent>(enemy, "NavMeshAgent");
                     if (agent) agent.SetDestination(walkPoint);
                 }
                 catch { trapperLureTargets.Remove(enemy); throw; }
@@ -153,8 +153,8 @@ namespace GuestMedic
         Vector3 TrapperLureWalkPoint(Enemy enemy, TrapperLureTarget target, Vector3 mine)
         {
             if (target.ApproachDirection.sqrMagnitude < 0.5f) return mine;
-            EnemyNavMeshAgent enemyAgent = EV<EnemyNavMeshAgent>(enemy, "NavMeshAgent");
-            UnityEngine.AI.NavMeshAgent agent = enemyAgent ? EV<UnityEngine.AI.NavMeshAgent>(enemyAgent, "Agent") : null;
+            EnemyNavMeshAgent enemyAgent = FieldValue<EnemyNavMeshAgent>(enemy, "NavMeshAgent");
+            UnityEngine.AI.NavMeshAgent agent = enemyAgent ? FieldValue<UnityEngine.AI.NavMeshAgent>(enemyAgent, "Agent") : null;
             if (!agent || !agent.enabled || !agent.isOnNavMesh) return mine;
             int mask = agent.areaMask;
             if (!UnityEngine.AI.NavMesh.SamplePosition(mine, out UnityEngine.AI.NavMeshHit origin, 0.5f, mask)) return mine;
@@ -309,7 +309,7 @@ namespace GuestMedic
             if (!parent || !parent.gameObject.activeInHierarchy || !(bool)agentEnemySpawned.GetValue(parent)) return false;
             if (enemy.CurrentState == EnemyState.Stunned || enemy.CurrentState == EnemyState.Spawn
                 || enemy.CurrentState == EnemyState.Despawn) return false;
-            return !EV<bool>(enemy, "HasHealth") || ZombieEnemyAlive(EV<EnemyHealth>(enemy, "Health"));
+            return !FieldValue<bool>(enemy, "HasHealth") || ZombieEnemyAlive(FieldValue<EnemyHealth>(enemy, "Health"));
         }
 
         /// <summary>

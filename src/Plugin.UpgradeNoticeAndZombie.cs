@@ -168,7 +168,7 @@ namespace GuestMedic
             // without a toggle is never recorded.
             PlayerAvatar player = toggle != null
                 ? SemiFunc.PlayerAvatarGetFromPhotonID(
-                    EV<int>(toggle, "playerTogglePhotonID"))
+                    FieldValue<int>(toggle, "playerTogglePhotonID"))
                 : null;
             if (player == null || !native.CanUse(player))
                 return null;

@@ -51,10 +51,10 @@ namespace GuestMedic
 
         private void InitializeSparkyCombat()
         {
-            foreach (string name in SparkyTimingFields) EF(typeof(ItemGun), name);
-            EF(typeof(ItemGun), "prevToggleState");
-            EM(typeof(ItemGun), "Shoot");
-            EM(typeof(ItemBattery), "RemoveFullBar");
+            foreach (string name in SparkyTimingFields) RequiredField(typeof(ItemGun), name);
+            RequiredField(typeof(ItemGun), "prevToggleState");
+            RequiredMethod(typeof(ItemGun), "Shoot");
+            RequiredMethod(typeof(ItemBattery), "RemoveFullBar");
             batteryPatches.Patch(AccessTools.Method(typeof(ItemBattery), "RemoveFullBar"),
                 prefix: new HarmonyMethod(typeof(Plugin), nameof(SparkyBarsPrefix)) { priority = Priority.Last });
             batteryPatches.Patch(AccessTools.Method(typeof(ItemGun), "ShootLogic"),
@@ -74,12 +74,12 @@ namespace GuestMedic
         {
             if (!BatteryExerciseAllowed(owner) || !owner.physGrabber || !owner.physGrabber.grabbed) return null;
             PhysGrabber grabber = owner.physGrabber;
-            PhysGrabObject phys = EV<PhysGrabObject>(grabber, "grabbedPhysGrabObject");
-            if (!phys || !phys.gameObject.activeInHierarchy || EV<bool>(phys, "dead") || !EV<bool>(phys, "spawned") ||
+            PhysGrabObject phys = FieldValue<PhysGrabObject>(grabber, "grabbedPhysGrabObject");
+            if (!phys || !phys.gameObject.activeInHierarchy || FieldValue<bool>(phys, "dead") || !FieldValue<bool>(phys, "spawned") ||
                 phys.playerGrabbing == null || !phys.playerGrabbing.Contains(grabber)) return null;
             ItemEquippable equipment = phys.GetComponent<ItemEquippable>();
             // Items that are equipped or mid equip or unequip are never treated as held.
-            if (equipment && (equipment.IsEquipped() || EV<bool>(equipment, "isEquipping") || EV<bool>(equipment, "isUnequipping"))) return null;
+            if (equipment && (equipment.IsEquipped() || FieldValue<bool>(equipment, "isEquipping") || FieldValue<bool>(equipment, "isUnequipping"))) return null;
             ItemToggle toggle = phys.GetComponent<ItemToggle>();
             if (toggle && DedicatedItemUseOwner(toggle, out string supportOwner, out bool dedicated, out _))
             { if (!dedicated || supportOwner != batterySelected) return null; }
@@ -102,7 +102,7 @@ namespace GuestMedic
             sparkyBurst.Stop();
             if (sparkyGun && sparkyTiming != null)
                 for (int i = 0; i < SparkyTimingFields.Length; i++)
-                    EF(typeof(ItemGun), SparkyTimingFields[i]).SetValue(sparkyGun, sparkyTiming[i]);
+                    RequiredField(typeof(ItemGun), SparkyTimingFields[i]).SetValue(sparkyGun, sparkyTiming[i]);
             sparkyGun = null;
             sparkyTiming = null;
         }
@@ -123,7 +123,7 @@ namespace GuestMedic
                 float[] timing = new float[SparkyTimingFields.Length];
                 for (int i = 0; i < timing.Length; i++)
                 {
-                    timing[i] = (float)EF(typeof(ItemGun), SparkyTimingFields[i]).GetValue(gun);
+                    timing[i] = (float)RequiredField(typeof(ItemGun), SparkyTimingFields[i]).GetValue(gun);
                     if (float.IsNaN(timing[i]) || float.IsInfinity(timing[i]) || timing[i] < 0f)
                         throw new InvalidOperationException("Invalid Bolt Zap firing interval.");
                 }
@@ -132,7 +132,7 @@ namespace GuestMedic
                 // Drain and recoil are halved, so a drain of 2 becomes 1. Every other timing field
                 // is passed through Interval.
                 for (int i = 0; i < timing.Length; i++)
-                    EF(typeof(ItemGun), SparkyTimingFields[i]).SetValue(gun,
+                    RequiredField(typeof(ItemGun), SparkyTimingFields[i]).SetValue(gun,
                         SparkyTimingFields[i] == "batteryDrain" ? timing[i] * 0.5f :
                         SparkyTimingFields[i] == "gunRecoilForce" ? timing[i] * 0.5f :
                         SparkyWeaponRules.Interval(timing[i]));
@@ -149,7 +149,7 @@ namespace GuestMedic
             {
                 plugin.RefreshSparkyGun();
                 if (!plugin.sparkyGun || plugin.sparkyGun.gameObject != __instance.gameObject) return;
-                EF(typeof(ItemGun), "prevToggleState").SetValue(plugin.sparkyGun, __instance.toggleState);
+                RequiredField(typeof(ItemGun), "prevToggleState").SetValue(plugin.sparkyGun, __instance.toggleState);
                 if (__1 < 0) { plugin.sparkyBurst.Stop(); return; }
                 PlayerAvatar owner = SemiFunc.IsMultiplayer() ? SemiFunc.PlayerAvatarGetFromPhotonID(__1) : PlayerAvatar.instance;
                 if (!owner || plugin.native.Id(owner) != plugin.batterySelected) return;
@@ -167,7 +167,7 @@ namespace GuestMedic
                 plugin.RefreshSparkyGun();
                 if (plugin.sparkyGun != __instance) return true;
                 if (plugin.sparkyBurst.Active && Time.timeScale > 0f)
-                    plugin.sparkyBurst.ShotAccepted((bool)EM(typeof(ItemGun), "Shoot").Invoke(__instance, null));
+                    plugin.sparkyBurst.ShotAccepted((bool)RequiredMethod(typeof(ItemGun), "Shoot").Invoke(__instance, null));
                 // Returning false for the selected gun always skips the native ShootLogic, even
                 // when no shot is taken. Firing then happens only through the reflected Shoot
                 // call, and only while the burst is active and the game is not paused; Shoot's
@@ -184,7 +184,7 @@ namespace GuestMedic
                 __instance.batteryLife <= 0f || float.IsNaN(__instance.batteryLife) || float.IsInfinity(__instance.batteryLife))
                 return true;
             ItemAttributes attributes = __instance.GetComponent<ItemAttributes>();
-            if (!attributes || EV<bool>(attributes, "shopItem") || SemiFunc.RunIsShop()) return true;
+            if (!attributes || FieldValue<bool>(attributes, "shopItem") || SemiFunc.RunIsShop()) return true;
             PhysGrabObject held = plugin.SparkyHeldObject(plugin.SparkyOwner());
             if (!SparkyBoltZap(held) || held.GetComponent<ItemBattery>() != __instance) return true;
             // This prefix runs last among RemoveFullBar prefixes. For the selected player's held
@@ -200,8 +200,8 @@ namespace GuestMedic
         {
             // The bar display is refreshed only when some charge was actually accepted.
             if (battery.ReceiveCharge(amount) <= 0f) return;
-            int bars = (int)EM(typeof(ItemBattery), "BatteryBarsGet").Invoke(battery, null);
-            EM(typeof(ItemBattery), "BatteryFullPercentChange").Invoke(battery, new object[] { bars, true, false });
+            int bars = (int)RequiredMethod(typeof(ItemBattery), "BatteryBarsGet").Invoke(battery, null);
+            RequiredMethod(typeof(ItemBattery), "BatteryFullPercentChange").Invoke(battery, new object[] { bars, true, false });
         }
 
         private bool IsSparky(PlayerAvatar p) => BatteryAuthority && p && batterySelected != null && native.Id(p) == batterySelected;
