@@ -544,6 +544,6 @@ namespace GuestMedic {
   /// Adds 10 per step, with the step clamped to 1..3: 25 gives 35, 45 or 55. Zero and negative
   /// damage pass through.
   /// </summary>
-  internal static int MeleeDamage(int damage,int step=1) => damage<=0 ? damage : (int)Math.Min((long)int.MaxValue,damage+10L*Math.Max(1,Math.Min(3,step)));
+  internal static int MeleeDamage(int damage,int step=1) => damage<=0 ? damage : (int)Math.Min(int.MaxValue,damage+10L*Math.Max(1,Math.Min(3,step)));
  }
 }

@@ -668,7 +668,7 @@ internal static class RiderRules {
     /// <summary>
     /// Positive damage is tripled and saturates at int.MaxValue. Zero or negative passes through.
     /// </summary>
-    internal static int VehicleDamage(int damage) => damage > 0 ? (int)Math.Min((long)int.MaxValue, (long)damage * 3L) : damage;
+    internal static int VehicleDamage(int damage) => damage > 0 ? (int)Math.Min(int.MaxValue, damage * 3L) : damage;
     /// <summary>
     /// Names containing snow, arctic or race are excluded even when they also match.
     /// </summary>

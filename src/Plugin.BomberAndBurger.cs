@@ -219,7 +219,7 @@ namespace GuestMedic
                         if (physObject)
                             foreach (var grabber in physObject.playerGrabbing.ToArray())
                                 if (grabber)
-                                    grabber.OverrideGrabRelease(((Component)physObject).GetComponent<PhotonView>().ViewID, 0.1f);
+                                    grabber.OverrideGrabRelease(physObject.GetComponent<PhotonView>().ViewID, 0.1f);
                     }
                 }
                 catch (Exception ex) { Logger.LogWarning("Bomber supply inventory cleanup: " + ex.Message); }

@@ -336,8 +336,8 @@ public sealed partial class Plugin : BaseUnityPlugin
         __state = null; Plugin plugin = Current;
         if (plugin == null || !SemiFunc.IsMasterClientOrSingleplayer()) return true;
         // While the box is being spawned, the first box to open is claimed as the influencer box.
-        if (plugin.influencerSpawningBox && plugin.influencerBox == null) plugin.influencerBox = plugin.MakeInfluencerItem(((Component)__instance).gameObject);
-        if (plugin.influencerBox?.Object != ((Component)__instance).gameObject) return true;
+        if (plugin.influencerSpawningBox && plugin.influencerBox == null) plugin.influencerBox = plugin.MakeInfluencerItem(__instance.gameObject);
+        if (plugin.influencerBox?.Object != __instance.gameObject) return true;
         // A second open of the same box while one is in progress is skipped by returning false.
         if (plugin.influencerBoxOpening) return false;
         plugin.influencerBoxOpening = true;
@@ -354,7 +354,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // Exactly two new walkies must appear; otherwise only the error is set and both slots keep
         // their earlier values.
         if (created.Length != 2) { plugin.influencerError = "Native Walkies did not produce exactly two linked items."; return; }
-        for (int i = 0; i < 2; i++) plugin.influencerWalkies[i] = plugin.MakeInfluencerItem(((Component)created[i]).gameObject);
+        for (int i = 0; i < 2; i++) plugin.influencerWalkies[i] = plugin.MakeInfluencerItem(created[i].gameObject);
     }
     /// <summary>
     /// The host gives each influencer item a unique name (a 32-digit hex Guid), records it for

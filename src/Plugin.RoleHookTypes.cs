@@ -1044,7 +1044,7 @@ namespace GuestMedic
                 {
                     Plugin = plugin,
                     Owner = id,
-                    Scene = (int)SceneManager.GetActiveScene().handle,
+                    Scene = SceneManager.GetActiveScene().handle,
                     // Only the selected player's resolved source is measured.
                     Fee = id == null ? null
                         : id == plugin.gunslingerSelected

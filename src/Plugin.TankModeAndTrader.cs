@@ -53,8 +53,8 @@ namespace GuestMedic {
             PhotonMessageInfo _info) {
             var plugin = Current;
             if (!plugin || !plugin.TankAuthority || !(__instance) || damage <= 0 || hurtByHeal) return;
-            var player = ((Component)__instance).GetComponent<PlayerAvatar>();
-            var view = ((Component)__instance).GetComponent<PhotonView>();
+            var player = __instance.GetComponent<PlayerAvatar>();
+            var view = __instance.GetComponent<PhotonView>();
             if (!player || !view || !plugin.IsTank(player) || !plugin.TankResistanceActive || !SemiFunc.MasterAndOwnerOnlyRPC(_info, view) ||
                 hurtPosition != Vector3.zero && Vector3.Distance(player.transform.position, hurtPosition) >= 2f) return;
             plugin.tankModeDamage.Record(plugin.native.Id(player), false, plugin.native.Health(player), damage, Time.timeAsDouble);
