@@ -158,7 +158,7 @@ namespace GuestMedic
             var player = id == null ? null : EaterPlayer();
             // Input is seeded with whether the new player already has expression 6 active; no
             // player seeds false.
-            eaterRules.ResetInput((bool)player && native.ExpressionActive(player, 6));
+            eaterRules.ResetInput(player && native.ExpressionActive(player, 6));
         }
 
         private void CleanupEater()

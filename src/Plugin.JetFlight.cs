@@ -26,11 +26,11 @@ namespace GuestMedic
                 // This records the velocity before this step's steering changes it. JetCollision
                 // and JetApplyImpact use BeforeCollision for closing speed and stun, and collision
                 // callbacks would otherwise only see post-impact motion.
-                if ((bool)plugin.jetContact) plugin.jetContact.BeforeCollision = plugin.jetBody.rb.linearVelocity;
+                if (plugin.jetContact) plugin.jetContact.BeforeCollision = plugin.jetBody.rb.linearVelocity;
                 PlayerAvatar owner = plugin.dragonOwner;
                 if (owner && !plugin.AngryExpression(owner)) { plugin.jetBurst.Deny(); plugin.StopDragonBreath(); return; }
                 if (!owner || !plugin.mapReady || Time.timeScale <= 0f || !plugin.native.CanUse(owner) || !FieldValue<bool>(owner, "isTumbling") || plugin.jetBody.playerGrabbing.Count > 0 || FieldValue<float>(__instance, "tumbleStunTimer") > 0f || FieldValue<float>(__instance, "tumbleOverrideTimer") > 0.21f) { plugin.StopDragonBreath(); return; }
-                Transform camera = (bool)owner.localCamera ? owner.localCamera.GetOverrideTransform() : null;
+                Transform camera = owner.localCamera ? owner.localCamera.GetOverrideTransform() : null;
                 if (!camera || !Finite(camera.forward)) { plugin.StopDragonBreath(); return; }
                 // Until a burst starts, breath is left alone rather than stopped. Only the checks
                 // above cancel it.
@@ -48,13 +48,13 @@ namespace GuestMedic
                 // s fixed step that is 1.6 per step, so reaching 15 from rest takes 10 steps
                 // (about 0.19 s).
                 rb.linearVelocity = Vector3.MoveTowards(rb.linearVelocity, camera.forward.normalized * 15f, 80f * Time.fixedDeltaTime);
-                if ((bool)plugin.dragonPhys && (bool)plugin.dragonPhys.rb && !plugin.dragonPhys.rb.isKinematic) plugin.dragonPhys.rb.linearVelocity = rb.linearVelocity;
+                if (plugin.dragonPhys && plugin.dragonPhys.rb && !plugin.dragonPhys.rb.isKinematic) plugin.dragonPhys.rb.linearVelocity = rb.linearVelocity;
                 __instance.OverrideDisableLookAtCamera(0.1f);
                 Vector3 torque = SemiFunc.PhysFollowRotation(rb.transform, Quaternion.LookRotation(camera.forward, camera.up), rb, 20f);
                 rb.AddTorque(torque, ForceMode.Impulse);
                 // This refreshes the pre-impact velocity after steering, so a contact in the
                 // coming physics step measures the speed the body actually flew at.
-                if ((bool)plugin.jetContact) plugin.jetContact.BeforeCollision = rb.linearVelocity;
+                if (plugin.jetContact) plugin.jetContact.BeforeCollision = rb.linearVelocity;
             }
             catch (Exception ex) { plugin.dragonError = ex.GetBaseException().Message; plugin.Logger.LogError("Jet flight stopped: " + ex); plugin.StopDragonBreath(); }
         }
@@ -64,7 +64,7 @@ namespace GuestMedic
             jetTumble = null; jetBody = null;
             // The component is disabled before Destroy so no collision callback reaches
             // JetCollision before the destroy takes effect.
-            if ((bool)jetContact) { jetContact.enabled = false; UnityEngine.Object.Destroy(jetContact); }
+            if (jetContact) { jetContact.enabled = false; UnityEngine.Object.Destroy(jetContact); }
             jetContact = null;
         }
 
@@ -181,7 +181,7 @@ namespace GuestMedic
                 if (!hit.collider.GetComponentInParent<PlayerAvatar>() && !hit.collider.GetComponentInParent<PlayerController>() && hit.collider.GetComponentInParent<PhysGrabObject>() != gun.Phys) distance = Mathf.Min(distance, Mathf.Max(0.15f, hit.distance - 0.2f));
             }
             gun.Phys.OverrideDeactivateReset();
-            if ((bool)gun.Phys.rb && !gun.Phys.rb.isKinematic) { gun.Phys.rb.linearVelocity = Vector3.zero; gun.Phys.rb.angularVelocity = Vector3.zero; }
+            if (gun.Phys.rb && !gun.Phys.rb.isKinematic) { gun.Phys.rb.linearVelocity = Vector3.zero; gun.Phys.rb.angularVelocity = Vector3.zero; }
             // Looking almost straight up or down (|dot| > 0.98) would make up parallel to forward,
             // so forward is used as the up hint instead.
             Vector3 fallback = Mathf.Abs(Vector3.Dot(direction, Vector3.up)) > 0.98f ? Vector3.forward : Vector3.up;
@@ -300,7 +300,7 @@ namespace GuestMedic
         /// This restores hidden strength before the scene restarts, while the current stats are
         /// still valid.
         /// </summary>
-        private static void JetStrengthScenePrefix() { Plugin plugin = Current; if ((bool)plugin && plugin.jetStrengthReady) plugin.StopJetStrength(); }
+        private static void JetStrengthScenePrefix() { Plugin plugin = Current; if (plugin && plugin.jetStrengthReady) plugin.StopJetStrength(); }
 
         private void InitializeJetWindPressure()
         {

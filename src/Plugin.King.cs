@@ -70,7 +70,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     private bool KingDamageAura(PlayerAvatar attacker) {
         if (!KingAuthority || kingLeaving || kingSelected == null || !attacker || !(bool)upgradeRecipientSpawned.GetValue(attacker)) return false;
         PlayerAvatar king = SemiFunc.PlayerGetList().FirstOrDefault(delegate(PlayerAvatar p) { return p && native.Id(p) == kingSelected; });
-        return (bool)king && KingRules.Near(native.CanUse(king), attacker == king, true, (KingAllyPosition(attacker) - king.transform.position).sqrMagnitude);
+        return king && KingRules.Near(native.CanUse(king), attacker == king, true, (KingAllyPosition(attacker) - king.transform.position).sqrMagnitude);
     }
 
     private Vector3 KingAllyPosition(PlayerAvatar player) {

@@ -124,7 +124,7 @@ namespace GuestMedic
         }
         bool NegotiatorHeightEnabled(PlayerAvatar owner)
         {
-            return (bool)owner && native.CanUse(owner) && native.ExpressionActive(owner, 3);
+            return owner && native.CanUse(owner) && native.ExpressionActive(owner, 3);
         }
         /// <summary>
         /// Unlike the interrupt paths, this also clears reward retries and both timers.

@@ -58,7 +58,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
                 Logger.LogInfo((state.Trapper ? "Trapper" : "Bomber") + " transferred truck stock to " + native!.Name(player) + ".");
             return;
         }
-        if (!RemoteConsumableSupplyRules.CanGenerate(present, truck, slot >= 0, remoteSupplyClock.Ready(state.Key(recipient), Time.timeAsDouble), (bool)state.Pending)) return;
+        if (!RemoteConsumableSupplyRules.CanGenerate(present, truck, slot >= 0, remoteSupplyClock.Ready(state.Key(recipient), Time.timeAsDouble), state.Pending)) return;
         var item = Items.AllItems.FirstOrDefault(i => i && i.prefab != null && i.prefab.IsValid() && i.prefab.Prefab &&
             i.prefab.Prefab.GetComponent<ItemEquippable>() && RemoteSupplyFamily(i.prefab.Prefab, state.Trapper) &&
             (state.Trapper ? (bool)i.prefab.Prefab.GetComponent<ItemMineStun>() : (bool)i.prefab.Prefab.GetComponent<ItemGrenadeHuman>()));

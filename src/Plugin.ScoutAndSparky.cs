@@ -200,7 +200,7 @@ namespace GuestMedic
             if (!enemy || !IsAssassin(player)) return false;
             EnemyVision vision = assassinEnemyVision.GetValue(enemy) as EnemyVision;
             // A missing vision component or missing view entry counts as not triggered.
-            bool triggered = (bool)vision && vision.VisionTriggered.TryGetValue(player.photonView.ViewID, out bool value) && value;
+            bool triggered = vision && vision.VisionTriggered.TryGetValue(player.photonView.ViewID, out bool value) && value;
             bool focused = assassinEnemyTarget.GetValue(enemy) == player;
             bool alert = enemy.CheckChase() || enemy.CurrentState == EnemyState.ChaseBegin || enemy.CurrentState == EnemyState.Chase || enemy.CurrentState == EnemyState.ChaseSlow;
             return AssassinRules.Unaware(triggered, focused, alert);

@@ -63,7 +63,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         }
         var player = __instance.GetOwnerPlayerAvatar();
         // Only owners with an agent role get a pending draw, tied to the current room.
-        if ((bool)player && plugin.HasAgentRole(player)) plugin.agentPendingDraws[__instance] = new AgentPendingDraw { Owner = player, Room = plugin.native.Room };
+        if (player && plugin.HasAgentRole(player)) plugin.agentPendingDraws[__instance] = new AgentPendingDraw { Owner = player, Room = plugin.native.Room };
     }
     /// <summary>
     /// Counts items this player is still drawing or gripping, and prunes entries that are invalid,
@@ -73,9 +73,9 @@ public sealed partial class Plugin : BaseUnityPlugin {
         var count = 0; agentFinishedDraws.Clear();
         foreach (var pair in agentPendingDraws) {
             var item = pair.Key; var owner = pair.Value.Owner;
-            var valid = (bool)item && (bool)owner && item.gameObject.activeInHierarchy && pair.Value.Room == native.Room && HasAgentRole(owner) && item.GetOwnerPlayerAvatar() == owner && !item.IsEquipped() && !(bool)agentInventoryForcedUnequip.GetValue(item);
+            var valid = item && owner && item.gameObject.activeInHierarchy && pair.Value.Room == native.Room && HasAgentRole(owner) && item.GetOwnerPlayerAvatar() == owner && !item.IsEquipped() && !(bool)agentInventoryForcedUnequip.GetValue(item);
             var item2 = valid ? item.GetComponent<PhysGrabObject>() : null;
-            var gripped = (bool)item2 && (bool)owner.physGrabber && item2.playerGrabbing != null && item2.playerGrabbing.Contains(owner.physGrabber);
+            var gripped = item2 && owner.physGrabber && item2.playerGrabbing != null && item2.playerGrabbing.Contains(owner.physGrabber);
             var drawing = valid && ((ItemEquippable.ItemState)agentInventoryState.GetValue(item) == ItemEquippable.ItemState.Unequipping || (bool)agentInventoryUnequipping.GetValue(item));
             // The currently held item is dropped here because it is already counted as carried.
             if (!valid || (!drawing && !gripped) || item == held) agentFinishedDraws.Add(item);
@@ -87,18 +87,18 @@ public sealed partial class Plugin : BaseUnityPlugin {
         return count;
     }
     private bool AgentInventoryAllowsSpeed(PlayerAvatar player) {
-        var stats = StatsManager.instance; if (!(bool)player || !(bool)stats) return false;
+        var stats = StatsManager.instance; if (!player || !stats) return false;
         var grabber = player.physGrabber;
-        var item = (bool)grabber && grabber.grabbed ? agentInventoryHeld.GetValue(grabber) as PhysGrabObject : null;
+        var item = grabber && grabber.grabbed ? agentInventoryHeld.GetValue(grabber) as PhysGrabObject : null;
         // A grab reference to an inactive or no longer gripped object is treated as nothing held.
-        if ((bool)item && (!item.gameObject.activeInHierarchy || item.playerGrabbing == null || !item.playerGrabbing.Contains(grabber))) item = null;
-        var component = (bool)item ? item.GetComponent<ItemEquippable>() : null;
-        var attributes = (bool)component ? item.GetComponent<ItemAttributes>() : null;
-        var instance = (bool)attributes ? agentInventoryInstanceName.GetValue(attributes) as string : null;
+        if (item && (!item.gameObject.activeInHierarchy || item.playerGrabbing == null || !item.playerGrabbing.Contains(grabber))) item = null;
+        var component = item ? item.GetComponent<ItemEquippable>() : null;
+        var attributes = component ? item.GetComponent<ItemAttributes>() : null;
+        var instance = attributes ? agentInventoryInstanceName.GetValue(attributes) as string : null;
         // An empty or null instance name gives no hash.
         int? instanceHash = string.IsNullOrEmpty(instance) ? (int?)null : instance.GetHashCode();
-        var equipped = (bool)component && component.IsEquipped() && component.GetOwnerPlayerAvatar() == player;
-        var carried = AgentInventoryRules.CarriedCount(native.Id(player), stats.playerInventorySpot1, stats.playerInventorySpot2, stats.playerInventorySpot3, (bool)component, instanceHash, equipped);
+        var equipped = component && component.IsEquipped() && component.GetOwnerPlayerAvatar() == player;
+        var carried = AgentInventoryRules.CarriedCount(native.Id(player), stats.playerInventorySpot1, stats.playerInventorySpot2, stats.playerInventorySpot3, component, instanceHash, equipped);
         var pending = AgentPendingDrawCount(player, component);
         // A negative carried count passes through unchanged; otherwise pending draws are added,
         // e.g. 1 carried plus 2 drawing gives 3.
@@ -111,7 +111,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         // Outside the Main state the radar is fully reset, not just cleared.
         if (!GameDirector.instance || GameDirector.instance.currentState != GameDirector.gameState.Main) { agentRadar.Reset(); return; }
         try {
-            if (!(bool)player || scoutTrackerValuables || scoutTrackerModeNotice != null || Time.timeAsDouble < scoutTrackerEnemyNoticeAt || !scoutTrackerHold.Ready || !ScoutTrackerHeld(player)) { agentRadar.ClearTarget(); return; }
+            if (!player || scoutTrackerValuables || scoutTrackerModeNotice != null || Time.timeAsDouble < scoutTrackerEnemyNoticeAt || !scoutTrackerHold.Ready || !ScoutTrackerHeld(player)) { agentRadar.ClearTarget(); return; }
             var item = scoutTrackerItem;
             var tracker = item.Object.GetComponent<ItemTracker>();
             var toggle = item.Object.GetComponent<ItemToggle>();
@@ -127,7 +127,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
             var voice = roleVoiceChat.GetValue(player) as PlayerVoiceChat;
             // Speech waits while the voice is already speaking or an announcement for the selected
             // player is queued.
-            var speakingAllowed = (bool)voice && voice.ttsVoice && !(bool)agentSpeaking.GetValue(voice.ttsVoice) && !roleAnnouncements.Any(a => a.Id == assassinSelected);
+            var speakingAllowed = voice && voice.ttsVoice && !(bool)agentSpeaking.GetValue(voice.ttsVoice) && !roleAnnouncements.Any(a => a.Id == assassinSelected);
             if (agentRadar.Observe(scoutTrackerDetectedEnemy.GetInstanceID(), Time.timeAsDouble, speakingAllowed)) AgentSpeech.Send(player, "Tracked enemy", AgentEnemyName.Resolve(scoutTrackerDetectedParent));
         }
         catch (Exception ex) { agentRadarFailed = true; Logger.LogWarning("Scout tracker speech stopped; role abilities retained: " + ex.GetBaseException().Message); }

@@ -696,7 +696,7 @@ namespace GuestMedic
                 ? trapperInstanceName.GetValue(attributes) as string : null;
             return instanceName is not null &&
                 (trapperPlacedNames.Contains(instanceName) ||
-                 ((bool)obj.GetComponent<ItemMine>() &&
+                 (obj.GetComponent<ItemMine>() &&
                   TrapperIdentityRules.IsCopy(instanceName)));
         }
 
